@@ -1,0 +1,15 @@
+using System.Windows;
+using System.Windows.Controls;
+using Tvsukernel.FlowScreens;
+using Tvsukernel.Logic;
+using TvsukernelClasses;
+
+namespace Tvsukernel.CustomControls
+{
+    public enum DeferStatus
+    {
+        CANNOTDEFFER, //Must be first
+        CHECKED,
+        UNCHECKED
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+using System.Windows;
+using Common.Logging;
+
+namespace Tvsukernel.FlowScreens
+{
+    public enum CheckState
+    {
+        Unchecked,
+        Checked,
+        Indeterminate
+    }
+
+    public delegate void delegate_updateProgress(int i);
+}

@@ -1,0 +1,28 @@
+using Tvsu.Sdk.Event;
+using Telrevex.Util.Log;
+using Tvsu.Beans;
+using Tvsu.Util.Log;
+using Tvsu.Engine;
+using Tvsu.Gur.Severity;
+
+namespace Tvsu.Coreq
+{
+    public class OrderOfInstallProcessor : CoreqProcessor
+    {
+
+ #region Fields
+        static private TvsuLogger tvsuLog = TvsuLogger.Instance;
+ #endregion
+
+ #region Implementation of methods
+        protected override Update [] ProcessUpdatesImplementation(Update [] updates) 
+        {
+
+            Update [] updateResults;
+            updateResults = base.ProcessUpdatesImplementation(updates);
+            
+            return updateResults;
+        }
+ #endregion
+    }
+}

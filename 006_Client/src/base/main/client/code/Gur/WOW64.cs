@@ -1,0 +1,364 @@
+using Tvsu.Environment;
+using Tvsu.Util.Log;
+using Telrevex.Util.Log;
+using System.Runtime.InteropServices;
+using System;
+using System.Text;
+using System.Collections;
+
+namespace Tvsu.Gur
+{
+    public class Wow64RegistryKey
+    {
+        private static UIntPtr HKEY_CLASSES_ROOT = (UIntPtr)0x80000000;
+        private static UIntPtr HKEY_CURRENT_USER = (UIntPtr)0x80000001;
+        private static UIntPtr HKEY_LOCAL_MACHINE = (UIntPtr)0x80000002;
+        private static UIntPtr HKEY_USERS = (UIntPtr)0x80000003;
+        private static UIntPtr HKEY_CURRENT_CONFIG = (UIntPtr)0x80000005;
+        const int KEY_QUERY_VALUE = 0x00000001;
+
+        private const int KEY_WOW64_64KEY = 0x0100;
+        private const int KEY_ALL_WOW64 = 0x0101;
+        private static TvsuLogger logger = TvsuLogger.Instance;
+        [DllImport("Advapi32.dll", SetLastError = true)]
+        private static extern uint RegOpenKeyExA(UIntPtr hKey, string lpSubKey, uint ulOptions, int samDesired, out IntPtr phkResult);
+
+        [DllImport("Advapi32.dll")]
+        private static extern uint RegCloseKey(IntPtr hKey);
+
+        [DllImport("Advapi32.dll")]
+        private static extern uint RegQueryValueExA(IntPtr hKey, string lpValueName, uint lpReserved, ref uint lpType, byte[] lpData, ref int lpcbData);
+        public Wow64RegistryKey()
+        {
+            
+        }
+        private static UIntPtr TransferKeyName(string keyName)
+        {
+            switch (keyName.ToUpper())
+            {
+                case "HKEY_CLASSES_ROOT":
+                    return HKEY_CLASSES_ROOT;
+                case "HKEY_CURRENT_USER":
+                    return HKEY_CURRENT_USER;
+                case "HKEY_LOCAL_MACHINE":
+                    return HKEY_LOCAL_MACHINE;
+                case "HKEY_USERS":
+                    return HKEY_USERS;
+                case "HKEY_CURRENT_CONFIG":
+                    return HKEY_CURRENT_CONFIG;
+                default:
+                    return HKEY_CLASSES_ROOT;
+            }
+
+        }
+        private static RegistryLevel GetRegistryValueLevel(string keyName, string subKeyName)
+        {
+            Hashtable table = EnvironmentManager.RegistryLevelTable;
+            StringBuilder path = new StringBuilder();
+            path.Append(keyName).Append(@"\").Append(subKeyName);
+
+            for (int i = 1; i <= table.Count; i++)
+            {
+                string item = table[i] as string;
+                string path1 = path.ToString();
+                if (path1.StartsWith(item))
+                {
+                    return (RegistryLevel)Enum.ToObject(typeof(RegistryLevel), i);
+                }
+            }
+
+            return RegistryLevel.InvalidLevel;
+        }
+
+        private static RegType GetRegValueType(string keyName, string subKeyName, string valueName)
+        {
+            byte[] buf = new byte[0x0100];
+            uint vType = 0u;
+            int length = buf.Length;
+
+            UIntPtr user = TransferKeyName(keyName);
+            IntPtr hKey = IntPtr.Zero;
+
+            int wow64Mode = KEY_QUERY_VALUE;
+
+            RegistryLevel ratingTemp = GetRegistryValueLevel(keyName, subKeyName);
+
+            if (Wow64.Is64bitOS && !Wow64.IsWow64RedirectionEnabled) // this is where we are dealing with 32bit app on x64, when wow64 mode is disabled
+            {
+                wow64Mode = KEY_ALL_WOW64;
+            }
+
+            if (RegOpenKeyExA(user, subKeyName, 0, wow64Mode, out hKey) == 0)
+            {
+                try
+                {
+                    try
+                    {
+                        if (RegQueryValueExA(hKey, valueName, 0, ref vType, buf, ref length) == 0)
+                        {
+                            return (RegType)Enum.Parse(typeof(RegType), vType.ToString(), true);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Logger.Log(Level.FINE, "RegQueryValueExA exception: " + ex.Message);
+                    }
+
+                }
+                finally
+                {
+                    RegCloseKey(hKey);
+                }
+            }
+
+            if (ratingTemp == RegistryLevel.ComputerPreferences)
+            {
+                return RegType.UNKNOWN;
+            }
+            else
+            {
+                return RegType.STRING;
+            }
+        }
+
+        private Microsoft.Win32.RegistryKey GetRegistryKeyObject(string keyName)
+        {
+            switch (keyName.ToUpper())
+            {
+                case "HKEY_CLASSES_ROOT":
+                    return Microsoft.Win32.Registry.ClassesRoot;
+                case "HKEY_CURRENT_USER":
+                    return Microsoft.Win32.Registry.CurrentUser;
+                case "HKEY_LOCAL_MACHINE":
+                    return Microsoft.Win32.Registry.LocalMachine;
+                case "HKEY_USERS":
+                    return Microsoft.Win32.Registry.Users;
+                case "HKEY_CURRENT_CONFIG":
+                    return Microsoft.Win32.Registry.CurrentConfig;
+                default:
+                    return Microsoft.Win32.Registry.ClassesRoot;
+            }
+
+        }
+
+        public static bool OpenRegKey(string keyName, string subKeyName)
+        {
+
+            UIntPtr user = TransferKeyName(keyName);
+            IntPtr hKey = IntPtr.Zero;
+
+            int wow64Mode = KEY_QUERY_VALUE;
+
+            if (Wow64.Is64bitOS && !Wow64.IsWow64RedirectionEnabled) 
+            {
+                wow64Mode = KEY_ALL_WOW64;
+            }
+
+            if (RegOpenKeyExA(user, subKeyName, 0, wow64Mode, out hKey) == 0)
+            {
+                RegCloseKey(hKey);
+                return true;
+            }
+            else
+            {
+                int errCode = Marshal.GetLastWin32Error();
+
+                return false;
+            }
+        }
+
+        public static bool OpenRegKey(string keyName, string subKeyName, string valueName)
+        {
+
+            UIntPtr user = TransferKeyName(keyName);
+            IntPtr hKey = IntPtr.Zero;
+
+            int wow64Mode = KEY_QUERY_VALUE;
+
+            byte[] buf = new byte[0x0100];
+            uint tempValue = (uint)RegType.ALL;
+            int length = buf.Length;
+
+            if (Wow64.Is64bitOS && !Wow64.IsWow64RedirectionEnabled)
+            {
+                wow64Mode = KEY_ALL_WOW64;
+            }
+
+            if (RegOpenKeyExA(user, subKeyName, 0, wow64Mode, out hKey) == 0)
+            {
+
+                try
+                {
+
+                    if (RegQueryValueExA(hKey, valueName, 0, ref tempValue, buf, ref length) == 0)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    logger.Logger.Log(Level.FINE, "RegQueryValueExA exception: " + ex.Message);
+                }
+                finally
+                {
+                    RegCloseKey(hKey);
+                }
+
+            }
+            else
+            {
+                int errCode = Marshal.GetLastWin32Error();
+            }
+            return false;
+        }
+
+        public static byte[] QueryRegValue(string keyName, string subKeyName, string valueName, RegType expectedType)
+        {
+            byte[] RegValueBytes = new byte[0];
+
+            byte[] buf = new byte[0x0100];
+            uint tempValue = (uint)RegType.ALL;
+            int length = buf.Length;
+
+            UIntPtr user = TransferKeyName(keyName);
+            IntPtr hKey = IntPtr.Zero;
+
+            int wow64Mode = KEY_QUERY_VALUE;
+
+            if (Wow64.Is64bitOS && !Wow64.IsWow64RedirectionEnabled) // this is where we are dealing with 32bit app on x64, when wow64 mode is disabled
+            {
+                wow64Mode = KEY_ALL_WOW64;
+            }
+
+            RegType type = GetRegValueType(keyName, subKeyName, valueName);
+            
+
+            if (expectedType != type)
+            {
+                throw new Exception("The type is not matched");
+            }
+
+            if (RegOpenKeyExA(user, subKeyName, 0, wow64Mode, out hKey) == 0)
+            {
+                try
+                {
+                    try
+                    {
+                        if (RegQueryValueExA(hKey, valueName, 0, ref tempValue, buf, ref length) == 0)
+                        {
+                            RegValueBytes = new byte[length];
+                            Array.Copy(buf, 0, RegValueBytes, 0, length);
+
+                        }
+                        else
+                        {
+
+                            RegValueBytes = null;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Logger.Log(Level.FINE, "RegQueryValueExA exception: " + ex.Message);
+                    }
+
+                }
+                finally
+                {
+                    RegCloseKey(hKey);
+                }
+            }
+
+            return RegValueBytes;
+
+        }
+
+        public static string QueryRegValueType(string keyName, string subKeyName, string valueName)
+        {
+            string valueType = "";
+            byte[] buf = new byte[0x0100];
+            uint tempValue = (uint)RegType.ALL;
+            int length = buf.Length;
+
+            UIntPtr user = TransferKeyName(keyName);
+            IntPtr hKey = IntPtr.Zero;
+
+            int wow64Mode = KEY_QUERY_VALUE;
+
+
+            if (Wow64.Is64bitOS && !Wow64.IsWow64RedirectionEnabled) // this is where we are dealing with 32bit app on x64, when wow64 mode is disabled
+            {
+                wow64Mode = KEY_ALL_WOW64;
+            }
+
+            if (RegOpenKeyExA(user, subKeyName, 0, wow64Mode, out hKey) == 0)
+            {
+                try
+                {
+                    try
+                    {
+                        if (RegQueryValueExA(hKey, valueName, 0, ref tempValue, buf, ref length) == 0)
+                        {
+                            switch (tempValue)
+                            {
+                                case (uint)RegType.STRING:
+                                    valueType = "String";
+                                    break;
+                                case (uint)RegType.BYTE:
+                                    valueType = "Byte[]";
+                                    break;
+                                case (uint)RegType.ULONG:
+                                    valueType = "Int32";
+                                    break;
+                                case (uint)RegType.MULTI_STRING:
+                                    valueType = "String[]";
+                                    break;
+                                default:
+                                    valueType = "";
+                                    break;
+                            }
+
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Logger.Log(Level.FINE, "RegQueryValueExA exception: " + ex.Message);
+                    }
+
+                }
+                finally
+                {
+                    RegCloseKey(hKey);
+                }
+            }
+
+            return valueType;
+
+        }
+
+        public bool ExistsValueName(string root, string key, string name)
+        {
+            Microsoft.Win32.RegistryKey r = GetRegistryKeyObject(root);
+
+            string[] names = r.OpenSubKey(key).GetValueNames();
+
+            if (names != null)
+            {
+                foreach (string name1 in names)
+                {
+                    if (name1.ToLower() == name.ToLower())
+                    {
+                        return true;
+                    }
+                }
+            }
+
+            return false;
+        }
+
+    }
+
+}
