@@ -245,11 +245,11 @@ namespace Tvsu.Engine.Task
                 if ((CurrentProcess == null))
                 {
 
-                    tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.SEVERE, "An error occurred while the task: " + Name + " was executed the message from exception is" + ex.Message, ex);
+                    tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.Severe, "An error occurred while the task: " + Name + " was executed the message from exception is" + ex.Message, ex);
                 }
                 else
                 {
-                    tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.SEVERE, "An error occurred while the task: " + Name + " executed the process: " + CurrentProcess.processName + "the message from exception is" + ex.Message, ex);
+                    tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.Severe, "An error occurred while the task: " + Name + " executed the process: " + CurrentProcess.processName + "the message from exception is" + ex.Message, ex);
                 }
                 throw ex;
             }

@@ -134,7 +134,7 @@ namespace Tvsu.Gur
             }
             catch( Exception e )
             {
-                logger.Logger.Log( Level.SEVERE, "There was a problem creating the GUR2 object");
+                logger.Logger.Log( Level.Severe, "There was a problem creating the GUR2 object");
                 throw new GurException(e.StackTrace);
             }
 
@@ -164,7 +164,7 @@ namespace Tvsu.Gur
             }
             catch( Exception e )
             {
-                logger.Logger.Log( Level.SEVERE, "There was a problem creating the GUR2 object");
+                logger.Logger.Log( Level.Severe, "There was a problem creating the GUR2 object");
                 throw new GurException(e.StackTrace);
             }
 

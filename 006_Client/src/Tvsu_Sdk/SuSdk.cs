@@ -227,7 +227,7 @@ namespace Tvsu.Sdk
                                 // remove the update
                                 list.RemoveAt(i);
                                 i--;
-                                tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.WARNING, String.Format("The update {0} download failed, the file {1} does not exist or the file's CRC is incorrect..", upd.Title, upd.LocalPath));
+                                tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.Warning, String.Format("The update {0} download failed, the file {1} does not exist or the file's CRC is incorrect..", upd.Title, upd.LocalPath));
                                 // stop this iteration
                                 break;
                             }

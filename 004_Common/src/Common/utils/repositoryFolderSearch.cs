@@ -37,7 +37,7 @@ namespace Telrevex.Helpcenter.LocalRepository
 			if(Telrevex.UNC_Authenticator.UNCAuthenticator.ConnectFromConnector && !Telrevex.UNC_Authenticator.UNCAuthenticator.ConnectFromMapDrv)
 			{
 				UNCRemoting.Connector c = Telrevex.UNC_Authenticator.UNCAuthenticator.UNCConnector;
-				c.DoEvent(UNCRemoting.UNCAction.OPER_FILE_SEARCH_GET_DIRS, folderName);
+				c.DoEvent(UNCRemoting.UNCAction.GetSubFolder, folderName);
 				UNCRemoting.FileOrFolderStatus fs = (UNCRemoting.FileOrFolderStatus) c.Current;
 
 				result = fs.Folders;
@@ -88,7 +88,7 @@ namespace Telrevex.Helpcenter.LocalRepository
 			if(Telrevex.UNC_Authenticator.UNCAuthenticator.ConnectFromConnector && !Telrevex.UNC_Authenticator.UNCAuthenticator.ConnectFromMapDrv)
 			{
 				UNCRemoting.Connector c = Telrevex.UNC_Authenticator.UNCAuthenticator.UNCConnector;
-				c.DoEvent(UNCRemoting.UNCAction.OPER_FILE_SEARCH_GET_FILES, folder);
+				c.DoEvent(UNCRemoting.UNCAction.GetFilesInFolder, folder);
 				UNCRemoting.FileOrFolderStatus fs = (UNCRemoting.FileOrFolderStatus) c.Current;
 
 				result = fs.Files;
@@ -112,7 +112,7 @@ namespace Telrevex.Helpcenter.LocalRepository
 			if(Telrevex.UNC_Authenticator.UNCAuthenticator.ConnectFromConnector && !Telrevex.UNC_Authenticator.UNCAuthenticator.ConnectFromMapDrv)
 			{
 				UNCRemoting.Connector c = Telrevex.UNC_Authenticator.UNCAuthenticator.UNCConnector;
-				c.DoEvent(UNCRemoting.UNCAction.OPER_FILE_SEARCH_GET_DIRS, folder);
+				c.DoEvent(UNCRemoting.UNCAction.GetSubFolder, folder);
 				UNCRemoting.FileOrFolderStatus fs = (UNCRemoting.FileOrFolderStatus) c.Current;
 
 				result = fs.Folders;
@@ -149,7 +149,7 @@ namespace Telrevex.Helpcenter.LocalRepository
 				if(Telrevex.UNC_Authenticator.UNCAuthenticator.ConnectFromConnector && !Telrevex.UNC_Authenticator.UNCAuthenticator.ConnectFromMapDrv)
 				{
 					UNCRemoting.Connector c = Telrevex.UNC_Authenticator.UNCAuthenticator.UNCConnector;
-					c.DoEvent(UNCRemoting.UNCAction.OPER_FILE_SEARCH_FILE_STATUS, fName);
+					c.DoEvent(UNCRemoting.UNCAction.QueryFile, fName);
 					UNCRemoting.FileStatus fs = (UNCRemoting.FileStatus) c.Current;
 
 					extension = fs.Extension;

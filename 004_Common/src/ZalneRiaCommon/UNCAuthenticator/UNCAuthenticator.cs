@@ -22,7 +22,7 @@ using System.Windows.Forms;
 
 namespace Telrevex.UNC_Authenticator
 {
-	public class UNCAuthenticator
+	public class UNCAuthenticator : IUncAuthenticator
 	{
 		private const String CONNECT_ARG = "/connect ";
 		private const String STORE_ARG= "/store ";
@@ -523,6 +523,20 @@ namespace Telrevex.UNC_Authenticator
 			isRemoteFolder = true;
 		}
 		
+		/// <summary>
+		/// Connects to another share (IUncAuthenticator)
+		/// </summary>
+		public void Connect(string shareName)
+		{
+			this.shareName = shareName;
+			Connect();
+		}
+
+		void IUncAuthenticator.Disconnect()
+		{
+			Disconnect();
+		}
+
 		public int Disconnect() 
 		{ 
 			if( thisMachine && !shareName.StartsWith(DOUBLE_SLASH) )

@@ -67,7 +67,7 @@ namespace Rendavan.Gur
 				}
 				if (r == null)
 				{
-					logger.Logger.Log(Telrevex.Util.Log.Level.DEBUG,"This is an empty rule");
+					logger.Logger.Log(Telrevex.Util.Log.Level.Fine,"This is an empty rule");
 					result = true;
 				}	
 				else
@@ -118,7 +118,7 @@ namespace Rendavan.Gur
 				}
 				else
 				{
-					logger.Logger.Log(Telrevex.Util.Log.Level.DEBUG,"Ignoring coreq");
+					logger.Logger.Log(Telrevex.Util.Log.Level.Fine,"Ignoring coreq");
 					result = true;
 				}
 			}
@@ -126,7 +126,7 @@ namespace Rendavan.Gur
 			{
 				result = detectionMethodEvaluator.EvalDetectionMethod(rule);
 			}
-			logger.Logger.Log(Telrevex.Util.Log.Level.DEBUG,
+			logger.Logger.Log(Telrevex.Util.Log.Level.Fine,
 							 "Detection method evaluated: " + ((Telrevex.XmlPackageProcessor.IElement)rule).ElementName 
 							 + " Result-> " +  result);			
 			return result;
@@ -148,7 +148,7 @@ namespace Rendavan.Gur
 		{			
 			int currBoolId = this.NextBooleanId();
 			bool result = false;
-			logger.Logger.Log(Telrevex.Util.Log.Level.DEBUG,
+			logger.Logger.Log(Telrevex.Util.Log.Level.Fine,
 							 "Begin " + ((Telrevex.XmlPackageProcessor.IElement)booleanElement).ElementName + " ID: " + currBoolId);
 
 			switch (((Telrevex.XmlPackageProcessor.IElement)booleanElement).ElementName )	

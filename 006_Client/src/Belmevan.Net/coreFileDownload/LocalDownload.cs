@@ -127,7 +127,7 @@ namespace Rendavan.FileDownloader
 				string crc = CrcGenerator.GetCrc(info.Bean.LocalPath);
 				if (StringUtilities.Compare(info.Bean.CRC,crc, true))
 				{
-					info.Bean.Status = Telrevex.FileDownloader.DownloadStatus.Cached;
+					info.Bean.Status = Telrevex.FileDownloader.DownloadStatus.AlreadyDownloaded;
 					info.DlStatus = FileDownloadStatus.AlreadyDownloaded;
 				}
 				else 
@@ -275,7 +275,7 @@ namespace Rendavan.FileDownloader
 				FileToDownloadBean fileToDown= new FileToDownloadBean();
 				fileToDown = fileInfo.Bean;
 				UNCRemoting.Connector connector=UNCAuthenticator.UNCConnector;
-				connector.DoEvent( UNCAction.AsyncDownload, fileToDown);
+				connector.DoEvent( UNCAction.DownloadBean, fileToDown);
 				UNCRemoting.DownloadStatus dStatus=(UNCRemoting.DownloadStatus)connector.Current;
 				File.Delete(fileInfo.InfoFilePath);
 				File.Delete(fileInfo.TempFilePath);
@@ -373,7 +373,7 @@ namespace Rendavan.FileDownloader
 				GeneralDownload(fileInfo, downDelegate);
 			}
 
-			this.logger.Logger.Log(Telrevex.Util.Log.Level.DEBUG,
+			this.logger.Logger.Log(Telrevex.Util.Log.Level.Fine,
 				"download file: " +fileInfo.Bean.ServerPath + "connectFromConnector: " +
 				UNCAuthenticator.ConnectFromConnector.ToString() + "connectFromMapDrv: " +
 				UNCAuthenticator.ConnectFromMapDrv.ToString() );

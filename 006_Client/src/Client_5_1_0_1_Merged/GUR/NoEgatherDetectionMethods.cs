@@ -52,7 +52,7 @@ namespace Tvsu.Gur
                 {
                     ret = true;
 
-                    logger.Logger.Log(Level.SEVERE, "Error format of ReturnCode");
+                    logger.Logger.Log(Level.Severe, "Error format of ReturnCode");
                 }
                 else
                 {
@@ -72,9 +72,9 @@ namespace Tvsu.Gur
             }
             catch (System.Exception e)
             {
-                logger.Logger.Log(Level.SEVERE, "Problem executing external detection file", e);
+                logger.Logger.Log(Level.Severe, "Problem executing external detection file", e);
             }
-            logger.Logger.Log(Level.FINE, "ReturnCode: " + runResult + " ExpectedReturnCodes: " + expectedReturnCode + " Result: " + ret);
+            logger.Logger.Log(Level.Fine, "ReturnCode: " + runResult + " ExpectedReturnCodes: " + expectedReturnCode + " Result: " + ret);
             return ret;
         }
         private static void GetCmdArgs(string cmdLine, out string cmd, out string args)
@@ -250,7 +250,7 @@ namespace Tvsu.Gur
                                 }
                                 break;
                         }
-                        logger.Logger.Log(Level.FINE,
+                        logger.Logger.Log(Level.Fine,
                                     "\nFile Date:     " + viewFileInfo.LastWriteTime.Year +
                                     "-" + viewFileInfo.LastWriteTime.Month +
                                     "-" + viewFileInfo.LastWriteTime.Day +
@@ -296,7 +296,7 @@ namespace Tvsu.Gur
                             ret = true;
                         }
 
-                        logger.Logger.Log(Level.FINE,
+                        logger.Logger.Log(Level.Fine,
                              "\nFile Date:     " + viewFileInfo.LastWriteTime.Year +
                              "-" + viewFileInfo.LastWriteTime.Month +
                              "-" + viewFileInfo.LastWriteTime.Day +
@@ -315,7 +315,7 @@ namespace Tvsu.Gur
             }
             catch (Exception e)
             {
-                logger.Logger.Log(Level.SEVERE, "Problem executing external detection file: _FileDate", e);
+                logger.Logger.Log(Level.Severe, "Problem executing external detection file: _FileDate", e);
             }
             return ret;
         }
@@ -351,7 +351,7 @@ namespace Tvsu.Gur
                        + myFileVersionInfo.FilePrivatePart.ToString();
                     logger.Info("FileVersion: " + fileVersion);
                     ret = LevelVersionParser.parseVersion(version, fileVersion);
-                    logger.Logger.Log(Level.FINE,
+                    logger.Logger.Log(Level.Fine,
                         "File Version: " + fileVersion +
                         ", Validate Version: " + version + "Result: " + ret
                         );
@@ -363,7 +363,7 @@ namespace Tvsu.Gur
             else
             {
                 ret = false;
-                logger.Logger.Log(Level.FINE, "evalFileVersionByVersion is false because the file doesn't exist!!!");
+                logger.Logger.Log(Level.Fine, "evalFileVersionByVersion is false because the file doesn't exist!!!");
             }
             return ret;
         }
@@ -398,7 +398,7 @@ namespace Tvsu.Gur
                        + myFileVersionInfo.FilePrivatePart.ToString();
                     logger.Info("FileVersion: " + fileVersion);
                     ret = LevelVersionParser.parseLevel(version, fileVersion);
-                    logger.Logger.Log(Level.FINE,
+                    logger.Logger.Log(Level.Fine,
                         "File Version: " + fileVersion +
                         ", Validate Version: " + version + ", Result: " + ret
                         );
@@ -410,7 +410,7 @@ namespace Tvsu.Gur
             else
             {
                 ret = false;
-                logger.Logger.Log(Level.FINE, "evalFileVersionByLevel is false because the file doesn't exist!!!");
+                logger.Logger.Log(Level.Fine, "evalFileVersionByLevel is false because the file doesn't exist!!!");
             }
             return ret;
         }
@@ -446,12 +446,12 @@ namespace Tvsu.Gur
                     {
                         numFound++;
                         ret = true;
-                        logger.Logger.Log(Level.FINE, "File Exist?: " + files[i] + ", Result: " + true);
+                        logger.Logger.Log(Level.Fine, "File Exist?: " + files[i] + ", Result: " + true);
                         i = files.Length;
                     }
                     else
                     {
-                        logger.Logger.Log(Level.FINE, "File Exist?: " + files[i] + ", Result: " + false);
+                        logger.Logger.Log(Level.Fine, "File Exist?: " + files[i] + ", Result: " + false);
                     }
                 }
             }
@@ -509,7 +509,7 @@ namespace Tvsu.Gur
                     }
                 }
             }
-            logger.Logger.Log(Level.FINE, "Evaluating coreq (By version). coreqName: " + coreqName + " coreqVersion " + coreqVersion
+            logger.Logger.Log(Level.Fine, "Evaluating coreq (By version). coreqName: " + coreqName + " coreqVersion " + coreqVersion
                 + " \nAvailable coreqs: " + availablecoreqs + "\n\n Coreq evaluation result: " + result);
             return result;
         }
@@ -553,7 +553,7 @@ namespace Tvsu.Gur
                     }
                 }
             }
-            logger.Logger.Log(Level.FINE, "Evaluating coreq (By level). coreqName: " + coreqName + " coreqVersion " + coreqLevel
+            logger.Logger.Log(Level.Fine, "Evaluating coreq (By level). coreqName: " + coreqName + " coreqVersion " + coreqLevel
                 + " \nAvailable coreqs: " + availablecoreqs + "\n\n Coreq evaluation result: " + result);
             return result;
         }
@@ -650,7 +650,7 @@ namespace Tvsu.Gur
                     }
                     break;
             }
-            logger.Logger.Log(Level.FINE,
+            logger.Logger.Log(Level.Fine,
                 "\nActual Free Space: " + fsval + "MB" +
                 "\nFree Space Input:  " + freeSpaceInput +
                 "\nOperator: " + operatorFS +
@@ -659,7 +659,7 @@ namespace Tvsu.Gur
         }
             catch (Exception e)
             {
-                    logger.Logger.Log(Level.SEVERE, "Problem executing external detection file: _FreeSpace", e);
+                    logger.Logger.Log(Level.Severe, "Problem executing external detection file: _FreeSpace", e);
             }
             return result;
             }
@@ -739,7 +739,7 @@ namespace Tvsu.Gur
                         break;
                 }
 
-                logger.Logger.Log(Level.FINE,
+                logger.Logger.Log(Level.Fine,
                     "\nActual Memory Size: " + actualMemSize.ToString() + "MB" +
                     "\nMemory Size Input:  " + memorySizeInput +
                     "\nOperator: " + operatorMD +
@@ -748,7 +748,7 @@ namespace Tvsu.Gur
             }
             catch (Exception e)
             {
-                logger.Logger.Log(Level.SEVERE, "Problem executing external detection file: _MemDetect", e);
+                logger.Logger.Log(Level.Severe, "Problem executing external detection file: _MemDetect", e);
             }
             return result;
         }
@@ -793,7 +793,7 @@ namespace Tvsu.Gur
             //number will denote whether one (or some) of the required devices existed.
             if (retcode == int.MinValue)//fail
             {
-                logger.Logger.Log(Level.FINE, "Return code of tpisysidsu.exe is invalid.");
+                logger.Logger.Log(Level.Fine, "Return code of tpisysidsu.exe is invalid.");
                 result = false;
             }
             else if (retcode > 0)
@@ -807,23 +807,23 @@ namespace Tvsu.Gur
                     {
                         if (bin[len - i - 1] == '1')
                         {
-                            logger.Logger.Log(Level.FINE, string.Format("tpisysidsu.exe runs normally, the device {0} found.", ((deviceElements[i]).Type).ToString()));
+                            logger.Logger.Log(Level.Fine, string.Format("tpisysidsu.exe runs normally, the device {0} found.", ((deviceElements[i]).Type).ToString()));
                         }
                     }
                 }
                 catch (System.Exception e)
                 {
-                    logger.Logger.Log(Level.SEVERE, "tpisysidsu.exe runs normally, but failed to determine which device(s) were found.", e);
+                    logger.Logger.Log(Level.Severe, "tpisysidsu.exe runs normally, but failed to determine which device(s) were found.", e);
                 }
             }
             else if (retcode == 0)
             {
-                logger.Logger.Log(Level.FINE, "tpisysidsu.exe runs normally, the device(s) not found.");
+                logger.Logger.Log(Level.Fine, "tpisysidsu.exe runs normally, the device(s) not found.");
                 result = false;
             }
             else
             {
-                logger.Logger.Log(Level.FINE, "tpisysidsu.exe occur an inner error.");
+                logger.Logger.Log(Level.Fine, "tpisysidsu.exe occur an inner error.");
                 result = false;
             }
             return result;
@@ -888,7 +888,7 @@ namespace Tvsu.Gur
             //number will denote whether one (or some) of the required devices existed.
             if (int.MinValue == retcode)//fail
             {
-                logger.Logger.Log(Level.FINE, "Return code of EnumCD is invalid.");
+                logger.Logger.Log(Level.Fine, "Return code of EnumCD is invalid.");
                 return false;
             }
             int typeDetectionRes = 0;
@@ -944,11 +944,11 @@ namespace Tvsu.Gur
 
             if (0 == typeDetectionRes && 0 == nameDetectionRes)
             {
-                logger.Logger.Log(Level.FINE, "Return code of EnumCD is false.");
+                logger.Logger.Log(Level.Fine, "Return code of EnumCD is false.");
                 return false;
             }
 
-            logger.Logger.Log(Level.FINE, "Return code of EnumCD is true.");
+            logger.Logger.Log(Level.Fine, "Return code of EnumCD is true.");
             return true;
         }
     }

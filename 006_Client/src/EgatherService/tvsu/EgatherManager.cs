@@ -68,7 +68,7 @@ namespace Tvsu.Egather
                         case EGATHER_MINIMAL:
                             if (eParserMinimal == null)
                             {
-                                logger.Logger.Log(Telrevex.Util.Log.Level.INFORM, "Running egather minimal.....");
+                                logger.Logger.Log(Telrevex.Util.Log.Level.Info, "Running egather minimal.....");
                                 tempEgather = eParserMinimal = eExecutor.ExecuteEgatherMinimal();                            
                             }
                             else
@@ -79,7 +79,7 @@ namespace Tvsu.Egather
                         case EGATHER_COMPLETE:
                             if (eParser == null || !bFullExecuted)
                             {
-                                logger.Logger.Log(Telrevex.Util.Log.Level.INFORM, "Running egather complete.....");
+                                logger.Logger.Log(Telrevex.Util.Log.Level.Info, "Running egather complete.....");
                                 tempEgather = eParser = eExecutor.ExecuteEgatherComplete();
                                 bFullExecuted = true;
                             }
@@ -91,7 +91,7 @@ namespace Tvsu.Egather
                         case EGATHER_MEDIEM:
                             if (eParser == null)
                             {
-                                logger.Logger.Log(Telrevex.Util.Log.Level.INFORM, "Running egather medium.....");
+                                logger.Logger.Log(Telrevex.Util.Log.Level.Info, "Running egather medium.....");
                                 tempEgather = eParser = eExecutor.ExecuteEgatherMedium();
                             }
                             else
@@ -103,7 +103,7 @@ namespace Tvsu.Egather
                 }
                 catch (Exception e)
                 {
-                    logger.Logger.Log(Telrevex.Util.Log.Level.SEVERE, "Unable to execute egather");
+                    logger.Logger.Log(Telrevex.Util.Log.Level.Severe, "Unable to execute egather");
                     throw e;
                 }
             }

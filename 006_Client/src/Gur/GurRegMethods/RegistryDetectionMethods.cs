@@ -55,7 +55,7 @@ namespace Tvsu.Gur
                     }
                 }
             }
-            _logger.Logger.Log(Level.INFO, "Keys to Verify: " + keysToVerify.Substring(0, keysToVerify.Length) + "\nResult: " + hasKeys);
+            _logger.Logger.Log(Level.Info, "Keys to Verify: " + keysToVerify.Substring(0, keysToVerify.Length) + "\nResult: " + hasKeys);
             return hasKeys;
         }
 
@@ -88,14 +88,14 @@ namespace Tvsu.Gur
             }
             catch (Exception)
             {
-                _logger.Logger.Log(Level.INFO, "Registry Key Value to Evaluate: " + key + "\\" + keyName + " is null or inexistent.");
+                _logger.Logger.Log(Level.Info, "Registry Key Value to Evaluate: " + key + "\\" + keyName + " is null or inexistent.");
                 return valid;
             }
             if ((regValue != null) && regValue.ToLower().Equals(keyValue.ToLower()))
             {
                 valid = true;
             }
-            _logger.Logger.Log(Level.INFO, "Registry Key Value to Evaluate: " + key + "\\" + keyName + ", Validation key: " + keyValue + ", Result: " + valid);
+            _logger.Logger.Log(Level.Info, "Registry Key Value to Evaluate: " + key + "\\" + keyName + ", Validation key: " + keyValue + ", Result: " + valid);
             return valid;
         }
 
@@ -126,7 +126,7 @@ namespace Tvsu.Gur
             }
             catch (Exception)
             {
-                _logger.Logger.Log(Level.INFO, "Registry Key Value to Evaluate: " + key + "\\" + keyName + " is null or inexistent.");
+                _logger.Logger.Log(Level.Info, "Registry Key Value to Evaluate: " + key + "\\" + keyName + " is null or inexistent.");
                 return false;
             }
             int itemValues = 0;
@@ -142,7 +142,7 @@ namespace Tvsu.Gur
                     itemValues++;
                 }
             }
-            _logger.Logger.Log(Level.INFO, "Registry Key Value to Evaluate: " + key + "\\" + keyName + ", Validation key: " + keyValue + ", Result: " + valid);
+            _logger.Logger.Log(Level.Info, "Registry Key Value to Evaluate: " + key + "\\" + keyName + ", Validation key: " + keyValue + ", Result: " + valid);
             return valid;
         }
 
@@ -174,14 +174,14 @@ namespace Tvsu.Gur
             }
             catch (Exception)
             {
-                _logger.Logger.Log(Level.INFO, "Registry Key Value to Evaluate: " + key + "\\" + keyName + " is null or inexistent.");
+                _logger.Logger.Log(Level.Info, "Registry Key Value to Evaluate: " + key + "\\" + keyName + " is null or inexistent.");
                 return valid;
             }
             if (regValue.Equals(keyValue))
             {
                 valid = true;
             }
-            _logger.Logger.Log(Level.INFO, "Registry Key Value to Evaluate: " + key + "\\" + keyName + ", Validation key: " + keyValue + ", Result: " + valid);
+            _logger.Logger.Log(Level.Info, "Registry Key Value to Evaluate: " + key + "\\" + keyName + ", Validation key: " + keyValue + ", Result: " + valid);
             return valid;
         }
 
@@ -211,7 +211,7 @@ namespace Tvsu.Gur
             }
             catch (Exception)
             {
-                _logger.Logger.Log(Level.INFO, "Registry Key Value to Evaluate: " + key + "\\" + keyName + " is null or inexistent.");
+                _logger.Logger.Log(Level.Info, "Registry Key Value to Evaluate: " + key + "\\" + keyName + " is null or inexistent.");
                 return false;
             }
             int itemValues = 0;
@@ -230,7 +230,7 @@ namespace Tvsu.Gur
                 }
             }
             _logger.Info(result);
-            _logger.Logger.Log(Level.INFO, "Registry Key Value to Evaluate: " + key + "\\" + keyName + ", Validation key: " + keyValue + ", Result: " + valid);
+            _logger.Logger.Log(Level.Info, "Registry Key Value to Evaluate: " + key + "\\" + keyName + ", Validation key: " + keyValue + ", Result: " + valid);
             return valid;
         }
 
@@ -271,7 +271,7 @@ namespace Tvsu.Gur
             {
                 valid = false;
             }
-            _logger.Logger.Log(Level.INFO, "Registry Key Value to Evaluate: " + key + "\\" + keyName + ", Validation key: " + pattern + ", Result: " + valid);
+            _logger.Logger.Log(Level.Info, "Registry Key Value to Evaluate: " + key + "\\" + keyName + ", Validation key: " + pattern + ", Result: " + valid);
             return valid;            
         }
 
@@ -316,7 +316,7 @@ namespace Tvsu.Gur
             {
                 valid = false;
             }
-            _logger.Logger.Log(Level.INFO, "Registry Key Value to Evaluate: " + key + "\\" + keyName + ", Validation key: " + pattern + ", Result: " + valid);
+            _logger.Logger.Log(Level.Info, "Registry Key Value to Evaluate: " + key + "\\" + keyName + ", Validation key: " + pattern + ", Result: " + valid);
             return valid;
         }
 

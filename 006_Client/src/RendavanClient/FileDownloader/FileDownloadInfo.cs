@@ -368,12 +368,12 @@ namespace Rendavan.FileDownloader
                             }
                             else
                             {
-                                this.bean.Status = Telrevex.FileDownloader.DownloadStatus.Successful;	
+                                this.bean.Status = Telrevex.FileDownloader.DownloadStatus.Downloaded;	
                             }
                         }
                         else
                         {
-                            this.bean.Status = Telrevex.FileDownloader.DownloadStatus.Successful;	
+                            this.bean.Status = Telrevex.FileDownloader.DownloadStatus.Downloaded;	
                         }
 
                     }
@@ -395,7 +395,7 @@ namespace Rendavan.FileDownloader
             }
             finally
             {
-                if(this.bean.Status == Telrevex.FileDownloader.DownloadStatus.Successful || bean.Status == Telrevex.FileDownloader.DownloadStatus.AlreadyDownloaded)
+                if(this.bean.Status == Telrevex.FileDownloader.DownloadStatus.Downloaded || bean.Status == Telrevex.FileDownloader.DownloadStatus.AlreadyDownloaded)
                 {
                     this.DeleteLogAndTempFiles();
                 }

@@ -250,7 +250,7 @@ namespace Rendavan.Engine.Process
         {
             try
             {
-                rendavanLogger.Logger.Log(Level.DEBUG, "Launching HelpCenter");
+                rendavanLogger.Logger.Log(Level.Fine, "Launching HelpCenter");
 
                 DownloadCatalogDescriptorFile();
 				
@@ -261,9 +261,9 @@ namespace Rendavan.Engine.Process
                 {
                     exFlag = true;
                     if (localCatalogFile == null)
-                        rendavanLogger.Logger.Log(Level.EXCEPTION, "Debug Log: localCatalogFile is null");
+                        rendavanLogger.Logger.Log(Level.Severe, "Debug Log: localCatalogFile is null");
                     else
-                        rendavanLogger.Logger.Log(Level.EXCEPTION, "Debug Log: localCatalogFile doesn't exist");
+                        rendavanLogger.Logger.Log(Level.Severe, "Debug Log: localCatalogFile doesn't exist");
                     gex = new CatalogNotFoundException();
                     throw new Exception("Failed to download Catalog file.");
                 }
@@ -275,7 +275,7 @@ namespace Rendavan.Engine.Process
                 }
                 catch (Exception ex)
                 {
-                    rendavanLogger.Logger.Log(Level.EXCEPTION, "Parse catalog file error: ", ex);
+                    rendavanLogger.Logger.Log(Level.Severe, "Parse catalog file error: ", ex);
                     exFlag = true;
                     gex = new CatalogErrorException();
                     throw new Exception("Parse catalog descritor file failed!");
@@ -321,7 +321,7 @@ namespace Rendavan.Engine.Process
 
         private void LaunchEgather()
         {
-            rendavanLogger.Logger.Log(Level.DEBUG, "Launching Egather");
+            rendavanLogger.Logger.Log(Level.Fine, "Launching Egather");
             parser = EgatherManager.Egather;
         }
 
@@ -355,7 +355,7 @@ namespace Rendavan.Engine.Process
                 fileBean.LocalPath = localCatalogDescritorFile;
 
                 GeneralDownloader downloader = new GeneralDownloader();
-                if (!downloader.Download(fileBean) || fileBean.Status == DownloadStatus.FAILURE)
+                if (!downloader.Download(fileBean) || fileBean.Status == DownloadStatus.Failed)
                 {
                     if (downloader.DnsResolveErrorFlag)
                     {
@@ -383,7 +383,7 @@ namespace Rendavan.Engine.Process
                     }
                     else
                     {
-                        rendavanLogger.Logger.Log(Level.EXCEPTION, "Debug Log: failed to download catalog descriptor file");
+                        rendavanLogger.Logger.Log(Level.Severe, "Debug Log: failed to download catalog descriptor file");
                         gex = new CatalogNotFoundException();
                     }
                     exFlag = true;
@@ -401,7 +401,7 @@ namespace Rendavan.Engine.Process
             if (!GetCatalogFileLocation(localCatalogDescritorFile))
             {
                 exFlag = true;
-                rendavanLogger.Logger.Log(Level.EXCEPTION, "Debug Log: failed to GetCatalogFileLocation");
+                rendavanLogger.Logger.Log(Level.Severe, "Debug Log: failed to GetCatalogFileLocation");
                 gex = new CatalogNotFoundException();
                 throw new Exception("Parse catalog descritor file failed!");
             }
@@ -418,11 +418,11 @@ namespace Rendavan.Engine.Process
             downloadBean.LocalPath = localCatalogFile;
 
             GeneralDownloader downloader = new GeneralDownloader();
-            if (!downloader.Download(downloadBean) || downloadBean.Status == DownloadStatus.FAILURE)
+            if (!downloader.Download(downloadBean) || downloadBean.Status == DownloadStatus.Failed)
             {
                 exFlag = true;
                 string bStatusStr = downloadBean.Status.ToString();
-                rendavanLogger.Logger.Log(Level.EXCEPTION, "Debug Log: failed to download catalog file, fileBean.Status:" + bStatusStr);
+                rendavanLogger.Logger.Log(Level.Severe, "Debug Log: failed to download catalog file, fileBean.Status:" + bStatusStr);
                 gex = new CatalogNotFoundException();
                 throw new Exception("Failed to download catalog file.");
             }
@@ -572,12 +572,12 @@ namespace Rendavan.Engine.Process
             }
             catch (WebException ex)
             {
-                rendavanLogger.Logger.Log(Level.EXCEPTION, "Debug Log: exception in IfModifiedSince message:" + ex.Message);
-                if (ex.StackTrace != null) rendavanLogger.Logger.Log(Level.EXCEPTION, "Debug Log: exception in IfModifiedSince:" + ex.StackTrace + " exception:" + ex.Message);
+                rendavanLogger.Logger.Log(Level.Severe, "Debug Log: exception in IfModifiedSince message:" + ex.Message);
+                if (ex.StackTrace != null) rendavanLogger.Logger.Log(Level.Severe, "Debug Log: exception in IfModifiedSince:" + ex.StackTrace + " exception:" + ex.Message);
                 if (ex.InnerException != null)
                 {
-                    if (ex.InnerException.StackTrace != null) rendavanLogger.Logger.Log(Level.EXCEPTION, "Debug Log: exception in IfModifiedSince interexception stacktrace:" + ex.InnerException.StackTrace);
-                    rendavanLogger.Logger.Log(Level.EXCEPTION, "Debug Log: exception in IfModifiedSince:" + ex.InnerException);
+                    if (ex.InnerException.StackTrace != null) rendavanLogger.Logger.Log(Level.Severe, "Debug Log: exception in IfModifiedSince interexception stacktrace:" + ex.InnerException.StackTrace);
+                    rendavanLogger.Logger.Log(Level.Severe, "Debug Log: exception in IfModifiedSince:" + ex.InnerException);
                 }
                 HttpWebResponse webResp = (HttpWebResponse)ex.Response;
                 if (webResp != null && webResp.StatusCode == HttpStatusCode.NotModified)
@@ -609,7 +609,7 @@ namespace Rendavan.Engine.Process
             XPathNavigator newNav1 = nav.Clone();
             newNav1.MoveToFirstAttribute();//attribute
             int count = Int32.Parse(newNav1.Value);
-            rendavanLogger.Logger.Log(Level.DEBUG, "Package count: " + count.ToString());
+            rendavanLogger.Logger.Log(Level.Fine, "Package count: " + count.ToString());
             if (count == 0)
             {
                 return;
@@ -691,7 +691,7 @@ namespace Rendavan.Engine.Process
 
             Percentage = 100;
 
-            rendavanLogger.Logger.Log(Level.DEBUG, "Finish Processing the catalog file.");
+            rendavanLogger.Logger.Log(Level.Fine, "Finish Processing the catalog file.");
         }
 
 

@@ -208,10 +208,10 @@ namespace Tvsu.FileDownloader
 
                 switch (setting.ConnectionType)
                 {
-                    case CONNECTION_TYPE.DIRECT_CONNECTION:
-                    case CONNECTION_TYPE.PROXY_CONNECTION:
+                    case CONNECTION_TYPE.DIRECT:
+                    case CONNECTION_TYPE.PROXY:
                         return new HttpsDownload(setting);
-                    case CONNECTION_TYPE.SOCKS45_CONNECTION:
+                    case CONNECTION_TYPE.SOCK:
                         return new SocksDownload(setting);
                     default:
                         throw new NullReferenceException("Connection type is error!");
@@ -250,7 +250,7 @@ namespace Tvsu.FileDownloader
  
             GeneralDownloader fd = new GeneralDownloader();
             fd.Download(bean);
-            success = bean.Status != DownloadStatus.Error;
+            success = bean.Status != DownloadStatus.Failed;
             return bean;
         }
     }

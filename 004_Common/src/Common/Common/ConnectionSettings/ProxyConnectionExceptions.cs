@@ -35,3 +35,17 @@ namespace Telrevex.ConnectionSettings
 		}
 	}
 }
+
+namespace Telrevex.ConnectionSettings
+{
+	//	the user canceled the proxy login dialog
+	public class ProxyAuthenticationCanceledException : System.ApplicationException
+	{
+		public ProxyAuthenticationCanceledException()
+		{
+		}
+		public ProxyAuthenticationCanceledException(string str):base(str)
+		{
+		}
+	}
+}

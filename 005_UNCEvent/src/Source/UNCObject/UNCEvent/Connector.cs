@@ -52,6 +52,12 @@ namespace UNCRemoting
 				case UNCAction.LaunchIE:
 					UNCEvent(this, new UNCEventArgs(UNCAction.LaunchIE, eventObj));
 					break;
+				case UNCAction.DiskSpaceLeft:
+					UNCEvent(this, new UNCEventArgs(UNCAction.DiskSpaceLeft, eventObj));
+					break;
+				case UNCAction.Open:
+					UNCEvent(this, new UNCEventArgs(UNCAction.Open, eventObj));
+					break;
 			}			
 		}
 		// Declare an event delegate type that has UNCEventArgs as a param.

@@ -37,6 +37,8 @@ namespace UNCRemoting
 		GetSubFolder,
 		QueryFile,
 		LaunchIE,
-		None
+		None,
+		DiskSpaceLeft,
+		Open
 	};
 }

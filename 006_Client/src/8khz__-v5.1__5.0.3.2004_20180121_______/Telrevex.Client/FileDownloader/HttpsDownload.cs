@@ -82,7 +82,7 @@ namespace Rendavan.FileDownloader
 				logger.Info("Connection type set to DIRECT in ConnectionSettingsBean");
 				return null;
             }
-			else if (connBean.ConnectionType == CONNECTION_TYPE.SOCKS_PROXY)
+			else if (connBean.ConnectionType == CONNECTION_TYPE.SOCK)
             {
 				Logger.Info("Unexpected error, you shouldn't have a Socks proxy configuration when using a DirectFileDownloader instance.");
 				throw new ConnectException("Can't use this implementation to connect with a Socks proxy");

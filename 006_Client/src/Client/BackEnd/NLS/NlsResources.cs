@@ -48,7 +48,7 @@ namespace Tvsu.Nls
 		
 		
 		private NlsResources() {
-			tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.INFO, "Starting the instance of NLS@Runtime");
+			tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.Info, "Starting the instance of NLS@Runtime");
 			try 
 			{
 				
@@ -78,7 +78,7 @@ namespace Tvsu.Nls
 			} 			
 			catch (Exception e)
 			{
-				tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.SEVERE, "Error loading NLS at runtime", e);
+				tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.Severe, "Error loading NLS at runtime", e);
 				if (e is LanguageNotFoundException || 
 					e is ResourceNotLoadedException) {
 					throw e;
@@ -88,7 +88,7 @@ namespace Tvsu.Nls
 				}
 			}			
 
-			tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.INFO, 
+			tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.Info, 
 				"\nThe active language is: " + langLoader.ActiveLanguage + 
 				"\nThe default language is: " + langLoader.DefaultLanguage +
 				"\nThe OS language is: " + langLoader.OSLanguage +

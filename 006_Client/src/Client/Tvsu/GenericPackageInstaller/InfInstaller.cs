@@ -71,7 +71,7 @@ namespace Tvsu.GenericPackageInstaller
 
                 if (!FileExist(commands.InfFile))
                 {
-                    logger.Logger.Log(Level.TVSU_DEBUG, string.Format("File {0} do not exist", commands.InfFile));
+                    logger.Logger.Log(Level.Fine, string.Format("File {0} do not exist", commands.InfFile));
                     retorno = FILE_NOT_FOUND;
                 }
                 else
@@ -84,18 +84,18 @@ namespace Tvsu.GenericPackageInstaller
                     {
                         logger.Info(String.Format("Installing {0} update with hardware id: {1}", update.Title, hardwareId));
                     
-                        logger.Logger.Log(Level.INFO, "Values to use for the INF installation (the windows service is required)-> INF path: " + commands.InfFile + ", HardwareID: " + hardwareId);
+                        logger.Logger.Log(Level.Info, "Values to use for the INF installation (the windows service is required)-> INF path: " + commands.InfFile + ", HardwareID: " + hardwareId);
 
                         //If the process if the service lists the file correctly returns >0, if returns 0 try another HardwareID
                         if (Engine.WindowsServiceInstaller.ExecuteInf(EnvironmentManager.GetAppDataFolder(), commands.InfFile, hardwareId) != 0)
                         {
                             retorno = true;
-                            logger.Logger.Log(Level.TVSU_DEBUG, String.Format("{0}update with hardware ID {1} was installed succesfully under windows service", update.Title, hardwareId));
+                            logger.Logger.Log(Level.Fine, String.Format("{0}update with hardware ID {1} was installed succesfully under windows service", update.Title, hardwareId));
                             break;
                         }
                         else
                         {
-                            logger.Logger.Log(Level.WARN, String.Format("{0} update installation failed with hardware id {1}", update.Title, hardwareId));
+                            logger.Logger.Log(Level.Warning, String.Format("{0} update installation failed with hardware id {1}", update.Title, hardwareId));
                         }
                     }
 
@@ -109,12 +109,12 @@ namespace Tvsu.GenericPackageInstaller
                             if (Engine.WindowsServiceInstaller.ExecuteInfByCompatibleID(EnvironmentManager.GetAppDataFolder(), commands.InfFile, hardwareId) != 0)
                             {
                                 retorno = true;
-                                logger.Logger.Log(Level.TVSU_DEBUG, String.Format("{0}update with compatible hardware ID {1} was installed succesfully under windows service", update.Title, hardwareId));
+                                logger.Logger.Log(Level.Fine, String.Format("{0}update with compatible hardware ID {1} was installed succesfully under windows service", update.Title, hardwareId));
                                 break;
                             }
                             else
                             {
-                                logger.Logger.Log(Level.WARN, String.Format("{0} update installation failed with hardware id {1}", update.Title, hardwareId));
+                                logger.Logger.Log(Level.Warning, String.Format("{0} update installation failed with hardware id {1}", update.Title, hardwareId));
                             }
                         }
                     }
@@ -122,7 +122,7 @@ namespace Tvsu.GenericPackageInstaller
             }
             catch(Exception) 
             {
-                logger.Logger.Log(Level.WARN, String.Format("An error ocurred trying to install {0} update", update.Title));
+                logger.Logger.Log(Level.Warning, String.Format("An error ocurred trying to install {0} update", update.Title));
             }
             finally
             {

@@ -82,7 +82,7 @@ namespace Rendavan.Engine.Process
 				// this wasn't set when cli call de index process
 				Telrevex.LocalRepositoryDatabase.LocalRepositoryDatabaseManager.Logger = logger.Logger;
 				shareName = SearchLocalRepository(this.strRepLocation);
-				logger.Logger.Log(Telrevex.Util.Log.Level.INFO,"'Share name' to use: "+shareName);
+				logger.Logger.Log(Telrevex.Util.Log.Level.Info,"'Share name' to use: "+shareName);
 				IsFinished();
 				if(sfolderDelegate!=null){
 					sfolderDelegate.Invoke(null);
@@ -91,7 +91,7 @@ namespace Rendavan.Engine.Process
 			}
 			catch (Exception ex)
 			{
-				logger.Logger.Log(Telrevex.Util.Log.Level.ERROR,"It wasn't possible to get the local repository share name, throwing exception...");
+				logger.Logger.Log(Telrevex.Util.Log.Level.Severe,"It wasn't possible to get the local repository share name, throwing exception...");
 				throw new LocalRepositoryDatabaseException(ex.Message, ex);
 			}
 			IsFinished();
@@ -114,9 +114,9 @@ namespace Rendavan.Engine.Process
 				bool bAll =  strOriginalLocation.StartsWith(ANYDRV);
 
 				if(!bAll)
-					logger.Logger.Log(Telrevex.Util.Log.Level.INFO,"The XMEDIA systrem variables is used, the application will start searching the local repository from all removable drives.");
+					logger.Logger.Log(Telrevex.Util.Log.Level.Info,"The XMEDIA systrem variables is used, the application will start searching the local repository from all removable drives.");
 				else
-					logger.Logger.Log(Telrevex.Util.Log.Level.INFO,"The ANYDRV systrem variables is used, the application will start searching the local repository from all drives.");
+					logger.Logger.Log(Telrevex.Util.Log.Level.Info,"The ANYDRV systrem variables is used, the application will start searching the local repository from all drives.");
 
 	
 				SelectQuery query = new SelectQuery("SELECT * FROM Win32_LogicalDisk WHERE DriveType = 2 OR DriveType=3 OR DriveType=5");
@@ -182,7 +182,7 @@ namespace Rendavan.Engine.Process
 					else
 						strMsg = "All local disks ";
 					strMsg+= "didn't have the valid local repository,  an exception is going to be thrown";
-					logger.Logger.Log(Telrevex.Util.Log.Level.ERROR, strMsg);
+					logger.Logger.Log(Telrevex.Util.Log.Level.Severe, strMsg);
 					throw  new LocalRepositoryDatabaseException(strMsg);
 				}
 			}
@@ -214,7 +214,7 @@ namespace Rendavan.Engine.Process
 					string [] locales = descriptor.Url.Split('\\');
 					int j = locales.Length;
 					anUpdate.LocalPath = TEMP_FOLDER + locales[j-2] + @"\";
-					logger.Logger.Log(Telrevex.Util.Log.Level.DEBUG,"Update info-> Url:" + anUpdate.ServerURL + ", File name: " + anUpdate.FileName + " ,Local path: " + anUpdate.LocalPath);
+					logger.Logger.Log(Telrevex.Util.Log.Level.Fine,"Update info-> Url:" + anUpdate.ServerURL + ", File name: " + anUpdate.FileName + " ,Local path: " + anUpdate.LocalPath);
 					if(Telrevex.Util.StringUtilities.Compare("NotDisplay", descriptor.DisplayLicense, true))
 					{
 						anUpdate.DisplayLicense = false;
@@ -223,7 +223,7 @@ namespace Rendavan.Engine.Process
 				}
 				catch(Exception e)
 				{
-					logger.Logger.Log(Telrevex.Util.Log.Level.ERROR,"An error occured while processing the current update-> " + anUpdate.ServerURL + anUpdate.FileName,e);
+					logger.Logger.Log(Telrevex.Util.Log.Level.Severe,"An error occured while processing the current update-> " + anUpdate.ServerURL + anUpdate.FileName,e);
 				}
 			}
 			IsFinished();
@@ -267,7 +267,7 @@ namespace Rendavan.Engine.Process
 			}
 			catch(Exception ex)
 			{
-				logger.Logger.Log(Telrevex.Util.Log.Level.ERROR,"An enception ocurred while getting the candidate updates list from the local repository");
+				logger.Logger.Log(Telrevex.Util.Log.Level.Severe,"An enception ocurred while getting the candidate updates list from the local repository");
 				throw ex;
 			}
 			finally
@@ -296,7 +296,7 @@ namespace Rendavan.Engine.Process
 
 		private void LaunchEgather()
 		{
-			logger.Logger.Log(Telrevex.Util.Log.Level.INFO,"Launching Egather");
+			logger.Logger.Log(Telrevex.Util.Log.Level.Info,"Launching Egather");
 			Rendavan.Egather.EgatherManager egather = Rendavan.Egather.EgatherManager.Egather;
 		}
 		public override void Cancel()

@@ -21,13 +21,13 @@ namespace Tvsu.Coreq
 			foreach (Update up in ups)
 				up.LoadUpdateCoreqs();
 
-			tvsuLog.Logger.Log(Telrevex.Util.Log.Level.INFO,"Candidate list:\r\n" + GetUpdateListAsString(ups));
+			tvsuLog.Logger.Log(Telrevex.Util.Log.Level.Info,"Candidate list:\r\n" + GetUpdateListAsString(ups));
   
 			Update [] updates = GetUncoreqUpdates(ups);
 			updates = OrderUpdatesByRebootType(updates);
 			updates = OrderUpdatesByCoreq(updates,ups);
 
-			tvsuLog.Logger.Log(Telrevex.Util.Log.Level.INFO,"Resulted order of candidate list:\r\n"+GetUpdateListAsString(updates));
+			tvsuLog.Logger.Log(Telrevex.Util.Log.Level.Info,"Resulted order of candidate list:\r\n"+GetUpdateListAsString(updates));
 
 			return updates;
 		}

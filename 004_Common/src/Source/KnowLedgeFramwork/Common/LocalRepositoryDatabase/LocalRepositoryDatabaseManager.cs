@@ -74,7 +74,7 @@ namespace Telrevex.LocalRepositoryDatabase{
 
                 if (conn != null)
                 {
-                    conn.DoEvent(UNCAction.FILE_EXIST_ASIO, filePath);
+                    conn.DoEvent(UNCAction.IsFileExist, filePath);
                     UNCRemoting.GeneralStatus st;
 
                     st = (UNCRemoting.GeneralStatus)conn.Current;
@@ -106,7 +106,7 @@ namespace Telrevex.LocalRepositoryDatabase{
 
                 if (conn != null)
                 {
-                    conn.DoEvent(UNCAction.DOWNLOAD_FILE, fileToDownload);
+                    conn.DoEvent(UNCAction.DownloadBean, fileToDownload);
                     UNCRemoting.DownloadStatus ds;
 
                     ds = (UNCRemoting.DownloadStatus)conn.Current;

@@ -94,7 +94,7 @@ namespace Tvsu.Engine.Process
             {
                 if (cancel)
                 {
-                    tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.WARN, "The user was cancel the operation");
+                    tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.Warning, "The user was cancel the operation");
                     throw new UserCancelException("The user was cancel the operation");
                 }
 
@@ -186,14 +186,14 @@ namespace Tvsu.Engine.Process
 									
 									if ( !generalStatus.IsSuccess ) 
 									{
-										tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.INFO,  "Can not connect to share folder via UNCServer " + psecurepath + ", try to use UNC.");
+										tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.Info,  "Can not connect to share folder via UNCServer " + psecurepath + ", try to use UNC.");
 										IUncAuthenticator gAuthenticator = new TvsuUNCAuthenticator();
 										gAuthenticator.Connect(psecurepath);
 									}
 								}
 								else if (!Directory.Exists(Path.GetDirectoryName(path)))
 								{
-									tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.INFO,  "Can not open " + path + ", try to use UNC.");
+									tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.Info,  "Can not open " + path + ", try to use UNC.");
 									IUncAuthenticator gAuthenticator = new TvsuUNCAuthenticator();
 									gAuthenticator.Connect(Path.GetDirectoryName(path));
 								}
@@ -205,7 +205,7 @@ namespace Tvsu.Engine.Process
 									UNCRemoting.GeneralStatus generalStatus = (UNCRemoting.GeneralStatus)connector.Current;
 									
 									IsLocal = generalStatus.IsSuccess;
-									tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.INFO,  "Can not open " + path + " with UNCServer.");
+									tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.Info,  "Can not open " + path + " with UNCServer.");
 									if (IsLocal)
 										continue;
 									else
@@ -214,7 +214,7 @@ namespace Tvsu.Engine.Process
 								else if (!File.Exists(path))
 								{
 									IsLocal = false;
-									tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.INFO,  "Can not open " + path );
+									tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.Info,  "Can not open " + path );
 									break;
 								}
 
@@ -258,7 +258,7 @@ namespace Tvsu.Engine.Process
 				} 
 				catch(Exception e1)
 				{
-                    tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.INFO,  "Getting the file " + e1.Message);
+                    tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.Info,  "Getting the file " + e1.Message);
                     if (e1 is ConnectionFailureException && e1.Message == "Unable to access local repository")
 						throw e1;
 				}

@@ -33,7 +33,7 @@ namespace Tvsu.Coreq
 					}
 					catch(Exception exc) 
 					{
-						tvsuLog.Logger.Log(Level.ERROR, "Error changing update status: " + aUpdate.Id, exc);
+						tvsuLog.Logger.Log(Level.Severe, "Error changing update status: " + aUpdate.Id, exc);
 					}
 				}
 			}
@@ -50,7 +50,7 @@ namespace Tvsu.Coreq
                 }
                 catch(Exception exc) 
                 {
-                    tvsuLog.Logger.Log(Level.ERROR, "Error changing update status: " + update.Id, exc);
+                    tvsuLog.Logger.Log(Level.Severe, "Error changing update status: " + update.Id, exc);
                 }
             }
         }
@@ -86,7 +86,7 @@ namespace Tvsu.Coreq
 
             updates = new LoadCoreqsProcessor().ProcessUpdates(updates);
                         
-            tvsuLog.Logger.Log(Level.INFORM, "Beginning Coreq process: Recieved " + updates.Length + "Updates");
+            tvsuLog.Logger.Log(Level.Info, "Beginning Coreq process: Recieved " + updates.Length + "Updates");
             Update [] updateResults = null;
             try
             {
@@ -122,17 +122,17 @@ namespace Tvsu.Coreq
 
                 currentStep = 5;
 
-                tvsuLog.Logger.Log( Level.INFORM, "Ending Coreq process: Return" + updatelist1.Length + "Updates");
+                tvsuLog.Logger.Log( Level.Info, "Ending Coreq process: Return" + updatelist1.Length + "Updates");
 
                 updateResults = updatelist1;
             }
             catch(Exception exc) 
             {
-                tvsuLog.Logger.Log(Level.ERROR, "Error processing updates", exc);
+                tvsuLog.Logger.Log(Level.Severe, "Error processing updates", exc);
                 updateResults = new Update[0];
             } 
             
-            tvsuLog.Logger.Log( Level.INFORM, "Ending Coreq process: Return" + updateResults.Length + "Updates");
+            tvsuLog.Logger.Log( Level.Info, "Ending Coreq process: Return" + updateResults.Length + "Updates");
             return updateResults;
         }
 

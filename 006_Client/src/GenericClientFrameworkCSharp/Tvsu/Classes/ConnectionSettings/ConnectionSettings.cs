@@ -37,7 +37,7 @@ namespace Tvsu.ConnectionSettings
             catch (Exception)
             {
                 maxAttempts = 3;
-                logger.Logger.Log(Level.WARNING, "Error ocurred reading from Environment Manager property HttpsPackageRetryLimit");
+                logger.Logger.Log(Level.Warning, "Error ocurred reading from Environment Manager property HttpsPackageRetryLimit");
             }
             try
             {
@@ -45,7 +45,7 @@ namespace Tvsu.ConnectionSettings
                 connection = (Telrevex.ConnectionSettings.ConnectionSettingsBean)connectionList[uri.Host];
                 if (connection == null)
                 {
-                    logger.Logger.Log(Level.INFO, String.Format("Creating a new Connection Settings Bean instance to Host: {0}", uri.Host));
+                    logger.Logger.Log(Level.Info, String.Format("Creating a new Connection Settings Bean instance to Host: {0}", uri.Host));
                     connection = new Telrevex.ConnectionSettings.ConnectionSettings()
                     {
                         Logger = logger.Logger,
@@ -72,12 +72,12 @@ namespace Tvsu.ConnectionSettings
                 }
                 else
                 {
-                    logger.Logger.Log(Level.INFO, String.Format("Connection settings bean found for {0}", uri.Host));
+                    logger.Logger.Log(Level.Info, String.Format("Connection settings bean found for {0}", uri.Host));
                 }
             }
             catch (Exception e)
             {
-                logger.Logger.Log(Level.SEVERE, "An error ocurred getting a connection settings bean: ", e);
+                logger.Logger.Log(Level.Severe, "An error ocurred getting a connection settings bean: ", e);
                 if (e is NullReferenceException)
                 {
                     throw new Telrevex.FileDownloader.ConnectException("An error ocurred trying to get a Connection Settings bean.");

@@ -59,7 +59,7 @@ namespace Tvsu.Egather
 				}
 				catch (Exception e)
 				{
-					this.tvsuLogger.Logger.Log(Level.CRITICAL, e.Message.ToString());
+					this.tvsuLogger.Logger.Log(Level.Severe, e.Message.ToString());
                     return null;
 				}
 			}
@@ -75,7 +75,7 @@ namespace Tvsu.Egather
                 }
                 catch (Exception e)
                 {
-                    tvsuLogger.Logger.Log(Level.CRITICAL, "Exception gathering OS value.", e);
+                    tvsuLogger.Logger.Log(Level.Severe, "Exception gathering OS value.", e);
                     return null;
                 }                
             }
@@ -91,7 +91,7 @@ namespace Tvsu.Egather
                 }
                 catch (Exception e)
                 {
-                    tvsuLogger.Logger.Log(Level.CRITICAL, "Exception gathering OSName value.", e);
+                    tvsuLogger.Logger.Log(Level.Severe, "Exception gathering OSName value.", e);
                     return null;
                 }
             }
@@ -113,7 +113,7 @@ namespace Tvsu.Egather
                 }
                 catch (Exception e)
                 {
-                    tvsuLogger.Logger.Log(Level.CRITICAL, "Exception gathering OSServiceLevel value.", e);
+                    tvsuLogger.Logger.Log(Level.Severe, "Exception gathering OSServiceLevel value.", e);
                     retVal = "";
                 }
                 return retVal;
@@ -131,7 +131,7 @@ namespace Tvsu.Egather
 				}
 				catch (Exception e)
 				{
-					this.tvsuLogger.Logger.Log(Level.CRITICAL, e.Message.ToString());
+					this.tvsuLogger.Logger.Log(Level.Severe, e.Message.ToString());
 				}
 				return retVal;
 			}
@@ -148,7 +148,7 @@ namespace Tvsu.Egather
 				}
 				catch (Exception e)
 				{
-					this.tvsuLogger.Logger.Log(Level.CRITICAL, e.Message.ToString());
+					this.tvsuLogger.Logger.Log(Level.Severe, e.Message.ToString());
 				}
 				return retVal;
 			}
@@ -165,7 +165,7 @@ namespace Tvsu.Egather
 				}
 				catch (Exception e)
 				{
-					this.tvsuLogger.Logger.Log(Level.CRITICAL, e.Message.ToString());
+					this.tvsuLogger.Logger.Log(Level.Severe, e.Message.ToString());
 				}
 				return retVal;
 			}
@@ -182,7 +182,7 @@ namespace Tvsu.Egather
 				}
 				catch (Exception e)
 				{
-					this.tvsuLogger.Logger.Log(Level.CRITICAL, e.Message.ToString());
+					this.tvsuLogger.Logger.Log(Level.Severe, e.Message.ToString());
 				}
 				return retVal;
 			}
@@ -199,7 +199,7 @@ namespace Tvsu.Egather
 				}
 				catch (Exception e)
 				{
-					this.tvsuLogger.Logger.Log(Level.CRITICAL, e.Message.ToString());
+					this.tvsuLogger.Logger.Log(Level.Severe, e.Message.ToString());
 				}
 				return retVal;
 			}
@@ -217,7 +217,7 @@ namespace Tvsu.Egather
 				}
 				catch (Exception e)
 				{
-					this.tvsuLogger.Logger.Log(Level.CRITICAL, e.Message.ToString());
+					this.tvsuLogger.Logger.Log(Level.Severe, e.Message.ToString());
 				}
 				
 				return result;
@@ -236,7 +236,7 @@ namespace Tvsu.Egather
 				}
 				catch (Exception e)
 				{
-					this.tvsuLogger.Logger.Log(Level.CRITICAL, e.Message.ToString());
+					this.tvsuLogger.Logger.Log(Level.Severe, e.Message.ToString());
 				}
 				
 				return result;
@@ -255,7 +255,7 @@ namespace Tvsu.Egather
 				}
 				catch (Exception e)
 				{
-					this.tvsuLogger.Logger.Log(Level.CRITICAL, e.Message.ToString());
+					this.tvsuLogger.Logger.Log(Level.Severe, e.Message.ToString());
 				}
 				
 				return result;
@@ -297,7 +297,7 @@ namespace Tvsu.Egather
 				} 
 				catch (Exception e)
 				{
-					this.tvsuLogger.Logger.Log(Level.CRITICAL, e.Message.ToString());
+					this.tvsuLogger.Logger.Log(Level.Severe, e.Message.ToString());
 				}
 				return retVal;
 			}
@@ -314,7 +314,7 @@ namespace Tvsu.Egather
 				} 
 				catch (Exception e)
 				{
-					this.tvsuLogger.Logger.Log(Level.CRITICAL, e.Message.ToString());
+					this.tvsuLogger.Logger.Log(Level.Severe, e.Message.ToString());
 				}
 				return retVal;
 			}
@@ -351,7 +351,7 @@ namespace Tvsu.Egather
                 }
                 catch (Exception e)
                 {
-                    this.tvsuLogger.Logger.Log(Level.CRITICAL, e.Message.ToString());
+                    this.tvsuLogger.Logger.Log(Level.Severe, e.Message.ToString());
                 }
 
                 return (string[])retList.ToArray(typeof(string));				
@@ -368,7 +368,7 @@ namespace Tvsu.Egather
                 }
                 catch (Exception e)
                 {
-                    tvsuLogger.Logger.Log(Level.CRITICAL, "Exception gathering CPU value.", e);
+                    tvsuLogger.Logger.Log(Level.Severe, "Exception gathering CPU value.", e);
                     return null;
                 }
             }
@@ -384,7 +384,7 @@ namespace Tvsu.Egather
                 }
                 catch (Exception e)
                 {
-                    tvsuLogger.Logger.Log(Level.CRITICAL, "Exception gathering CPU value.", e);
+                    tvsuLogger.Logger.Log(Level.Severe, "Exception gathering CPU value.", e);
                     return null;
                 }
             }
@@ -400,7 +400,7 @@ namespace Tvsu.Egather
                 }
                 catch (Exception e)
                 {
-                    tvsuLogger.Logger.Log(Level.CRITICAL, "Exception gathering CPU value.", e);
+                    tvsuLogger.Logger.Log(Level.Severe, "Exception gathering CPU value.", e);
                     return null;
                 }
             }
@@ -432,7 +432,7 @@ namespace Tvsu.Egather
             }
             catch (Exception e)
             {
-                tvsuLogger.Logger.Log(Level.CRITICAL, "Error gathering single value", e);
+                tvsuLogger.Logger.Log(Level.Severe, "Error gathering single value", e);
                 throw e;
             }
             return null;
@@ -463,7 +463,7 @@ namespace Tvsu.Egather
             }
             catch (Exception e)
             {
-                tvsuLogger.Logger.Log(Level.CRITICAL, e.Message.ToString());
+                tvsuLogger.Logger.Log(Level.Severe, e.Message.ToString());
             }
             return null;
         }
@@ -513,7 +513,7 @@ namespace Tvsu.Egather
             }
             catch (Exception e)
             {
-                tvsuLogger.Logger.Log(Level.CRITICAL, e.Message.ToString());
+                tvsuLogger.Logger.Log(Level.Severe, e.Message.ToString());
             }
             return retVal;
         }

@@ -23,7 +23,7 @@ namespace Tvsu.Gur
 
             bool isOk = false;
 
-			tvsuLog.Logger.Log(Telrevex.Util.Log.Level.INFORMATION,"Pattern Received: '" + pattern + "', Value Received: '" + val + "'");
+			tvsuLog.Logger.Log(Telrevex.Util.Log.Level.Info,"Pattern Received: '" + pattern + "', Value Received: '" + val + "'");
 
             if ((val.Equals("")) && (pattern.Equals("")))
             {
@@ -65,7 +65,7 @@ namespace Tvsu.Gur
                 }
                 else if (pattern.EndsWith("." + "*") && (isOk == false))
                 {
-                    tvsuLog.Logger.Log(Telrevex.Util.Log.Level.INFORMATION, "Level Parser second check!!!");
+                    tvsuLog.Logger.Log(Telrevex.Util.Log.Level.Info, "Level Parser second check!!!");
                     //Special Case WinXP.* matches... WinXP) is true
                     if (val.StartsWith(subPattern.Substring(0, (subPattern.Length - 2))))
                     {
@@ -91,7 +91,7 @@ namespace Tvsu.Gur
                 }
             }
 
-            tvsuLog.Logger.Log(Telrevex.Util.Log.Level.INFORMATION, "Comparation Result: " + isOk);
+            tvsuLog.Logger.Log(Telrevex.Util.Log.Level.Info, "Comparation Result: " + isOk);
             return isOk;
 		}
 		
@@ -102,10 +102,10 @@ namespace Tvsu.Gur
             val = val.ToLower();
 
 
-            tvsuLog.Logger.Log(Telrevex.Util.Log.Level.INFORMATION, "Pattern Received: '" + pattern + "', Value Received: '" + val + "'");
+            tvsuLog.Logger.Log(Telrevex.Util.Log.Level.Info, "Pattern Received: '" + pattern + "', Value Received: '" + val + "'");
 			Version vers = new Version(val);
             bool retVal = vers.CompareTo(pattern);
-            tvsuLog.Logger.Log(Telrevex.Util.Log.Level.INFORMATION, "Pattern: '" + pattern + "', Value: '" + val + "' Compare Result: " + retVal);
+            tvsuLog.Logger.Log(Telrevex.Util.Log.Level.Info, "Pattern: '" + pattern + "', Value: '" + val + "' Compare Result: " + retVal);
 			return retVal;
 		}
 
@@ -124,25 +124,25 @@ namespace Tvsu.Gur
                     if (wildCardIdx == -1)
                     {
                         retVal = val.StartsWith(pattern);
-                        tvsuLog.Logger.Log(Telrevex.Util.Log.Level.INFORMATION, "\nPattern: " + pattern + "\nValue:   " + val + "\nNo * result:  " + retVal);
+                        tvsuLog.Logger.Log(Telrevex.Util.Log.Level.Info, "\nPattern: " + pattern + "\nValue:   " + val + "\nNo * result:  " + retVal);
                     }
                     else if (pattern.EndsWith("*"))
                     {
                         retVal = val.StartsWith(pattern.Substring(0, pattern.Length - 1));
-                        tvsuLog.Logger.Log(Telrevex.Util.Log.Level.INFORMATION, "\nPattern: " + pattern + "\nValue:   " + val + "\nEndsWith * result:  " + retVal);
+                        tvsuLog.Logger.Log(Telrevex.Util.Log.Level.Info, "\nPattern: " + pattern + "\nValue:   " + val + "\nEndsWith * result:  " + retVal);
                     }
                     else
                     {
                         Console.WriteLine(pattern + " = " + wildCardIdx + "\nSubString: " + pattern.Substring(0, wildCardIdx) +
                             "\nValue: " + val);
                         retVal = val.StartsWith(pattern.Substring(0, wildCardIdx)) && val.EndsWith(pattern.Substring(wildCardIdx + 1, pattern.Length - (wildCardIdx + 1)));
-                        tvsuLog.Logger.Log(Telrevex.Util.Log.Level.INFORMATION, "\nPattern: " + pattern + "\nValue:   " + val + "\nContain * result:  " + retVal);
+                        tvsuLog.Logger.Log(Telrevex.Util.Log.Level.Info, "\nPattern: " + pattern + "\nValue:   " + val + "\nContain * result:  " + retVal);
                     }
                 }
             }
             catch (Exception ex)
             {
-                tvsuLog.Logger.Log(Telrevex.Util.Log.Level.INFORMATION, "Exception Catch\n", ex);
+                tvsuLog.Logger.Log(Telrevex.Util.Log.Level.Info, "Exception Catch\n", ex);
                 Console.WriteLine(ex.StackTrace);
             }
 
@@ -172,7 +172,7 @@ namespace Tvsu.Gur
 				retVal = pattern.Equals(val);
 			}
 			
-            tvsuLog.Logger.Log(Telrevex.Util.Log.Level.INFORMATION, string.Format("Parsing OSLang. Pattern: {0} Value: {1} Result: {2}", pattern, val, retVal));
+            tvsuLog.Logger.Log(Telrevex.Util.Log.Level.Info, string.Format("Parsing OSLang. Pattern: {0} Value: {1} Result: {2}", pattern, val, retVal));
 
 
             return retVal;

@@ -124,12 +124,12 @@ namespace Tvsu.Beans
             }
             catch (Exception ex)
             {
-                tvsuLog.Logger.Log(Level.ERR, "Problem processing update. " + update.Id, ex);
+                tvsuLog.Logger.Log(Level.Severe, "Problem processing update. " + update.Id, ex);
             }
 
             if (severityOverride)
             {
-                tvsuLog.Logger.Log(Level.TVSU_DEBUG, "Severity override changed severity. Update: "
+                tvsuLog.Logger.Log(Level.Fine, "Severity override changed severity. Update: "
                         + update.Package.Name + " id: " + update.Id + " original severity: "
                         + severity + " new severity: " + newSeverity);
             }

@@ -207,7 +207,7 @@ namespace Telrevex.FileDownloader
             UNCRemoting.Connector connector = Telrevex.UNC_Authenticator.UNCAuthenticator.UNCConnector;
             if (connector != null)
             {
-                connector.DoEvent(UNCRemoting.UNCAction.UNCACTION_CHECKFILE, filePath);
+                connector.DoEvent(UNCRemoting.UNCAction.IsFileExist, filePath);
                 object received = connector.Current;
                 UNCRemoting.GeneralStatus aux = (UNCRemoting.GeneralStatus)received;
 
@@ -225,7 +225,7 @@ namespace Telrevex.FileDownloader
             UNCRemoting.Connector connector = Telrevex.UNC_Authenticator.UNCAuthenticator.UNCConnector;
             if (connector != null)
             {
-                connector.DoEvent(UNCRemoting.UNCAction.UNCACTION_CHECKFOLDER, filePath);
+                connector.DoEvent(UNCRemoting.UNCAction.IsFolderExist, filePath);
                 object received = connector.Current;
                 UNCRemoting.GeneralStatus aux = (UNCRemoting.GeneralStatus)received;
 
@@ -269,7 +269,7 @@ namespace Telrevex.FileDownloader
                 UNCRemoting.Connector connector = UNCAuthenticator.UNCConnector;
                 if (connector != null)
                 {
-                    connector.DoEvent(UNCRemoting.UNCAction.UNCACTION_DOWNLOAD, bean);
+                    connector.DoEvent(UNCRemoting.UNCAction.DownloadBean, bean);
                     UNCRemoting.DownloadStatus state = (UNCRemoting.DownloadStatus)connector.Current;
                     downloadSize = state.DownloadSize;
                 }

@@ -159,31 +159,31 @@ namespace Tvsu.Engine.Process
             if (this.CheckForPropertiesFile())
             {
                 this.milestones = HelloProcess.TOTAL_MILESTONES;
-                logger.Logger.Log(Level.INFORM, "We will return the control since a properties file was found and loaded properly.");
+                logger.Logger.Log(Level.Info, "We will return the control since a properties file was found and loaded properly.");
                 return;
             }
 
-            logger.Logger.Log(Level.INFORM, "The test.properties file was not found, the normal Hello process will continue.");
+            logger.Logger.Log(Level.Info, "The test.properties file was not found, the normal Hello process will continue.");
             
             IsProcessCancelled();
 
-            logger.Logger.Log(Level.INFORM, "HelloProcess Started");
+            logger.Logger.Log(Level.Info, "HelloProcess Started");
             
             string clientLevel = em.HelloClientLevel.Replace(".","_").Replace("/","_");
             
-            logger.Logger.Log(Level.INFORM, "Client level: " + clientLevel);
+            logger.Logger.Log(Level.Info, "Client level: " + clientLevel);
             
             milestones++;
             IsProcessCancelled();
             
             FileToDownloadBean udfFileDownloadInfo = DownloadUDF(clientLevel);
             
-            logger.Logger.Log(Level.INFORM, "UDF download status is -> " + udfFileDownloadInfo.Status);
+            logger.Logger.Log(Level.Info, "UDF download status is -> " + udfFileDownloadInfo.Status);
             
             milestones++;
             IsProcessCancelled();
 			                       
-            if (udfFileDownloadInfo.Status == DownloadStatus.SUCCESS)
+            if (udfFileDownloadInfo.Status == DownloadStatus.Downloaded)
             {
                 
                 try
@@ -196,19 +196,19 @@ namespace Tvsu.Engine.Process
 				
                     if (this.adminRigthsRequired)
                     {
-                        logger.Logger.Log(Level.UNEXPECTED, "The downloaded UDF requires the user to have administrative rights, validating...");
+                        logger.Logger.Log(Level.Severe, "The downloaded UDF requires the user to have administrative rights, validating...");
                         if (!EnvironmentUtilities.IsAdministrator)
                         {
                             throw new Exception("The downloaded UDF requires this user to be an Administrator, but the current user does not belong to this group, the UDF won't be applied");
                         }
                         else
                         {
-                            logger.Logger.Log(Level.UNEXPECTED, "The user has administrative rights, the UDF process will continue");
+                            logger.Logger.Log(Level.Severe, "The user has administrative rights, the UDF process will continue");
                         }
                     }
                     else
                     {
-                        logger.Logger.Log(Level.INFORM, "No administrative rights required to apply this UDF, the UDF process will continue");
+                        logger.Logger.Log(Level.Info, "No administrative rights required to apply this UDF, the UDF process will continue");
                     }
 
                     if (DownloadFiles())
@@ -239,11 +239,11 @@ namespace Tvsu.Engine.Process
                 }
                 catch (XmlException exc)
                 {
-                    logger.Logger.Log(Level.ERROR, "Error reading " + udfFileDownloadInfo.LocalPath + ", this XML file is not well-formed", exc);
+                    logger.Logger.Log(Level.Severe, "Error reading " + udfFileDownloadInfo.LocalPath + ", this XML file is not well-formed", exc);
                 }
                 catch (FileNotFoundException exc)
                 {
-                    logger.Logger.Log(Level.ERROR, "Error reading " + udfFileDownloadInfo.LocalPath + ", this XML file is not found", exc);
+                    logger.Logger.Log(Level.Severe, "Error reading " + udfFileDownloadInfo.LocalPath + ", this XML file is not found", exc);
                 }
                 catch (Exception exc)
                 {
@@ -252,12 +252,12 @@ namespace Tvsu.Engine.Process
                         throw exc;
                     }
                     
-                    logger.Logger.Log(Level.ERROR, "An error ocurred while processing the UDF, the application will continue", exc);
+                    logger.Logger.Log(Level.Severe, "An error ocurred while processing the UDF, the application will continue", exc);
                 }
             }
             else
             {              
-                logger.Logger.Log(Level.ERROR, "Could't connect to the HelloServer, no UDF file was downloaded");
+                logger.Logger.Log(Level.Severe, "Could't connect to the HelloServer, no UDF file was downloaded");
             }
 
             //Establecer el milestone a 7 para que si falla el UDF, la capa ocupe lo que le corresponde
@@ -273,7 +273,7 @@ namespace Tvsu.Engine.Process
             }
             catch (Exception exc)
             {
-                logger.Logger.Log(Telrevex.Util.Log.Level.ERROR, "Error getting the Egather parser", exc);
+                logger.Logger.Log(Telrevex.Util.Log.Level.Severe, "Error getting the Egather parser", exc);
                 throw new EgatherException("Error getting the Egather parser", exc);
             }
 
@@ -304,7 +304,7 @@ namespace Tvsu.Engine.Process
                 }
                 catch (Exception mpException)
                 {
-                    logger.Logger.Log(Telrevex.Util.Log.Level.ERROR, "A MappingInterface exception was generated", mpException);
+                    logger.Logger.Log(Telrevex.Util.Log.Level.Severe, "A MappingInterface exception was generated", mpException);
                     throw new MappingInterfaceException("Error in the HelloProcess while using the MappingInteface", mpException);
                 }
 
@@ -316,7 +316,7 @@ namespace Tvsu.Engine.Process
                     this.milestones++;
                     currentOs.OSTvtia = minimalEgatherParserInterace.OS;
                     mtm = minimalEgatherParserInterace.MTM;
-                    logger.Logger.Log(Level.INFORM, "MTM received from eGather: " + (mtm == null ? "NULL" : mtm));
+                    logger.Logger.Log(Level.Info, "MTM received from eGather: " + (mtm == null ? "NULL" : mtm));
                     if (mtm == null || mtm.Trim() == String.Empty || mtm.ToUpper(CultureInfo.InvariantCulture).Trim() == INVALID_MTM_TEXT) 
                     {
                         mtm = String.Empty;
@@ -329,7 +329,7 @@ namespace Tvsu.Engine.Process
                 }
                 catch (Exception exc)
                 {
-                    logger.Logger.Log(Level.ERROR, "An error ocurred while accessing the egather minimal parser", exc);
+                    logger.Logger.Log(Level.Severe, "An error ocurred while accessing the egather minimal parser", exc);
                     throw new EgatherException("An error ocurred while accessing the eGather minimal parser properties", exc);
                 }
 
@@ -351,13 +351,13 @@ namespace Tvsu.Engine.Process
                 }
                 catch (Exception exc)
                 {
-                    logger.Logger.Log(Level.ERROR, "An error ocurred while using the MappingParser", exc);
+                    logger.Logger.Log(Level.Severe, "An error ocurred while using the MappingParser", exc);
                     throw new MappingInterfaceException("Error getting MappingParser properties", exc);
                 }
             }
             catch (Exception exc)
             {
-                logger.Logger.Log(Level.ERROR, "A value could not be mapped when using the MappingParser or eGather execution failed", exc);
+                logger.Logger.Log(Level.Severe, "A value could not be mapped when using the MappingParser or eGather execution failed", exc);
                 throw new HelloProcessException("A fatal error ocurred while in the HelloProcess", exc);
             }
 
@@ -366,7 +366,7 @@ namespace Tvsu.Engine.Process
             this.milestones = 11;
             IsProcessCancelled();
             
-            logger.Logger.Log(Level.INFORM, "Data to be set in the Environment Manager to use with Quest: " + System.Environment.NewLine +
+            logger.Logger.Log(Level.Info, "Data to be set in the Environment Manager to use with Quest: " + System.Environment.NewLine +
                                 "QOS (Quest OS): " + mappingInterfaceQuest + System.Environment.NewLine +
                                 "QOSLang (Quest language): " + mappingLanguageQuest + System.Environment.NewLine + 
                                 "MTM: " + mtm);
@@ -393,7 +393,7 @@ namespace Tvsu.Engine.Process
                 {
                     throw exc;
                 }
-                logger.Logger.Log(Level.ERROR, "Can't set Quest values in the Environment Manager", exc);
+                logger.Logger.Log(Level.Severe, "Can't set Quest values in the Environment Manager", exc);
                 throw new HelloProcessException("An error ocurred while setting the Quest values in the Environment Manager", exc);
             }
             
@@ -411,7 +411,7 @@ namespace Tvsu.Engine.Process
         {
             if (cancel)
             {
-                logger.Logger.Log(Level.DEBUG, "The user cancelled the Hello Process. " + this.milestones);
+                logger.Logger.Log(Level.Fine, "The user cancelled the Hello Process. " + this.milestones);
                 throw new UserCancelException();
             }
         }
@@ -423,14 +423,14 @@ namespace Tvsu.Engine.Process
             {
                 if (!File.Exists(HELP_FILE))
                 {
-                    logger.Logger.Log(Level.INFORM, "The chm help file was not found, we'll try downloading this file.");
+                    logger.Logger.Log(Level.Info, "The chm help file was not found, we'll try downloading this file.");
 
                     FileToDownloadBean helpFileBean = new FileToDownloadBean();
                     helpFileBean.ServerPath = HELP_FILE_URL;
-                    logger.Logger.Log(Level.INFORM, "The Help file will be downloaded from: " + helpFileBean.ServerPath);
+                    logger.Logger.Log(Level.Info, "The Help file will be downloaded from: " + helpFileBean.ServerPath);
 
                     helpFileBean.LocalPath = HELP_FILE;
-                    logger.Logger.Log(Level.INFORM, "The Help file will be downloaded to-> " + helpFileBean.LocalPath);
+                    logger.Logger.Log(Level.Info, "The Help file will be downloaded to-> " + helpFileBean.LocalPath);
 
                     IList helpFiles = new ArrayList();
                     helpFiles.Add(helpFileBean);
@@ -438,20 +438,20 @@ namespace Tvsu.Engine.Process
                     HttpsFileDownloader fileDownloader = new HttpsFileDownloader();
                     fileDownloader.FileToDownloadBeanList = helpFiles;
                     SetHttpsHelloSettings(fileDownloader);
-                    logger.Logger.Log(Level.INFORM, "We will start downloading the Help file");
+                    logger.Logger.Log(Level.Info, "We will start downloading the Help file");
                     fileDownloader.StartDownloadProcess();
 
                     FileToDownloadBean helpResult = fileDownloader.FileToDownloadBeanList[0] as FileToDownloadBean;
-                    logger.Logger.Log(Level.INFORM, "Status for the Help file download: " + helpResult.Status);
+                    logger.Logger.Log(Level.Info, "Status for the Help file download: " + helpResult.Status);
                 }
                 else
                 {
-                    logger.Logger.Log(Level.INFORM, "The chm help file is already present in the system");
+                    logger.Logger.Log(Level.Info, "The chm help file is already present in the system");
                 }
             }
             catch (Exception ex)
             {
-                logger.Logger.Log(Level.ERROR, "An error occured while downloading the help file, the Hello process will continue", ex);
+                logger.Logger.Log(Level.Severe, "An error occured while downloading the help file, the Hello process will continue", ex);
             }
         }
 
@@ -463,11 +463,11 @@ namespace Tvsu.Engine.Process
             {
                 udfFileDownloadInfo.ServerPath = em.HTTPSHelloServerName + "SSClientCommon/" + helloClientLevel + ".xml";
                 
-                logger.Logger.Log(Level.INFORM, "The UDF will be downloaded from: " + udfFileDownloadInfo.ServerPath);
+                logger.Logger.Log(Level.Info, "The UDF will be downloaded from: " + udfFileDownloadInfo.ServerPath);
                 
                 udfFileDownloadInfo.LocalPath = EnvironmentManager.GetAppDataFolder() + @"session\system\SSClientCommon\" + helloClientLevel + ".xml";
                 
-                logger.Logger.Log(Level.INFORM, "The UDF will be downloaded to-> " + udfFileDownloadInfo.LocalPath);
+                logger.Logger.Log(Level.Info, "The UDF will be downloaded to-> " + udfFileDownloadInfo.LocalPath);
                 
                 GeneralDownloader fileDownloader = new GeneralDownloader();
                 fileDownloader.Download(udfFileDownloadInfo);
@@ -482,8 +482,8 @@ namespace Tvsu.Engine.Process
                     }
                 }
 
-                udfFileDownloadInfo.Status = DownloadStatus.FAIL;
-                logger.Logger.Log(Level.ERROR, "An exception ocurred while downloading the UDF file, the Hello process will continue.", exc);
+                udfFileDownloadInfo.Status = DownloadStatus.Failed;
+                logger.Logger.Log(Level.Severe, "An exception ocurred while downloading the UDF file, the Hello process will continue.", exc);
             }
 
             return udfFileDownloadInfo;
@@ -493,7 +493,7 @@ namespace Tvsu.Engine.Process
 
         private void ParseUDF(string udfPath)
         {
-            logger.Logger.Log(Level.INFORM, "Parsing the UDF file");
+            logger.Logger.Log(Level.Info, "Parsing the UDF file");
             
             StreamReader udfFileReader = null;
             XPathDocument doc = null;
@@ -510,7 +510,7 @@ namespace Tvsu.Engine.Process
             XPathNodeIterator iterator = nav.Select(UDF_EXECUTE_AS_ADMIN);
             while (iterator.MoveNext())
             {
-                logger.Logger.Log(Level.INFORM, iterator.Current.Name + " -> " + iterator.Current.Value);
+                logger.Logger.Log(Level.Info, iterator.Current.Name + " -> " + iterator.Current.Value);
 				
                 if (iterator.Current.Value == YES)
                 {
@@ -521,19 +521,19 @@ namespace Tvsu.Engine.Process
             iterator = nav.Select(UDF_DESCRIPTION_PATH);
             while(iterator.MoveNext()) 
             {
-                logger.Logger.Log(Level.INFORM, iterator.Current.Name + " -> " + iterator.Current.Value);
+                logger.Logger.Log(Level.Info, iterator.Current.Name + " -> " + iterator.Current.Value);
             }
 
 
             iterator = nav.Select(UDF_CURRENT_VERSION_PATH);
             while(iterator.MoveNext()) 
             {
-                logger.Logger.Log(Level.INFORM, iterator.Current.Name + " -> " + iterator.Current.Value);
+                logger.Logger.Log(Level.Info, iterator.Current.Name + " -> " + iterator.Current.Value);
             }
 
             iterator = nav.Select(UDF_NEW_VERSION_PATH);
             while (iterator.MoveNext()) {
-                logger.Logger.Log(Level.INFORM, iterator.Current.Name + " -> " + iterator.Current.Value);
+                logger.Logger.Log(Level.Info, iterator.Current.Name + " -> " + iterator.Current.Value);
                 if (em.HelloClientLevel != iterator.Current.Value) {
                     if (this.propertiesHashTable == null)
                     {
@@ -568,13 +568,13 @@ namespace Tvsu.Engine.Process
                     //We must verify that the path is an absolute path and not a relative path
                     if (absPathRegex.IsMatch(aFileToDonwload.LocalPath))
                     {
-                        logger.Logger.Log(Level.INFORM, "(DownloadInfo) Server-> " + aFileToDonwload.ServerPath + "\nLocalPath-> " + aFileToDonwload.LocalPath);
+                        logger.Logger.Log(Level.Info, "(DownloadInfo) Server-> " + aFileToDonwload.ServerPath + "\nLocalPath-> " + aFileToDonwload.LocalPath);
 
                         fileList.Add(aFileToDonwload);
                     }
                     else
                     {
-                        logger.Logger.Log(Level.UNEXPECTED, aFileToDonwload.LocalPath + " is not a valid absolute path, it won't be downloaded.");
+                        logger.Logger.Log(Level.Severe, aFileToDonwload.LocalPath + " is not a valid absolute path, it won't be downloaded.");
                     }
                 }
             }
@@ -593,7 +593,7 @@ namespace Tvsu.Engine.Process
                     tempNav.MoveToNext();
                     propertyValue = tempNav.Value;
 
-                    logger.Logger.Log(Level.INFORM, "Property found in the UDF-> " + propertyName + ", Value to set-> " + propertyValue);
+                    logger.Logger.Log(Level.Info, "Property found in the UDF-> " + propertyName + ", Value to set-> " + propertyValue);
                     if (this.propertiesHashTable == null)
                     {
                         this.propertiesHashTable = new Hashtable();
@@ -605,10 +605,10 @@ namespace Tvsu.Engine.Process
             iterator = nav.Select(UDF_RESTART_PATH);
             while(iterator.MoveNext()) 
             {
-                logger.Logger.Log(Level.INFORM, iterator.Current.Name + " -> " + iterator.Current.Value);                
+                logger.Logger.Log(Level.Info, iterator.Current.Name + " -> " + iterator.Current.Value);                
                 if(iterator.Current.Value == YES)
                 {
-                    logger.Logger.Log(Level.INFORM, "RESTART NEEDED-> The application must be restarted when the Hello process finishes.");
+                    logger.Logger.Log(Level.Info, "RESTART NEEDED-> The application must be restarted when the Hello process finishes.");
                     restartRequired = true;
                 }
             }
@@ -632,7 +632,7 @@ namespace Tvsu.Engine.Process
                     fileDownloader.Download(aFile);
 
                     //We need to know if we were able to download all the files successfully
-                    if (aFile.Status == DownloadStatus.FAIL)
+                    if (aFile.Status == DownloadStatus.Failed)
                     {
                         //We don't need to download the other files in the list
                         allFilesDownloaded = false;
@@ -642,7 +642,7 @@ namespace Tvsu.Engine.Process
             }
             catch (Exception exc)
             {
-                logger.Logger.Log(Level.ERROR, "An exception ocurred while downloading the files defined in the UDF", exc);
+                logger.Logger.Log(Level.Severe, "An exception ocurred while downloading the files defined in the UDF", exc);
                 allFilesDownloaded = false;
             }
 
@@ -664,7 +664,7 @@ namespace Tvsu.Engine.Process
             }
             catch (Exception exc)
             {
-                logger.Logger.Log(Level.ERROR, "An exception ocurred while reading HTTPSHello setting from the Environment Manager", exc);
+                logger.Logger.Log(Level.Severe, "An exception ocurred while reading HTTPSHello setting from the Environment Manager", exc);
             }
         }
 
@@ -681,7 +681,7 @@ namespace Tvsu.Engine.Process
                         this.SetEnvironmentManagerProperty(key, value);
                     }
                     catch (Exception ex) {
-                        this.logger.Logger.Log(Telrevex.Util.Log.Level.ERROR, "It was not possible to set '" + key + "' to '" + value + ".", ex);
+                        this.logger.Logger.Log(Telrevex.Util.Log.Level.Severe, "It was not possible to set '" + key + "' to '" + value + ".", ex);
                     }
                 }
             }
@@ -715,7 +715,7 @@ namespace Tvsu.Engine.Process
                             }
                             catch (Exception exc)
                             {
-                                logger.Logger.Log(Level.ERROR, "An error ocurred while setting a property from the test.properties file", exc);
+                                logger.Logger.Log(Level.Severe, "An error ocurred while setting a property from the test.properties file", exc);
                                 return false;
                             }
                         }
@@ -754,12 +754,12 @@ namespace Tvsu.Engine.Process
             
             if (valueElements != null)
             {
-                logger.Logger.Log(Telrevex.Util.Log.Level.INFORM, "Property-> " + Key + " is going to be updated with the values->" + valueElements);
+                logger.Logger.Log(Telrevex.Util.Log.Level.Info, "Property-> " + Key + " is going to be updated with the values->" + valueElements);
                 pi.SetValue(em, valueElements, null);                    
             }
             else
             {
-                logger.Logger.Log(Telrevex.Util.Log.Level.INFORM, "Property-> " + Key + " is going to be updated with the value->" + Value);
+                logger.Logger.Log(Telrevex.Util.Log.Level.Info, "Property-> " + Key + " is going to be updated with the value->" + Value);
                 pi.SetValue(em, Value, null);
             }
 		
@@ -803,7 +803,7 @@ namespace Tvsu.Engine.Process
 				strLanguageID = (GetSystemDefaultUILanguage() & (0xFFFF)).ToString();
 
 				nativeLCID = Int32.Parse(strLanguageID);
-				Tvsu.Util.Log.TvsuLogger.Instance.Logger.Log(Telrevex.Util.Log.Level.DEBUG,
+				Tvsu.Util.Log.TvsuLogger.Instance.Logger.Log(Telrevex.Util.Log.Level.Fine,
 						"Get Native Language ID successfully, the LCID is:" + strLanguageID);
 				#endregion
             }
@@ -820,19 +820,19 @@ namespace Tvsu.Engine.Process
 						strLanguageID = pwszLanguagesBuffer.ToString();
 
 						nativeLCID = Convert.ToInt32(strLanguageID, 16);
-						Tvsu.Util.Log.TvsuLogger.Instance.Logger.Log(Telrevex.Util.Log.Level.DEBUG, 
+						Tvsu.Util.Log.TvsuLogger.Instance.Logger.Log(Telrevex.Util.Log.Level.Fine, 
                             "Get Native Language ID successfully, the LCID is:" + pwszLanguagesBuffer.ToString());
 					}
 					else
 					{
-						Tvsu.Util.Log.TvsuLogger.Instance.Logger.Log(Telrevex.Util.Log.Level.UNEXPECTED,
+						Tvsu.Util.Log.TvsuLogger.Instance.Logger.Log(Telrevex.Util.Log.Level.Severe,
 							"Get Native Language ID failed, the error code is:" + Marshal.GetLastWin32Error());
 					}
 					#endregion
                 }
                 catch (Exception ex)
                 {
-                    Tvsu.Util.Log.TvsuLogger.Instance.Logger.Log(Telrevex.Util.Log.Level.ERROR,
+                    Tvsu.Util.Log.TvsuLogger.Instance.Logger.Log(Telrevex.Util.Log.Level.Severe,
                         "An exception is occured when get native lanuage ID, the exception message is: "
                         + ex.Message, ex);
                     nativeLCID = 0;
@@ -872,7 +872,7 @@ namespace Tvsu.Engine.Process
             }
             catch (Exception e) 
             {
-                logger.Logger.Log(Level.UNEXPECTED, "It was not possible to delete the folder " + folder + " because of the following error->" + e.Message, e);
+                logger.Logger.Log(Level.Severe, "It was not possible to delete the folder " + folder + " because of the following error->" + e.Message, e);
             }
 
             return folderDeleted;

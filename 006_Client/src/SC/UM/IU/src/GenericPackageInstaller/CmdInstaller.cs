@@ -53,7 +53,7 @@ namespace Tvsu.GenericPackageInstaller
                     result = FILE_NOT_FOUND;
                 }
 				
-				logger.Logger.Log(Level.INFORMATION, string.Format("Update {0} is being install using Windows Service", update.Title));
+				logger.Logger.Log(Level.Info, string.Format("Update {0} is being install using Windows Service", update.Title));
                 if(update.RepositoryType == RepositoryTypes.PRELOAD)
                 {
                     if(update.Package.Reboot!=null)
@@ -81,7 +81,7 @@ namespace Tvsu.GenericPackageInstaller
 			}
 			catch (Exception)
 			{
-				logger.Logger.Log(Level.ERROR, string.Format("An error ocurred trying to install {0} update", update.Title));
+				logger.Logger.Log(Level.Severe, string.Format("An error ocurred trying to install {0} update", update.Title));
 			}
 			finally
 			{
@@ -95,7 +95,7 @@ namespace Tvsu.GenericPackageInstaller
                 if (!rcIsValid)
                 {
                     result = false;
-                    logger.Logger.Log(Level.INFORMATION, string.Format("Error format of return codes"));
+                    logger.Logger.Log(Level.Info, string.Format("Error format of return codes"));
                 }
                 else
                 {
@@ -111,7 +111,7 @@ namespace Tvsu.GenericPackageInstaller
                         }
                     }
 
-                    logger.Logger.Log(Level.INFORMATION, string.Format("Expected return code: " + installComs.RC + ", Installation return code: " + output));
+                    logger.Logger.Log(Level.Info, string.Format("Expected return code: " + installComs.RC + ", Installation return code: " + output));
                 }
             }
             else if(installComs.ReturnType == Telrevex.XmlPackageProcessor.ReturnCodeType.RCFAILURE)
@@ -120,7 +120,7 @@ namespace Tvsu.GenericPackageInstaller
                 if (!rcIsValid)
                 {
                     result = false;
-                    logger.Logger.Log(Level.INFORMATION, string.Format("Error format of failure return codes"));
+                    logger.Logger.Log(Level.Info, string.Format("Error format of failure return codes"));
                 }
                 else
                 {
@@ -152,7 +152,7 @@ namespace Tvsu.GenericPackageInstaller
                         }
                     }
 
-                    logger.Logger.Log(Level.INFORMATION, string.Format("Expected failure return code: " + installComs.RCfailure + ", Installation return code: " + output));
+                    logger.Logger.Log(Level.Info, string.Format("Expected failure return code: " + installComs.RCfailure + ", Installation return code: " + output));
                 }            
             }
             

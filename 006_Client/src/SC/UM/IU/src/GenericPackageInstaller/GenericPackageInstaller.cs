@@ -37,7 +37,7 @@ namespace Tvsu.GenericPackageInstaller
 			}
 			
 			this.update = update;
-			logger.Logger.Log(Level.INFORMATION, string.Format("Update Local Directory: {0}", update.LocalPath));
+			logger.Logger.Log(Level.Info, string.Format("Update Local Directory: {0}", update.LocalPath));
             isAdiminstrator = EnvironmentUtilities.IsAdministrator;
 		}		
 	
@@ -60,7 +60,7 @@ namespace Tvsu.GenericPackageInstaller
 			
 			if (extractCommand == null || extractCommand.Length == 0)
 			{
-				logger.Logger.Log(Level.INFORMATION, string.Format("Extract command {0} do not exist", extractCommand));
+				logger.Logger.Log(Level.Info, string.Format("Extract command {0} do not exist", extractCommand));
 				return;
 			}
 			
@@ -73,18 +73,18 @@ namespace Tvsu.GenericPackageInstaller
 				
 				if (!FileExist(cmd))
 				{
-					logger.Logger.Log(Level.ERROR, string.Format("File {0} not found", cmd));
+					logger.Logger.Log(Level.Severe, string.Format("File {0} not found", cmd));
 					
 					throw new FileNotFoundException("File not found");
 				}
 				
 				WindowsServiceInstaller.ExecuteCommand(update.LocalPath, cmd, args);
 				
-				logger.Logger.Log(Level.INFORMATION, string.Format("{0} Extract command was executed sucessfully in {1} update", extractCommand, update.Title));
+				logger.Logger.Log(Level.Info, string.Format("{0} Extract command was executed sucessfully in {1} update", extractCommand, update.Title));
 			}
 			catch (Exception )
 			{
-			   logger.Logger.Log(Level.CRITICAL, string.Format("An error ocurred extracting {0} command", extractCommand));
+			   logger.Logger.Log(Level.Severe, string.Format("An error ocurred extracting {0} command", extractCommand));
 			}		
 		}
 		

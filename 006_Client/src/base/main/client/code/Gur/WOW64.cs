@@ -101,7 +101,7 @@ namespace Tvsu.Gur
                     }
                     catch (Exception ex)
                     {
-                        logger.Logger.Log(Level.FINE, "RegQueryValueExA exception: " + ex.Message);
+                        logger.Logger.Log(Level.Fine, "RegQueryValueExA exception: " + ex.Message);
                     }
 
                 }
@@ -201,7 +201,7 @@ namespace Tvsu.Gur
                 }
                 catch (Exception ex)
                 {
-                    logger.Logger.Log(Level.FINE, "RegQueryValueExA exception: " + ex.Message);
+                    logger.Logger.Log(Level.Fine, "RegQueryValueExA exception: " + ex.Message);
                 }
                 finally
                 {
@@ -262,7 +262,7 @@ namespace Tvsu.Gur
                     }
                     catch (Exception ex)
                     {
-                        logger.Logger.Log(Level.FINE, "RegQueryValueExA exception: " + ex.Message);
+                        logger.Logger.Log(Level.Fine, "RegQueryValueExA exception: " + ex.Message);
                     }
 
                 }
@@ -325,7 +325,7 @@ namespace Tvsu.Gur
                     }
                     catch (Exception ex)
                     {
-                        logger.Logger.Log(Level.FINE, "RegQueryValueExA exception: " + ex.Message);
+                        logger.Logger.Log(Level.Fine, "RegQueryValueExA exception: " + ex.Message);
                     }
 
                 }

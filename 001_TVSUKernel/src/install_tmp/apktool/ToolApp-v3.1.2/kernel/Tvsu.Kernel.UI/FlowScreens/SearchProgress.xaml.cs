@@ -150,7 +150,7 @@ namespace Tvsukernel.FlowScreens
                       downloadxofy.Text = text;
                   }
               } catch {
-                logger.Logger.Log(Telrevex.Util.Log.Level.WARNING,
+                logger.Logger.Log(Telrevex.Util.Log.Level.Warning,
                   "An exception occurs in OnSearchingRepFolder.");
                   downloadxofy.Text = repName;
               }

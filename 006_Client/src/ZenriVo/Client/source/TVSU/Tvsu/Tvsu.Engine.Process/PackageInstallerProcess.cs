@@ -166,7 +166,7 @@ namespace Tvsu.Engine.Process
             }
             else
             {
-                logger.Logger.Log(Telrevex.Util.Log.Level.Trace, "No updates to install");
+                logger.Logger.Log(Telrevex.Util.Log.Level.Finest, "No updates to install");
             }
             progressBeforeInstalling += 2;
             //Select the updates deferred
@@ -176,7 +176,7 @@ namespace Tvsu.Engine.Process
             }
             else
             {
-                logger.Logger.Log(Telrevex.Util.Log.Level.Trace, "No updates to defer");
+                logger.Logger.Log(Telrevex.Util.Log.Level.Finest, "No updates to defer");
             }
 
             //Change pending status
@@ -252,7 +252,7 @@ namespace Tvsu.Engine.Process
                                 update.Status = UpdateStatus.DOWNLOAD_FAILED;
                                 update.InstallDate = System.DateTime.Now.Ticks;
                                 database.ChangeStatus(update, UpdateStatus.DOWNLOAD_FAILED);
-                                logger.Logger.Log(Telrevex.Util.Log.Level.Trace, String.Format("The update {0} download failed, the file {1} does not exist or the file's CRC is incorrect..", update.Title, update.LocalPath));
+                                logger.Logger.Log(Telrevex.Util.Log.Level.Finest, String.Format("The update {0} download failed, the file {1} does not exist or the file's CRC is incorrect..", update.Title, update.LocalPath));
                                 break;
                             }
                         }
@@ -359,7 +359,7 @@ namespace Tvsu.Engine.Process
                 gur.EGatherParser = EgatherManager.Egather;
                 if (gur.EvaluateDependencies(false))
                 {
-                    logger.Logger.Log(Telrevex.Util.Log.Level.Trace, "Update " + update.Id + " is applicable.");
+                    logger.Logger.Log(Telrevex.Util.Log.Level.Finest, "Update " + update.Id + " is applicable.");
                     return true;
                 }
                 else
@@ -369,7 +369,7 @@ namespace Tvsu.Engine.Process
             }
             catch (Exception ed)
             {
-                logger.Logger.Log(Telrevex.Util.Log.Level.Trace, "Update " + update.Id + " is NOT applicable. Error->" + ed.Message);
+                logger.Logger.Log(Telrevex.Util.Log.Level.Finest, "Update " + update.Id + " is NOT applicable. Error->" + ed.Message);
                 return false;
             }
             finally
@@ -424,7 +424,7 @@ namespace Tvsu.Engine.Process
                 {
                     if (CANCELED)
                     {
-                        logger.Logger.Log(Telrevex.Util.Log.Level.Trace, "Canceling the intallation process ...");
+                        logger.Logger.Log(Telrevex.Util.Log.Level.Finest, "Canceling the intallation process ...");
                         for (; i < InstallUpdates.Count; i++)
                         {
                             Update upd = InstallUpdates[i] as Update;
@@ -456,7 +456,7 @@ namespace Tvsu.Engine.Process
 
                     if (!CheckDependencies(upd2))
                     {
-                        logger.Logger.Log(Telrevex.Util.Log.Level.Error, "Update " + upd2.Id + " is not applicable");
+                        logger.Logger.Log(Telrevex.Util.Log.Level.Severe, "Update " + upd2.Id + " is not applicable");
                         database.ChangeStatus(upd2, UpdateStatus.INSTALL_FAILED);
                         continue;
                     }
@@ -470,7 +470,7 @@ namespace Tvsu.Engine.Process
                             // it don't necessary save the state
                             if (totalInstall < InstallUpdates.Count)
                             {
-                                logger.Logger.Log(Telrevex.Util.Log.Level.Trace, String.Format("********The package has reboot type forced or shutdown********"));
+                                logger.Logger.Log(Telrevex.Util.Log.Level.Finest, String.Format("********The package has reboot type forced or shutdown********"));
                                 SaveStatus();
                                 WriteInRegistry();
                             }
@@ -497,7 +497,7 @@ namespace Tvsu.Engine.Process
 
                             database.ChangeStatus(upd2, UpdateStatus.INSTALL_FAILED);
                             database.ChangeInstallDate(upd2);
-                            logger.Logger.Log(Telrevex.Util.Log.Level.Trace, String.Format("Because coreq update installation failed, Update {0} installation failed", upd2.Title));
+                            logger.Logger.Log(Telrevex.Util.Log.Level.Finest, String.Format("Because coreq update installation failed, Update {0} installation failed", upd2.Title));
                             continue;
                         }
 
@@ -522,7 +522,7 @@ namespace Tvsu.Engine.Process
 
                             database.ChangeStatus(upd2, UpdateStatus.INSTALL_SUCCESSFUL);
                             database.ChangeInstallDate(upd2);
-                            logger.Logger.Log(Telrevex.Util.Log.Level.Trace, String.Format("Update {0} was installed successfully", upd2.Title));
+                            logger.Logger.Log(Telrevex.Util.Log.Level.Finest, String.Format("Update {0} was installed successfully", upd2.Title));
 
                             // Clean up downloaded update files on the Repository
                             System.Environment.CurrentDirectory = oldDir;
@@ -547,17 +547,17 @@ namespace Tvsu.Engine.Process
                             CleanRegistry();
                             database.ChangeStatus(upd2, UpdateStatus.INSTALL_FAILED);
                             database.ChangeInstallDate(upd2);
-                            logger.Logger.Log(Telrevex.Util.Log.Level.Trace, String.Format("Update {0} installation failed", upd2.Title));
+                            logger.Logger.Log(Telrevex.Util.Log.Level.Finest, String.Format("Update {0} installation failed", upd2.Title));
                         }
                     }
                     catch (FileNotFoundException)
                     {
-                        logger.Logger.Log(Telrevex.Util.Log.Level.Error, String.Format("File not found"));
+                        logger.Logger.Log(Telrevex.Util.Log.Level.Severe, String.Format("File not found"));
                         continue;
                     }
                     catch (Exception e)
                     {
-                        logger.Logger.Log(Telrevex.Util.Log.Level.Error, String.Format("Unknown error ocurred while installing {0}", currentUpdateName), e);
+                        logger.Logger.Log(Telrevex.Util.Log.Level.Severe, String.Format("Unknown error ocurred while installing {0}", currentUpdateName), e);
                         continue;
 
                     }
