@@ -298,7 +298,7 @@ namespace Tvsukernel.CustomControls
 				}
 
 				// for UI for timed out updates coming from download task
-				if (upp.Update.Package != null && upp.Update.Package.Severity.Type == SeverityType.CRITICAL)
+				if (upp.Update.Package != null && upp.Update.Package.Severity.Type == SeverityType.Critical)
 				{
 					env.NumberOfCriticalPending--;
 					if (env.NumberOfCriticalPending < 0)
@@ -438,7 +438,7 @@ namespace Tvsukernel.CustomControls
 			}
 
 			// critical updates are checked
-			if (ud.Package.Severity.Type == SeverityType.CRITICAL)
+			if (ud.Package.Severity.Type == SeverityType.Critical)
 			{
 				update.Checked = true;
 			}

@@ -432,7 +432,7 @@ namespace Telrevex.Commonscheduler
             this.dayOfTheWeek                = v_ScheduleDayOfTheWeek;
             this.scheduleHour                = v_ScheduleHour;
             this.scheduleMinute              = v_ScheduleMinute;
-            this.scheduleSecond              = v_ScheduleMinute;
+            this.scheduleSecond              = scheduleSecond;
             this.numMinutes                  = v_NumMinutes;
             this.wakeFromSuspendHibernate    = v_wakeFromSuspendHibernate;
             this.pre                         = v_Pre;

@@ -352,7 +352,7 @@ namespace Tvsu.Sdk
                 {
                     //since preloaded, checking for null
                     if (up.Status != UpdateStatus.DECLINED && up.Package != null)
-                        if (up.Package.Severity.Type == SeverityType.CRITICAL && !up.Package.Hide)
+                        if (up.Package.Severity.Type == SeverityType.Critical && !up.Package.Hide)
                         {
                             nCount++;
                         }
@@ -380,7 +380,7 @@ namespace Tvsu.Sdk
                     if ((up != null) && (up.Package != null) && up.Status == UpdateStatus.INSTALL_SUCCESSFUL && !up.Package.Hide)
                     {
                         numUpdatesInstalled++;
-                        if (up.Package.Severity.Type == SeverityType.CRITICAL)
+                        if (up.Package.Severity.Type == SeverityType.Critical)
                         {
                             numCriticalUpdatesInstalled++;
                         }

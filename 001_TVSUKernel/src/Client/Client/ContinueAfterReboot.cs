@@ -69,7 +69,7 @@ namespace Tvsukernel
                     foreach(Update update in updatesList) {
                         existRebootableUpdate = true;
                         if(update.Package.Reboot != null) {
-                            if(update.Package.Reboot.Type == RebootType.ALWAYS || update.Package.Reboot.Type == RebootType.NEEDED) {
+                            if(update.Package.Reboot.Type == RebootType.RebootForced || update.Package.Reboot.Type == RebootType.RebootRequired) {
                                 if(update.Status != UpdateStatus.INSTALLED_SUCCESS){
                                     existRebootableUpdate = false;
                                     break;

@@ -5,7 +5,6 @@ using System.Xml.Serialization;
 
 using Telrevex.Util.Log;
 using Telrevex.Helpcenter.Quest;
-using Telrevex.Helpcenter.QuestPackage;
 using Telrevex.Helpcenter.LocalRepository;
 
 using System.Globalization;
@@ -13,6 +12,11 @@ using System.Globalization;
 
 namespace Telrevex.Helpcenter.LocalRepository
 {
+	/// <summary>
+	/// Receives the repository folder being searched (null when the search ends).
+	/// </summary>
+	public delegate void searchingFolderDelegate(string folder);
+
 	/// <summary>
 	/// Summary description for repositoryFolderSearch.
 	/// </summary>

@@ -30,11 +30,11 @@ namespace Rendavan.Engine
         [MethodImplAttribute(MethodImplOptions.Synchronized)]
         private static int CommonExecutor(string directory, string command, string arguments, InstallationType type)
         {
-            return WindowsServiceInstaller.CommonExecutor(directory, command, arguments, type, false, Telrevex.XmlPackageProcessor.RebootType.Nothing);
+            return WindowsServiceInstaller.CommonExecutor(directory, command, arguments, type, false, Telrevex.XmlPackageProcessor.RebootType.Default);
         }
         private static int CommonExecutor(string directory, string command, string arguments, InstallationType type, bool hideWindow)
         {
-            return WindowsServiceInstaller.CommonExecutor(directory, command, arguments, type, hideWindow, Telrevex.XmlPackageProcessor.RebootType.Nothing);
+            return WindowsServiceInstaller.CommonExecutor(directory, command, arguments, type, hideWindow, Telrevex.XmlPackageProcessor.RebootType.Default);
         }
 
 		private static int CommonExecutor(string directory, string command, string arguments, InstallationType type, bool hideWindow, Telrevex.XmlPackageProcessor.RebootType reboot)
@@ -79,7 +79,7 @@ namespace Rendavan.Engine
 					service.WaitForStatus(ServiceControllerStatus.Running);
 				}
 
-				if (reboot == Telrevex.XmlPackageProcessor.RebootType.Always)
+				if (reboot == Telrevex.XmlPackageProcessor.RebootType.RebootForced)
 				{
 
 					if (command.ToUpper().IndexOf(".MSU") > -1 || command.ToUpper().IndexOf(".MSI") > -1)

@@ -3,7 +3,6 @@ using System.IO;
 using Telrevex.XmlPackageProcessor;
 using Telrevex.Helpcenter.Quest;
 using Telrevex.Helpcenter.LocalRepository;
-using Telrevex.Helpcenter.LocalRepositoryIndexProcessor;
 using Telrevex.Util.Log;
 using Telrevex.FileDownloader;
 using Microsoft.Win32;

@@ -68,7 +68,7 @@ namespace Tvsu.Util
 						if (!ud.Package.Hide) success++;
 
 						if (ud.Package.Reboot != null &&
-                            ud.Package.Reboot.Type == Telrevex.XmlPackageProcessor.RebootType.REBOOT)
+                            ud.Package.Reboot.Type == Telrevex.XmlPackageProcessor.RebootType.RebootRequired)
                         {
                             reboot = true;
                         }

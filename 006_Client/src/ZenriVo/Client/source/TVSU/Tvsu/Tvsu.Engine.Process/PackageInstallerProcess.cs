@@ -464,7 +464,7 @@ namespace Tvsu.Engine.Process
 
                     if ((upd2.Package.Reboot != null))
                     {
-                        if (upd2.Package.Reboot.Type == RebootType.Forced || upd2.Package.Reboot.Type == RebootType.Shutdown)
+                        if (upd2.Package.Reboot.Type == RebootType.RebootForced || upd2.Package.Reboot.Type == RebootType.Shutdown)
                         {
                             // If it is the last update, with the reboot type force or shutdown, 
                             // it don't necessary save the state
@@ -533,7 +533,7 @@ namespace Tvsu.Engine.Process
 
                             if (upd2.Package.Reboot != null)
                             {
-                                if (upd2.Package.Reboot.Type == RebootType.Forced || upd2.Package.Reboot.Type == RebootType.Shutdown)
+                                if (upd2.Package.Reboot.Type == RebootType.RebootForced || upd2.Package.Reboot.Type == RebootType.Shutdown)
                                 {
                                     break; // no more updates should be installed.
                                 }
