@@ -85,6 +85,7 @@ namespace Tvsu.Tests
                 Assert.Equal(new string[] { "n1abc01us_2_.xml", "n1abc02us_2_.xml" }, fileNames);
                 Assert.Equal(new string[] { "/drivers", "/drivers/n1abc02us", "/n1abc01us" }, (string[])searched.ToArray(typeof(string)));
                 Assert.EndsWith("_2_.xml", descriptors[0].Url);
+                Assert.StartsWith(repository, RepositoryFolderSearch.CurrentSearchingFolder);
             }
             finally
             {

@@ -136,6 +136,7 @@ namespace Telrevex.Helpcenter.LocalRepository
 
 		private static void FindFile(string folder,string shareName)
 		{
+			CurrentSearchingFolder = folder;
 			if(sfolderDelegate != null)
 				sfolderDelegate(folder);
 
