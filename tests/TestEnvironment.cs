@@ -25,6 +25,62 @@ namespace Tvsu.Tests
             return dir;
         }
 
+        /// <summary>
+        /// An installation directory with the files the engine reads from it (those of 004_Common/InstallDirectory),
+        /// and a fresh %ALLUSERSPROFILE%\Evritra\SystemUpdate for its data.
+        /// </summary>
+        public static string NewEngineInstallation()
+        {
+            string dir = NewInstallationDir();
+            foreach (string file in Directory.GetFiles(BinDir, "*.x*"))
+            {
+                File.Copy(file, dir + Path.GetFileName(file));
+            }
+            CopyFolder(BinDir + "resources", dir + "resources");
+            string allUsers = dir + "allusers";
+            Directory.CreateDirectory(Path.Combine(allUsers, "Evritra", "SystemUpdate"));
+            System.Environment.SetEnvironmentVariable("ALLUSERSPROFILE", allUsers);
+            return dir;
+        }
+
+        public static void CopyFolder(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from))
+            {
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
+            }
+            foreach (string folder in Directory.GetDirectories(from))
+            {
+                CopyFolder(folder, Path.Combine(to, Path.GetFileName(folder)));
+            }
+        }
+
+        /// <summary>
+        /// Runs code as a new run of the application: in a new application domain, where the engine's
+        /// singletons start anew, and whose registry writes are saved when it ends.
+        /// </summary>
+        public static void InNewRun(CrossAppDomainDelegate code)
+        {
+            AppDomain domain = AppDomain.CreateDomain("run", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(code);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        public static void SetValue(string key, string name, object value)
+        {
+            using (RegistryKey regKey = Registry.LocalMachine.CreateSubKey(key))
+            {
+                regKey.SetValue(name, value);
+            }
+        }
+
         public static int Run(string program, string arguments, string allUsersProfile)
         {
             ProcessStartInfo info = new ProcessStartInfo(Path.Combine(BinDir, program), arguments);

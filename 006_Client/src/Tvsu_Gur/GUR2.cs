@@ -2,10 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 
-using Telrevex.Util.XmlDom;
 using Telrevex.Util.Log;
-using Telrevex.XmlDataSource;
-using Telrevex.SocksSslConnector;
 using Telrevex.XmlPackageProcessor;
 
 
@@ -14,7 +11,6 @@ using Tvsu.Environment;
 using Tvsu.Egather;
 using Tvsu.Util;
 
-using Tvsu.Gur.Goal.Operators;
 
 using Level=Telrevex.Util.Log.Level;
 

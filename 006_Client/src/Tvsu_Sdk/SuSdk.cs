@@ -10,10 +10,8 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
-using Telrevex.SocksSslConnector;
 using Telrevex.Helpcenter ;
 using Telrevex.Util;
-using Telrevex.XmlDataSource;
 using Telrevex.UNC_Authenticator;
 using Telrevex.FileDownloader;
 
@@ -23,14 +21,12 @@ using Tvsu.Engine.Task;
 using Tvsu.Environment;
 using Tvsu.Egather;
 using Tvsu.Util;
-using Tvsu.Ews;
-using Tvsu.Network;
 using Tvsu.Sdk.Event;
+using Telrevex.XmlPackageProcessor;
 
 using log=Tvsu.Util.Log.TvsuLogger;
 using Env=Tvsu.Environment.EnvironmentManager;    
 using Nls=Tvsu.Nls.NlsResources;
-using Tvsu.Util.Network.Impl;
 
 
 
@@ -136,7 +132,7 @@ namespace Tvsu.Sdk
             db = DataBase.Instance;
 
             // obtain the current language into the update class to be showed.	
-            Update.Language = Nls.Instance.ActiveLanguage;
+            Update.Language = Tvsu.Nls.NlsResources.Instance.ActiveLanguage;
             tvsuLogger.Info("Starting the Application");
         }
 

@@ -1,12 +1,12 @@
 using System;
-using Rendavan.Egather;
-using Rendavan.Util;
+using Tvsu.Egather;
+using Tvsu.Util;
 
-namespace Rendavan.Gur
+namespace Tvsu.Gur
 {
 	public class RuleEvaluator
 	{
-		private static Rendavan.Util.Log.RendavanLogger logger = Rendavan.Util.Log.RendavanLogger.Instance;
+		private static Tvsu.Util.Log.TvsuLogger logger = Tvsu.Util.Log.TvsuLogger.Instance;
 		private const string DETECT_INSTALL		= "DetectInstall";
 		private const string DEPENDENCIES		= "Dependencies";
 		private const string SEVERITY_OVERRIDE	= "SeverityOverride";
@@ -18,11 +18,11 @@ namespace Rendavan.Gur
 
 		private int booleanID;
 		private DetectionMethodEvaluator detectionMethodEvaluator;
-		private Rendavan.Egather.EgatherParser parser;			
+		private Tvsu.Egather.EgatherParser parser;			
 		private bool useCoreqs = true;
 		private System.Collections.Hashtable parentUpdates = new System.Collections.Hashtable();
 
-		public RuleEvaluator(Rendavan.Egather.EgatherParser parser, bool useCoreqs)
+		public RuleEvaluator(Tvsu.Egather.EgatherParser parser, bool useCoreqs)
 		{
 			this.parser = parser;
 			this.useCoreqs = useCoreqs;
@@ -30,13 +30,13 @@ namespace Rendavan.Gur
 			detectionMethodEvaluator = new DetectionMethodEvaluator(parser);
 		}
 
-		public Rendavan.Beans.Update[] GetCoreqUpdates()
+		public Tvsu.Beans.Update[] GetCoreqUpdates()
 		{
 			if (parentUpdates.Keys.Count == 0)
 			{
 				return null;
 			}	
-			Rendavan.Beans.Update[] parentUpdateArray = new Rendavan.Beans.Update[parentUpdates.Keys.Count];
+			Tvsu.Beans.Update[] parentUpdateArray = new Tvsu.Beans.Update[parentUpdates.Keys.Count];
 			parentUpdates.Keys.CopyTo(parentUpdateArray,0);		
 			return parentUpdateArray;
 		}
@@ -102,7 +102,7 @@ namespace Rendavan.Gur
 					if ((result) &&(((Telrevex.XmlPackageProcessor.IElement)rule).ElementName == COREQ))
 					{
 						string coreqName = ((Telrevex.XmlPackageProcessor._CoreqElement)rule).Name;
-						Rendavan.Beans.Update update = GetCoreqUpdateByName(coreqName);
+						Tvsu.Beans.Update update = GetCoreqUpdateByName(coreqName);
 						if (update != null)
 						{
 							if  ((update.Detector == null) || (!update.Detector.DetectDependence ))
@@ -132,7 +132,7 @@ namespace Rendavan.Gur
 			return result;
 		}
 
-		private Rendavan.Beans.Update GetCoreqUpdateByName(string coreqName)
+		private Tvsu.Beans.Update GetCoreqUpdateByName(string coreqName)
 		{
 			for (int i = 0; i < GUR2.CandidateUpdates.Length; i++)
 			{

@@ -2,19 +2,19 @@ using System;
 using System.IO;
 using Telrevex.FileDownloader;
 using Telrevex.UNC_Authenticator;
-using Rendavan.Environment;
+using Tvsu.Environment;
 using Telrevex.Util;
 using UNCRemoting;
 
-namespace Rendavan.FileDownloader
+namespace Tvsu.FileDownloader
 {
 	public class LocalDownload : IFileDownloadBase
 	{
 		protected static EnvironmentManager em = EnvironmentManager.Instance;
 
-        /** Set the file's logger to the default as provided by RendavanLogger */
-        private Rendavan.Util.Log.RendavanLogger logger = Rendavan.Util.Log.RendavanLogger.Instance;
-		public Rendavan.Util.Log.RendavanLogger Logger{
+        /** Set the file's logger to the default as provided by TvsuLogger */
+        private Tvsu.Util.Log.TvsuLogger logger = Tvsu.Util.Log.TvsuLogger.Instance;
+		public Tvsu.Util.Log.TvsuLogger Logger{
 			get{return this.logger;}
 			set{this.logger = value;}
 		}

@@ -2,14 +2,14 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
-using Rendavan.Beans;
-using Rendavan.Environment;
-using Rendavan.Gur;
-using Rendavan.Util.Log;
-using Rendavan.Egather;
-using Rendavan.Engine.DataBaseExceptions;
+using Tvsu.Beans;
+using Tvsu.Environment;
+using Tvsu.Gur;
+using Tvsu.Util.Log;
+using Tvsu.Egather;
+using Tvsu.Engine.DataBaseExceptions;
 
-namespace Rendavan.Engine
+namespace Tvsu.Engine
 {
 	/// <summary>
 	/// This class will serve as the data base
@@ -22,7 +22,7 @@ namespace Rendavan.Engine
 		const string SCHEMA230 = "PCDSchema2_30.xsd";
 		const string SCHEMA230X = "PCDSchema2_30X.xsd";
 
-		private RendavanLogger rendavanLogger = RendavanLogger.Instance;
+		private TvsuLogger rendavanLogger = TvsuLogger.Instance;
 		private static DataBase instance;
 		private IDictionary updateValues;
         private IDictionary updateValuesTemp;
@@ -214,14 +214,14 @@ namespace Rendavan.Engine
 		/// Adds the given update info into the data base
 		/// </summary>
 		/// <param name="updateInfo">The update to add</param>
-		/// <exception cref="Rendavan.Engine.DataBaseExceptions.UpdateStatusNotSupportedException">Thrown in case the status id not supported</exception>
+		/// <exception cref="Tvsu.Engine.DataBaseExceptions.UpdateStatusNotSupportedException">Thrown in case the status id not supported</exception>
 		/// <exception cref="System.ArgumentNullException">Thrown in case the update is null</exception>
 		public void Add(Update updateInfo)
 		{
             if (updateInfo == null)
                 throw new ArgumentNullException("The update information cannot be null");
 
-            if (updateInfo.Status == UpdateStatus.NEW)
+            if (updateInfo.Status == UpdateStatus.CANDIDATE)
             {                
                 if (!updateValuesTemp.Contains((updateInfo.Id) + (updateInfo.Package.Version)))
                 {
@@ -243,7 +243,7 @@ namespace Rendavan.Engine
 		public void Delete(Update updateInfo)
 		{
             if (updateInfo == null) return;
-            if(updateInfo.Status == UpdateStatus.NEW || updateInfo.Status == UpdateStatus.PICK_LIST)
+            if(updateInfo.Status == UpdateStatus.CANDIDATE || updateInfo.Status == UpdateStatus.PICK_LIST)
             {
                 updateValuesTemp.Remove((updateInfo.Id) + (updateInfo.Package.Version));
             }
@@ -266,7 +266,7 @@ namespace Rendavan.Engine
             if (updateValuesTemp.Contains((updateInfo.Id) + (updateInfo.Package.Version)))
             {
                 UpdateStatus updateLocalStatus = ((Update)updateValuesTemp[updateInfo.Id + (updateInfo.Package.Version)]).Status;
-                if (status != UpdateStatus.NEW && status != UpdateStatus.PICK_LIST)
+                if (status != UpdateStatus.CANDIDATE && status != UpdateStatus.PICK_LIST)
                 {
                     ((Update)updateValuesTemp[updateInfo.Id + (updateInfo.Package.Version)]).Status = status;
                     updateInfo.Status = status;
@@ -298,7 +298,7 @@ namespace Rendavan.Engine
             {                               
                 if (updateValues.Contains((updateInfo.Id) + (updateInfo.Package.Version)))
                 {               
-                    if (status == UpdateStatus.NEW || status == UpdateStatus.PICK_LIST) 
+                    if (status == UpdateStatus.CANDIDATE || status == UpdateStatus.PICK_LIST) 
                     {
                         ((Update)updateValues[updateInfo.Id + (updateInfo.Package.Version)]).Status = status;
                         updateInfo.Status = status;
@@ -436,7 +436,7 @@ namespace Rendavan.Engine
 			IList sortedUpdates = new ArrayList();
 			IDictionary sortList = new Hashtable();
 			
-			if(status == UpdateStatus.NEW || status == UpdateStatus.PICK_LIST)
+			if(status == UpdateStatus.CANDIDATE || status == UpdateStatus.PICK_LIST)
 			{
 				sortList = updateValuesTemp;
 			}

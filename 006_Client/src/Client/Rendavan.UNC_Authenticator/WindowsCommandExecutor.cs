@@ -1,9 +1,9 @@
 using System;
-using Rendavan.Engine;
-using Rendavan.Environment;
+using Tvsu.Engine;
+using Tvsu.Environment;
 using Telrevex.UNC_Authenticator;
 
-namespace Rendavan.UNC_Authenticator
+namespace Tvsu.UNC_Authenticator
 {
 	/// <summary>
 	/// To create the process that will run the Windows Service Command

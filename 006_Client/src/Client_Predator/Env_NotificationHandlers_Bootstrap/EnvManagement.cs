@@ -63,7 +63,11 @@ namespace Tvsu.Environment
         NumberOfCriticalPending,
         LastNumberOfUpdatesInstalled,
         ContentMode,
-        KeepInstallerFile
+        KeepInstallerFile,
+        Vendor,
+        HTTPCustomHeader,
+        DefaultLanguage,
+        Skin
         
     }
 

@@ -1,5 +1,4 @@
 using Tvsu.Environment;
-using Telrevex.GenericPackageInstaller;
 
 
  

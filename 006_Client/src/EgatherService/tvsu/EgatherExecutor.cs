@@ -3,11 +3,9 @@ using System.Diagnostics;
 
 using Tvsu.Util.Log;
 using Tvsu.Environment;
-using Telrevex.IO;
 using Tvsu.Egather.Exceptions;
 using System.IO;
 using Microsoft.Win32;
-using Telrevex.Win32.Service;
 using System.ServiceProcess;
 using System.Windows.Forms;
 using Telrevex.Util;

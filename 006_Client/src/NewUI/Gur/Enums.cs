@@ -20,6 +20,7 @@ namespace Tvsu.Gur
     public enum RegType
     {
         // Attributes
+        ALL = 0,
         STRING = 1,
         BYTEARRAY = 3,
         INT32 = 4,

@@ -2,12 +2,12 @@ using System;
 using System.ServiceProcess;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using Rendavan.Engine;
-using Rendavan.Environment;
-using Rendavan.Util;
-using Rendavan.Util.Log;
+using Tvsu.Engine;
+using Tvsu.Environment;
+using Tvsu.Util;
+using Tvsu.Util.Log;
 
-namespace Rendavan.Engine
+namespace Tvsu.Engine
 {
     /// <summary>
     /// A utility class which will install or start a service  
@@ -16,8 +16,8 @@ namespace Rendavan.Engine
     public class WindowsServiceInstaller
     {
         private static string rendavanDirectory = EnvironmentManager.InstallDirectory;
-        private static RendavanLogger logger =  RendavanLogger.Instance;
-        private const string windowsService = "RendavanCommandLauncher.exe"; //name may change
+        private static TvsuLogger logger =  TvsuLogger.Instance;
+        private const string windowsService = "TvsuCommandLauncher.exe"; //name may change
         private enum InstallationType{COMMAND, SHELL, INF, INF_BY_COMPATIBLE_ID};
         private const string ACTION_PARAM = " /execute ";
         private const string DIRECTORY_PARAM = " /directory ";

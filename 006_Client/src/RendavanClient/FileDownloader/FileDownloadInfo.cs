@@ -3,9 +3,9 @@ using System.Text;
 using System.IO;
 using System.Xml.Serialization;
 using Telrevex.FileDownloader;
-using Rendavan.Util.Log;
+using Tvsu.Util.Log;
 
-namespace Rendavan.FileDownloader
+namespace Tvsu.FileDownloader
 {
     public class FileDownloadInfo
     {
@@ -22,7 +22,7 @@ namespace Rendavan.FileDownloader
         private FileToDownloadBean bean;
         private bool bCheckCrc = true;
         private const int MOVEFILE_REPLACE_EXISTING = 0x01;
-        private RendavanLogger logger = RendavanLogger.Instance;
+        private TvsuLogger logger = TvsuLogger.Instance;
 
         public FileToDownloadBean Bean
         {
@@ -86,7 +86,7 @@ namespace Rendavan.FileDownloader
             }
         }
 
-        public RendavanLogger Logger
+        public TvsuLogger Logger
         {
             set
             {
@@ -360,7 +360,7 @@ namespace Rendavan.FileDownloader
                     {
                         if(this.bCheckCrc)
                         {
-                            if(!Rendavan.Util.StringUtil.CheckFileCRC(this.bean.LocalPath, this.bean.CRC))
+                            if(!Tvsu.Util.StringUtil.CheckFileCRC(this.bean.LocalPath, this.bean.CRC))
                             {
                                 File.Delete(this.bean.LocalPath);
                                 this.bean.Status = Telrevex.FileDownloader.DownloadStatus.Failed;	

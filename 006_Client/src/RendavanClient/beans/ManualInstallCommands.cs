@@ -1,8 +1,8 @@
 using System;
 using Telrevex.XmlPackageProcessor;
-using Rendavan.Util.Log;
+using Tvsu.Util.Log;
 
-namespace Rendavan.Beans
+namespace Tvsu.Beans
 {
     public class ManualInstallCommands
     {

@@ -11,31 +11,31 @@ using System.Threading;
 using System.Runtime.Remoting.Lifetime;
 using System.Globalization;
 
-using Rendavan.Environment;
-using Rendavan.Util;
-using Rendavan.Util.Log;
-using Rendavan.FileDownloader;
-using Rendavan.Egather;
+using Tvsu.Environment;
+using Tvsu.Util;
+using Tvsu.Util.Log;
+using Tvsu.FileDownloader;
+using Tvsu.Egather;
 
 using Telrevex.Util;
 using Telrevex.Util.Log;
 using Telrevex.ConnectionSettings;
 using Telrevex.FileDownloader;
 using Telrevex.Helpcenter.Quest;
+using Telrevex.ProxyAuthentication;
 
-using Rendavan.Sdk.Event;
-using Rendavan.Beans;
-using Rendavan.Environment.Providers;
+using Tvsu.Sdk.Event;
+using Tvsu.Beans;
 using Telrevex.Helpcenter.LocalRepository;
 using System.Net.Sockets;
 
-namespace Rendavan.Engine.Process
+namespace Tvsu.Engine.Process
 {
     public class HelpCenterQuestProcess : AbstractProcess
     {
         // ----------------------------- logger and environment -----------------
         private EnvironmentManager environment = EnvironmentManager.Instance;
-        private RendavanLogger rendavanLogger = RendavanLogger.Instance;
+        private TvsuLogger rendavanLogger = TvsuLogger.Instance;
         private string sessionTemp = EnvironmentManager.GetAppDataFolder() + "session\\Repository\\";
         // -------
         private string mtm;

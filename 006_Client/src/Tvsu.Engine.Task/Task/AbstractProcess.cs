@@ -1,7 +1,6 @@
 using Tvsu.Sdk.Event;
 using Tvsu.Util.Log;
 using Tvsu.Util;
-using Telrevex.Object;
 using Tvsu.Egather;
 
 

@@ -13,7 +13,6 @@ using Tvsu.ConnectionSettings;
 using Tvsu.Util;
 using Tvsu.Util.Log;
 
-using Common = AppInterface.Common;
 using Tvsu.Gur;
 using Tvsu.Beans;
 using Tvsu.GenericPackageInstaller;
@@ -24,7 +23,6 @@ using ConnSetting = Telrevex.ConnectionSettings;
 using Telrevex.FileDownloader;
 using Telrevex.ConnectionSettings;
 using telrevex_log = Telrevex.Util.Log;
-using Socks_CLASS = SocksSSLConnector.Socks4_5;
 using Telrevex.UNC_Authenticator;
 using Tvsu.UNC_Authenticator;
 using Telrevex.ProxyAuthentication;

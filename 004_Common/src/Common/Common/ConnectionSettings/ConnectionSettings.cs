@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using Telrevex.Util.Log;
 using Telrevex.UNC_Authenticator;
+using Telrevex.ProxyAuthentication;
 
 namespace Telrevex.ConnectionSettings
 {
@@ -78,6 +79,11 @@ namespace Telrevex.ConnectionSettings
 				bean.User = login.UserName;
 				bean.Password = login.Password;
 				bean.StoreCredentials = login.SavePassword;
+			}
+			if (bean.NeedsAuthentication)
+			{
+				ProxyAuthenticator.Proxy_user = bean.User;
+				ProxyAuthenticator.Proxy_password = bean.Password;
 			}
 			return bean;
 		}

@@ -8,7 +8,7 @@ using Telrevex.ConnectionSettings;
 using Telrevex.FileDownloader;
 using Telrevex.Util;
 
-namespace Rendavan.FileDownloader
+namespace Tvsu.FileDownloader
 {
 	public class HttpsDownload:NetWorkDownloadBase,IFileDownloadBase
 	{

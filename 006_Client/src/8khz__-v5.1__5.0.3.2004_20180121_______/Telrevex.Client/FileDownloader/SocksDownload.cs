@@ -7,10 +7,10 @@ using SocksSSLConnector;
 using Telrevex.Util;
 using Telrevex.ConnectionSettings;
 using Telrevex.FileDownloader;
-using Rendavan.FileDownloader;
+using Tvsu.FileDownloader;
 
 
-namespace Rendavan.FileDownloader
+namespace Tvsu.FileDownloader
 {
 	public class SocksDownload:NetWorkDownloadBase,IFileDownloadBase
 	{

@@ -9,7 +9,6 @@ using Tvsu.Engine;
 using Microsoft.Win32;
 using Tvsu.Environment;
 using System.IO;
-using Tvsu.Dll;
 
 
 namespace Tvsu.GenericPackageInstaller

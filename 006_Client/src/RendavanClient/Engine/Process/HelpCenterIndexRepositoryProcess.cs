@@ -6,20 +6,16 @@ using System.Management;
 
 using Telrevex.Helpcenter.Quest;
 using Telrevex.XmlPackageProcessor;
-using Rendavan.Beans;
-using Rendavan.Sdk.Event;
-using Rendavan.Environment;
-using Telrevex.Helpcenter.Process.Communication;
-using Telrevex.Helpcenter.Process.Communication.Response;
-using Telrevex.Helpcenter.Util.Rest;
+using Tvsu.Beans;
+using Tvsu.Sdk.Event;
+using Tvsu.Environment;
 using Telrevex.Helpcenter.LocalRepository;
-using Telrevex.Helpcenter.LocalRepositoryIndexProcessor;
-using Rendavan.Util.Log;
-using Rendavan.UNC_Authenticator;
+using Tvsu.Util.Log;
+using Tvsu.UNC_Authenticator;
 using Telrevex.UNC_Authenticator;
 using Telrevex.LocalRepositoryDatabase;
 
-namespace Rendavan.Engine.Process
+namespace Tvsu.Engine.Process
 {
 	/// <summary>
 	/// Index the local repository that is specified in the configuration file
@@ -27,7 +23,7 @@ namespace Rendavan.Engine.Process
 	public class HelpCenterIndexRepositoryProcess : AbstractProcess
 	{
 		private static EnvironmentManager env = EnvironmentManager.Instance;
-		private static RendavanLogger logger =  RendavanLogger.Instance;
+		private static TvsuLogger logger =  TvsuLogger.Instance;
 		private static string TEMP_FOLDER = EnvironmentManager.GetAppDataFolder() + @"session\Repository\";
 		private const string PROCESS_NAME = "HelpCenterIndexRepositoryProcess";
 		private const string GROUP_PROCESS_NAME = "HelpCenterGroup";
@@ -37,7 +33,7 @@ namespace Rendavan.Engine.Process
 		private Descriptor [] descriptors ;
 		private bool finished ;
 
-		IUncAuthenticator unc = new RendavanUNCAuthenticator();
+		IUncAuthenticator unc = new TvsuUNCAuthenticator();
 		private string strRepLocation=null;
 		private int indexRep=-1;
 		private int totalReps=-1;
@@ -248,7 +244,7 @@ namespace Rendavan.Engine.Process
 					ThreadStart ts = new ThreadStart(this.LaunchEgather);
 					Thread t = new Thread(ts);
 					IsFinished();
-					t.Name = "Rendavan.Engine.Process.HelpCenterIndexRepositoryProcess._Start()";
+					t.Name = "Tvsu.Engine.Process.HelpCenterIndexRepositoryProcess._Start()";
 					t.Start();
 					IsFinished();
 					
@@ -297,7 +293,7 @@ namespace Rendavan.Engine.Process
 		private void LaunchEgather()
 		{
 			logger.Logger.Log(Telrevex.Util.Log.Level.Info,"Launching Egather");
-			Rendavan.Egather.EgatherManager egather = Rendavan.Egather.EgatherManager.Egather;
+			Tvsu.Egather.EgatherParser egather = Tvsu.Egather.EgatherManager.Egather;
 		}
 		public override void Cancel()
 		{

@@ -1,6 +1,6 @@
 using System;
 
-namespace Rendavan.Engine.Process
+namespace Tvsu.Engine.Process
 {
 	/// <summary>
 	/// This exception is thrown only if the system has a proper URL and 

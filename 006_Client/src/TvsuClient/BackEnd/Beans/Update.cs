@@ -1,12 +1,9 @@
 using System;
 
-using Tvsu.Detect;
 using Tvsu.Engine;
 using Telrevex.XmlPackageProcessor;
 using Telrevex.FileDownloader;
-using Tvsu.Upm;
 
-using GURDetect = Tvsu.Detect.GUR.GURDetect;
 namespace Tvsu.Beans
 {
 	public class InstallCommands

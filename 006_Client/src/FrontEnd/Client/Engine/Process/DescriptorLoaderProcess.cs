@@ -6,14 +6,12 @@ using System.Text;
 using Tvsu.UNC_Authenticator;
 using Telrevex.UNC_Authenticator;
 using Tvsu.Environment;
-using Tvsu.Detect;
 using Tvsu.Beans;
 using Telrevex.FileDownloader;
 using Tvsu.Sdk.Event;
 using Tvsu.Util.Log;
 using Telrevex.XmlPackageProcessor;
-using Telrevex.ConnectorFramework;
-using Telrevex.Helpcenter;
+using LocalRepository = Telrevex.Helpcenter.LocalRepository;
 
 namespace Tvsu.Engine.Process
 {

@@ -7,7 +7,6 @@ using Telrevex.Util.Log;
 using Tvsu.Beans;
 using Tvsu.Util.Log;
 using Tvsu.Engine;
-using Tvsu.PackageExecutor;
 using Tvsu.Gur;
 
 namespace Tvsu.Coreq 
@@ -24,7 +23,7 @@ namespace Tvsu.Coreq
         {
 			foreach(Update aUpdate in (Update[])updatesInPickList.ToArray(typeof(Update))) 
 			{
-				if( aUpdate.Status == UpdateStatus.DOWNLOADED ) 
+				if( aUpdate.Status == UpdateStatus.CANDIDATE ) 
 				{
 					try 
 					{
@@ -41,7 +40,7 @@ namespace Tvsu.Coreq
 
         private void UpdateDatabaseStatus(Update update)
         {
-            if( update.Status == UpdateStatus.DOWNLOADED ) 
+            if( update.Status == UpdateStatus.CANDIDATE ) 
             {
                 try 
                 {

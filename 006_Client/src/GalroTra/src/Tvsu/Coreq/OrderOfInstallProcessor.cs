@@ -3,7 +3,6 @@ using Telrevex.Util.Log;
 using Tvsu.Beans;
 using Tvsu.Util.Log;
 using Tvsu.Engine;
-using Tvsu.Gur.Severity;
 
 namespace Tvsu.Coreq
 {

@@ -1,5 +1,4 @@
 using System;
-using Tvsu.Engine.Manager;
 using Tvsu.Sdk.Event;
 using Tvsu.Util.Log;
 using Telrevex.Util.Log;

@@ -23,6 +23,20 @@ namespace Tvsu.ETW
             return errormsg;
         }
 
+        /// <summary>
+        /// Writes a message as the data of the transfer event
+        /// </summary>
+        public unsafe int LogMessage(string message)
+        {
+            fixed (char* text = message)
+            {
+                EventDataDescriptor data = new EventDataDescriptor();
+                data.DataPointer = (ulong)text;
+                data.Size = (uint)((message.Length + 1) * 2);
+                return EtwNativeMethods.EventWrite(this.evtRegHandle.UnsafeValue, ref this.TransferEvent, 1, &data);
+            }
+        }
+
         private static void OnEnableCallback(ref Guid sourceId, uint isEnabled, byte level, ulong matchAnyKeyword, ulong matchAllKeyword, ref EventFilterDescriptor filterData, IntPtr callbackContext)
         {
         }

@@ -17,12 +17,9 @@ using Tvsu.Gur;
 using Tvsu.Environment;
 using System.Reflection;
 using Tvsu.FileDownloader;
-using Tvsu.FileDownloader.Exceptions;
-using Tvsu.FileDownloader.Logging;
 using Telrevex.Mapping;
 using Telrevex.ConnectionSettings;
 using Tvsu.ConnectionSettings;
-using Tvsu.Common.Wmi;
 
 using Telrevex.Util.Log;
 using Tvsu.Util.Log;

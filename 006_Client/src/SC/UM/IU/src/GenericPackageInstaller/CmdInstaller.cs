@@ -5,8 +5,6 @@ using Tvsu.Beans;
 using Tvsu.Engine;
 using Tvsu.Util;
 using Telrevex.Util;
-using Telrevex.Extractors.Utilities;
-using Tvsu.Extractor.Utilities;
 using Tvsu.Gur;
 
 namespace Tvsu.GenericPackageInstaller

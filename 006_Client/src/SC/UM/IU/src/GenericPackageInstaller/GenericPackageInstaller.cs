@@ -4,14 +4,8 @@ using System.IO;
 using Tvsu.Util.Log;
 using Telrevex.Util.Log;
 using Tvsu.Beans;
-using Tvsu.Util.ExtractorInfo;
-using Telrevex.Extractors.Utilities;
-using Telrevex.Extractors.Zip;
-using Telrevex.Extractors.Exe;
-using Tvsu.Extractor.Utilities;
 using Tvsu.Engine;
 using Telrevex.Util;
-using Tvsu.Update.Installer;
 using Tvsu.Gur;
 
 namespace Tvsu.GenericPackageInstaller

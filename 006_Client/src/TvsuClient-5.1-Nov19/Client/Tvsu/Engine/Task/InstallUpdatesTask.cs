@@ -12,7 +12,7 @@ namespace Tvsu.Engine.Task
 		private readonly String NAME = "InstallUpdatesTask";
 		private bool installDeferred;
 
-		public InstallUpdatesTask(FileDownloader.downloadingDelegate downDelegate, bool checkCRC)
+		public InstallUpdatesTask(Telrevex.FileDownloader.downloadingDelegate downDelegate, bool checkCRC)
 		{
 			ProcessList = new ArrayList();
 			Session.SessionState = Engine.Session.State.INSTALLATION;

@@ -51,7 +51,7 @@ namespace Tvsu.Gur
             }
 
         }
-        private static RegistryLevel GetRegistryValueLevel(string keyName, string subKeyName)
+        internal static RegistryLevel GetRegistryValueLevel(string keyName, string subKeyName)
         {
             Hashtable table = EnvironmentManager.RegistryLevelTable;
             StringBuilder path = new StringBuilder();
@@ -307,13 +307,13 @@ namespace Tvsu.Gur
                                 case (uint)RegType.STRING:
                                     valueType = "String";
                                     break;
-                                case (uint)RegType.BYTE:
+                                case (uint)RegType.BYTEARRAY:
                                     valueType = "Byte[]";
                                     break;
-                                case (uint)RegType.ULONG:
+                                case (uint)RegType.INT32:
                                     valueType = "Int32";
                                     break;
-                                case (uint)RegType.MULTI_STRING:
+                                case (uint)RegType.STRINGARRAY:
                                     valueType = "String[]";
                                     break;
                                 default:

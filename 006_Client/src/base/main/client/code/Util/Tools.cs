@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using System.Drawing;
 using Tvsu.Environment;
 using Tvsu.Util.Log;
-using Tvsu.Util.Forms;
 
 namespace Tvsu.Util
 {

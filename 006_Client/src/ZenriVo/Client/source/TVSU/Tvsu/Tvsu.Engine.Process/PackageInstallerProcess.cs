@@ -244,7 +244,7 @@ namespace Tvsu.Engine.Process
                 {
                     if (update.RepositoryType != RepositoryTypes.PRELOAD)
                     {
-                        FileToDownloadBean[] files = update.GetInstallerFiles();
+                        System.Collections.IList files = update.GetInstallerFiles();
                         foreach (FileToDownloadBean file in files)
                         {
                             if (!System.IO.File.Exists(file.LocalPath) || !StringUtil.CheckFileCRC(file.LocalPath, file.CRC))
