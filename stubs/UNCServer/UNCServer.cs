@@ -1,8 +1,8 @@
 // Stand-in for UNCServer.exe, the product's server that does the file work on repository shares with
 // its own credentials (not in this tree). It serves UNCRemoting.Connector at tcp://localhost:20050/Connector,
 // performs each action that the clients raise on the path it is handed and sets Connector.Current.
-// Off Windows, a UNC path \\host\folder\file is taken as the local path /folder/file, and the paths it
-// returns are given back in the UNC form.
+// Off Windows, a UNC path \\host\folder\file (or //host/folder/file) is taken as the local path
+// /folder/file, and the paths it returns are given back in the UNC form with the platform's separator.
 using System;
 using System.IO;
 using System.Runtime.Remoting;
@@ -116,7 +116,7 @@ namespace UNCServer
 
         private static bool IsUnc(string path)
         {
-            return OffWindows && path.StartsWith(@"\\");
+            return OffWindows && (path.StartsWith(@"\\") || path.StartsWith("//"));
         }
 
         private static string Local(string path)
@@ -125,17 +125,19 @@ namespace UNCServer
             {
                 return path;
             }
-            return path.Substring(path.IndexOf('\\', 2)).Replace('\\', '/');
+            string unix = path.Replace('\\', '/');
+            return unix.Substring(unix.IndexOf('/', 2));
         }
 
         private static string[] Unc(string handed, string[] paths)
         {
             if (IsUnc(handed))
             {
-                string host = handed.Substring(0, handed.IndexOf('\\', 2));
+                string unix = handed.Replace('\\', '/');
+                string host = unix.Substring(0, unix.IndexOf('/', 2));
                 for (int i = 0; i < paths.Length; i++)
                 {
-                    paths[i] = host + paths[i].Replace('/', '\\');
+                    paths[i] = host + paths[i];
                 }
             }
             return paths;

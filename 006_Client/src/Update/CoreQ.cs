@@ -622,6 +622,7 @@ namespace Tvsu.Beans {
             tempBean.ServerPath = this.ServerURL + this.FileName;
             tempBean.Size = this.XMLFileSize;
             tempBean.CRC = this.XMLSHA256;
+            tempBean.RepositoryLocation = this.RepositoryLocation;
             IList xmlDescriptorFile = new ArrayList();
             xmlDescriptorFile.Add(tempBean);
             return xmlDescriptorFile;

@@ -186,7 +186,7 @@ namespace Telrevex.Helpcenter.LocalRepository
 						string share = shareName.ToLower(CultureInfo.InvariantCulture);
 						d.Size=flength;
 						d.FileName=fileName;
-						d.Url=fullname.Substring(share.Length);
+						d.Url=fullname.Substring(share.Length).Replace(Path.DirectorySeparatorChar, '\\');
 						d.Url = d.Url.StartsWith(@"\")?d.Url:@"\"+d.Url;
 						FileList.Add(d);
 						anyValidPackage =true;

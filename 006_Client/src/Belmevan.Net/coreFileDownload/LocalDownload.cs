@@ -279,6 +279,7 @@ namespace Tvsu.FileDownloader
 				UNCRemoting.DownloadStatus dStatus=(UNCRemoting.DownloadStatus)connector.Current;
 				File.Delete(fileInfo.InfoFilePath);
 				File.Delete(fileInfo.TempFilePath);
+				Directory.CreateDirectory(Path.GetDirectoryName(fileInfo.Bean.LocalPath));
 				System.IO.File.Copy(fileInfo.Bean.TempLocalPath,fileInfo.Bean.LocalPath, true);
 					
 				if(File.Exists(fileInfo.Bean.TempLocalPath)) 

@@ -33,7 +33,7 @@ namespace Tvsu.Egather
         // get install directory       
         static string tvsuDirectory = Tvsu.Environment.EnvironmentManager.InstallDirectory;
         static string installDirectory = Tvsu.Environment.EnvironmentManager.InstallDirectory;
-        static string egatherPath = installDirectory + "egather\\";
+        static string egatherPath = installDirectory + "egather" + Path.DirectorySeparatorChar;
         static string egatherCompleteArgs = "-filename\"" + egatherPath + EGATHERFILECOMPLETE + "\" -silent -local -section SYSTEM_SUMMARY REGIONAL_SETTINGS SMBIOS_INFORMATION Firmware_Information Installed_Software SMBIOS_INFORMATION DEVICE_DRIVERS_AND_SERVICES IDE_DEVICE_INFORMATION DEVICE_MANAGER_SETTINGS -p device_manager enable_hardwareid"; //this will run complete Egather options
         static string egatherMediumArgs = "-filename\"" + egatherPath + EGATHERFILECOMPLETE +  "\" -silent -local -section SYSTEM_SUMMARY REGIONAL_SETTINGS SMBIOS_INFORMATION Firmware_Information Installed_Software SMBIOS_INFORMATION DEVICE_DRIVERS_AND_SERVICES IDE_DEVICE_INFORMATION -p device_manager enable_hardwareid"; //this will run medium Egather options
         static string egatherMinimalArgs = "-filename\"" + egatherPath + EGATHERFILEMIN + "\" -probes REGIONAL_SETTINGS GATHERER_INFORMATION SYSTEM_SUMMARY -local"; //this will run minimal version

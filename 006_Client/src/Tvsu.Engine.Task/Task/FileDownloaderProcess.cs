@@ -11,7 +11,8 @@ namespace Tvsu.Engine.Process
 {
     /// <summary>
     /// Downloads the files of the updates of the request and of the deferred ones: their installer and
-    /// external files, or, when the session is to view them, their readme or license files
+    /// external files, or, as the session needs them, their descriptors (candidates) or their readme or
+    /// license files (to view them)
     /// </summary>
     public class FileDownloaderProcess : AbstractProcess
     {
@@ -113,6 +114,8 @@ namespace Tvsu.Engine.Process
         {
             switch (session.SessionState)
             {
+                case Session.State.CANDIDATE:
+                    return update.GetXmlDescriptorFile();
                 case Session.State.VIEW_README:
                     return update.GetReadmeFiles();
                 case Session.State.VIEW_LICENSE:

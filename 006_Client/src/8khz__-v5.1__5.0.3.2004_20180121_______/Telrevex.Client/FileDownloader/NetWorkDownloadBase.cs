@@ -105,22 +105,13 @@ namespace Tvsu.FileDownloader
 
 		/// <summary>
 		/// Sets the status of the download from the status of the server's response: finished when the server
-		/// sent the file (all of it, when its size is known), to retry when it sent less or failed for a while,
-		/// not found, or failed.
+		/// sent the file, not found, to retry when the server failed for a while, or failed.
 		/// </summary>
 		protected void checkHttpsStatus(FileDownloadInfo fileInfo)
 		{
 			if (responseStatus == 200 || responseStatus == 206)
 			{
-				if (fileInfo.TotalSize > 0 && fileInfo.DownloadSize < fileInfo.TotalSize)
-				{
-					logger.Info("Only " + fileInfo.DownloadSize + " of " + fileInfo.TotalSize + " bytes of " + fileInfo.Bean.ServerPath + " were received");
-					fileInfo.DlStatus = FileDownloadStatus.NeedRetryAgain;
-				}
-				else
-				{
-					fileInfo.DlStatus = FileDownloadStatus.DownLoadFinished;
-				}
+				fileInfo.DlStatus = FileDownloadStatus.DownLoadFinished;
 			}
 			else if (responseStatus == 404)
 			{

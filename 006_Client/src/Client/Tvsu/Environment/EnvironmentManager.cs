@@ -89,11 +89,11 @@ namespace Tvsu.Environment
         }
 
         /// <summary>
-        /// The arguments of the last start of the application (HKLM\Software\Evritra\System Update\LastLaunchedArgs)
+        /// The arguments of the last start of the application (HKLM\Software\Evritra\System Update\LastLaunchedArgs), "" when unset
         /// </summary>
         public string LastLaunchedArgs
         {
-            get { return ReadProductValue("LastLaunchedArgs"); }
+            get { return "" + ReadProductValue("LastLaunchedArgs"); }
         }
 
         /// <summary>

@@ -169,7 +169,7 @@ namespace Tvsu.Engine.Process
 
 								if (UNCAuthenticator.ConnectFromConnector && !UNCAuthenticator.ConnectFromMapDrv)
 								{
-									string[] spath = path.Split(Path.DirectorySeparatorChar);
+									string[] spath = path.Split('\\');
 									StringBuilder fpath = new StringBuilder();
 									for (int i = 0; i < spath.Length-1; i++) 
 									{

@@ -7,8 +7,8 @@ namespace Tvsu.Engine.Task
 {
 	/// <summary>
 	/// Searches the updates that apply to this system: the hello process, the help center of each
-	/// repository (AryStrLocalRepositories) with the storage of its candidates, the load of the
-	/// candidates' descriptors and the recognition of the applicable ones
+	/// repository (AryStrLocalRepositories) with the storage of its candidates, the download and the
+	/// load of the candidates' descriptors and the recognition of the applicable ones
 	/// </summary>
 	public class ApplicableUpdatesTask: Task
 	{
@@ -44,6 +44,7 @@ namespace Tvsu.Engine.Task
 				ProcessList.Add(factory.GetHelpCenter(i + 1, repositories.Length, repositories[i], spDelegate));
 				ProcessList.Add(storage);
 			}
+			ProcessList.Add(new FileDownloaderProcess(null, true));
 			ProcessList.Add(new DescriptorLoaderProcess(spDelegate));
 			ProcessList.Add(new RecognizerProcess());
 		}

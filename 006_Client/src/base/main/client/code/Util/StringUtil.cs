@@ -13,7 +13,8 @@ namespace Tvsu.Util
         }
 
         /// <summary>
-        /// Checks the CRC of a file (Telrevex.Util.CrcGenerator.GetCrc)
+        /// Checks the CRC of a file: its SHA-1 (Telrevex.Util.CrcGenerator.GetCrc), or its SHA-256 when the CRC
+        /// has the length of one (the descriptors of the help center)
         /// </summary>
         /// <param name="path">The file</param>
         /// <param name="crc">The expected CRC; null or empty when there is none to check</param>
@@ -26,7 +27,8 @@ namespace Tvsu.Util
             }
             try
             {
-                return Telrevex.Util.StringUtilities.Compare(Telrevex.Util.CrcGenerator.GetCrc(path), crc.Trim(), true);
+                string actual = crc.Trim().Length == 64 ? Telrevex.Util.CrcGenerator.GetSHA256Hash(path) : Telrevex.Util.CrcGenerator.GetCrc(path);
+                return Telrevex.Util.StringUtilities.Compare(actual, crc.Trim(), true);
             }
             catch (IOException)
             {
