@@ -1,0 +1,205 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Telrevex.UNC_Authenticator;
+using Telrevex.Util;
+using Telrevex.XmlPackageProcessor;
+using Tvsu.Beans;
+using Tvsu.Sdk;
+using Xunit;
+
+namespace Tvsu.Tests
+{
+    /// <summary>
+    /// SuSdk.GetApplicableUpdates on repositories of four packages: pkga applies (critical), pkgb is installed
+    /// (its DetectInstall is true), pkgc does not apply (its Dependencies are false) and drivers\pkgd applies
+    /// when its coreq pkga does.
+    /// </summary>
+    public class SearchTests : IClassFixture<UncServerFixture>
+    {
+        const string General = TestEnvironment.ProductKey + @"\Preferences\UserSettings\General";
+        const string Connection = TestEnvironment.ProductKey + @"\Preferences\UCSettings\Connection";
+
+        /// <summary>
+        /// An installation that runs the inventory stand-in and finds the system's values in test.properties,
+        /// with the given repositories
+        /// </summary>
+        public static string NewSearchInstallation(params string[] repositories)
+        {
+            string dir = TestEnvironment.NewEngineInstallation();
+            File.Copy(TestEnvironment.BinDir + "TvsuCommandLauncher.exe", dir + "TvsuCommandLauncher.exe");
+            Directory.CreateDirectory(dir + "egather");
+            File.Copy(TestEnvironment.BinDir + "ia.exe", dir + "egather/ia.exe");
+            File.WriteAllText(dir + "test.properties", "# the values of this system\nMTM=2373\nQOS=Windows 7\nQOSLang=EN\n");
+            TestEnvironment.SetValue(General, "AryStrLocalRepositories", repositories);
+            return dir;
+        }
+
+        public static string Package(string id, string severity, string detectInstall, string dependencies, string files)
+        {
+            return "<Package id=\"" + id + "\" name=\"" + id.ToUpper() + "\" version=\"1.0\" descriptorVersion=\"230\" hide=\"false\">"
+                + "<Title default=\"EN\"><Desc id=\"EN\">Title of " + id + "</Desc></Title><ReleaseDate>2026-11-30</ReleaseDate>"
+                + "<Severity type=\"" + severity + "\" /><Reboot type=\"Default\" />"
+                + "<DetectInstall>" + detectInstall + "</DetectInstall><Dependencies>" + dependencies + "</Dependencies>"
+                + "<Install type=\"unattended\" returnType=\"RC\" rc=\"0\" default=\"EN\"><Cmdline id=\"EN\" userContext=\"false\">install.sh</Cmdline></Install>"
+                + "<Files>" + files + "</Files></Package>";
+        }
+
+        public static string FileExists(string file)
+        {
+            return "<_FileExists><File>" + file + "</File></_FileExists>";
+        }
+
+        static string WriteRepository()
+        {
+            string repo = TestEnvironment.NewInstallationDir() + "repository";
+            string installed = TestEnvironment.BinDir + "Tvsu.Client.dll";
+            string missing = repo + "/missing";
+            Write(repo + "/pkga/pkga_2_.xml", Package("pkga", "Critical", FileExists(missing), "", ""));
+            Write(repo + "/pkgb/pkgb_2_.xml", Package("pkgb", "Critical", FileExists(installed), "", ""));
+            Write(repo + "/pkgc/pkgc_2_.xml", Package("pkgc", "Critical", FileExists(missing), FileExists(missing), ""));
+            Write(repo + "/drivers/pkgd/pkgd_2_.xml", Package("pkgd", "Recommended", FileExists(missing), "<_Coreq><Name>PKGA</Name></_Coreq>", ""));
+            return repo;
+        }
+
+        static void Write(string file, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, text);
+        }
+
+        static void SearchGivesTheApplicableUpdates()
+        {
+            SuSdk sdk = SuSdk.Instance;
+            List<Exception> errors = new List<Exception>();
+            Update[] updates = sdk.GetApplicableUpdates(delegate(string folder) { }, errors.Add);
+
+            Assert.Empty(errors);
+            Assert.Equal(new string[] { "pkga", "pkgd" }, Array.ConvertAll(updates, u => u.Id));
+            Assert.Equal(SeverityType.Critical, updates[0].Package.Severity.Type);
+            Assert.Equal(SeverityType.Recommended, updates[1].Package.Severity.Type);
+            Assert.Equal(2, sdk.GetUpdatesByStatus(UpdateStatus.PICK_LIST).Length);
+            sdk.ShutDownApplication();
+        }
+
+        [Fact]
+        public void LocalRepositoryGivesTheApplicableUpdatesInTheOrderOfTheirCoreqs()
+        {
+            NewSearchInstallation(WriteRepository());
+
+            TestEnvironment.InNewRun(SearchGivesTheApplicableUpdates);
+        }
+
+        [Fact]
+        public void RepositoryIndexedByItsDatabaseGivesTheApplicableUpdatesOfThisSystem()
+        {
+            string repo = WriteRepository();
+            Write(repo + "/pkge/pkge_2_.xml", Package("pkge", "Critical", FileExists(repo + "/missing"), "", ""));
+            File.Copy(TestEnvironment.BinDir + "data/database.xsd", repo + "/database.xsd");
+            string packages = "";
+            foreach (string url in new string[] { @"\pkga\pkga_2_.xml", @"\pkgb\pkgb_2_.xml", @"\pkgc\pkgc_2_.xml", @"\drivers\pkgd\pkgd_2_.xml" })
+            {
+                packages += "<Package url=\"" + url + "\" fileName=\"" + Path.GetFileName(url.Replace('\\', '/')) + "\"><Mtm>2373</Mtm><Os>Windows 7</Os><Lang>EN</Lang></Package>";
+            }
+            // pkge is for another machine type
+            packages += @"<Package url=""\pkge\pkge_2_.xml"" fileName=""pkge_2_.xml""><Mtm>9999</Mtm><Os>Windows 7</Os><Lang>EN</Lang></Package>";
+            File.WriteAllText(repo + "/database.xml", "<Database>" + packages + "</Database>");
+            NewSearchInstallation(repo);
+
+            TestEnvironment.InNewRun(SearchGivesTheApplicableUpdates);
+        }
+
+        [Fact]
+        public void ShareThroughTheUncServerGivesTheApplicableUpdates()
+        {
+            NewSearchInstallation(@"\\localhost" + WriteRepository().Replace('/', '\\'));
+
+            TestEnvironment.InNewRun(SearchGivesTheApplicableUpdates);
+        }
+
+        [Fact]
+        public void SupportCenterCatalogGivesTheApplicableUpdates()
+        {
+            string repo = WriteRepository();
+            using (TestHttpServer server = new TestHttpServer())
+            {
+                string catalog = "";
+                foreach (string package in new string[] { "pkga/pkga_2_.xml", "pkgb/pkgb_2_.xml", "pkgc/pkgc_2_.xml", "drivers/pkgd/pkgd_2_.xml" })
+                {
+                    server.Files["packages/" + package] = File.ReadAllBytes(repo + "/" + package);
+                    catalog += "<package><location>" + package + "</location><category>drivers</category><oslangs><oslang>EN</oslang></oslangs><checksum>"
+                        + CrcGenerator.GetSHA256Hash(repo + "/" + package) + "</checksum></package>";
+                }
+                File.WriteAllText(repo + "/catalog.xml", "<catalog count=\"4\">" + catalog + "</catalog>");
+                server.Files["selection/catalog.xml"] = File.ReadAllBytes(repo + "/catalog.xml");
+                server.Files["selection/2373_Win7_DESC.xml"] = System.Text.Encoding.UTF8.GetBytes(
+                    "<descriptor><location>catalog.xml</location><checksum>" + CrcGenerator.GetSHA256Hash(repo + "/catalog.xml") + "</checksum></descriptor>");
+                NewSearchInstallation("SUPPORTCENTER");
+                TestEnvironment.SetValue(Connection, "ContactQuest", "YES");
+                TestEnvironment.SetValue(Connection, "SelectionServer", server.Url + "selection");
+                TestEnvironment.SetValue(Connection, "HTTPSPackageServerName", server.Url + "packages");
+
+                TestEnvironment.InNewRun(SearchGivesTheApplicableUpdates);
+
+                Assert.Contains("GET packages/drivers/pkgd/pkgd_2_.xml bytes=0-", server.Requests);
+            }
+        }
+
+        [Fact]
+        public void RepositoryThatDoesNotExistIsReportedAndGivesNoUpdate()
+        {
+            NewSearchInstallation(TestEnvironment.NewInstallationDir() + "none");
+
+            TestEnvironment.InNewRun(SearchMissingRepository);
+        }
+
+        static void SearchMissingRepository()
+        {
+            List<Exception> errors = new List<Exception>();
+            Update[] updates = SuSdk.Instance.GetApplicableUpdates(delegate(string folder) { }, errors.Add);
+
+            Assert.Empty(updates);
+            Assert.IsType<ConnectionFailureException>(Assert.Single(errors));
+            SuSdk.Instance.ShutDownApplication();
+        }
+
+        [Fact]
+        public void ProgressOfTheSearchArrivesInTheGroupsOfItsProcesses()
+        {
+            NewSearchInstallation(WriteRepository());
+
+            TestEnvironment.InNewRun(ReadProgressOfTheSearch);
+        }
+
+        static void ReadProgressOfTheSearch()
+        {
+            SuSdk sdk = SuSdk.Instance;
+            List<string> groups = new List<string>();
+            bool done = false;
+            Thread reader = new Thread(delegate()
+            {
+                while (!done)
+                {
+                    if (sdk.IsTaskRunning())
+                    {
+                        string group = sdk.getCurrentTaskProgress().Event.GroupProcessName;
+                        if (groups.Count == 0 || groups[groups.Count - 1] != group)
+                        {
+                            groups.Add(group);
+                        }
+                    }
+                }
+            });
+            reader.Start();
+            // the search waits at each folder and descriptor, for the reader to see it
+            sdk.GetApplicableUpdates(delegate(string folder) { Thread.Sleep(50); }, null);
+            done = true;
+            reader.Join();
+
+            groups.Remove("HelloGroup");
+            Assert.Equal(new string[] { "HelpCenterGroup", "DownloaderGroup", "RecognizerGroup" }, groups);
+            sdk.ShutDownApplication();
+        }
+    }
+}
