@@ -65,11 +65,32 @@ namespace Tvsu.Tests
             AppDomain domain = AppDomain.CreateDomain("run", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                domain.DoCallBack(code);
+                domain.SetData("code", code);
+                domain.DoCallBack(RunInThisDomain);
+                string failure = (string)domain.GetData("failure");
+                if (failure != null)
+                {
+                    throw new Xunit.Sdk.XunitException(failure);
+                }
             }
             finally
             {
                 AppDomain.Unload(domain);
+            }
+        }
+
+        /// <summary>
+        /// Runs the code given to the domain, keeping its failure as text (the assertions can not cross domains)
+        /// </summary>
+        static void RunInThisDomain()
+        {
+            try
+            {
+                ((CrossAppDomainDelegate)AppDomain.CurrentDomain.GetData("code"))();
+            }
+            catch (Exception e)
+            {
+                AppDomain.CurrentDomain.SetData("failure", e.ToString());
             }
         }
 

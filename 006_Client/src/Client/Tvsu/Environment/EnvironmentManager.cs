@@ -295,7 +295,7 @@ namespace Tvsu.Environment
         /// </summary>
         private void Write(EnviromentSettingName name, object value)
         {
-            values[name] = value;
+            values[name] = value is string[] ? value : "" + value;
             if (name == EnviromentSettingName.AryStrLocalRepositories && repositorySwitch)
             {
                 // a repository given for this run only

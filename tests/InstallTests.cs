@@ -1,0 +1,261 @@
+using System;
+using System.IO;
+using System.Threading;
+using Telrevex.FileDownloader;
+using Telrevex.Util;
+using Tvsu.Beans;
+using Tvsu.Engine;
+using Tvsu.Sdk;
+using Xunit;
+
+namespace Tvsu.Tests
+{
+    /// <summary>
+    /// SuSdk.InstallUpdates and the rest of the surface the GUI and /CM call, on a repository of two
+    /// applicable updates: inst1, and inst2, whose installer does not have the CRC its descriptor gives.
+    /// Off Windows the installers' commands do not run: WindowsServiceInstaller needs the Windows service
+    /// SUService, which Mono's ServiceController can not reach.
+    /// </summary>
+    public class InstallTests
+    {
+        const string Connection = TestEnvironment.ProductKey + @"\Preferences\UCSettings\Connection";
+
+        static string Files(string crc, string extras)
+        {
+            return "<Installer type=\"ALLFILES\"><File name=\"setup.sh\" crc=\"" + crc + "\" /></Installer>" + extras;
+        }
+
+        /// <summary>
+        /// Writes the repository and returns it
+        /// </summary>
+        static string WriteRepository(string installerText)
+        {
+            string repo = TestEnvironment.NewInstallationDir() + "repository/";
+            string missing = SearchTests.FileExists(repo + "missing");
+            Directory.CreateDirectory(repo + "inst1");
+            File.WriteAllText(repo + "inst1/setup.sh", installerText);
+            File.WriteAllText(repo + "inst1/readme.txt", "how to use it");
+            File.WriteAllText(repo + "inst1/license.txt", "the terms");
+            File.WriteAllText(repo + "inst1/inst1_2_.xml", SearchTests.Package("inst1", "Critical", missing, "", Files(CrcGenerator.GetCrc(repo + "inst1/setup.sh"),
+                "<Readme type=\"FILTERED\" default=\"EN\"><File id=\"EN\" name=\"readme.txt\" /></Readme><License type=\"FILTERED\" default=\"EN\"><File id=\"EN\" name=\"license.txt\" /></License>")));
+            Directory.CreateDirectory(repo + "inst2");
+            File.WriteAllText(repo + "inst2/setup.sh", installerText);
+            File.WriteAllText(repo + "inst2/inst2_2_.xml", SearchTests.Package("inst2", "Recommended", missing, "", Files(new string('0', 40), "")));
+            return repo;
+        }
+
+        static Update[] Search()
+        {
+            return ById(SuSdk.Instance.GetApplicableUpdates(delegate(string folder) { }, null));
+        }
+
+        /// <summary>
+        /// The updates in the order of their ids: inst1 first
+        /// </summary>
+        static Update[] ById(Update[] updates)
+        {
+            Array.Sort(updates, (a, b) => string.Compare(a.Id, b.Id));
+            return updates;
+        }
+
+        [Fact]
+        public void InstallRecordsTheStatusOfEachUpdateInTheHistory()
+        {
+            SearchTests.NewSearchInstallation(WriteRepository("touch installed"));
+
+            TestEnvironment.InNewRun(Install);
+            TestEnvironment.InNewRun(ReadHistory);
+        }
+
+        static void Install()
+        {
+            Update[] results = ById(SuSdk.Instance.InstallUpdates(Search(), null, null));
+
+            Assert.Equal(new string[] { "inst1", "inst2" }, Array.ConvertAll(results, u => u.Id));
+            Assert.False(File.Exists(results[1].LocalPath + "setup.sh"));
+            SuSdk.Instance.ShutDownApplication();
+        }
+
+        static void ReadHistory()
+        {
+            SuSdk sdk = SuSdk.Instance;
+            Update inst2 = Assert.Single(sdk.GetUpdatesByStatus(UpdateStatus.DOWNLOAD_FAILED));
+            Assert.Equal("inst2", inst2.Id);
+            // inst1 reached its installer, which ran (or, off Windows, could not run) its command
+            Update inst1 = Assert.Single(sdk.GetUpdatesByStatus(UpdateStatus.INSTALL_FAILED));
+            Assert.Equal("inst1", inst1.Id);
+            Assert.True(inst1.InstallDate > inst2.InstallDate - TimeSpan.TicksPerMinute);
+            Assert.True(File.Exists(inst1.LocalPath + "inst1_2_.xml"));
+            sdk.ShutDownApplication();
+        }
+
+        [Fact]
+        public void DownloadOnlyLeavesTheUpdatesDownloadedAndDeferred()
+        {
+            SearchTests.NewSearchInstallation(WriteRepository("touch installed"));
+
+            TestEnvironment.InNewRun(DownloadOnly);
+        }
+
+        static void DownloadOnly()
+        {
+            SuSdk sdk = SuSdk.Instance;
+            Update[] results = ById(sdk.InstallUpdates(null, Search(), null));
+
+            Assert.Equal(new UpdateStatus[] { UpdateStatus.DEFERRED, UpdateStatus.DOWNLOAD_FAILED }, Array.ConvertAll(results, u => u.Status));
+            Assert.Equal("inst1", Assert.Single(sdk.GetUpdatesByStatus(UpdateStatus.DEFERRED)).Id);
+            Assert.Equal("touch installed", File.ReadAllText(results[0].LocalPath + "setup.sh"));
+            sdk.ShutDownApplication();
+        }
+
+        [Fact]
+        public void UpdateFromTheHttpPackageServerIsDownloadedOnFromWhereItWasLeft()
+        {
+            string repo = WriteRepository(new string('#', 40000));
+            using (TestHttpServer server = new TestHttpServer())
+            {
+                string catalog = "";
+                foreach (string file in new string[] { "inst1/inst1_2_.xml", "inst1/setup.sh", "inst2/inst2_2_.xml", "inst2/setup.sh" })
+                {
+                    server.Files["packages/" + file] = File.ReadAllBytes(repo + file);
+                }
+                foreach (string descriptor in new string[] { "inst1/inst1_2_.xml", "inst2/inst2_2_.xml" })
+                {
+                    catalog += "<package><location>" + descriptor + "</location><category /><oslangs><oslang>EN</oslang></oslangs><checksum>"
+                        + CrcGenerator.GetSHA256Hash(repo + descriptor) + "</checksum></package>";
+                }
+                server.Files["selection/catalog.xml"] = System.Text.Encoding.UTF8.GetBytes("<catalog count=\"2\">" + catalog + "</catalog>");
+                File.WriteAllBytes(repo + "catalog.xml", server.Files["selection/catalog.xml"]);
+                server.Files["selection/2373_Win7_DESC.xml"] = System.Text.Encoding.UTF8.GetBytes(
+                    "<descriptor><location>catalog.xml</location><checksum>" + CrcGenerator.GetSHA256Hash(repo + "catalog.xml") + "</checksum></descriptor>");
+                SearchTests.NewSearchInstallation("SUPPORTCENTER");
+                TestEnvironment.SetValue(Connection, "ContactQuest", "YES");
+                TestEnvironment.SetValue(Connection, "SelectionServer", server.Url + "selection");
+                TestEnvironment.SetValue(Connection, "HTTPSPackageServerName", server.Url + "packages");
+
+                TestEnvironment.InNewRun(InstallAfterAnEarlierDownload);
+
+                Assert.Contains("GET packages/inst1/setup.sh bytes=20000-", server.Requests);
+            }
+        }
+
+        static void InstallAfterAnEarlierDownload()
+        {
+            SuSdk sdk = SuSdk.Instance;
+            Update[] updates = Search();
+            // what an earlier download that was cut off left: half of the file and its resume information
+            string setup = updates[0].LocalPath + "setup.sh";
+            Directory.CreateDirectory(updates[0].LocalPath);
+            File.WriteAllText(setup + ".$tmp", new string('#', 20000));
+            File.WriteAllText(setup + ".$tmp.cfg", "20000;" + ((FileToDownloadBean)updates[0].GetInstallerFiles()[0]).CRC);
+
+            Update[] results = ById(sdk.InstallUpdates(updates, null, null));
+
+            Assert.Equal(UpdateStatus.INSTALL_FAILED, results[0].Status);
+            Assert.Equal(UpdateStatus.DOWNLOAD_FAILED, results[1].Status);
+            Assert.Equal(new string('#', 40000), File.ReadAllText(setup));
+            sdk.ShutDownApplication();
+        }
+
+        [Fact]
+        public void ReadmeAndLicenseAreFetchedFromTheRepository()
+        {
+            SearchTests.NewSearchInstallation(WriteRepository("touch installed"));
+
+            TestEnvironment.InNewRun(FetchReadmeAndLicense);
+        }
+
+        static void FetchReadmeAndLicense()
+        {
+            SuSdk sdk = SuSdk.Instance;
+            Update inst1 = Search()[0];
+
+            Assert.Equal("how to use it", File.ReadAllText(sdk.GetReadme(inst1)));
+            Assert.Equal("the terms", File.ReadAllText(sdk.GetLicense(inst1)));
+            sdk.ShutDownApplication();
+        }
+
+        [Fact]
+        public void DeclinedUpdateIsRestoredToThePickList()
+        {
+            SearchTests.NewSearchInstallation(WriteRepository("touch installed"));
+
+            TestEnvironment.InNewRun(DeclineAndRestore);
+        }
+
+        static void DeclineAndRestore()
+        {
+            SuSdk sdk = SuSdk.Instance;
+            Update inst1 = Search()[0];
+
+            sdk.DeclineUpdate(inst1);
+            Update declined = Assert.Single(sdk.GetUpdatesByStatus(UpdateStatus.DECLINED));
+            Assert.Equal("inst1", declined.Id);
+
+            sdk.RestoreDeclinedUpdates(new Update[] { declined });
+            Assert.Empty(sdk.GetUpdatesByStatus(UpdateStatus.DECLINED));
+            Assert.Equal(2, sdk.GetUpdatesByStatus(UpdateStatus.PICK_LIST).Length);
+            sdk.ShutDownApplication();
+        }
+
+        [Fact]
+        public void UpdatesLeftForAfterTheRebootAreInstalledByInstallDeferredUpdates()
+        {
+            SearchTests.NewSearchInstallation(WriteRepository("touch installed"));
+
+            TestEnvironment.InNewRun(LeaveForAfterTheReboot);
+            TestEnvironment.InNewRun(ContinueAfterTheReboot);
+        }
+
+        static void LeaveForAfterTheReboot()
+        {
+            SuSdk sdk = SuSdk.Instance;
+            Update[] updates = Search();
+            sdk.InstallUpdates(null, updates, null);
+            // as PackageInstallerProcess does before a package that restarts the system
+            DataBase.Instance.ChangeStatus(updates[0], UpdateStatus.INSTALL_AFTER_REBOOT);
+            sdk.ShutDownApplication();
+        }
+
+        static void ContinueAfterTheReboot()
+        {
+            SuSdk sdk = SuSdk.Instance;
+            Update[] results = sdk.InstallDeferredUpdates(sdk.GetUpdatesByStatus(UpdateStatus.INSTALL_AFTER_REBOOT));
+
+            Assert.Equal("inst1", Assert.Single(results).Id);
+            Assert.Empty(sdk.GetUpdatesByStatus(UpdateStatus.INSTALL_AFTER_REBOOT));
+            // installed (or, off Windows, failed at its command)
+            Assert.Equal("inst1", Assert.Single(sdk.GetUpdatesByStatus(UpdateStatus.INSTALL_FAILED)).Id);
+            sdk.ShutDownApplication();
+        }
+
+        [Fact]
+        public void PausedDownloadIsCancelledAndNothingIsInstalled()
+        {
+            SearchTests.NewSearchInstallation(WriteRepository(new string('#', 200000)));
+
+            TestEnvironment.InNewRun(PauseAndCancel);
+        }
+
+        static void PauseAndCancel()
+        {
+            SuSdk sdk = SuSdk.Instance;
+            Update[] updates = Search();
+            bool paused = false;
+            Update[] results = sdk.InstallUpdates(updates, null, delegate(long bytes)
+            {
+                if (!paused)
+                {
+                    paused = sdk.PauseCurrentTask(true);
+                    new Thread(delegate() { Thread.Sleep(200); sdk.CancelCurrentTask(); }).Start();
+                }
+            });
+
+            Assert.True(paused);
+            Assert.Empty(results);
+            Assert.Equal(2, sdk.GetUpdatesByStatus(UpdateStatus.PICK_LIST).Length);
+            Assert.Empty(sdk.GetUpdatesByStatus(UpdateStatus.INSTALL_FAILED));
+            sdk.ShutDownApplication();
+        }
+    }
+}
