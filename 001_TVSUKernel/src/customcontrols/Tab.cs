@@ -417,7 +417,7 @@ namespace Tvsukernel.CustomControls
 
 			InitUpdatePanel(update);
 
-			if (ud.Status.Equals(UpdateStatus.UNINSTALLED) || ud.Status.Equals(UpdateStatus.UPDTIMEOUT))
+			if (ud.Status.Equals(UpdateStatus.PICK_LIST) || ud.Status.Equals(UpdateStatus.DOWNLOAD_FAILED))
 			{
 				updatehash.Add(ud.Id, update);
 			}
@@ -466,12 +466,12 @@ namespace Tvsukernel.CustomControls
 
 			img_expand_collapse.Source = ResourceManager.Expand;
 			
-			if (ud.Type.Equals(Tvsu.Util.UpdateDetails.ReviewType.RECOMMENDED))
+			if (ud.Type.Equals(Tvsu.Util.UpdateDetails.ReviewType.REVIEW))
 			{
 				update.Checked = true;
 			}
 
-			else if (ud.Type.Equals(Tvsu.Util.UpdateDetails.ReviewType.AVAILABLE))
+			else if (ud.Type.Equals(Tvsu.Util.UpdateDetails.ReviewType.TODEFER))
 			{
 				update.UpdateDeferStatus = DeferStatus.CHECKED;
 			}

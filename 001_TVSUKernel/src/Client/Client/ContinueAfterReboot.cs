@@ -60,7 +60,7 @@ namespace Tvsukernel
                     GUIManager.StartInstallProgressGUI();
                 } else {
                     SuSdk suSdk = SuSdk.Instance;
-                    updatesList = suSdk.GetUpdatesByStatus(UpdateStatus.INSTALLED_PENDING_REBOOT);
+                    updatesList = suSdk.GetUpdatesByStatus(UpdateStatus.INSTALL_AFTER_REBOOT);
                     suSdk.InstallDeferredUpdates(updatesList);
 
                     bool existRebootableUpdate = false;
@@ -70,13 +70,13 @@ namespace Tvsukernel
                         existRebootableUpdate = true;
                         if(update.Package.Reboot != null) {
                             if(update.Package.Reboot.Type == RebootType.RebootForced || update.Package.Reboot.Type == RebootType.RebootRequired) {
-                                if(update.Status != UpdateStatus.INSTALLED_SUCCESS){
+                                if(update.Status != UpdateStatus.INSTALL_SUCCESSFUL){
                                     existRebootableUpdate = false;
                                     break;
                                 }
                             }
                             if(update.Package.Reboot.Type == RebootType.PROMPT){
-                                if(update.Status != UpdateStatus.INSTALLED_SUCCESS){
+                                if(update.Status != UpdateStatus.INSTALL_SUCCESSFUL){
                                     existPromptUpdate = true;
                                 }
                             }

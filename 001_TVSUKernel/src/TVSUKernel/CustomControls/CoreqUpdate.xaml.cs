@@ -103,7 +103,7 @@ namespace Tvsukernel.CustomControls
       { case UpdateStatus.DEFERRED:
           text = ResourceManager.GetString("DEFERRED_TEXT");
           break;
-        case UpdateStatus.HIDDEN:
+        case UpdateStatus.DECLINED:
           text = ResourceManager.GetString("HIDDEN_TEXT");
           break;
         default:

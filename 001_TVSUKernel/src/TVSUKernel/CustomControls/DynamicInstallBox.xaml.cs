@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Tvsukernel.FlowScreens;
 using Tvsukernel.Logic;
-using TvsukernelClasses;
 
 namespace Tvsukernel.CustomControls
 {

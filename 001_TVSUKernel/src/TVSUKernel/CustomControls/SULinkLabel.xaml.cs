@@ -2,7 +2,6 @@ using System.Windows.Controls;
 using System.Windows;
 
 using Tvsu.Util;
-using Tvsu.Common;
 using Tvsu.Beans;
 using Tvsu.Environment;
 

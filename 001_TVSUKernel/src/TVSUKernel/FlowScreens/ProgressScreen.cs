@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using System.Windows;
-using Common.Logging;
 
 namespace Tvsukernel.FlowScreens
 {

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Animation;
 using Tvsu.Beans;
-using Tvsu.Common;
 using Tvsu.Util;
 using System.Collections.Generic;
 

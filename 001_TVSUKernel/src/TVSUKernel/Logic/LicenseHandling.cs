@@ -439,7 +439,7 @@ namespace Tvsukernel.Logic
         {
             bool accept = false;
 
-            if (current.RepositoryType == RepositoryTypes.LOCAL || current.RepositoryType == RepositoryTypes.LICENSE)
+            if (current.RepositoryType == RepositoryTypes.LOCAL)
             {
                 if (Telrevex.Util.StringUtilities.Compare(Tvsu.Environment.EnvironmentManager.Instance.IgnoreLocalLicense, "YES", true))
                 {

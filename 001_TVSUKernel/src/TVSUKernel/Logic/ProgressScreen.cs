@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Tvsukernel.CustomControls.Step;
+using StepImage = Tvsukernel.CustomControls.Step.StepImage;
 
 namespace Tvsukernel.Logic
 {

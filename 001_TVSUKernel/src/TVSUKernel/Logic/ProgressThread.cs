@@ -3,6 +3,7 @@ using System.Threading;
 using Tvsu.Beans;
 using Tvsu.Sdk;
 using Tvsu.Sdk.Event;
+using Tvsu.Sdk.Exceptions;
 using Tvsu.Util.Log;
 using Tvsukernel.CustomControls;
 using Tvsukernel.Dialogs;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Tvsukernel.Logic;
 using Tvsukernel.CustomControls;
 using Tvsu.Util.Log;
-using Tvsu.Util.General;
 using Tvsu.Environment;
 
 namespace Tvsukernel.FlowScreens

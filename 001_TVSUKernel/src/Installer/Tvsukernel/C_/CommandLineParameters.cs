@@ -138,8 +138,8 @@ namespace Tvsukernel
             {
                 string RebootType = (u.Package.Reboot == null) ? "default" : u.Package.Reboot.Type.ToString();
 
-                bool bIgnoreLocalLicense = ((u.RepositoryType == RepositoryTypes.SharedNetwork) ||
-                                          (u.RepositoryType == RepositoryTypes.Local)) &&
+                bool bIgnoreLocalLicense = ((u.RepositoryType == RepositoryTypes.LOCAL) ||
+                                          (u.RepositoryType == RepositoryTypes.LOCAL)) &&
                                          StringUtilities.Compare(
                                              EnvironmentManager.Instance.IgnoreLocalLicense,
                                              "YES", true);
@@ -241,15 +241,15 @@ namespace Tvsukernel
             {
                 case LIST:
                     return
-                        u.Status == UpdateStatus.Missing ||
-                        u.Status == UpdateStatus.Installed
+                        u.Status == UpdateStatus.PICK_LIST ||
+                        u.Status == UpdateStatus.INSTALL_SUCCESSFUL
                         ? true
                         : false;
                 case DOWNLOAD:
                 case INSTALL:
                     return
-                        u.Status == UpdateStatus.WrongLanguage ||
-                        u.Status == UpdateStatus.NotApplicable
+                        u.Status == UpdateStatus.NOT_SUPPORTED ||
+                        u.Status == UpdateStatus.NOT_SUPPORTED
                         ? false
                         : true;
             }
@@ -305,7 +305,7 @@ namespace Tvsukernel
 
                 Update u = (Update)updateList[i];
 
-                if (u.Status != UpdateStatus.Installed && u.Detector.CoreqUpdates != null)
+                if (u.Status != UpdateStatus.INSTALL_SUCCESSFUL && u.Detector.CoreqUpdates != null)
                 {
                     foreach (Update upd in u.Detector.CoreqUpdates)
                     {
@@ -322,7 +322,7 @@ namespace Tvsukernel
 
                     Update u = (Update)updateList[i];
 
-                    if (u.Status != UpdateStatus.Installed)
+                    if (u.Status != UpdateStatus.INSTALL_SUCCESSFUL)
                     {
                         finalUpdateList.Add(u);
                     }
@@ -891,7 +891,7 @@ namespace Tvsukernel
                                 if (up.Package.Reboot.Type == RebootType.RebootForced ||
                                      up.Package.Reboot.Type == RebootType.Shutdown)
                                 {
-                                    if (up.Status == UpdateStatus.Failed)
+                                    if (up.Status == UpdateStatus.INSTALL_FAILED)
                                     {
                                         rebootForced = true;
                                         break;
@@ -905,7 +905,7 @@ namespace Tvsukernel
                             if (up.Package.Reboot != null)
                             {
                                 if (up.Package.Reboot.Type == RebootType.RebootRequired &&
-                                     up.Status != UpdateStatus.NotInstalled)
+                                     up.Status != UpdateStatus.INSTALL_FAILED)
                                 {
                                     rebootReqAfter = true;
                                     break;

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows;
 
 using Tvsukernel.CustomControls;
-using PickList;
+using PickListMode = Tvsukernel.FlowScreens.PickList.PickListMode;
 
 namespace Tvsukernel.FlowScreens
 {

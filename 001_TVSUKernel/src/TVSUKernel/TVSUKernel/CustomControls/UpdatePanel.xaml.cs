@@ -103,9 +103,9 @@ namespace Tvsukernel.CustomControls
             set {
                 this.Dispatcher.Invoke(new Action(() =>
                 {
-                    if (updatedetails.Update.Status.Equals(UpdateStatus.AVAILABLE) ||
-                        updatedetails.Update.Status.Equals(UpdateStatus.DEFERAVAILABLE) ||
-                        updatedetails.Update.Status.Equals(UpdateStatus.HIDDENAVAILABLE))
+                    if (updatedetails.Update.Status.Equals(UpdateStatus.PICK_LIST) ||
+                        updatedetails.Update.Status.Equals(UpdateStatus.DEFERRED) ||
+                        updatedetails.Update.Status.Equals(UpdateStatus.DECLINED))
                         cb_title.IsChecked = value;
                 }));
             }
@@ -259,7 +259,7 @@ namespace Tvsukernel.CustomControls
             tb_diskspace.Text = ResourceManager.GetString("SIZE_TEXT", ResourceManager.GetByteSize(updatedetails.Update.DiskSpaceNeeded));
 
             // according to status, correct some elements
-            if (updatedetails.Update.Status.Equals(UpdateStatus.AVAILABLE))
+            if (updatedetails.Update.Status.Equals(UpdateStatus.PICK_LIST))
             {
                 tb_status.Visibility = Visibility.Hidden;
                 Grid.SetRow(tb_viewDetail, Grid.GetRow(tb_viewDetail) - 1);
@@ -271,7 +271,7 @@ namespace Tvsukernel.CustomControls
             {
                 if (updatedetails.Update.Status.Equals(UpdateStatus.EXPIRED) ||
                     updatedetails.Update.Status.Equals(UpdateStatus.NOT_SUPPORTED) ||
-                    updatedetails.Update.Status.Equals(UpdateStatus.NONE))
+                    updatedetails.Update.Status.Equals(UpdateStatus.CANDIDATE))
                 {
                     validupdate = false;
                     EnableUpdate = false;
@@ -305,7 +305,7 @@ namespace Tvsukernel.CustomControls
             if (cb_deferInstall.IsChecked == true)
             {
                 // modify the enum
-                updatedetails.Type = UpdateDetails.ReviewType.TO_BE_DEFER;
+                updatedetails.Type = UpdateDetails.ReviewType.TODEFER;
 
                 if(cb_title.IsChecked == false)
                     cb_title.IsChecked = true;
@@ -314,13 +314,13 @@ namespace Tvsukernel.CustomControls
             else if (this.cb_title.IsChecked == true || cb_title.IsChecked == null)
             {
                 // modify the enum
-                updatedetails.Type = UpdateDetails.ReviewType.TO_BE_INSTALLED;
+                updatedetails.Type = UpdateDetails.ReviewType.REVIEW;
                 logger.Info("Selected to install: " + updatedetails.Update.Title + ", with ID=" + updatedetails.Update.Id);
             }
             else
             {
                 // modify the enum
-                updatedetails.Type = UpdateDetails.ReviewType.TO_BE_SKIPPED;
+                updatedetails.Type = UpdateDetails.ReviewType.PICKLIST;
             }
         }
 
@@ -339,7 +339,7 @@ namespace Tvsukernel.CustomControls
                 if (this.cb_deferInstall.IsChecked == false)
                 {
                     // modify the enum
-                    updatedetails.Type = UpdateDetails.ReviewType.TO_BE_INSTALLED;
+                    updatedetails.Type = UpdateDetails.ReviewType.REVIEW;
                     logger.Info("Selected to install: " + updatedetails.Update.Title + ", with ID=" + updatedetails.Update.Id);
                     return;
                 }
@@ -347,7 +347,7 @@ namespace Tvsukernel.CustomControls
 
             if (cb_title.IsChecked == false)
                 // modify the enum
-                updatedetails.Type = UpdateDetails.ReviewType.TO_BE_SKIPPED;
+                updatedetails.Type = UpdateDetails.ReviewType.PICKLIST;
         }
 
         private string GetStatus(UpdateStatus status)
@@ -355,10 +355,10 @@ namespace Tvsukernel.CustomControls
             string ret = status.ToString();
             switch (status)
             {
-                case UpdateStatus.DEFERAVAILABLE:
+                case UpdateStatus.DEFERRED:
                     ret = ResourceManager.GetString("DEFERRED_TEXT");
                     break;
-                case UpdateStatus.HIDDENAVAILABLE:
+                case UpdateStatus.DECLINED:
                     ret = ResourceManager.GetString("HIDDEN_TEXT");
                     break;
                 case UpdateStatus.EXPIRED:

@@ -239,6 +239,7 @@ namespace Tvsu.Environment
             switch (name)
             {
                 case EnviromentSettingName.DefaultLanguage: return "EN";
+                case EnviromentSettingName.Skin: return "EVRITRA";
                 case EnviromentSettingName.AryStrLocalRepositories: return new string[] { "SUPPORTCENTER" };
                 case EnviromentSettingName.Valid_TimeSpan: return "30";
                 case EnviromentSettingName.HTTPSPackageRetryLimit:

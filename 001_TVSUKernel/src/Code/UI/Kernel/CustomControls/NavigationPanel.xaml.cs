@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using Tvsu.Util.Log;
 using Tvsukernel.Logic;
-using Tvsu.Util.Tools;
+using SchedulerLockOption = Tvsu.Util.Tools.SchedulerLockOption;
 
 namespace Tvsukernel.CustomControls
 {
@@ -161,10 +161,10 @@ namespace Tvsukernel.CustomControls
                         break;
                 }
                 //Since some items might bring back invisible Scheduler Item, lets swap it again here
-                if (showingmode == SchedulerLockOption.scheduler_sas)
+                if (showingmode == SchedulerLockOption.DISABLE)
                     //Only scheduler is available, but disabled
                     navi_ScheduleUpdate.IsEnabled = false;
-                else if (showingmode == SchedulerLockOption.scheduler_user)
+                else if (showingmode == SchedulerLockOption.HIDE)
                 {
                     //Scheduler is invisible and disabled. So we need to reposition other items.
                     navi_ScheduleUpdate.IsEnabled = false;
@@ -286,7 +286,7 @@ namespace Tvsukernel.CustomControls
         public void ShowOptions(SchedulerLockOption option)
         {
             showingmode = option;
-            if (option == SchedulerLockOption.scheduler_user)
+            if (option == SchedulerLockOption.HIDE)
                 //In this case we need to move around our navigation items
                 HideScheduleItem();
         }
@@ -294,7 +294,7 @@ namespace Tvsukernel.CustomControls
         public void ShowOptions(SchedulerLockOption option, bool enabled)
         {
             showingmode = option;
-            if (option == SchedulerLockOption.scheduler_user)
+            if (option == SchedulerLockOption.HIDE)
                 //In this case we need to move around our navigation items
                 HideScheduleItem();
         }

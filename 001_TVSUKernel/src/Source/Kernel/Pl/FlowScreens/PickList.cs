@@ -9,11 +9,9 @@ using Tvsu.Util;
 using Tvsu.Util.Log;
 using Tvsu.Nls;
 
-using Tvsukernel.Utils;
 using Tvsukernel.CustomControls;
 using Tvsukernel.Dialogs;
 using Tvsukernel.Logic;
-using Tvsukernel.Customization;
 
 using Telrevex.XmlPackageProcessor;
 using Tvsu.Gur;
@@ -109,7 +107,7 @@ namespace Tvsukernel.FlowScreens
                 {
                     if (mode == PickListMode.NORMAL && update.Package.Hide)
                     {
-                        update.Status = UpdateStatus.INSTALLED;
+                        update.Status = UpdateStatus.INSTALL_SUCCESSFUL;
                     }
                 }
             }
@@ -325,7 +323,7 @@ namespace Tvsukernel.FlowScreens
                                         UpdatePanel ccPanel = (UpdatePanel)childPanelArray[i];
                                         if ((ccPanel.Checked == true || !ccPanel.Checked.HasValue) &&
                                             (ccPanel.UpdateDeferStatus == DeferStatus.UNCHECKED ||
-                                            ccPanel.UpdateDeferStatus == DeferStatus.NONE))
+                                            ccPanel.UpdateDeferStatus == DeferStatus.CANNOTDEFFER))
                                         {
                                             parentPanel.UpdateDeferStatus = DeferStatus.CANNOTDEFFER;
                                             return;
@@ -567,7 +565,7 @@ namespace Tvsukernel.FlowScreens
                             parentPanel.UpdateCheckState = CheckState.Unchecked;
                         }
 
-                        if (parentPanel.UpdateDeferStatus == DeferStatus.NONE)
+                        if (parentPanel.UpdateDeferStatus == DeferStatus.CANNOTDEFFER)
                         {
                             if (bIsDefer)
                             {
@@ -611,8 +609,8 @@ namespace Tvsukernel.FlowScreens
                             continue; // Do not display updates from the mrw file with hide = true
                         }
                         if (mode == PickListMode.NORMAL &&
-                        (tmp_ud.Update.Status == UpdateStatus.INSTALLED ||
-                        tmp_ud.Update.Status == UpdateStatus.TO_BE_REBOOT) &&
+                        (tmp_ud.Update.Status == UpdateStatus.INSTALL_SUCCESSFUL ||
+                        tmp_ud.Update.Status == UpdateStatus.INSTALL_AFTER_REBOOT) &&
                         !tmp_ud.Update.IsSpecified)
                         {
                             continue; // We should not display already installed updates: installed based on performed installations or repository info
@@ -647,8 +645,8 @@ namespace Tvsukernel.FlowScreens
                             continue; // Do not display updates from the mrw file with hide = true
                         }
                         if (mode == PickListMode.NORMAL &&
-                         (up.Status == UpdateStatus.INSTALLED ||
-                         up.Status == UpdateStatus.TO_BE_REBOOT) &&
+                         (up.Status == UpdateStatus.INSTALL_SUCCESSFUL ||
+                         up.Status == UpdateStatus.INSTALL_AFTER_REBOOT) &&
                          !up.IsSpecified
                         )
                         {

@@ -7,7 +7,6 @@ using System.IO;
 using System.Threading;
 using System.Windows;
 using System.ServiceProcess;
-using Tvsukernel.LPP_Wrappers;
 using SchedulerLockOption = Tvsu.Util.Tools.SchedulerLockOption;
 
 

@@ -84,8 +84,8 @@ namespace Tvsukernel.CustomControls {
             updateList = new ArrayList();
             updateList.Add(updatedetails.Update);
 
-            if (updatedetails.Type.Equals(UpdateDetails.ReviewType.Available)
-                || updatedetails.Type.Equals(UpdateDetails.ReviewType.Deferred)) {
+            if (updatedetails.Type.Equals(UpdateDetails.ReviewType.REVIEW)
+                || updatedetails.Type.Equals(UpdateDetails.ReviewType.TODEFER)) {
                 AddCoreqPanel(ud.Update);
             }
         }
@@ -120,7 +120,7 @@ namespace Tvsukernel.CustomControls {
                 foreach (Update up in coreqUpds) {
                     if (!object.ReferenceEquals(this.updatedetails, upd) && object.ReferenceEquals(this.updatedetails.Update, up)) {
                         this.btn_removeOrUnhide.IsEnabled = false;
-                        if (upd.Type != UpdateDetails.ReviewType.Deferred) {
+                        if (upd.Type != UpdateDetails.ReviewType.TODEFER) {
                             UpdateDeferStatus = DeferStatus.CANNOTDEFFER;
                         } 
                     }
@@ -140,10 +140,10 @@ namespace Tvsukernel.CustomControls {
 
         private void AdjustDefer(Object sender, EventArgs args) {
             if (this.cb_deferInstall.IsChecked == true) {
-                updatedetails.Type = UpdateDetails.ReviewType.Deferred;
+                updatedetails.Type = UpdateDetails.ReviewType.TODEFER;
             }
             else {
-                updatedetails.Type = UpdateDetails.ReviewType.Available;
+                updatedetails.Type = UpdateDetails.ReviewType.REVIEW;
             }
         }
         private void AdjustComponent() {
@@ -195,12 +195,12 @@ namespace Tvsukernel.CustomControls {
 					"COREQ_PANEL_TEXT", new string[1] { this.updatedetails.Update.Title});
 
                 switch (updatedetails.Type) {
-                    case UpdateDetails.ReviewType.Available:
-                    case UpdateDetails.ReviewType.Deferred:
+                    case UpdateDetails.ReviewType.REVIEW:
+                    case UpdateDetails.ReviewType.TODEFER:
                         this.btn_removeOrUnhide.Content =
                             Logic.ResourceManager.GetString("REMOVE_TEXT");
                         break;
-                    case UpdateDetails.ReviewType.Hidden:
+                    case UpdateDetails.ReviewType.HIDDEN:
                         this.btn_removeOrUnhide.Content =
                             Logic.ResourceManager.GetString("UNHIDE_TEXT");
                         break;
@@ -230,10 +230,10 @@ namespace Tvsukernel.CustomControls {
                 "SIZE_TEXT", new string[1] {Logic.ResourceManager.GetByteSize(updatedetails.Update.DiskSpaceNeeded)} );
 
             //status.
-            if (updatedetails.Update.Status.Equals(UpdateStatus.NewerVersionAvailable)) {
+            if (updatedetails.Update.Status.Equals(UpdateStatus.PICK_LIST)) {
                 tb_status.Visibility = Visibility.Hidden;
                 cb_deferInstall.Visibility = Visibility.Visible;
-                if (updatedetails.Type.Equals(UpdateDetails.ReviewType.Deferred)) {
+                if (updatedetails.Type.Equals(UpdateDetails.ReviewType.TODEFER)) {
                     this.cb_deferInstall.IsChecked = true;
                 }
             }
@@ -243,7 +243,7 @@ namespace Tvsukernel.CustomControls {
             }
 
             //view details
-            if (updatedetails.Type.Equals(UpdateDetails.ReviewType.Hidden)) {
+            if (updatedetails.Type.Equals(UpdateDetails.ReviewType.HIDDEN)) {
                 tb_viewDetail.Visibility = Visibility.Visible;
                 if (updatedetails.Update.LicenseAvailable) {
                     tb_license.Visibility = Visibility.Visible;
@@ -259,10 +259,10 @@ namespace Tvsukernel.CustomControls {
         private string GetStatus(UpdateStatus status) {
             string st = status.ToString();
             switch (status) {
-                case UpdateStatus.Reactivated:
+                case UpdateStatus.DEFERRED:
                     st = Logic.ResourceManager.GetString("DEFERRED_TEXT");
                     break;
-                case UpdateStatus.Hidden:
+                case UpdateStatus.DECLINED:
                     st = Logic.ResourceManager.GetString("HIDDEN_TEXT");
                     break;
             }
@@ -306,7 +306,7 @@ namespace Tvsukernel.CustomControls {
         private void AddCoreqPanel(Update up) {
             Update[] upds = FindAllCoreqUpdates(up); 
             foreach (Update upc in upds) {
-                if (upc.Status==UpdateStatus.Hidden || upc.Status==UpdateStatus.Reactivated) {
+                if (upc.Status==UpdateStatus.DECLINED || upc.Status==UpdateStatus.DEFERRED) {
                     UpdateDetails[] ls = FlowScreens.ReviewUpdates.SelectedAllUpdateDetails;
                     if (ls != null) {
                         bool exist = false;
