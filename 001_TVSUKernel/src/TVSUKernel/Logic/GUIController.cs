@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Text;
@@ -38,14 +39,13 @@ namespace Tvsukernel.Logic
         private TvsuLogger logger = TvsuLogger.Instance;
         private SuSdk sdk;
         private GUIModel model;
-        private MainFrame frame;
 
         // the search or the installation shown, while its screen is shown
         private ProgressThread progressthread;
         private bool paused;
 
-        // the updates of the last pick list: found by the search (NORMAL) or deferred (DEFER)
-        private PickListMode mode = PickListMode.NORMAL;
+        // the updates of the last pick list are the deferred ones (PickListMode.DEFER), not those found by the search
+        private bool deferred;
         private bool shuttingdown;
 
         public GUIController(SuSdk sdk, GUIModel model)
@@ -76,7 +76,7 @@ namespace Tvsukernel.Logic
             app.InitializeComponent();
             Startup.MyApp = app;
 
-            frame = new MainFrame();
+            MainFrame frame = new MainFrame();
             frame.Closing += new CancelEventHandler(OnClosing);
             frame.NavigationPanel.ShowOptions(model.SchedulerLock);
             frame.NavigationPanel.SetActions(new RoutedEventHandler[] {
@@ -123,7 +123,7 @@ namespace Tvsukernel.Logic
         /// </summary>
         public void ShutdownApplication()
         {
-            OnUIThread(new Func<bool>(() =>
+            MainFrame.Instance.Dispatcher.Invoke(new Action(() =>
             {
                 logger.Info("Shutting down the application");
                 if (!shuttingdown)
@@ -132,7 +132,6 @@ namespace Tvsukernel.Logic
                     sdk.ShutDownApplication();
                 }
                 Application.Current.Shutdown();
-                return true;
             }));
         }
 
@@ -173,7 +172,7 @@ namespace Tvsukernel.Logic
         private void StartSearch()
         {
             model.CurrentScreen = ScreenNames.SEARCH_PROGRESS;
-            mode = PickListMode.NORMAL;
+            deferred = false;
             SearchProgress screen = new SearchProgress();
             ProgressThread thread = new ProgressThread(this, ProgressThread.ProgressType.SEARCH);
             screen.ProgressThread = thread;
@@ -189,7 +188,7 @@ namespace Tvsukernel.Logic
         public void SetPickList()
         {
             model.CurrentScreen = ScreenNames.PICK_LIST;
-            mode = PickListMode.NORMAL;
+            deferred = false;
             ShowPickList(new PickList(model.PickListUpdates, UpdateActions(), PickListMode.NORMAL));
         }
 
@@ -199,8 +198,8 @@ namespace Tvsukernel.Logic
         private void ShowDeferred()
         {
             model.CurrentScreen = ScreenNames.DEFERRED;
-            mode = PickListMode.DEFER;
-            if (model.DeferredUpdates == null || model.DeferredUpdates.Length == 0)
+            deferred = true;
+            if (model.DeferredUpdates.Length == 0)
             {
                 Show(new EmptyPanel(ResourceManager.GetString("NO_DEFERRED_UPDATES_TEXT")), DisableOptions.NoneDeferred);
                 return;
@@ -222,7 +221,7 @@ namespace Tvsukernel.Logic
         private void StartInstall(PickListMode installmode)
         {
             model.CurrentScreen = ScreenNames.INSTALL_PROGRESS;
-            mode = installmode;
+            deferred = installmode == PickListMode.DEFER;
             InstallProgress screen = new InstallProgress(installmode);
             ProgressThread thread = new ProgressThread(this, installmode == PickListMode.NORMAL ?
                 ProgressThread.ProgressType.INSTALL : ProgressThread.ProgressType.INSTALLDEFERRED);
@@ -321,15 +320,15 @@ namespace Tvsukernel.Logic
         {
             if (!(screen is ProgressScreen))
                 progressthread = null;
-            frame.Screen = screen;
-            frame.NavigationPanel.DisableItems = navigation;
+            MainFrame.Instance.Screen = screen;
+            MainFrame.Instance.NavigationPanel.DisableItems = navigation;
             if (screen is FocusScreen)
                 ((FocusScreen)screen).SetFocusScreen();
         }
 
         private DisableOptions SummaryOption
         {
-            get { return mode == PickListMode.NORMAL ? DisableOptions.Summary : DisableOptions.DeferredSummary; }
+            get { return deferred ? DisableOptions.DeferredSummary : DisableOptions.Summary; }
         }
         #endregion screens
 
@@ -365,10 +364,10 @@ namespace Tvsukernel.Logic
         /// </summary>
         private void OnNaviScheduler(object sender, RoutedEventArgs e)
         {
-            DisableOptions current = frame.NavigationPanel.DisableItems;
-            frame.NavigationPanel.DisableItems = DisableOptions.Scheduler;
+            DisableOptions current = MainFrame.Instance.NavigationPanel.DisableItems;
+            MainFrame.Instance.NavigationPanel.DisableItems = DisableOptions.Scheduler;
             SchedulerDialog dialog = new SchedulerDialog(model.SchedulerInfo);
-            dialog.Owner = frame;
+            dialog.Owner = MainFrame.Instance;
             if (dialog.ShowDialog() == true)
             {
                 if (!dialog.Info.Enabled || dialog.Info.NotifyOptionsKey.StartsWith("NOTIFY") ||
@@ -377,7 +376,7 @@ namespace Tvsukernel.Logic
                     model.SchedulerInfo = dialog.Info;
                 }
             }
-            frame.NavigationPanel.DisableItems = current;
+            MainFrame.Instance.NavigationPanel.DisableItems = current;
         }
 
         private void OnCancelProgress(object sender, RoutedEventArgs e)
@@ -391,7 +390,7 @@ namespace Tvsukernel.Logic
             if (progressthread != null && progressthread.Pause(!paused))
             {
                 paused = !paused;
-                frame.btn_2.Content = ResourceManager.GetString(paused ? "RESUME_TEXT" : "PAUSE_TEXT");
+                MainFrame.Instance.btn_2.Content = ResourceManager.GetString(paused ? "RESUME_TEXT" : "PAUSE_TEXT");
             }
         }
 
@@ -400,7 +399,7 @@ namespace Tvsukernel.Logic
         /// </summary>
         private void OnPickListNext(object sender, RoutedEventArgs e)
         {
-            PickList picklist = (PickList)frame.Screen;
+            PickList picklist = (PickList)MainFrame.Instance.Screen;
             ReviewUpdates review = new ReviewUpdates(picklist.CriticalDetails, picklist.RecommendedDetails, picklist.OptionalDetails, picklist.Mode);
             review.SetActions(new RoutedEventHandler[] {
                 new RoutedEventHandler(OnReviewBack), new RoutedEventHandler(OnReviewInstall), new RoutedEventHandler(OnNaviWelcome) });
@@ -412,7 +411,7 @@ namespace Tvsukernel.Logic
         /// </summary>
         private void OnReviewBack(object sender, RoutedEventArgs e)
         {
-            ReviewUpdates review = (ReviewUpdates)frame.Screen;
+            ReviewUpdates review = (ReviewUpdates)MainFrame.Instance.Screen;
             ShowPickList(new PickList(ReviewUpdates.SelectedAllUpdateDetails, UpdateActions(), review.Mode));
         }
 
@@ -421,10 +420,10 @@ namespace Tvsukernel.Logic
         /// </summary>
         private void OnReviewInstall(object sender, RoutedEventArgs e)
         {
-            ReviewUpdates review = (ReviewUpdates)frame.Screen;
+            ReviewUpdates review = (ReviewUpdates)MainFrame.Instance.Screen;
             try
             {
-                LicenseHandling licenses = new LicenseHandling(review.UpdatesToInstall, review.UpdatesToDefer, review.AllUpdates, this);
+                LicenseHandling licenses = new LicenseHandling(review.UpdatesToInstall, review.UpdatesToDefer, AllUpdates(review), this);
                 licenses.ProcessUpdates();
                 model.UpdatesToInstall = licenses.InstallDetails;
                 model.UpdatesToDefer = licenses.DeferDetails;
@@ -440,6 +439,25 @@ namespace Tvsukernel.Logic
                 return;
             }
             StartInstall(review.Mode);
+        }
+
+        /// <summary>
+        /// The updates of the review and those the pick list came from (found or deferred), among which
+        /// are the coreqs of the updates to install; each once (by package name and version)
+        /// </summary>
+        private Update[] AllUpdates(ReviewUpdates review)
+        {
+            ArrayList all = new ArrayList();
+            Hashtable names = new Hashtable();
+            foreach (Update update in Tools.JoinLists(review.AllUpdates, review.Mode == PickListMode.NORMAL ? model.PickListUpdates : model.DeferredUpdates))
+            {
+                if (!names.ContainsKey(update.Package.Name + update.Package.Version))
+                {
+                    names.Add(update.Package.Name + update.Package.Version, null);
+                    all.Add(update);
+                }
+            }
+            return (Update[])all.ToArray(typeof(Update));
         }
 
         /// <summary>
@@ -535,7 +553,7 @@ namespace Tvsukernel.Logic
             if (!(schedule ? model.SessionDisplayLicenseOnSettings : model.SessionDisplayLicenseOnPickList))
                 return true;
 
-            LicenseNotice.Choice choice = OnUIThread(new Func<LicenseNotice.Choice>(() => LicenseNotice.ShowLicenseNotice(type)));
+            LicenseNotice.Choice choice = MainFrame.Instance.Dispatcher.Invoke(new Func<LicenseNotice.Choice>(() => LicenseNotice.ShowLicenseNotice(type)));
             logger.Info("License notice " + type + ": " + choice);
             switch (choice)
             {
@@ -562,7 +580,7 @@ namespace Tvsukernel.Logic
         public bool AskForLicenseAgreement(Update update)
         {
             string path = sdk.GetLicense(update);
-            return OnUIThread(new Func<LicenseNotice.Choice>(() =>
+            return MainFrame.Instance.Dispatcher.Invoke(new Func<LicenseNotice.Choice>(() =>
                 LicenseNotice.ShowTextDialog(path, update.Title, LicenseNotice.LicenseType.PackageLicense))) == LicenseNotice.Choice.ACCEPT;
         }
 
@@ -574,7 +592,7 @@ namespace Tvsukernel.Logic
         {
             foreach (Update update in updates)
             {
-                if (update.Package != null && !update.Package.Hide &&
+                if (!update.Package.Hide &&
                     ((update.Status != UpdateStatus.INSTALL_SUCCESSFUL && update.Status != UpdateStatus.INSTALL_AFTER_REBOOT) || update.IsSpecified))
                     return true;
             }
@@ -613,13 +631,6 @@ namespace Tvsukernel.Logic
                 ShutdownApplication();
                 ExitWindows.RestartSystem();
             }
-        }
-
-        private T OnUIThread<T>(Func<T> function)
-        {
-            if (frame == null || frame.Dispatcher.CheckAccess())
-                return function();
-            return frame.Dispatcher.Invoke(function);
         }
         #endregion questions and messages
     }
