@@ -96,7 +96,7 @@ namespace Telrevex.WindowsInstaller
 				string text = strings[value.Substring(1, value.Length - 2).ToLower()] as string;
 				if (text != null)
 				{
-					return text;
+					return text.Trim().Trim('"');
 				}
 			}
 			return value;
