@@ -905,7 +905,7 @@ namespace Tvsukernel
                             if (up.Package.Reboot != null)
                             {
                                 if (up.Package.Reboot.Type == RebootType.RebootRequired &&
-                                     up.Status != UpdateStatus.INSTALL_FAILED)
+                                     up.Status == UpdateStatus.INSTALL_SUCCESSFUL)
                                 {
                                     rebootReqAfter = true;
                                     break;
