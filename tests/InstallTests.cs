@@ -20,7 +20,7 @@ namespace Tvsu.Tests
     {
         const string Connection = TestEnvironment.ProductKey + @"\Preferences\UCSettings\Connection";
 
-        static string Files(string crc, string extras)
+        internal static string Files(string crc, string extras)
         {
             return "<Installer type=\"ALLFILES\"><File name=\"setup.sh\" crc=\"" + crc + "\" /></Installer>" + extras;
         }
