@@ -36,11 +36,16 @@ namespace Tvsu.Tests
             Write(dir + "repository/", "boot", "Critical", "RebootRequired", "");
             Write(dir + "repository/", "rec", "Recommended", "Default", "");
             Write(dir + "repository/", "opt", "Optional", "Default", "");
+            AskNothing();
+            return dir;
+        }
+
+        static void AskNothing()
+        {
             // the user asked not to see the license notice again
             TestEnvironment.SetValue(General, "DisplayLicenseNotice", "NO");
             // the tray fails at once, rather than wait for a click
             System.Environment.SetEnvironmentVariable("DISPLAY", null);
-            return dir;
         }
 
         static void Write(string repo, string id, string severity, string reboot, string license)
@@ -88,6 +93,34 @@ namespace Tvsu.Tests
 
             offered.Sort();
             Assert.Equal(new string[] { "boot", "crit", "lic" }, offered);
+        }
+
+        [Fact]
+        public void ListWithoutRepositoryOffersTheApplicableUpdatesOfTheSupportCenter()
+        {
+            using (TestHttpServer server = new TestHttpServer())
+            {
+                SearchTests.ServeSupportCenterOfTheRepository(server);
+                // AryStrLocalRepositories unset: SUPPORTCENTER
+                using (RegistryKey general = Registry.LocalMachine.OpenSubKey(General, true))
+                {
+                    general.DeleteValue("AryStrLocalRepositories");
+                }
+                AskNothing();
+
+                TestEnvironment.InNewRun(ListSupportCenter);
+            }
+        }
+
+        static void ListSupportCenter()
+        {
+            List<string> offered = new List<string>();
+            CommandLineParameters cm = new CommandLineParameters();
+            cm.SetFilterMethods(delegate(Update u) { offered.Add(u.Id); return true; });
+
+            cm.StartCommanLineParameters(new string[] { "-search", "A", "-action", "LIST" });
+
+            Assert.Equal(new string[] { "pkga", "pkgd" }, offered);
         }
 
         [Fact]

@@ -18,8 +18,6 @@ namespace Tvsu.Tests
     /// </summary>
     public class InstallTests
     {
-        const string Connection = TestEnvironment.ProductKey + @"\Preferences\UCSettings\Connection";
-
         internal static string Files(string crc, string extras)
         {
             return "<Installer type=\"ALLFILES\"><File name=\"setup.sh\" crc=\"" + crc + "\" /></Installer>" + extras;
@@ -114,24 +112,8 @@ namespace Tvsu.Tests
             string repo = WriteRepository(new string('#', 40000));
             using (TestHttpServer server = new TestHttpServer())
             {
-                string catalog = "";
-                foreach (string file in new string[] { "inst1/inst1_2_.xml", "inst1/setup.sh", "inst2/inst2_2_.xml", "inst2/setup.sh" })
-                {
-                    server.Files["packages/" + file] = File.ReadAllBytes(repo + file);
-                }
-                foreach (string descriptor in new string[] { "inst1/inst1_2_.xml", "inst2/inst2_2_.xml" })
-                {
-                    catalog += "<package><location>" + descriptor + "</location><category /><oslangs><oslang>EN</oslang></oslangs><checksum>"
-                        + CrcGenerator.GetSHA256Hash(repo + descriptor) + "</checksum></package>";
-                }
-                server.Files["selection/catalog.xml"] = System.Text.Encoding.UTF8.GetBytes("<catalog count=\"2\">" + catalog + "</catalog>");
-                File.WriteAllBytes(repo + "catalog.xml", server.Files["selection/catalog.xml"]);
-                server.Files["selection/2373_Win7_DESC.xml"] = System.Text.Encoding.UTF8.GetBytes(
-                    "<descriptor><location>catalog.xml</location><checksum>" + CrcGenerator.GetSHA256Hash(repo + "catalog.xml") + "</checksum></descriptor>");
-                SearchTests.NewSearchInstallation("SUPPORTCENTER");
-                TestEnvironment.SetValue(Connection, "ContactQuest", "YES");
-                TestEnvironment.SetValue(Connection, "SelectionServer", server.Url + "selection");
-                TestEnvironment.SetValue(Connection, "HTTPSPackageServerName", server.Url + "packages");
+                SearchTests.ServeSupportCenter(server, repo.TrimEnd('/'), "inst1/inst1_2_.xml", "inst2/inst2_2_.xml");
+                SearchTests.NewSupportCenterInstallation(server.Url);
 
                 TestEnvironment.InNewRun(InstallAfterAnEarlierDownload);
 

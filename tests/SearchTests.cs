@@ -118,27 +118,54 @@ namespace Tvsu.Tests
             TestEnvironment.InNewRun(SearchGivesTheApplicableUpdates);
         }
 
+        /// <summary>
+        /// Serves the repository as the support center: its files below packages/, and below selection/ the catalog of
+        /// the descriptors and the file that points at it
+        /// </summary>
+        internal static void ServeSupportCenter(TestHttpServer server, string repo, params string[] descriptors)
+        {
+            foreach (string file in Directory.GetFiles(repo, "*", SearchOption.AllDirectories))
+            {
+                server.Files["packages/" + file.Substring(repo.Length + 1)] = File.ReadAllBytes(file);
+            }
+            string catalog = "";
+            foreach (string descriptor in descriptors)
+            {
+                catalog += "<package><location>" + descriptor + "</location><category /><oslangs><oslang>EN</oslang></oslangs><checksum>"
+                    + CrcGenerator.GetSHA256Hash(repo + "/" + descriptor) + "</checksum></package>";
+            }
+            File.WriteAllText(repo + "/catalog.xml", "<catalog count=\"" + descriptors.Length + "\">" + catalog + "</catalog>");
+            server.Files["selection/catalog.xml"] = File.ReadAllBytes(repo + "/catalog.xml");
+            server.Files["selection/2373_Win7_DESC.xml"] = System.Text.Encoding.UTF8.GetBytes(
+                "<descriptor><location>catalog.xml</location><checksum>" + CrcGenerator.GetSHA256Hash(repo + "/catalog.xml") + "</checksum></descriptor>");
+        }
+
+        /// <summary>
+        /// An installation that searches the support center at the url (the default repository, SUPPORTCENTER)
+        /// </summary>
+        public static void NewSupportCenterInstallation(string url)
+        {
+            NewSearchInstallation("SUPPORTCENTER");
+            TestEnvironment.SetValue(Connection, "ContactQuest", "YES");
+            TestEnvironment.SetValue(Connection, "SelectionServer", url + "selection");
+            TestEnvironment.SetValue(Connection, "HTTPSPackageServerName", url + "packages");
+        }
+
+        /// <summary>
+        /// The support center serving the repository's packages
+        /// </summary>
+        internal static void ServeSupportCenterOfTheRepository(TestHttpServer server)
+        {
+            ServeSupportCenter(server, WriteRepository(), "pkga/pkga_2_.xml", "pkgb/pkgb_2_.xml", "pkgc/pkgc_2_.xml", "drivers/pkgd/pkgd_2_.xml");
+            NewSupportCenterInstallation(server.Url);
+        }
+
         [Fact]
         public void SupportCenterCatalogGivesTheApplicableUpdates()
         {
-            string repo = WriteRepository();
             using (TestHttpServer server = new TestHttpServer())
             {
-                string catalog = "";
-                foreach (string package in new string[] { "pkga/pkga_2_.xml", "pkgb/pkgb_2_.xml", "pkgc/pkgc_2_.xml", "drivers/pkgd/pkgd_2_.xml" })
-                {
-                    server.Files["packages/" + package] = File.ReadAllBytes(repo + "/" + package);
-                    catalog += "<package><location>" + package + "</location><category>drivers</category><oslangs><oslang>EN</oslang></oslangs><checksum>"
-                        + CrcGenerator.GetSHA256Hash(repo + "/" + package) + "</checksum></package>";
-                }
-                File.WriteAllText(repo + "/catalog.xml", "<catalog count=\"4\">" + catalog + "</catalog>");
-                server.Files["selection/catalog.xml"] = File.ReadAllBytes(repo + "/catalog.xml");
-                server.Files["selection/2373_Win7_DESC.xml"] = System.Text.Encoding.UTF8.GetBytes(
-                    "<descriptor><location>catalog.xml</location><checksum>" + CrcGenerator.GetSHA256Hash(repo + "/catalog.xml") + "</checksum></descriptor>");
-                NewSearchInstallation("SUPPORTCENTER");
-                TestEnvironment.SetValue(Connection, "ContactQuest", "YES");
-                TestEnvironment.SetValue(Connection, "SelectionServer", server.Url + "selection");
-                TestEnvironment.SetValue(Connection, "HTTPSPackageServerName", server.Url + "packages");
+                ServeSupportCenterOfTheRepository(server);
 
                 TestEnvironment.InNewRun(SearchGivesTheApplicableUpdates);
 

@@ -101,7 +101,8 @@ namespace Tvsu.Engine.Process
 
         public override void PreProcess()
         {
-            sfolderDelegate.Invoke(string.Format("{0} ({1} of {2})", EVRITRA_HELP_CENTER, indexRep, totalReps));
+            if (sfolderDelegate != null)
+                sfolderDelegate.Invoke(string.Format("{0} ({1} of {2})", EVRITRA_HELP_CENTER, indexRep, totalReps));
 
             //if the previous mode of execution is scheduler we do not launch the
             //HelpCenter(ApplicationLauncher) process
