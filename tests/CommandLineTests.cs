@@ -48,7 +48,7 @@ namespace Tvsu.Tests
             System.Environment.SetEnvironmentVariable("DISPLAY", null);
         }
 
-        static void Write(string repo, string id, string severity, string reboot, string license)
+        internal static void Write(string repo, string id, string severity, string reboot, string license)
         {
             Directory.CreateDirectory(repo + id);
             File.WriteAllText(repo + id + "/setup.sh", "touch installed");

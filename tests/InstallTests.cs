@@ -1,6 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using Microsoft.Win32;
 using Telrevex.FileDownloader;
 using Telrevex.Util;
 using Tvsu.Beans;
@@ -18,6 +21,9 @@ namespace Tvsu.Tests
     /// </summary>
     public class InstallTests
     {
+        const string Connection = TestEnvironment.ProductKey + @"\Preferences\UCSettings\Connection";
+        const string InternetSettings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
+
         internal static string Files(string crc, string extras)
         {
             return "<Installer type=\"ALLFILES\"><File name=\"setup.sh\" crc=\"" + crc + "\" /></Installer>" + extras;
@@ -136,6 +142,83 @@ namespace Tvsu.Tests
             Assert.Equal(UpdateStatus.INSTALL_FAILED, results[0].Status);
             Assert.Equal(UpdateStatus.DOWNLOAD_FAILED, results[1].Status);
             Assert.Equal(new string('#', 40000), File.ReadAllText(setup));
+            sdk.ShutDownApplication();
+        }
+
+        /// <summary>
+        /// Makes a certificate for localhost and trusts it (in a fresh XDG_CONFIG_HOME)
+        /// </summary>
+        static X509Certificate2 TrustedCertificate()
+        {
+            string dir = TestEnvironment.NewInstallationDir();
+            System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+            Process.Start("makecert", "-r -n CN=localhost -eku 1.3.6.1.5.5.7.3.1 -sv " + dir + "localhost.pvk -p12 " + dir + "localhost.p12 pw " + dir + "localhost.cer").WaitForExit();
+            X509Certificate2 certificate = new X509Certificate2(dir + "localhost.p12", "pw");
+            File.WriteAllText(dir + "localhost.pem", "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(certificate.RawData) + "\n-----END CERTIFICATE-----\n");
+            Process.Start("cert-sync", "--quiet --user " + dir + "localhost.pem").WaitForExit();
+            return certificate;
+        }
+
+        [Fact]
+        public void UpdatesAreDownloadedThroughTheSocksProxyOfTheSystemFromServersOfThePackageDomainsOnly()
+        {
+            string repo = TestEnvironment.NewInstallationDir() + "repository";
+            CommandLineTests.Write(repo + "/", "crit", "Critical", "Default", "");
+            CommandLineTests.Write(repo + "/", "rec", "Recommended", "Default", "");
+            using (TestHttpServer server = new TestHttpServer())
+            using (TestRelay front = new TestRelay(TrustedCertificate(), new Uri(server.Url).Port))
+            using (TestRelay socks = new TestRelay())
+            {
+                SearchTests.ServeSupportCenter(server, repo, "crit/crit_2_.xml", "rec/rec_2_.xml");
+                string url = "https://localhost:" + front.Port + "/";
+                try
+                {
+                    using (RegistryKey settings = Registry.CurrentUser.CreateSubKey(InternetSettings))
+                    {
+                        settings.SetValue("ProxyEnable", 1);
+                        settings.SetValue("ProxyServer", "socks=127.0.0.1:" + socks.Port);
+                    }
+                    // the certificate is not of the domains of the packages: the catalog is refused
+                    SearchTests.NewSupportCenterInstallation(url);
+                    TestEnvironment.SetValue(Connection, "HTTPSPackageDomains", new string[] { "download.evritra.com" });
+                    TestEnvironment.InNewRun(SearchFindsNothing);
+                    Assert.Contains("localhost:" + front.Port, socks.Connections);
+
+                    SearchTests.NewSupportCenterInstallation(url);
+                    TestEnvironment.SetValue(Connection, "HTTPSPackageDomains", new string[] { "evritra.com", "localhost" });
+                    socks.Connections.Clear();
+                    TestEnvironment.InNewRun(DownloadDefersTheUpdatesWithTheirFiles);
+                    Assert.Contains("localhost:" + front.Port, socks.Connections);
+                }
+                finally
+                {
+                    Registry.CurrentUser.DeleteSubKey(InternetSettings);
+                }
+                // without the SOCKS proxy, direct
+                SearchTests.NewSupportCenterInstallation(url);
+                socks.Connections.Clear();
+                TestEnvironment.InNewRun(DownloadDefersTheUpdatesWithTheirFiles);
+                Assert.Empty(socks.Connections);
+            }
+        }
+
+        static void SearchFindsNothing()
+        {
+            Assert.Empty(SuSdk.Instance.GetApplicableUpdates(null, null));
+            SuSdk.Instance.ShutDownApplication();
+        }
+
+        static void DownloadDefersTheUpdatesWithTheirFiles()
+        {
+            SuSdk sdk = SuSdk.Instance;
+            Update[] results = ById(sdk.InstallUpdates(null, sdk.GetApplicableUpdates(null, null), null));
+
+            Assert.Equal(new string[] { "crit", "rec" }, Array.ConvertAll(results, u => u.Id));
+            foreach (Update update in results)
+            {
+                Assert.Equal(UpdateStatus.DEFERRED, update.Status);
+                Assert.Equal("touch installed", File.ReadAllText(update.LocalPath + "setup.sh"));
+            }
             sdk.ShutDownApplication();
         }
 

@@ -22,9 +22,11 @@ namespace Tvsu.Tests
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            Url = "http://127.0.0.1:" + port + "/";
             free.Stop();
-            listener.Prefixes.Add(Url);
+            // for any host name: a TestRelay in front of it hands on requests for others
+            listener.Prefixes.Add("http://*:" + port + "/");
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
         }

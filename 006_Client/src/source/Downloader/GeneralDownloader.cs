@@ -10,6 +10,7 @@ using System.Xml.Xsl;
 using System.Xml.XPath;
 
 using Tvsu.ConnectionSettings;
+using Tvsu.Environment;
 using Tvsu.Util;
 using Tvsu.Util.Log;
 
@@ -210,7 +211,9 @@ namespace Tvsu.FileDownloader
                     case CONNECTION_TYPE.PROXY:
                         return new HttpsDownload(setting);
                     case CONNECTION_TYPE.SOCK:
-                        return new SocksDownload(setting);
+                        SocksDownload socks = new SocksDownload(setting);
+                        socks.Certificates = EnvironmentManager.Instance.HTTPSPackageDomains;
+                        return socks;
                     default:
                         throw new NullReferenceException("Connection type is error!");
                 }

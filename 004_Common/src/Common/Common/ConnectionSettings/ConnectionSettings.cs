@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using Telrevex.Util;
 using Telrevex.Util.Log;
 using Telrevex.UNC_Authenticator;
 using Telrevex.ProxyAuthentication;
@@ -8,12 +9,14 @@ namespace Telrevex.ConnectionSettings
 {
 	/// <summary>
 	/// Finds the connection to a server from the system's proxy settings: direct when the
-	/// URL bypasses the proxy, else through the proxy. When the proxy asks for credentials,
+	/// URL bypasses the proxy (or through their SOCKS proxy, if they name one), else through
+	/// the proxy. When the proxy asks for credentials,
 	/// the given User/Password are tried, then, if ShowDialog allows it, the ones the user
 	/// types in the login dialog, at most MaxFail times.
 	/// </summary>
 	public class ConnectionSettings : IConnectionSettings
 	{
+		private const string INTERNET_SETTINGS = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
 		private static bool showDialog = true;
 
 		private ILogger logger = new NullLogger();
@@ -49,6 +52,15 @@ namespace Telrevex.ConnectionSettings
 			IWebProxy systemProxy = WebRequest.GetSystemWebProxy();
 			if (systemProxy == null || systemProxy.IsBypassed(uri))
 			{
+				string socks = SocksProxy();
+				if (socks != null)
+				{
+					logger.Log(Level.Info, "Connection to " + uri.Host + " through the SOCKS proxy " + socks);
+					bean.ConnectionType = CONNECTION_TYPE.SOCK;
+					bean.HostAddress = socks.Substring(0, socks.LastIndexOf(':'));
+					bean.HostPort = int.Parse(socks.Substring(socks.LastIndexOf(':') + 1));
+					return bean;
+				}
 				logger.Log(Level.Info, "Direct connection to " + uri.Host);
 				bean.ConnectionType = CONNECTION_TYPE.DIRECT;
 				return bean;
@@ -86,6 +98,27 @@ namespace Telrevex.ConnectionSettings
 				ProxyAuthenticator.Proxy_password = bean.Password;
 			}
 			return bean;
+		}
+
+		/// <summary>
+		/// The SOCKS proxy of the system's proxy settings: "socks=host:port" in ProxyServer, while ProxyEnable is 1.
+		/// </summary>
+		/// <returns>host:port, or null when there is none</returns>
+		private static string SocksProxy()
+		{
+			if (RegistryUtilities.ReadSZ(RegistryUtilities.REGUTIL_KEYS.HKEY_CURRENT_USER, INTERNET_SETTINGS, "ProxyEnable") != "1")
+			{
+				return null;
+			}
+			string servers = RegistryUtilities.ReadSZ(RegistryUtilities.REGUTIL_KEYS.HKEY_CURRENT_USER, INTERNET_SETTINGS, "ProxyServer");
+			foreach (string server in (servers == null ? "" : servers).Split(';'))
+			{
+				if (server.Trim().StartsWith("socks=", StringComparison.OrdinalIgnoreCase))
+				{
+					return server.Trim().Substring("socks=".Length);
+				}
+			}
+			return null;
 		}
 
 		/// <summary>
