@@ -82,17 +82,24 @@ namespace Tvsu.Tests
             TestEnvironment.InNewRun(List);
         }
 
-        static void List()
+        /// <summary>
+        /// The ids of the updates that /CM offers (those that pass the filters of the command line), sorted
+        /// </summary>
+        static List<string> Offered(string[] args)
         {
-            // the updates offered are those that pass the filters of the command line
             List<string> offered = new List<string>();
             CommandLineParameters cm = new CommandLineParameters();
             cm.SetFilterMethods(delegate(Update u) { offered.Add(u.Id); return true; });
 
-            cm.StartCommanLineParameters(Args("-search", "C", "-action", "LIST"));
+            cm.StartCommanLineParameters(args);
 
             offered.Sort();
-            Assert.Equal(new string[] { "boot", "crit", "lic" }, offered);
+            return offered;
+        }
+
+        static void List()
+        {
+            Assert.Equal(new string[] { "boot", "crit", "lic" }, Offered(Args("-search", "C", "-action", "LIST")));
         }
 
         [Fact]
@@ -114,13 +121,7 @@ namespace Tvsu.Tests
 
         static void ListSupportCenter()
         {
-            List<string> offered = new List<string>();
-            CommandLineParameters cm = new CommandLineParameters();
-            cm.SetFilterMethods(delegate(Update u) { offered.Add(u.Id); return true; });
-
-            cm.StartCommanLineParameters(new string[] { "-search", "A", "-action", "LIST" });
-
-            Assert.Equal(new string[] { "pkga", "pkgd" }, offered);
+            Assert.Equal(new string[] { "pkga", "pkgd" }, Offered(new string[] { "-search", "A", "-action", "LIST" }));
         }
 
         [Fact]
