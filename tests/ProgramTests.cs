@@ -131,7 +131,7 @@ namespace Tvsu.Tests
                 Assert.False(File.Exists(root + "SUService.InstallState"));
 
                 Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework", true).SetValue("InstallRoot", root + "none/");
-                Assert.Equal(int.MinValue, Tvsu.Service.Client.CommandLauncher.Main(new string[] { "/i" }));
+                Assert.Equal(-2, Tvsu.Service.Client.CommandLauncher.Main(new string[] { "/i" }));
             }
             finally
             {

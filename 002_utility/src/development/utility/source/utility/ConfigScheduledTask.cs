@@ -57,13 +57,13 @@ namespace ConfigScheduledTask
                 else if (args[0].ToUpper() == "CREATEONCE") 
                 {
                     Version minVersion = Environment.OSVersion.Version;
-                    if (minVersion.Major >= 6 && minVersion.Minor >= 2 && System.IO.Directory.Exists(@"C:\SWWORK"))
+                    if (minVersion >= new Version(6, 2) && System.IO.Directory.Exists(@"C:\SWWORK"))
                         CreateSchedulerOnce();
                 }
                 else if (args[0].ToUpper() == "DELETEONCE")
                 {
                     Version minVersion = Environment.OSVersion.Version;
-                    if (minVersion.Major >= 6 && minVersion.Minor >= 2)
+                    if (minVersion >= new Version(6, 2))
                     {
                         DeleteSchedulerOnce();
                     }

@@ -133,8 +133,7 @@ namespace Tvsu.Service.Client
 
     private static bool FileExists(string file)
     {
-      FileInfo fi = new FileInfo(file);
-      return fi.Exists;
+      return File.Exists(file);
     }
 
     private static string SearchForDotNetFramework()
