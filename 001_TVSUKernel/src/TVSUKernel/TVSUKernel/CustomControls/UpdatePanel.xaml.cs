@@ -42,8 +42,8 @@ namespace Tvsukernel.CustomControls
                         cb_title.IsChecked = true;
                     else
                         cb_title.IsChecked = false;
+                    hl_hide.IsEnabled = cb_title.IsChecked != null;
                 }));
-                hl_hide.IsEnabled = cb_title.IsChecked != null;
             }
             
         }

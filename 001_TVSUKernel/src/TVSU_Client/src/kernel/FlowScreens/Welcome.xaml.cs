@@ -77,18 +77,18 @@ namespace Tvsukernel.FlowScreens
                 logger.Info("Error trying to load Welcome text as RTF, will use Plain stream type", e);
                 if (schedulerlock.Equals(SchedulerLockOption.HIDE) || schedulerlock.Equals(SchedulerLockOption.DISABLE))
                 {  
-                    LoadFile(ResourceManager.WelcomeTextNoScheduler, rtb_welcome);
+                    LoadFile(ResourceManager.WelcomeTextNoScheduler, rtb_welcome, true);
                 }
                 else
                 {
-                    LoadFile(ResourceManager.WelcomeText, rtb_welcome);
+                    LoadFile(ResourceManager.WelcomeText, rtb_welcome, true);
                 }
             }
 
             MainFrame.Instance.btn_3.Content = ResourceManager.GetString("NEXT_TEXT");
         }
 
-        private static void LoadFile(string filename, RichTextBox richTextBox)
+        private static void LoadFile(string filename, RichTextBox richTextBox, bool plainText = false)
         {
             if (string.IsNullOrEmpty(filename) || !File.Exists(filename))
                 return;
@@ -97,7 +97,7 @@ namespace Tvsukernel.FlowScreens
             {
                 TextRange range = new TextRange(richTextBox.Document.ContentStart, richTextBox.Document.ContentEnd);
                 string stringFormat = DataFormats.Text; // Default to Plain Text
-                string ext = Path.GetExtension(filename);
+                string ext = plainText ? "" : Path.GetExtension(filename);
                 if (0 == string.Compare(ext, ".xaml", true))
                     stringFormat = DataFormats.Xaml;
                 else if (0 == string.Compare(ext, ".rtf", true))
