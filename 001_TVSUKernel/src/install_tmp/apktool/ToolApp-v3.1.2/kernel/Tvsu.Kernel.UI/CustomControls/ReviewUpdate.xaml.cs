@@ -115,7 +115,7 @@ namespace Tvsukernel.CustomControls {
         }
 
         public void UpdateCoreqAfterNew(UpdateDetails upd) {
-            Update[] coreqUpds = FindAllCoreqUpdates(upd.Update);
+            Update[] coreqUpds = FindAllCoreqUpdates(upd.Update, new ArrayList());
             if (coreqUpds != null) {
                 foreach (Update up in coreqUpds) {
                     if (!object.ReferenceEquals(this.updatedetails, upd) && object.ReferenceEquals(this.updatedetails.Update, up)) {
@@ -279,16 +279,17 @@ namespace Tvsukernel.CustomControls {
         }
 
 
-        private Update[] FindAllCoreqUpdates(Update up) {
+        private Update[] FindAllCoreqUpdates(Update up, ArrayList walked) {
             ArrayList coreqUpdates = new ArrayList();
+            walked.Add(up);
             if (up.Detector != null && up.Detector.CoreqUpdates != null) {
                     foreach (Update upd in up.Detector.CoreqUpdates) {
                         if (upd != null) {
                             if (!coreqUpdates.Contains(upd)) {
                                 coreqUpdates.Add(upd);
                             }
-                            if (upd.Detector != null && upd.Detector.CoreqUpdates != null) {
-                                Update[] coreqList = FindAllCoreqUpdates(upd);
+                            if (upd.Detector != null && upd.Detector.CoreqUpdates != null && !walked.Contains(upd)) {
+                                Update[] coreqList = FindAllCoreqUpdates(upd, walked);
                                 if (coreqList != null) {
                                     foreach (Update coreq in coreqList) {
                                         if (!coreqUpdates.Contains(coreq)) {
@@ -304,7 +305,7 @@ namespace Tvsukernel.CustomControls {
         }
 
         private void AddCoreqPanel(Update up) {
-            Update[] upds = FindAllCoreqUpdates(up); 
+            Update[] upds = FindAllCoreqUpdates(up, new ArrayList()); 
             foreach (Update upc in upds) {
                 if (upc.Status==UpdateStatus.DECLINED || upc.Status==UpdateStatus.DEFERRED) {
                     UpdateDetails[] ls = FlowScreens.ReviewUpdates.SelectedAllUpdateDetails;
