@@ -3,6 +3,8 @@ using System.IO;
 using Microsoft.Win32;
 using Telrevex.XmlPackageProcessor;
 using Tvsu.Beans;
+using Tvsu.Environment;
+using Tvsu.Gur;
 using Tvsu.Util;
 using Tvsukernel.Logic;
 using Xunit;
@@ -65,6 +67,37 @@ namespace Tvsu.Tests
             licenses.ProcessUpdates();
 
             Assert.Equal(new Update[] { deferred }, licenses.InstallDetails);
+        }
+
+        [Fact]
+        public void UpdatesThatAreCoreqsOfEachOtherGoTogether()
+        {
+            string dir = TestEnvironment.NewEngineInstallation();
+            File.WriteAllText(dir + "pkga_2_.xml", SearchTests.Package("pkga", "Critical", "", "<_Coreq><Name>PKGB</Name></_Coreq>", ""));
+            File.WriteAllText(dir + "pkgb_2_.xml", SearchTests.Package("pkgb", "Critical", "", "<_Coreq><Name>PKGA</Name></_Coreq>", ""));
+
+            TestEnvironment.InNewRun(InstallOrDeferOneOfCoreqsOfEachOther);
+        }
+
+        static void InstallOrDeferOneOfCoreqsOfEachOther()
+        {
+            // the coreqs as the search loads them
+            string dir = EnvironmentManager.InstallDirectory.Replace('/', '\\');
+            Update[] updates = new Update[] { new Update(dir + "pkga_2_.xml"), new Update(dir + "pkgb_2_.xml") };
+            GUR2.CandidateUpdates = updates;
+            foreach (Update u in updates)
+            {
+                u.LoadUpdateCoreqs();
+            }
+            Update[] a = new Update[] { updates[0] };
+
+            LicenseHandling install = new LicenseHandling(a, null, updates, null);
+            install.ProcessUpdates();
+            Assert.Equal(updates, install.InstallDetails);
+
+            LicenseHandling defer = new LicenseHandling(new Update[0], a, updates, null);
+            defer.ProcessUpdates();
+            Assert.Equal(updates, defer.DeferDetails);
         }
     }
 }

@@ -60,6 +60,12 @@ namespace Tvsukernel.Logic
 
         // a list of the answers to the license agreement
         bool[] acceptedlicense;
+
+        // names of the updates whose coreqs have already been added
+        ArrayList addedcoreqs = new ArrayList();
+
+        // names of the updates whose coreqs are being checked
+        ArrayList checkingcoreqs = new ArrayList();
         #endregion
 
         #region Constructor
@@ -242,6 +248,11 @@ namespace Tvsukernel.Logic
         /// </summary>
         private void AddCorequiredUpdatesForDeferred(Coreq current)
         {
+            // the coreqs of each update are added once
+            if (addedcoreqs.Contains(current.Name))
+                return;
+            addedcoreqs.Add(current.Name);
+
             // add current
             if (current.Status != UpdateStatus.DEFERRED)
                 AddCoreqForDeferred(current);
@@ -338,6 +349,11 @@ namespace Tvsukernel.Logic
         /// </summary>
         private void AddCorequiredUpdates(Coreq current)
         {
+            // the coreqs of each update are added once
+            if (addedcoreqs.Contains(current.Name))
+                return;
+            addedcoreqs.Add(current.Name);
+
             // add current
             AddCoreq(current);
   
@@ -410,8 +426,11 @@ namespace Tvsukernel.Logic
             bool accepted = false;
             if (current.CoreqList.Length == 0)  // no coreqs: only examine this update
                 accepted = DisplayPackageLicense(current);
+            else if (checkingcoreqs.Contains(current.Name))   // coreq of its own coreqs: its license is shown where its check began
+                accepted = true;
             else
             {
+                checkingcoreqs.Add(current.Name);
                 // if license for coreqs are not accepted, then the parents don't need to be checked!
                 Coreq[] list = current.CoreqList;
                 bool check = true;
@@ -425,6 +444,7 @@ namespace Tvsukernel.Logic
 
                 if (check)                  // all coreqs accepted or none, show license
                     accepted = DisplayPackageLicense(current);
+                checkingcoreqs.Remove(current.Name);
             }
 
             return accepted;
