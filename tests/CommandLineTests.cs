@@ -135,7 +135,7 @@ namespace Tvsu.Tests
 
         static void Download()
         {
-            new CommandLineParameters().StartCommanLineParameters(Args("-search", "R", "-action", "DOWNLOAD"));
+            Assert.Equal(0, CommandLineParameters.Main(Args("-search", "R", "-action", "DOWNLOAD")));
         }
 
         static void ReadDownloaded()
