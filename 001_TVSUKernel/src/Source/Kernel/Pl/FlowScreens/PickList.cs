@@ -258,7 +258,7 @@ namespace Tvsukernel.FlowScreens
                 this.tab_Recommended.UpdateDetails.Length +
                 this.tab_Optional.UpdateDetails.Length == 0)
             {
-                this.Dispatcher.Invoke(emptypicklist, new object[] { });
+                this.Dispatcher.Invoke(emptypicklist, new object[] { this, new RoutedEventArgs() });
             }
         }
 
@@ -318,6 +318,7 @@ namespace Tvsukernel.FlowScreens
                             {
                                 if (childPanelArray != null)
                                 {
+                                    DeferStatus parentStatus = DeferStatus.UNCHECKED;
                                     for (int i = 0; i < childPanelArray.Length; i++)
                                     {
                                         UpdatePanel ccPanel = (UpdatePanel)childPanelArray[i];
@@ -325,11 +326,11 @@ namespace Tvsukernel.FlowScreens
                                             (ccPanel.UpdateDeferStatus == DeferStatus.UNCHECKED ||
                                             ccPanel.UpdateDeferStatus == DeferStatus.CANNOTDEFFER))
                                         {
-                                            parentPanel.UpdateDeferStatus = DeferStatus.CANNOTDEFFER;
-                                            return;
+                                            parentStatus = DeferStatus.CANNOTDEFFER;
+                                            break;
                                         }
                                     }
-                                    parentPanel.UpdateDeferStatus = DeferStatus.UNCHECKED;
+                                    parentPanel.UpdateDeferStatus = parentStatus;
                                 }
                             }
                             else  // Update if the update is Defer control
