@@ -154,8 +154,14 @@ namespace Tvsukernel
                 Telrevex.Singleton.Dispose();
                 UtilTool.KillSplash();
 
-                if (Directory.Exists(UNC_TEMP_PATH))
-                    Directory.Delete(UNC_TEMP_PATH, true);
+                try
+                {
+                    if (Directory.Exists(UNC_TEMP_PATH))
+                        Directory.Delete(UNC_TEMP_PATH, true);
+                }
+                catch (Exception)
+                {
+                }
 
                 if (bKillUNCServer)
                 {
