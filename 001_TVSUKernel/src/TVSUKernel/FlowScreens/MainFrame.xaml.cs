@@ -56,7 +56,8 @@ namespace Tvsukernel.FlowScreens
             RoutedEventHandler eh = buttonevents[button] as RoutedEventHandler;
             if (eh != null)
             {
-                button.Click -= eh;
+                foreach (RoutedEventHandler handler in eh.GetInvocationList())
+                    button.Click -= handler;
                 buttonevents.Remove(button);
             }
         }
