@@ -278,7 +278,7 @@ namespace Tvsukernel.Logic {
 
                 if (myprogress > max) myprogress = max - 1;
 
-                if (te.Event.DownloadEvent != null)
+                if (te != null && te.Event.DownloadEvent != null)
                 {
                     progressscreen.SetPercentaje(initial + (int)Math.Ceiling(myprogress * factor),
                                                  ResourceManager.GetByteSize(te.Event.DownloadEvent.BytesDownloaded),
@@ -454,13 +454,16 @@ namespace Tvsukernel.Logic {
 						current = 0;
 				}
 				else 
-					current = max;				
+				{
+					current = max;
+					processfinished = true;
+				}
 
 				logger.Info("GUI reporting progress \n\t*****MyProgress="+myprogress+"\n\t*****Current="+current);
 
 				diff = current - myprogress;
 
-				if (te.Progress == max)
+				if (processfinished || te.Progress == max)
 				{
 					processfinished = true;
 				}
@@ -488,11 +491,11 @@ namespace Tvsukernel.Logic {
 				
 				overallValue = (int)(initial+((currentstep-2)*stepprog)+(int)(current/2 * factor));
 
-				if (te.Event.DownloadEvent!=null)
+				if (te != null && te.Event.DownloadEvent!=null)
 				{
 					OnDownload(initial+(int)Math.Ceiling(myprogress * factor),te.Event.DownloadEvent.BytesDownloaded);
 				}
-				else if (te.Event.InstallEvent!=null)
+				else if (te != null && te.Event.InstallEvent!=null)
 				{
 					progressscreen.InstallingUpdate = te.Event.InstallEvent.CurrentDescriptionInstalling;
 					progressscreen.SetInstallNumber(te.Event.InstallEvent.CurrentUpdateInstalled,te.Event.InstallEvent.TotalUpdatesToInstall,myprogress);
@@ -645,7 +648,7 @@ namespace Tvsukernel.Logic {
                 if (myprogress > max) myprogress = max - 1;
 
 
-                if (te.Event.InstallEvent != null)
+                if (te != null && te.Event.InstallEvent != null)
                 {
                     progressscreen.InstallingUpdate = te.Event.InstallEvent.CurrentDescriptionInstalling;
                     progressscreen.SetInstallNumber(te.Event.InstallEvent.CurrentUpdateInstalled, te.Event.InstallEvent.TotalUpdatesToInstall, myprogress);
