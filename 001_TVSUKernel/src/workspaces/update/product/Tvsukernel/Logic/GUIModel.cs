@@ -259,7 +259,6 @@ namespace Tvsukernel.Logic
 
           this.schedulerinfo = new SchedulerInfo();
           this.schedulerinfo.EnabledKey = env.SchedulerAbility;
-          this.schedulerinfo.TypeOfUpdatesKey = env.SchedulerSearchMode;
 
           if (!(env.SchedulerSearchMode == "RECOMMENDED" || env.SchedulerSearchMode == "CRITICAL") ||
               !(env.SchedulerNotifyOptions == "DOWNLOADANDINSTALL -INCLUDEREBOOT" || env.SchedulerNotifyOptions == "DOWNLOADANDINSTALL" || env.SchedulerNotifyOptions == "NOTIFY"))
@@ -271,6 +270,7 @@ namespace Tvsukernel.Logic
           }
 
 
+          this.schedulerinfo.TypeOfUpdatesKey = env.SchedulerSearchMode;
           this.schedulerinfo.FrequencyKey = env.SchedulerFrecuency;
 
           this.schedulerinfo.RunOnKey = env.SchedulerRunOn;
