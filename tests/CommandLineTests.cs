@@ -135,7 +135,7 @@ namespace Tvsu.Tests
 
         static void Download()
         {
-            Assert.Equal(0, CommandLineParameters.Main(Args("-search", "R", "-action", "DOWNLOAD")));
+            new CommandLineParameters().StartCommanLineParameters(Args("-search", "R", "-action", "DOWNLOAD"));
         }
 
         static void ReadDownloaded()

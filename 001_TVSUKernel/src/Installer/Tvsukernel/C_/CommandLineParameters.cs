@@ -1087,8 +1087,28 @@ namespace Tvsukernel
         [STAThread]
         public static int Main(string[] args)
         {
-            CommandLineParameters obj = new CommandLineParameters();
-            obj.StartCommanLineParameters(args);
+            #region test filter
+            args = new string[6];
+            args[0] = SEARCH;
+            args[1] = ALL;
+            args[2] = ACTION;
+            args[3] = "list";
+            args[4] = SCHEDULER;
+
+            {
+                CommandLineParameters obj = new CommandLineParameters();
+
+                Update[] updates = new Update[2];
+
+                updates[0] = new Tvsu.Beans.Update(@"D:\NetworkRepository\NetWorkRepository\avlns01us17\avlns01us17_2_.xml");
+                updates[1] = new Tvsu.Beans.Update(@"D:\NetworkRepository\NetWorkRepository\pas\pas.xml");
+                
+                new Tvsu.Coreq.OrderOfInstallProcessor().ProcessUpdates(updates);
+                obj.StartCommanLineParameters(args);
+                obj.ValidateArguments(args);
+                obj.LaunchBallon();
+            }
+            #endregion
             return 0;
         }
         #endregion
