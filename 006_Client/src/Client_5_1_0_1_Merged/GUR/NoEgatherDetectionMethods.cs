@@ -358,6 +358,7 @@ namespace Tvsu.Gur
                 }
                 catch (Exception)
                 {
+                    ret = false;
                 }
             }
             else
@@ -405,6 +406,7 @@ namespace Tvsu.Gur
                 }
                 catch (Exception)
                 {
+                    ret = false;
                 }
             }
             else

@@ -9,30 +9,46 @@ namespace Tvsu.Util
         private const string KEY = "/key";
         private static void WriteInRegistry(string root, string subkey, string key, string val, string type)
         {
+            object data = val;
+            RegistryValueKind kind = RegistryValueKind.String;
+            switch (type.ToLower())
+            {
+                case "expand_sz":
+                    kind = RegistryValueKind.ExpandString;
+                    break;
+                case "dword":
+                    data = int.Parse(val);
+                    kind = RegistryValueKind.DWord;
+                    break;
+                case "qword":
+                    data = long.Parse(val);
+                    kind = RegistryValueKind.QWord;
+                    break;
+            }
             if (root.CompareTo("HKEY_LOCAL_MACHINE") == 0)
             {
                 RegistryKey rkey = Registry.LocalMachine.CreateSubKey(subkey);
-                rkey.SetValue(key, val);
+                rkey.SetValue(key, data, kind);
             }
             else if (root.CompareTo("HKEY_CLASSES_ROOT") == 0)
             {
                 RegistryKey rkey = Registry.ClassesRoot.CreateSubKey(subkey);
-                rkey.SetValue(key, val);
+                rkey.SetValue(key, data, kind);
             }
             else if (root.CompareTo("HKEY_CURRENT_USER") == 0)
             {
                 RegistryKey rkey = Registry.CurrentUser.CreateSubKey(subkey);
-                rkey.SetValue(key, val);
+                rkey.SetValue(key, data, kind);
             }
             else if (root.CompareTo("HKEY_USERS") == 0)
             {
                 RegistryKey rkey = Registry.Users.CreateSubKey(subkey);
-                rkey.SetValue(key, val);
+                rkey.SetValue(key, data, kind);
             }
             else if (root.CompareTo("HKEY_CURRENT_CONFIG") == 0)
             {
                 RegistryKey rkey = Registry.CurrentConfig.CreateSubKey(subkey);
-                rkey.SetValue(key, val);
+                rkey.SetValue(key, data, kind);
             }
         }
 

@@ -122,6 +122,7 @@ namespace Tvsu.Egather
                 {
                     eParser = null;
                 }
+                bFullExecuted = false;
                 if (eParserMinimal != null)
                 {
                     eParserMinimal = null;

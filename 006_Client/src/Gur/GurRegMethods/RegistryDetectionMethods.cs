@@ -130,7 +130,7 @@ namespace Tvsu.Gur
                 return false;
             }
             int itemValues = 0;
-            if (regValue != null)
+            if (regValue != null && regValue.Length == keyValue.Length)
             {
                 foreach (String regItem in regValue)
                 {
@@ -141,6 +141,10 @@ namespace Tvsu.Gur
                     }
                     itemValues++;
                 }
+            }
+            else
+            {
+                valid = false;
             }
             _logger.Logger.Log(Level.Info, "Registry Key Value to Evaluate: " + key + "\\" + keyName + ", Validation key: " + keyValue + ", Result: " + valid);
             return valid;
@@ -216,7 +220,7 @@ namespace Tvsu.Gur
             }
             int itemValues = 0;
             string result = "\n\tReg\t\tXML\n\t";
-            if (regValue != null)
+            if (regValue != null && regValue.Length == keyValue.Length)
             {
                 foreach (Byte regItem in regValue)
                 {
@@ -228,6 +232,10 @@ namespace Tvsu.Gur
                     result += regItem.ToString() + "\t->\t" + keyValue[itemValues].ToString() + "\n\t";
                     itemValues++;
                 }
+            }
+            else
+            {
+                valid = false;
             }
             _logger.Info(result);
             _logger.Logger.Log(Level.Info, "Registry Key Value to Evaluate: " + key + "\\" + keyName + ", Validation key: " + keyValue + ", Result: " + valid);

@@ -195,7 +195,7 @@ namespace Tvsu.Egather
 				string[] retVal= null;
 				try
 				{
-                    retVal = GetStrs("DEVICE DRIVERS AND SERVICES", "Device Drivers", "Timestamp");
+                    retVal = GetRowValues("DEVICE DRIVERS AND SERVICES", "Device Drivers", "Timestamp", STR);
 				}
 				catch (Exception e)
 				{
@@ -213,7 +213,7 @@ namespace Tvsu.Egather
 				
 				try
 				{
-                    result = GetStrs("DEVICE DRIVERS AND SERVICES", "Device Drivers", "Service");
+                    result = GetRowValues("DEVICE DRIVERS AND SERVICES", "Device Drivers", "Service", STR);
 				}
 				catch (Exception e)
 				{
@@ -232,7 +232,7 @@ namespace Tvsu.Egather
 				
 				try
 				{
-                    result = GetStrs("DEVICE DRIVERS AND SERVICES", "Device Drivers", "Version");
+                    result = GetRowValues("DEVICE DRIVERS AND SERVICES", "Device Drivers", "Version", STR);
 				}
 				catch (Exception e)
 				{
@@ -251,7 +251,7 @@ namespace Tvsu.Egather
 				
 				try
 				{
-                    result = GetStrs("DEVICE DRIVERS AND SERVICES", "Device Drivers", "Path");
+                    result = GetRowValues("DEVICE DRIVERS AND SERVICES", "Device Drivers", "Path", STR);
 				}
 				catch (Exception e)
 				{
@@ -468,6 +468,24 @@ namespace Tvsu.Egather
             return null;
         }
 
+        // One value per row of the table, empty for a row without it, so that the values of a row share its index
+        protected string[] GetRowValues(string section, string table, string id, string type)
+        {
+            validateArguments(section, table, id, type);
+
+            string query_string = "//SECTION[@ID='" + section + "']/TABLE[@ID='" + table + "']/ROW";
+            XPathNavigator nav = query.CreateNavigator();
+            XPathNodeIterator iterator = nav.Select(query_string);
+
+            string[] ret = new string[iterator.Count];
+            for (int i = 0; iterator.MoveNext(); i++)
+            {
+                XPathNavigator node = iterator.Current.SelectSingleNode(type + "[@ID='" + id + "']");
+                ret[i] = node == null ? "" : node.Value;
+            }
+            return ret;
+        }
+
         private void validateArguments(string section, string table, string row, string id, string type)
         {
             bool nullValue = (section == null) || (table == null) || (row == null) || (id == null) || (type == null);
@@ -509,7 +527,7 @@ namespace Tvsu.Egather
             val = GetSingleValue(section, table, row, id, DEC);
             try
             {
-                retVal = System.Convert.ToInt16(val);
+                retVal = System.Convert.ToInt32(val);
             }
             catch (Exception e)
             {

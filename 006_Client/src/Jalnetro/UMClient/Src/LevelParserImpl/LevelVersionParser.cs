@@ -67,7 +67,7 @@ namespace Tvsu.Gur
                 {
                     tvsuLog.Logger.Log(Telrevex.Util.Log.Level.Info, "Level Parser second check!!!");
                     //Special Case WinXP.* matches... WinXP) is true
-                    if (val.StartsWith(subPattern.Substring(0, (subPattern.Length - 2))))
+                    if (val.StartsWith(subPattern.Substring(0, (subPattern.Length - 1))))
                     {
                         isOk = true;
                     }

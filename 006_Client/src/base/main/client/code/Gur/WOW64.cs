@@ -16,6 +16,7 @@ namespace Tvsu.Gur
         private static UIntPtr HKEY_USERS = (UIntPtr)0x80000003;
         private static UIntPtr HKEY_CURRENT_CONFIG = (UIntPtr)0x80000005;
         const int KEY_QUERY_VALUE = 0x00000001;
+        const uint ERROR_MORE_DATA = 234;
 
         private const int KEY_WOW64_64KEY = 0x0100;
         private const int KEY_ALL_WOW64 = 0x0101;
@@ -94,7 +95,8 @@ namespace Tvsu.Gur
                 {
                     try
                     {
-                        if (RegQueryValueExA(hKey, valueName, 0, ref vType, buf, ref length) == 0)
+                        uint result = RegQueryValueExA(hKey, valueName, 0, ref vType, buf, ref length);
+                        if (result == 0 || result == ERROR_MORE_DATA)
                         {
                             return (RegType)Enum.Parse(typeof(RegType), vType.ToString(), true);
                         }
@@ -189,8 +191,8 @@ namespace Tvsu.Gur
 
                 try
                 {
-
-                    if (RegQueryValueExA(hKey, valueName, 0, ref tempValue, buf, ref length) == 0)
+                    uint result = RegQueryValueExA(hKey, valueName, 0, ref tempValue, buf, ref length);
+                    if (result == 0 || result == ERROR_MORE_DATA)
                     {
                         return true;
                     }
@@ -248,7 +250,13 @@ namespace Tvsu.Gur
                 {
                     try
                     {
-                        if (RegQueryValueExA(hKey, valueName, 0, ref tempValue, buf, ref length) == 0)
+                        uint result = RegQueryValueExA(hKey, valueName, 0, ref tempValue, buf, ref length);
+                        if (result == ERROR_MORE_DATA)
+                        {
+                            buf = new byte[length];
+                            result = RegQueryValueExA(hKey, valueName, 0, ref tempValue, buf, ref length);
+                        }
+                        if (result == 0)
                         {
                             RegValueBytes = new byte[length];
                             Array.Copy(buf, 0, RegValueBytes, 0, length);
@@ -300,7 +308,8 @@ namespace Tvsu.Gur
                 {
                     try
                     {
-                        if (RegQueryValueExA(hKey, valueName, 0, ref tempValue, buf, ref length) == 0)
+                        uint result = RegQueryValueExA(hKey, valueName, 0, ref tempValue, buf, ref length);
+                        if (result == 0 || result == ERROR_MORE_DATA)
                         {
                             switch (tempValue)
                             {
@@ -343,7 +352,8 @@ namespace Tvsu.Gur
         {
             Microsoft.Win32.RegistryKey r = GetRegistryKeyObject(root);
 
-            string[] names = r.OpenSubKey(key).GetValueNames();
+            Microsoft.Win32.RegistryKey subKey = r.OpenSubKey(key);
+            string[] names = subKey == null ? null : subKey.GetValueNames();
 
             if (names != null)
             {
