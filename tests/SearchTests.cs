@@ -6,6 +6,7 @@ using Telrevex.UNC_Authenticator;
 using Telrevex.Util;
 using Telrevex.XmlPackageProcessor;
 using Tvsu.Beans;
+using Tvsu.Engine;
 using Tvsu.Sdk;
 using Xunit;
 
@@ -226,6 +227,33 @@ namespace Tvsu.Tests
 
             groups.Remove("HelloGroup");
             Assert.Equal(new string[] { "HelpCenterGroup", "DownloaderGroup", "RecognizerGroup" }, groups);
+            sdk.ShutDownApplication();
+        }
+
+        [Fact]
+        public void CancelWhileTheInventoryRunsCancelsTheHelloProcess()
+        {
+            string dir = NewSearchInstallation();
+            File.Delete(dir + "test.properties");
+
+            TestEnvironment.InNewRun(CancelDuringTheInventory);
+        }
+
+        static void CancelDuringTheInventory()
+        {
+            SuSdk sdk = SuSdk.Instance;
+            Thread canceller = new Thread(delegate()
+            {
+                // 8 of the 13 steps of the HelloProcess: the inventory runs
+                while (!sdk.IsTaskRunning() || sdk.getCurrentTaskProgress().Event.Progress < 61)
+                {
+                    Thread.Sleep(10);
+                }
+                sdk.CancelCurrentTask();
+            });
+            canceller.Start();
+
+            Assert.Throws<UserCancelException>(() => sdk.GetSystemProperties());
             sdk.ShutDownApplication();
         }
     }

@@ -133,6 +133,10 @@ namespace Tvsu.Engine.Process
 			} 
 			catch (Exception e) 
 			{
+				if(e is UserCancelException)
+				{
+					throw e;
+				}
 				logger.Logger.Log(Level.Severe, "Error getting the Egather parser", e);
 				throw new EgatherException("Error getting the Egather parser", e);
 			}
@@ -210,6 +214,10 @@ namespace Tvsu.Engine.Process
 			} 
 			catch (Exception exc)
 			{
+				if(exc is UserCancelException)
+				{
+					throw exc;
+				}
 				logger.Logger.Log(Level.Severe, "A value could not be mapped when using the MappingParser or eGather execution failed", exc);
                 throw new HelloProcessException("A fatal error occurred while in the ActiveUpdateHelloProcess", exc);
 			}
@@ -317,7 +325,7 @@ namespace Tvsu.Engine.Process
             int iLCID = 0;
             const uint MUI_LANGUAGE_ID = 0x4;     // Use traditional language ID convention
             const uint MUI_SYSTEM_LANGUAGES = 0x400;    // query the system LCID, default is user UI LCID
-            StringBuilder pwszLanguagesBuffer = new StringBuilder();
+            StringBuilder pwszLanguagesBuffer = new StringBuilder(1024);
             ulong pulNumLanguages = 0;
             ulong pcchLanguagesBuffer = 1024;
             string nativeLCID = string.Empty;

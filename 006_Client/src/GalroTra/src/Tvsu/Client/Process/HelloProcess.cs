@@ -270,6 +270,10 @@ namespace Tvsu.Engine.Process
             }
             catch (Exception exc)
             {
+                if (exc is UserCancelException)
+                {
+                    throw exc;
+                }
                 logger.Logger.Log(Telrevex.Util.Log.Level.Severe, "Error getting the Egather parser", exc);
                 throw new EgatherException("Error getting the Egather parser", exc);
             }
@@ -354,6 +358,10 @@ namespace Tvsu.Engine.Process
             }
             catch (Exception exc)
             {
+                if (exc is UserCancelException)
+                {
+                    throw exc;
+                }
                 logger.Logger.Log(Level.Severe, "A value could not be mapped when using the MappingParser or eGather execution failed", exc);
                 throw new HelloProcessException("A fatal error ocurred while in the HelloProcess", exc);
             }
@@ -496,11 +504,13 @@ namespace Tvsu.Engine.Process
             XPathDocument doc = null;
             XPathNavigator nav = null;
 
-            udfFileReader = new StreamReader(udfPath, true);
-            XmlReaderSettings udfReaderSettings = new XmlReaderSettings();
-            udfReaderSettings.DtdProcessing = DtdProcessing.Ignore;
-            udfReaderSettings.XmlResolver = null;
-            doc = new XPathDocument(XmlReader.Create(udfFileReader, udfReaderSettings));
+            using (udfFileReader = new StreamReader(udfPath, true))
+            {
+                XmlReaderSettings udfReaderSettings = new XmlReaderSettings();
+                udfReaderSettings.DtdProcessing = DtdProcessing.Ignore;
+                udfReaderSettings.XmlResolver = null;
+                doc = new XPathDocument(XmlReader.Create(udfFileReader, udfReaderSettings));
+            }
             nav = doc.CreateNavigator();
 
 			                       
@@ -786,7 +796,7 @@ namespace Tvsu.Engine.Process
 			//Windows vista native language ID retrieval
 			uint MUI_LANGUAGE_ID = 0x4;
 			uint MUI_MACHINE_LANGUAGE_SETTINGS = 0x400;
-			StringBuilder pwszLanguagesBuffer = new StringBuilder();
+			StringBuilder pwszLanguagesBuffer = new StringBuilder(1024);
 
 			ulong pulNumLanguages = 0;
 			ulong pcchLanguagesBuffer = 1024;
