@@ -13,6 +13,7 @@ namespace Tvsu.Util
         private static string WINVISTA = "Windows Vista";
         private static string WIN2008 = "Windows 2008";
         private static string WIN7 = "Windows 7";
+        private static string WIN8 = "Windows 8";
         private static string INVALID = "Invalid";
         private static int WORKSTATION = 1;
         private static int SERVER = 3;
@@ -200,6 +201,10 @@ namespace Tvsu.Util
                 else if (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor == 1)
                 {
                     os = WIN7;
+                }
+                else if (Environment.OSVersion.Version.Major >= 6)
+                {
+                    os = WIN8;
                 }
             }
             catch (Exception e)

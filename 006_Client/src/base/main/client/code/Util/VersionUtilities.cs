@@ -91,8 +91,12 @@ namespace Tvsu.Util
             {
                 return false;
             }
-            RegistryKey key = RegistryKey.OpenBaseKey(hive, is32Bit ? RegistryView.Registry32 : RegistryView.Registry64).OpenSubKey(registryKey.Substring(separator + 1));
-            object value = key == null ? null : key.GetValue(valueName);
+            object value;
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, is32Bit ? RegistryView.Registry32 : RegistryView.Registry64))
+            using (RegistryKey key = baseKey.OpenSubKey(registryKey.Substring(separator + 1)))
+            {
+                value = key == null ? null : key.GetValue(valueName);
+            }
             if (value == null)
             {
                 return false;
