@@ -153,7 +153,7 @@ namespace Tvsu.FileDownloader
 						Logger.Info("Setting certificates...");
 						CertificateValidator.certificates = this.Certificates;
 						global::System.Net.ServicePointManager.CertificatePolicy = new CertificateValidator();
-						global::System.Net.ServicePointManager.SecurityProtocol = global::System.Net.SecurityProtocolType.Ssl3;
+						global::System.Net.ServicePointManager.SecurityProtocol = global::System.Net.SecurityProtocolType.Tls12;
 					}
 				}
 				catch(Exception e)
