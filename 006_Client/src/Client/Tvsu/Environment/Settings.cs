@@ -252,9 +252,12 @@ namespace Tvsu.Environment
                         {
                             if ("Windows Registry Editor Version 5.00" != firstLine.Trim())
                             {
+                                string rest = sr.ReadToEnd();
                                 sr.Close();
-                                StreamWriter sw = new StreamWriter(RegFile, true, Encoding.Unicode);
+                                StreamWriter sw = new StreamWriter(RegFile, false, Encoding.Unicode);
                                 sw.WriteLine("Windows Registry Editor Version 5.00");
+                                sw.WriteLine(firstLine);
+                                sw.Write(rest);
                                 sw.Close();
                             }
                             else
@@ -265,7 +268,7 @@ namespace Tvsu.Environment
 
                         StreamWriter sw0 = new StreamWriter(RegFile, true, Encoding.Unicode);
                         sw0.WriteLine("[" + root + "\\" + key + "]");
-                        sw0.WriteLine("\"" + field + "\"" + "=" + "\"" + val + "\"");
+                        sw0.WriteLine("\"" + field + "\"" + "=" + "\"" + val.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
                         sw0.Close();
 
                         fs.Close();
@@ -383,9 +386,12 @@ namespace Tvsu.Environment
                         {
                             if ("Windows Registry Editor Version 5.00" != firstLine.Trim())
                             {
+                                string rest = sr.ReadToEnd();
                                 sr.Close();
-                                StreamWriter sw = new StreamWriter(RegFile, true, Encoding.Unicode);
+                                StreamWriter sw = new StreamWriter(RegFile, false, Encoding.Unicode);
                                 sw.WriteLine("Windows Registry Editor Version 5.00");
+                                sw.WriteLine(firstLine);
+                                sw.Write(rest);
                                 sw.Close();
                             }
                             else
