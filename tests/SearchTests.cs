@@ -132,7 +132,7 @@ namespace Tvsu.Tests
             foreach (string descriptor in descriptors)
             {
                 catalog += "<package><location>" + descriptor + "</location><category /><oslangs><oslang>EN</oslang></oslangs><checksum>"
-                    + CrcGenerator.GetSHA256Hash(repo + "/" + descriptor) + "</checksum></package>";
+                    + CrcGenerator.GetSHA256Hash(repo + "/" + descriptor.Replace("file://", "")) + "</checksum></package>";
             }
             File.WriteAllText(repo + "/catalog.xml", "<catalog count=\"" + descriptors.Length + "\">" + catalog + "</catalog>");
             server.Files["selection/catalog.xml"] = File.ReadAllBytes(repo + "/catalog.xml");
@@ -171,6 +171,34 @@ namespace Tvsu.Tests
 
                 Assert.Contains("GET packages/drivers/pkgd/pkgd_2_.xml bytes=0-", server.Requests);
             }
+        }
+
+        [Fact]
+        public void SupportCenterFindsTheCatalogAndTheDescriptorsAtTheirFileLocations()
+        {
+            string repo = TestEnvironment.NewInstallationDir() + "repository";
+            CommandLineTests.Write(repo + "/", "firmware", "Critical", "Default", "");
+            using (TestHttpServer server = new TestHttpServer())
+            {
+                // file locations, below the package server and the selection server
+                ServeSupportCenter(server, repo, "file://firmware/firmware_2_.xml");
+                server.Files["selection/files/catalog.xml"] = server.Files["selection/catalog.xml"];
+                server.Files["selection/2373_Win7_DESC.xml"] = System.Text.Encoding.UTF8.GetBytes(System.Text.Encoding.UTF8.GetString(
+                    server.Files["selection/2373_Win7_DESC.xml"]).Replace("<location>", "<location>file://files/"));
+                NewSupportCenterInstallation(server.Url);
+
+                TestEnvironment.InNewRun(SearchFindsTheFirmware);
+            }
+        }
+
+        static void SearchFindsTheFirmware()
+        {
+            List<Exception> errors = new List<Exception>();
+            Update[] updates = SuSdk.Instance.GetApplicableUpdates(null, errors.Add);
+
+            Assert.Empty(errors);
+            Assert.Equal("firmware", Assert.Single(updates).Id);
+            SuSdk.Instance.ShutDownApplication();
         }
 
         [Fact]

@@ -488,18 +488,20 @@ namespace Tvsu.Engine.Process
                 string catalogFileLocation = null;
                 string crc = null;
 
-                XmlTextReader reader = new XmlTextReader(catalogDescritorFile);
-                reader.XmlResolver = null;
-                // readfirst child..
-                while (reader.Read())
+                using (XmlTextReader reader = new XmlTextReader(catalogDescritorFile))
                 {
-                    if (reader.Name == "location")
+                    reader.XmlResolver = null;
+                    // readfirst child..
+                    while (reader.Read())
                     {
-                        catalogFileLocation = reader.ReadString().Trim();
-                    }
-                    if (reader.Name == "checksum")
-                    {
-                        crc = reader.ReadString().Trim();
+                        if (reader.Name == "location")
+                        {
+                            catalogFileLocation = reader.ReadString().Trim();
+                        }
+                        if (reader.Name == "checksum")
+                        {
+                            crc = reader.ReadString().Trim();
+                        }
                     }
                 }
 
@@ -510,7 +512,7 @@ namespace Tvsu.Engine.Process
                     Uri uri = new Uri(catalogFileLocation);
                     if (uri.Scheme == Uri.UriSchemeFile)
                     {
-                        string rmFile = catalogFileLocation.TrimStart("file://".ToCharArray());
+                        string rmFile = catalogFileLocation.Substring("file://".Length).TrimStart('/');
                         string rmFileName = Path.GetFileName(rmFile.Replace("/", @"\"));
                         urlOfCatalogFile = new Uri(new Uri(environment.SelectionServer + "/"), rmFile).ToString();
                         localCatalogFile = Path.Combine(EnvironmentManager.GetAppDataFolder(), "session\\" + rmFileName);
@@ -718,7 +720,7 @@ namespace Tvsu.Engine.Process
                         {
                             // its an absolute file uri...
 
-                            string downLoadPath = sessionTemp + aDescriptor.Url.TrimStart("file://".ToCharArray()).Replace("/", @"\");
+                            string downLoadPath = sessionTemp + aDescriptor.Url.Substring("file://".Length).TrimStart('/').Replace("/", @"\");
                             up.FileName = Path.GetFileName(downLoadPath);
 
                             packRepLocation = downLoadPath.Substring(downLoadPath.LastIndexOf(@"\") + 1);
@@ -727,7 +729,7 @@ namespace Tvsu.Engine.Process
                             packRepLocation = packRepLocation.Replace(@"\\", @"\");
                             up.LocalPath = packRepLocation;
 
-                            string crap = new Uri(new Uri(repository + "/"), aDescriptor.Url.TrimStart("file://".ToCharArray())).ToString();
+                            string crap = new Uri(new Uri(repository + "/"), aDescriptor.Url.Substring("file://".Length).TrimStart('/')).ToString();
                             up.ServerURL = crap.Substring(0, crap.LastIndexOf("/") + 1);
 
 
