@@ -35,7 +35,7 @@ namespace Tvsu.FileDownloader
 					IDictionaryEnumerator entries = requestHeaders.GetEnumerator();
 					while (entries.MoveNext())
 					{
-						tmp = entries.Key + ": " + entries.Value + "\n\r";
+						tmp = entries.Key + ": " + entries.Value + "\r\n";
 						socksConnector.AddRequestHeaders(tmp);
 					}
 				}
@@ -103,7 +103,7 @@ namespace Tvsu.FileDownloader
 				}
 				if(this.userAgent != null && this.userAgent != string.Empty)
 				{
-					string strqtemp = "User-Agent: " + userAgent + "\n\r";
+					string strqtemp = "User-Agent: " + userAgent + "\r\n";
 					socksConnector.AddRequestHeaders(strqtemp);
 				}
 				socksConnector.SocksWebConnect();	//连接。。。
@@ -264,6 +264,7 @@ namespace Tvsu.FileDownloader
 				catch(Exception e)
 				{
 					logger.Info(e.Message);
+					fileInfo.DlStatus = FileDownloadStatus.Failed;
 				}
 				finally
 				{
