@@ -38,8 +38,12 @@ namespace Tvsu.Environment
             {
                 throw new EnvManShutDownException("The installation directory of System Update is not set");
             }
-            if (Registry.LocalMachine.OpenSubKey(PRODUCT_KEY + PREFERENCES + USER_SETTINGS) == null &&
-                File.Exists(InstallDirectory + "usersettings.reg"))
+            RegistryKey userSettings = Registry.LocalMachine.OpenSubKey(PRODUCT_KEY + PREFERENCES + USER_SETTINGS);
+            if (userSettings != null)
+            {
+                userSettings.Close();
+            }
+            else if (File.Exists(InstallDirectory + "usersettings.reg"))
             {
                 logger.Severe("The user settings were not found, they are restored from their backup");
                 Settings.RestoreUserSettings();
@@ -320,7 +324,8 @@ namespace Tvsu.Environment
 
         private string[] GetArray(EnviromentSettingName name)
         {
-            return (string[])Read(name, KeyType.strArray);
+            // an array set to null was kept as "", and reads as the default
+            return Read(name, KeyType.strArray) as string[] ?? (string[])DefaultOf(name, KeyType.strArray);
         }
 
         private int GetInt(EnviromentSettingName name)
