@@ -227,6 +227,7 @@ namespace Tvsu.Engine.Process
 								// Verify if preload repository
 								
 								InstallCommands iCmd = update.GetInstallCommands;
+								imgCmd = String.Empty;
 
                                 if (iCmd != null)
 								{
