@@ -78,8 +78,8 @@ namespace Telrevex.FileDownloader
 					Logger.Log(Level.Info, "Uri to download-> " + fileBean.ServerPath);
 				TotalBytes = fileBean.Size;
 				SetCertificates();
-				//SSL 
-				ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+				//TLS, as the system chooses
+				ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
 
 				if(cancel)
 				{

@@ -97,9 +97,12 @@ namespace Telrevex.FileDownloader
 		{
 			foreach(string certificate in certificates)
 			{
-				if(subject.IndexOf(certificate) >= 0)
+				foreach(string name in subject.Split(','))
 				{
-					return true;
+					if(string.Compare(name.Trim(), "CN=" + certificate, true) == 0)
+					{
+						return true;
+					}
 				}
 			}
 			return false;

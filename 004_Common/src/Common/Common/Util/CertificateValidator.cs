@@ -51,7 +51,7 @@ namespace Telrevex.Util
             }
             else if (certificateProblem == (int)CertProblem.CertEXPIRED)
             {
-                 b = true;
+                 b = false;
             }
             else
             {
