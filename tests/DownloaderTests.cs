@@ -36,6 +36,18 @@ namespace Tvsu.Tests
                 Assert.Equal("GET pack1.exe bytes=20000-", server.Requests[1]);
                 Assert.Equal(206, downloader.ResponseStatus);
                 Assert.Equal(content, File.ReadAllBytes(bean.LocalPath));
+
+                // cut off again, and the part downloaded is gone: the file is downloaded from its start
+                server.CutOnce.Add("pack1.exe");
+                downloader = new DirectFileDownloader();
+                downloader.Logger = new NullLogger();
+                downloader.connectionSettingsBean = new ConnectionSettingsBean();
+                downloader.fileToDownloadBean = bean;
+                downloader.StartDownload();
+                File.Delete(bean.LocalPath);
+                downloader.StartDownload();
+
+                Assert.Equal(content, File.ReadAllBytes(bean.LocalPath));
             }
         }
 
@@ -47,6 +59,7 @@ namespace Tvsu.Tests
             {
                 server.Files["good.exe"] = Encoding.ASCII.GetBytes("the installer");
                 server.Files["corrupt.exe"] = Encoding.ASCII.GetBytes("not what the CRC says");
+                server.Files["nocrc.exe"] = Encoding.ASCII.GetBytes("the installer");
                 File.WriteAllText(dir + "cached.xml", "<Package/>");
                 File.WriteAllText(dir + "expected.exe", "the installer");
                 ArrayList beans = new ArrayList();
@@ -55,6 +68,7 @@ namespace Tvsu.Tests
                 beans.Add(Bean(server.Url + "missing.exe", dir + "missing.exe", null));
                 beans.Add(Bean(server.Url + "cached.xml", dir + "cached.xml", CrcGenerator.GetSHA256Hash(dir + "cached.xml")));
                 ((FileToDownloadBean)beans[3]).Size = 10;
+                beans.Add(Bean(server.Url + "nocrc.exe", dir + "nocrc.exe", ""));
                 HttpsFileDownloader downloader = new HttpsFileDownloader(beans);
                 downloader.Logger = new NullLogger();
                 downloader.ConnectionSettingsHandler = new Telrevex.ConnectionSettings.ConnectionSettings();
@@ -63,9 +77,10 @@ namespace Tvsu.Tests
 
                 downloader.StartDownloadProcess();
 
-                Assert.Equal(new DownloadStatus[] { DownloadStatus.Downloaded, DownloadStatus.Failed, DownloadStatus.Failed, DownloadStatus.AlreadyDownloaded },
-                    new DownloadStatus[] { ((FileToDownloadBean)beans[0]).Status, ((FileToDownloadBean)beans[1]).Status, ((FileToDownloadBean)beans[2]).Status, ((FileToDownloadBean)beans[3]).Status });
+                Assert.Equal(new DownloadStatus[] { DownloadStatus.Downloaded, DownloadStatus.Failed, DownloadStatus.Failed, DownloadStatus.AlreadyDownloaded, DownloadStatus.Downloaded },
+                    new DownloadStatus[] { ((FileToDownloadBean)beans[0]).Status, ((FileToDownloadBean)beans[1]).Status, ((FileToDownloadBean)beans[2]).Status, ((FileToDownloadBean)beans[3]).Status, ((FileToDownloadBean)beans[4]).Status });
                 Assert.Equal("the installer", File.ReadAllText(dir + "good.exe"));
+                Assert.Equal("the installer", File.ReadAllText(dir + "nocrc.exe"));
                 Assert.False(File.Exists(dir + "corrupt.exe"));
                 Assert.DoesNotContain("GET cached.xml", server.Requests);
                 Assert.Equal(100, downloader.Progress);

@@ -172,10 +172,14 @@ namespace Telrevex.FileDownloader
 				if(Logger.IsLoggeable(Level.Info))
 					Logger.Log(Level.Fine, "The current download will start in " + downloadedBytes + " bytes.");
 
-				//Used for interrupted/resuming downloads
+				//Used for interrupted/resuming downloads, while the part downloaded is there
 				if(cancel)
 				{
 					return;
+				}
+				if(!File.Exists(fileBean.LocalPath.Replace("\\", "/")))
+				{
+					downloadedBytes = 0;
 				}
 				webRequest.AddRange((int) DownloadedBytes);
 				webResponse = (HttpWebResponse) webRequest.GetResponse();
@@ -213,8 +217,9 @@ namespace Telrevex.FileDownloader
 						if(Logger.IsLoggeable(Level.Info))
 							Logger.Log(Level.Fine, "The directory structure: " + fi.DirectoryName + " created successfully");
 					}
-					if(downloadedBytes == 0 || !File.Exists(localPath))
+					if(downloadedBytes == 0 || !File.Exists(localPath) || webResponse.StatusCode != HttpStatusCode.PartialContent)
 					{
+						downloadedBytes = 0;
 						outStream = new FileStream(localPath, FileMode.Create);
 					}
 					else

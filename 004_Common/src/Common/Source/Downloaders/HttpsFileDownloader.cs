@@ -254,7 +254,7 @@ namespace Telrevex.FileDownloader
 								{
 									return;
 								}
-								if (fileBean.CRC != null)
+								if (fileBean.CRC != null && fileBean.CRC != "")
 								{
 									if (!CacheFile(fileBean) && !alreadyDownloadedFiles.Contains(fileBean.LocalPath))
 									{
