@@ -5,6 +5,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using Telrevex.FileDownloader;
+using Telrevex.LocalRepositoryDatabase;
 using Telrevex.UNC_Authenticator;
 using Telrevex.Util;
 using Telrevex.Util.Log;
@@ -72,6 +73,31 @@ namespace Tvsu.Tests
             ConnectionFailureException e = Assert.Throws<ConnectionFailureException>(() => authenticator.Connect());
 
             Assert.Equal("Unable to access local repository", e.Message);
+        }
+
+        [Fact]
+        public void GetDescriptorsReadsTheDatabaseThroughTheConnector()
+        {
+            // the current directory, the repository and the installation directory are three folders
+            string work = TestEnvironment.NewInstallationDir();
+            string folder;
+            string share = NewShare(out folder);
+            TestEnvironment.NewInstallationDir();
+            File.Copy(TestEnvironment.BinDir + "data/database.xml", folder + "database.xml");
+            File.Copy(TestEnvironment.BinDir + "data/database.xsd", folder + "database.xsd");
+            new UNCAuthenticator("TVSUAPPLICATION", share, "user", "secret") { Logger = new NullLogger() }.Connect();
+            LocalRepositoryDatabaseManager.Logger = new NullLogger();
+            string currentDirectory = System.Environment.CurrentDirectory;
+            System.Environment.CurrentDirectory = work;
+            try
+            {
+                Assert.Equal(2, LocalRepositoryDatabaseManager.GetDescriptors(share, "2373", "Windows 7", "en", "").Length);
+                Assert.False(File.Exists("database.xml"));
+            }
+            finally
+            {
+                System.Environment.CurrentDirectory = currentDirectory;
+            }
         }
 
         [Fact]

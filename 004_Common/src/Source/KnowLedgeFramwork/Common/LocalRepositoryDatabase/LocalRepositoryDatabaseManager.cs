@@ -111,7 +111,7 @@ namespace Telrevex.LocalRepositoryDatabase{
                     ds = (UNCRemoting.DownloadStatus)conn.Current;
                     long length = ds.DownloadSize;
 
-                    File.Copy(fileToDownload.TempLocalPath, fileToDownload.LocalPath, true);
+                    File.Copy(fileToDownload.TempLocalPath, fileName, true);
                     if (File.Exists(fileToDownload.TempLocalPath))
                     {
                         File.Delete(fileToDownload.TempLocalPath);
@@ -171,6 +171,7 @@ namespace Telrevex.LocalRepositoryDatabase{
                     }
 
                     if (!bValidateLocalRepository) {
+                        DatabaseProcessor.DataEvent -= new DatabaseEvent(_Progress);
                         DatabaseProcessor.DataEvent += new DatabaseEvent(_Progress);
                         descriptors = DatabaseProcessor.getDescriptors(DATABASE_FILE, mtm, os, oslang, agent);
                     }
