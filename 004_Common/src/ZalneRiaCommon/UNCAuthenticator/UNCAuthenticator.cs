@@ -476,7 +476,8 @@ namespace Telrevex.UNC_Authenticator
 				return;
 			}
 
-			if( !shareName.StartsWith(DOUBLE_SLASH) ) 
+			//  Neither a UNC path nor a volume letter mapped to one
+			if( !shareName.StartsWith(DOUBLE_SLASH) && (shareName.IndexOf(':') != 1 || UNCUtilities.GetVolumeUNC(shareName.Substring(0, 2)).Length == 0) ) 
 			{
 				logger.Log(Level.Severe, "This local folder doesn't exist:" + shareName);
 				string tempPath = Path.GetDirectoryName(shareName.ToUpper(CultureInfo.InvariantCulture) + @"\");

@@ -107,10 +107,10 @@ namespace Telrevex.Util
             }
             else if (response == ERROR_MORE_DATA)
             {
-                bufLen = response;
+                sBuf.Capacity = bufLen;
                 response = WNetGetConnection(volumeLetter,
                         sBuf, ref bufLen);
-                return sBuf.ToString();
+                return response == 0 ? sBuf.ToString() : "";
             }
             else if (response != 0) // other error
             {
@@ -137,7 +137,7 @@ namespace Telrevex.Util
             // Verify the call was a success.
             if (response == ERROR_MORE_DATA)
             {
-                bufLen = response;
+                sBuf.Capacity = bufLen;
                 response = WNetGetConnection("z:",
                         sBuf, ref bufLen);
             }
