@@ -7,9 +7,9 @@ namespace Tvsu.Tests
 {
     public class SchedulerTests
     {
-        private static void SetValues(string task, string mode)
+        private static void SetValues(string task, string mode, string dayOfMonth, string second)
         {
-            new SchedulerParser(task).SetValues(mode, "15", "0", "10", "30", "5", "1", "0",
+            new SchedulerParser(task).SetValues(mode, dayOfMonth, "0", "10", "30", second, "1", "0",
                 "", "", "0", "", "", "0", @"C:\Program Files\Evritra\System Update\tvsu.exe", "/CM -search A", "1", "3",
                 "0", "0", "0", "0", "0", "0", "0", "0", "", "");
         }
@@ -19,7 +19,7 @@ namespace Tvsu.Tests
         {
             string task = "TVSU" + Guid.NewGuid().ToString("N");
 
-            SetValues(task, "8");
+            SetValues(task, "8", "15", "5");
 
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Evritra\Scheduler\Tasks\" + task))
             {
@@ -34,13 +34,17 @@ namespace Tvsu.Tests
         }
 
         [Fact]
-        public void AnInvalidModeIsRefusedBeforeAnythingIsWritten()
+        public void AnInvalidValueIsRefusedBeforeAnythingIsWritten()
         {
-            string task = "TVSU" + Guid.NewGuid().ToString("N");
+            // a mode that is no power of 2, a day of the month past the 28th, no second
+            foreach (string[] values in new string[][] { new[] { "3", "15", "5" }, new[] { "8", "31", "5" }, new[] { "8", "15", "" } })
+            {
+                string task = "TVSU" + Guid.NewGuid().ToString("N");
 
-            Assert.Throws<FormatException>(() => SetValues(task, "3"));
+                Assert.Throws<FormatException>(() => SetValues(task, values[0], values[1], values[2]));
 
-            Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Evritra\Scheduler\Tasks\" + task));
+                Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Evritra\Scheduler\Tasks\" + task));
+            }
         }
     }
 }

@@ -29,7 +29,7 @@ namespace Telrevex.Commonscheduler
         private const int MIN_HOUR_VALUE					= 0;             // The minimum permissible hour value
         private const int MAX_HOUR_VALUE					= 23;            // The maximum permissible hour value
         private const int MIN_MINUTE_VALUE					= 0;             // The minimum permissible minute value
-        private const int MAX_MINUTE_VALUE					= 60;            // The maximum permissible minute value
+        private const int MAX_MINUTE_VALUE					= 59;            // The maximum permissible minute value
         private const int MIN_DAY_VALUE						= 1;             // The minimum permissible day value
         private const int MAX_DAY_VALUE						= 28;            // The maximum permissible day value
         private const int MIN_DAY_OF_WEEK_VALUE				= 0;             // For weekly tasks, 0=Sunday, 1=Monday,etc.
@@ -130,6 +130,32 @@ namespace Telrevex.Commonscheduler
                     + " is not in the range of " + MIN_MINUTE_VALUE + " and " + MAX_MINUTE_VALUE );
             }
 
+            if( !ValidateRange(this.scheduleSecond, MIN_MINUTE_VALUE, MAX_MINUTE_VALUE) )
+            {
+                logger.Log(Level.Severe, "Scheduler Invalid Value! - scheduleSecond");
+                throw new FormatException( "Scheduler Invalid Value! - " 
+                    + this.scheduleSecond 
+                    + " is not in the range of " + MIN_MINUTE_VALUE + " and " + MAX_MINUTE_VALUE );
+            }
+
+            // Validate the day of the month (0 when the task is not monthly) and the day of the week
+            int minDay = (Int32.Parse(this.scheduleMode) == (int)modeValues.MONTHLY) ? MIN_DAY_VALUE : 0;
+            if( !ValidateRange(this.dayOfTheMonth, minDay, MAX_DAY_VALUE) )
+            {
+                logger.Log(Level.Severe, "Scheduler Invalid Value! - dayOfTheMonth");
+                throw new FormatException( "Scheduler Invalid Value! - " 
+                    + this.dayOfTheMonth 
+                    + " is not in the range of " + minDay + " and " + MAX_DAY_VALUE );
+            }
+
+            if( !ValidateRange(this.dayOfTheWeek, MIN_DAY_OF_WEEK_VALUE, MAX_DAY_OF_WEEK_VALUE) )
+            {
+                logger.Log(Level.Severe, "Scheduler Invalid Value! - dayOfTheWeek");
+                throw new FormatException( "Scheduler Invalid Value! - " 
+                    + this.dayOfTheWeek 
+                    + " is not in the range of " + MIN_DAY_OF_WEEK_VALUE + " and " + MAX_DAY_OF_WEEK_VALUE );
+            }
+
             // Validate CPU Priority
             if( !ValidateRange(this.cPUPriority, MIN_CPU_PRIORITY_VALUE, MAX_CPU_PRIORITY_VALUE) )
             {
@@ -155,6 +181,15 @@ namespace Telrevex.Commonscheduler
                 throw new FormatException( "Scheduler Invalid Value! - " 
                     + this.preShow 
                     + " is not in the range of " + MIN_PRE_SHOW_VALUE + " and " + MAX_PRE_SHOW_VALUE );
+            }
+
+            // validate Post Show
+            if( !ValidateRange(this.postShow, MIN_POST_SHOW_VALUE, MAX_POST_SHOW_VALUE) )
+            {
+                logger.Log(Level.Severe, "Scheduler Invalid Value!");
+                throw new FormatException( "Scheduler Invalid Value! - " 
+                    + this.postShow 
+                    + " is not in the range of " + MIN_POST_SHOW_VALUE + " and " + MAX_POST_SHOW_VALUE );
             }
 
             // validate Wake From Suspend Hibernate
