@@ -94,6 +94,25 @@ namespace Tvsu.Tests
         }
 
         [Fact]
+        public void UpdateWhoseFailureCodesCanNotBeReadFailsToInstall()
+        {
+            string repo = WriteRepository("touch installed");
+            string descriptor = repo + "inst1/inst1_2_.xml";
+            File.WriteAllText(descriptor, File.ReadAllText(descriptor).Replace("returnType=\"RC\" rc=\"0\"", "returnType=\"RCFAILURE\" rcFailure=\"0x-1\""));
+            SearchTests.NewSearchInstallation(repo);
+
+            TestEnvironment.InNewRun(InstallWithFailureCodes);
+        }
+
+        static void InstallWithFailureCodes()
+        {
+            Update[] results = ById(SuSdk.Instance.InstallUpdates(Search(), null, null));
+
+            Assert.Equal(UpdateStatus.INSTALL_FAILED, results[0].Status);
+            SuSdk.Instance.ShutDownApplication();
+        }
+
+        [Fact]
         public void DownloadOnlyLeavesTheUpdatesDownloadedAndDeferred()
         {
             SearchTests.NewSearchInstallation(WriteRepository("touch installed"));

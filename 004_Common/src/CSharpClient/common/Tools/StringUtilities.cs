@@ -33,8 +33,8 @@ namespace Telrevex.Util
         /// <returns>Returns a new string.</returns>
         public static String IncaseSensitiveReplace(String src, String oldValue, String newValue)
         {
-            Regex reg = new Regex(oldValue, RegexOptions.IgnoreCase);
-            return reg.Replace(src, newValue);
+            Regex reg = new Regex(Regex.Escape(oldValue), RegexOptions.IgnoreCase);
+            return reg.Replace(src, newValue.Replace("$", "$$"));
         }
 
         /// <summary>
@@ -207,6 +207,11 @@ namespace Telrevex.Util
                         Convert.ToInt64(buffer, 16);
                     }
                     catch (FormatException)
+                    {
+                        isValidRCfailure = false;
+                        break;
+                    }
+                    catch (ArgumentException)
                     {
                         isValidRCfailure = false;
                         break;
