@@ -66,6 +66,7 @@ namespace Tvsu.Tests
             processor.File = dir + "broken_2_.xml";
             processor.LoadFromFile();
             Assert.Null(processor.Package);
+            Assert.False(processor.HasRequireFiles);
         }
     }
 }

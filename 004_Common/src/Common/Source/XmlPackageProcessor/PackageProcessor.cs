@@ -137,7 +137,7 @@ namespace Telrevex.XmlPackageProcessor
 			}
 			if (schema == null)
 			{
-				new NullReferenceException("The file name is null");
+				throw new NullReferenceException("The schema path file is null");
 			}
 			logger.Log(Level.Info, "Validating the XML Descriptor " + file + " against the schema " + schema);
 			bool validate = false;
@@ -161,6 +161,10 @@ namespace Telrevex.XmlPackageProcessor
 		{
 			bool hasAllFiles = true;
 
+			if (package == null)
+			{
+				return false;
+			}
 			if (package.Files != null)
 			{
 				hasAllFiles = hasAllFiles && fillFileInfoFromList(package.Files.Installers);
