@@ -433,6 +433,8 @@ namespace Telrevex.FileDownloader
         public void StartDownLoader()
         {
             FileToDownloadBean auxBean = null;
+            TotalBytes = 0;
+            DownloadedBytes = 0;
 
                 try
                 {
@@ -467,7 +469,10 @@ namespace Telrevex.FileDownloader
                                 {
                                     Directory.CreateDirectory(Path.GetDirectoryName(auxBean.LocalPath));
                                 }
-                                File.Copy(auxBean.TempLocalPath, auxBean.LocalPath, true);
+                                if (auxBean.Status != DownloadStatus.Failed)
+                                {
+                                    File.Copy(auxBean.TempLocalPath, auxBean.LocalPath, true);
+                                }
                                 if (File.Exists(auxBean.TempLocalPath))
                                 {
                                     File.Delete(auxBean.TempLocalPath);
