@@ -72,7 +72,13 @@ namespace Telrevex.XmlPackageProcessor
 		
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			// the same elements in any order give the same code, as Equals compares them
+			int hash = 0;
+			foreach (object element in list)
+			{
+				hash += element == null ? 0 : element.GetHashCode();
+			}
+			return hash;
 		}
 
 		public void clear()

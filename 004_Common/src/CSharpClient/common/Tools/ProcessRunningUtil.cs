@@ -26,6 +26,11 @@ namespace Telrevex.Util
         [DllImport("kernel32", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern bool Process32Next([In]IntPtr hSnapshot, ref PROCESSENTRY32 lppe);
         /// <summary>
+        /// close the snapshot handle
+        /// </summary>
+        [DllImport("kernel32", SetLastError = true)]
+        private static extern bool CloseHandle([In]IntPtr hObject);
+        /// <summary>
         /// get the process info by cpp tool
         /// </summary>
         [DllImport(@"tools.dll", EntryPoint = "IsProcessRunning")]
@@ -200,6 +205,7 @@ namespace Telrevex.Util
                     logger.Log(Level.Severe, "Can't get the process from snapshot. error code: {0}" + Marshal.GetLastWin32Error());
                     result = false;
                 }
+                CloseHandle(hProcessList);
 
             }
             catch (Exception e)

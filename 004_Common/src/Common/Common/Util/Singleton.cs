@@ -57,6 +57,7 @@ namespace Telrevex
             {
                 m.WaitOne();
                 m.ReleaseMutex();
+                m.Close();
                 m = null;
             }
         }
