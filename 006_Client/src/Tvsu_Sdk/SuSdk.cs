@@ -165,7 +165,10 @@ namespace Tvsu.Sdk
                     // there is nothing to do
                 }
                 // it needs to shut down the DataBase by the gui or if there is a problem with the application.
-                db.ShutDownDataBase();
+                if (db != null)
+                {
+                    db.ShutDownDataBase();
+                }
                 env.closeEM();
                 tvsuLogger.Info("Shut Down the Application");
             }

@@ -35,7 +35,8 @@ namespace Tvsu.Util
 		  byte[] b = System.Text.Encoding.UTF8.GetBytes(text);
 
 		  for (int i = 0; i < streams.Length; i++) {
-			 streams[i].Write(b, 0, b.Length);
+			 if (streams[i] != null)
+				streams[i].Write(b, 0, b.Length);
 		  }
 
 		  if (outputToConsole) {         
@@ -66,7 +67,8 @@ namespace Tvsu.Util
                if (disposing)
                {
                   for (int i = 0; i < streams.Length; i++)
-						streams[i].Close();
+						if (streams[i] != null)
+							streams[i].Close();
                   disposed = true;
                }
             }

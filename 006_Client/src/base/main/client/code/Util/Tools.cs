@@ -263,7 +263,7 @@ namespace Tvsu.Util
             {
                 for (int j = 0; j < list2.Count; j++)
                 {
-                    if (list1[i] == list2[j])
+                    if (object.Equals(list1[i], list2[j]))
                     {
                         list1.RemoveAt(i);
                         i--;
@@ -360,7 +360,7 @@ namespace Tvsu.Util
         /// <param name="upds">Updates</param>
         public static void RecordCriticalUpdateForMetro(Tvsu.Beans.Update[] upds)
         {
-            if (System.Environment.OSVersion.Version.Major >= 6 && System.Environment.OSVersion.Version.Minor >= 2)
+            if (System.Environment.OSVersion.Version.Major > 6 || (System.Environment.OSVersion.Version.Major == 6 && System.Environment.OSVersion.Version.Minor >= 2))
             {
                 int count = 0;
                 System.Collections.Generic.List<Tvsu.Beans.Update> lst = new System.Collections.Generic.List<Tvsu.Beans.Update>();
@@ -412,7 +412,7 @@ namespace Tvsu.Util
         /// <param name="errCode">errCode</param>
         public static void UpdateXMLFailure(int errCode)
         {
-            if (System.Environment.OSVersion.Version.Major >= 6 && System.Environment.OSVersion.Version.Minor >= 2)
+            if (System.Environment.OSVersion.Version.Major > 6 || (System.Environment.OSVersion.Version.Major == 6 && System.Environment.OSVersion.Version.Minor >= 2))
             {
                 string folder = EnvironmentManager.GetAppDataFolder();
                 string path = folder + @"session\criticalupdates.xml";
@@ -420,8 +420,8 @@ namespace Tvsu.Util
                 string lastUpdate = "";
 
                 // Create the directory if it does not exit.
-                if (!System.IO.Directory.Exists(folder))
-                    System.IO.Directory.CreateDirectory(folder);
+                if (!System.IO.Directory.Exists(folder + "session"))
+                    System.IO.Directory.CreateDirectory(folder + "session");
 
                 if (errCode == 1 && System.IO.File.Exists(path))
                 {
@@ -521,8 +521,8 @@ namespace Tvsu.Util
             }
 
             // Create the directory if it does not exit.
-            if (!System.IO.Directory.Exists(folder))
-                System.IO.Directory.CreateDirectory(folder);
+            if (!System.IO.Directory.Exists(folder + "session"))
+                System.IO.Directory.CreateDirectory(folder + "session");
 
             XmlDocument doc = new XmlDocument();
 
