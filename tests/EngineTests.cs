@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Microsoft.Win32;
 using Tvsu.Beans;
+using Tvsu.Engine.Task;
 using Tvsu.Environment;
 using Tvsu.Sdk;
 using Tvsu.Util.Log;
@@ -72,6 +73,24 @@ namespace Tvsu.Tests
             // the policy is read before the preference, and is not overwritten by a write
             Assert.Equal("http://policy/", env.SelectionServer);
             env.SelectionServer = "http://other/";
+        }
+
+        [Fact]
+        public void TaskCancelledBeforeItsFirstProcessGivesNoUpdates()
+        {
+            TestEnvironment.NewEngineInstallation();
+
+            TestEnvironment.InNewRun(CancelBeforeTheFirstProcess);
+        }
+
+        static void CancelBeforeTheFirstProcess()
+        {
+            // as SuSdk.CancelCurrentTask does when the user cancels as the installation starts
+            InstallUpdatesTask task = new InstallUpdatesTask(null, true);
+            task.Cancel();
+            task.StartExecution();
+
+            Assert.Empty(task.Response);
         }
 
         [Fact]

@@ -294,6 +294,153 @@ namespace Tvsu.Tests
             sdk.ShutDownApplication();
         }
 
+        /// <summary>
+        /// The install of SearchTests.Package: the command line install.sh
+        /// </summary>
+        const string CommandInstall = "<Install type=\"unattended\" returnType=\"RC\" rc=\"0\" default=\"EN\"><Cmdline id=\"EN\" userContext=\"false\">install.sh</Cmdline></Install>";
+
+        /// <summary>
+        /// Writes into the repository the package id, whose installer file is file, with the install given in place of
+        /// CommandInstall
+        /// </summary>
+        static void WritePackage(string repo, string id, string file, string install)
+        {
+            Directory.CreateDirectory(repo + id);
+            File.WriteAllText(repo + id + "/" + file, "touch installed");
+            File.WriteAllText(repo + id + "/" + id + "_2_.xml", SearchTests.Package(id, "Critical", SearchTests.FileExists(repo + "missing"), "",
+                Files(CrcGenerator.GetCrc(repo + id + "/" + file), "").Replace("setup.sh", file)).Replace(CommandInstall, install));
+        }
+
+        [Fact]
+        public void InstallersFindTheirProgramsAndRecordWhatTheyCouldNotStartAsFailed()
+        {
+            string repo = TestEnvironment.NewInstallationDir() + "repository/";
+            // programs named without their extension: the extraction's, and a manual install's
+            WritePackage(repo, "extract", "extract.exe", "<ExtractCommand>extract -d</ExtractCommand>" + CommandInstall);
+            WritePackage(repo, "manual", "setup.exe", "<ManualInstall type=\"EXEecutable\" default=\"EN\"><Cmdline id=\"EN\">setup /s</Cmdline></ManualInstall>");
+            // descriptors that give no command: no installation at all, and an install without its command line
+            WritePackage(repo, "none", "setup.sh", "");
+            WritePackage(repo, "nocmd", "setup.sh", CommandInstall.Replace("<Cmdline id=\"EN\" userContext=\"false\">install.sh</Cmdline>", ""));
+            string dir = SearchTests.NewSearchInstallation(repo);
+
+            TestEnvironment.InNewRun(InstallEachKind);
+
+            string log = "";
+            foreach (string file in Directory.GetFiles(dir + "logs"))
+            {
+                log += File.ReadAllText(file);
+            }
+            // the extraction was handed to the service (which off Windows can not run it)
+            Assert.Contains("Command: extract", log);
+        }
+
+        static void InstallEachKind()
+        {
+            SuSdk sdk = SuSdk.Instance;
+            Update[] results = ById(sdk.InstallUpdates(Search(), null, null));
+
+            Assert.Equal(new string[] { "extract", "manual", "nocmd", "none" }, Array.ConvertAll(results, u => u.Id));
+            // a manual install is handed to the service, whose exit code it does not check
+            Assert.Equal(UpdateStatus.INSTALL_SUCCESSFUL, results[1].Status);
+            Assert.Equal(UpdateStatus.INSTALL_FAILED, results[2].Status);
+            Assert.Equal(UpdateStatus.INSTALL_FAILED, results[3].Status);
+            sdk.ShutDownApplication();
+        }
+
+        [Fact]
+        public void UpdatesThatAreEachOthersCoreqsDoNotStopTheSearch()
+        {
+            string repo = WriteRepository("touch installed");
+            foreach (string[] pair in new string[][] { new string[] { "co1", "CO2" }, new string[] { "co2", "CO1" } })
+            {
+                Directory.CreateDirectory(repo + pair[0]);
+                File.WriteAllText(repo + pair[0] + "/" + pair[0] + "_2_.xml", SearchTests.Package(pair[0], "Critical",
+                    SearchTests.FileExists(repo + "missing"), "<_Coreq><Name>" + pair[1] + "</Name></_Coreq>", ""));
+            }
+            SearchTests.NewSearchInstallation(repo);
+
+            TestEnvironment.InNewRun(SearchWithCoreqsOfEachOther);
+        }
+
+        static void SearchWithCoreqsOfEachOther()
+        {
+            Update[] updates = Search();
+
+            Assert.Contains("inst1", Array.ConvertAll(updates, u => u.Id));
+            SuSdk.Instance.ShutDownApplication();
+        }
+
+        [Fact]
+        public void DownloadedUpdateIsKeptDeferredWithItsLicenseSettingForTheNextRun()
+        {
+            string repo = WriteRepository("touch installed");
+            File.Copy(TestEnvironment.BinDir + "data/database.xsd", repo + "database.xsd");
+            File.WriteAllText(repo + "database.xml", "<Database>"
+                + @"<Package url=""\inst1\inst1_2_.xml"" fileName=""inst1_2_.xml"" displayLicense=""NotDisplay""><Mtm>2373</Mtm><Os>Windows 7</Os><Lang>EN</Lang></Package>"
+                + @"<Package url=""\inst2\inst2_2_.xml"" fileName=""inst2_2_.xml""><Mtm>2373</Mtm><Os>Windows 7</Os><Lang>EN</Lang></Package></Database>");
+            SearchTests.NewSearchInstallation(repo);
+
+            TestEnvironment.InNewRun(DownloadAndEndWithoutShutDown);
+            TestEnvironment.InNewRun(ReadDeferred);
+        }
+
+        static void DownloadAndEndWithoutShutDown()
+        {
+            Update[] results = ById(SuSdk.Instance.InstallUpdates(null, Search(), null));
+
+            Assert.Equal(UpdateStatus.DEFERRED, results[0].Status);
+            // the run ends as /CM DOWNLOAD's does when the tray's Exit ends the process: without ShutDownApplication
+        }
+
+        static void ReadDeferred()
+        {
+            SuSdk sdk = SuSdk.Instance;
+            Update inst1 = Assert.Single(sdk.GetUpdatesByStatus(UpdateStatus.DEFERRED));
+            Assert.Equal("inst1", inst1.Id);
+            Assert.False(inst1.LicenseAvailable);
+            sdk.ShutDownApplication();
+        }
+
+        [Fact]
+        public void OnlyTheUpdatesAfterAForcedRestartAreLeftForAfterIt()
+        {
+            string repo = TestEnvironment.NewInstallationDir() + "repository/";
+            foreach (string id in new string[] { "hid1", "hid2", "reboot", "vis" })
+            {
+                CommandLineTests.Write(repo, id, "Critical", id == "reboot" ? "RebootForced" : "Default", "");
+                string descriptor = repo + id + "/" + id + "_2_.xml";
+                string text = File.ReadAllText(descriptor);
+                // two hidden updates first; the restart counts as installed (off Windows, what does not run returns int.MinValue)
+                text = id.StartsWith("hid") ? text.Replace("hide=\"false\"", "hide=\"true\"") : text;
+                text = id == "reboot" ? text.Replace("returnType=\"RC\" rc=\"0\"", "returnType=\"RCFAILURE\" rcFailure=\"0x1\"") : text;
+                File.WriteAllText(descriptor, text);
+            }
+            SearchTests.NewSearchInstallation(repo);
+
+            try
+            {
+                TestEnvironment.InNewRun(InstallUpToTheRestart);
+            }
+            finally
+            {
+                using (RegistryKey run = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"))
+                {
+                    run.DeleteValue("ContinueAfterReboot", false);
+                }
+            }
+        }
+
+        static void InstallUpToTheRestart()
+        {
+            SuSdk sdk = SuSdk.Instance;
+            Update[] results = ById(sdk.InstallUpdates(Search(), null, null));
+
+            Assert.Equal(new string[] { "hid1", "hid2", "reboot", "vis" }, Array.ConvertAll(results, u => u.Id));
+            Assert.Equal(UpdateStatus.INSTALL_SUCCESSFUL, results[2].Status);
+            Assert.Equal(new string[] { "vis" }, Array.ConvertAll(sdk.GetUpdatesByStatus(UpdateStatus.INSTALL_AFTER_REBOOT), u => u.Id));
+            sdk.ShutDownApplication();
+        }
+
         [Fact]
         public void PausedDownloadIsCancelledAndNothingIsInstalled()
         {

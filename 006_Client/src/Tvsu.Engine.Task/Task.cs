@@ -389,7 +389,7 @@ namespace Tvsu.Engine.Task
             }
 
             //copy result of the task to the response            
-            Response = new ArrayList(CurrentProcess.session.UpdateResponse);
+            Response = new ArrayList(this.Session.UpdateResponse);
             
         }
       

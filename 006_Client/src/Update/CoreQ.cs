@@ -119,8 +119,10 @@ namespace Tvsu.Beans {
             info.AddValue("SCHEMA229", SCHEMA229);
             info.AddValue("SCHEMA230", SCHEMA230);
             info.AddValue("SCHEMA230X", SCHEMA230X);
+            info.AddValue("displayLicense", this.displayLicense);
             info.AddValue("installDate", this.installDate);
             info.AddValue("xMLFileSize", this.xMLFileSize);
+            info.AddValue("xMLSHA256", this.xMLSHA256);
             info.AddValue("repositoryType", this.repositoryType);
             info.AddValue("repositoryLocation", this.repositoryLocation);
         }

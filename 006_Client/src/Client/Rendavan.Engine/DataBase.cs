@@ -270,6 +270,10 @@ namespace Tvsu.Engine
                 {
                     ((Update)updateValuesTemp[updateInfo.Id + (updateInfo.Package.Version)]).Status = status;
                     updateInfo.Status = status;
+                    if (status == UpdateStatus.DEFERRED)
+                    {
+                        updateInfo.DeferredDate = DateTime.Now.Ticks;
+                    }
                     if (updateValues.Contains((updateInfo.Id) + (updateInfo.Package.Version)))
                     {
                         updateValues.Remove((updateInfo.Id) + (updateInfo.Package.Version));
@@ -284,10 +288,6 @@ namespace Tvsu.Engine
                         ManageDeclined(updateInfo);
                     else
                     {
-                        if (status == UpdateStatus.DEFERRED)
-                        {
-                            ((Update)updateValuesTemp[updateInfo.Id + (updateInfo.Package.Version)]).DeferredDate = DateTime.Now.Ticks;
-                        }
                         ((Update)updateValuesTemp[updateInfo.Id + (updateInfo.Package.Version)]).Status = status;
                         updateInfo.Status = status;
                     }

@@ -36,13 +36,13 @@ namespace Tvsu.GenericPackageInstaller
 							
 				GetCmdArgs(Tvsu.Gur.PathExpander.getExpandedPath(manualCommand.ManualInstallCommand, true), ref cmd, ref args);
 
-				if( update.RepositoryType != RepositoryTypes.PRELOAD && ! FileExist(cmd) )
+				if( update.RepositoryType != RepositoryTypes.PRELOAD && ! CmdExist(cmd) )
 				{
                     ExtractFiles(manualCommand.ExtractCommand);
 				}
 								
 				//check if the manual install file exists
-				if(! FileExist(cmd))
+				if(! CmdExist(cmd))
 				{
 					logger.Logger.Log(Level.Info, string.Format("Update {0} manual install file is not exist", update.Title));
 					return FILE_NOT_FOUND;					
@@ -76,6 +76,7 @@ namespace Tvsu.GenericPackageInstaller
 			catch(Exception exc)
 			{
 				logger.Logger.Log(Level.Warning, string.Format("An error ocurred trying to install {0} update", update.Title) );
+				return false;
 			}
             
 			return true;

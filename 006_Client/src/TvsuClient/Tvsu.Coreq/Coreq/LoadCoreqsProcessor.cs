@@ -42,9 +42,7 @@ namespace Tvsu.Coreq
 			ArrayList uncoreqEnabledUpdates = new ArrayList();
 			foreach (Update up in ups) 
 			{
-				if (up.Detector != null && up.Detector.CoreqUpdates != null) 
-					GetUncoreqUpdates(up.Detector.CoreqUpdates);
-				else
+				if (up.Detector == null || up.Detector.CoreqUpdates == null) 
 					uncoreqEnabledUpdates.Add(up);
 			}
 

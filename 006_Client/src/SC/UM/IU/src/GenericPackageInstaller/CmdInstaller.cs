@@ -80,6 +80,7 @@ namespace Tvsu.GenericPackageInstaller
 			catch (Exception)
 			{
 				logger.Logger.Log(Level.Severe, string.Format("An error ocurred trying to install {0} update", update.Title));
+				return false;
 			}
 			finally
 			{

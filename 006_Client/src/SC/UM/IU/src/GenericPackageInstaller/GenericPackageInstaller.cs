@@ -48,6 +48,15 @@ namespace Tvsu.GenericPackageInstaller
 			return System.IO.File.Exists(fileName);
 		}
 		
+		/// <summary>
+		/// Whether the program of a command exists as GetCmdArgs looks for it: the file, the file with
+		/// the .exe or .com extension, or in the search path
+		/// </summary>
+		public static bool CmdExist(string cmd)
+		{
+			return FileExist(cmd) || FileExist(cmd + ".exe") || FileExist(cmd + ".com") || ExistsInEnvironment(cmd);
+		}
+		
 		protected void ExtractFiles(string extractCommand)
 		{
 			progress = 50;
@@ -65,7 +74,7 @@ namespace Tvsu.GenericPackageInstaller
 			{			
 				GetCmdArgs(extractCommand, ref cmd, ref args);
 				
-				if (!FileExist(cmd))
+				if (!CmdExist(cmd))
 				{
 					logger.Logger.Log(Level.Severe, string.Format("File {0} not found", cmd));
 					

@@ -273,10 +273,10 @@ namespace Tvsu.Engine.Process
         /// <summary>
         /// Save the status of the updates not installed in order tp resume them later
         /// </summary>
-        private void SaveStatus()
+        private void SaveStatus(int first)
         {
             logger.Info("Saving status of the updates for the reboot");
-            for (int i = totalInstall; i < InstallUpdates.Count; i++)
+            for (int i = first; i < InstallUpdates.Count; i++)
             {
                 Update upd = (Update)InstallUpdates[i];
                 database.ChangeStatus(upd, UpdateStatus.INSTALL_AFTER_REBOOT);
@@ -468,10 +468,10 @@ namespace Tvsu.Engine.Process
                         {
                             // If it is the last update, with the reboot type force or shutdown, 
                             // it don't necessary save the state
-                            if (totalInstall < InstallUpdates.Count)
+                            if (i + 1 < InstallUpdates.Count)
                             {
                                 logger.Logger.Log(Telrevex.Util.Log.Level.Finest, String.Format("********The package has reboot type forced or shutdown********"));
-                                SaveStatus();
+                                SaveStatus(i + 1);
                                 WriteInRegistry();
                             }
 
@@ -577,7 +577,7 @@ namespace Tvsu.Engine.Process
 
         private static void UpdateXML(string title)
         {
-            if (System.Environment.OSVersion.Version.Major >= 6 && System.Environment.OSVersion.Version.Minor >= 2)
+            if (System.Environment.OSVersion.Version.Major > 6 || (System.Environment.OSVersion.Version.Major == 6 && System.Environment.OSVersion.Version.Minor >= 2))
             {
                 string filePath = EnvironmentManager.GetAppDataFolder() + "session\\criticalupdates.xml";
                 if (!File.Exists(filePath))
