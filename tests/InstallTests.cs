@@ -350,23 +350,25 @@ namespace Tvsu.Tests
         [Fact]
         public void UpdatesThatAreEachOthersCoreqsDoNotStopTheSearch()
         {
-            string repo = WriteRepository("touch installed");
-            foreach (string[] pair in new string[][] { new string[] { "co1", "CO2" }, new string[] { "co2", "CO1" } })
+            string repo = TestEnvironment.NewInstallationDir() + "repository/";
+            // co1 and co2 need each other; co1 needs base too
+            foreach (string[] package in new string[][] { new string[] { "base", "" },
+                new string[] { "co1", "<And><_Coreq><Name>BASE</Name></_Coreq><_Coreq><Name>CO2</Name></_Coreq></And>" },
+                new string[] { "co2", "<_Coreq><Name>CO1</Name></_Coreq>" } })
             {
-                Directory.CreateDirectory(repo + pair[0]);
-                File.WriteAllText(repo + pair[0] + "/" + pair[0] + "_2_.xml", SearchTests.Package(pair[0], "Critical",
-                    SearchTests.FileExists(repo + "missing"), "<_Coreq><Name>" + pair[1] + "</Name></_Coreq>", ""));
+                WritePackage(repo, package[0], "setup.sh", CommandInstall);
+                string descriptor = repo + package[0] + "/" + package[0] + "_2_.xml";
+                File.WriteAllText(descriptor, File.ReadAllText(descriptor).Replace("<Dependencies></Dependencies>", "<Dependencies>" + package[1] + "</Dependencies>"));
             }
             SearchTests.NewSearchInstallation(repo);
 
-            TestEnvironment.InNewRun(SearchWithCoreqsOfEachOther);
+            TestEnvironment.InNewRun(SearchCoreqsOfEachOther);
         }
 
-        static void SearchWithCoreqsOfEachOther()
+        static void SearchCoreqsOfEachOther()
         {
-            Update[] updates = Search();
-
-            Assert.Contains("inst1", Array.ConvertAll(updates, u => u.Id));
+            // the rules take a coreq as met when it applies already, which neither of two that need each other does first
+            Assert.Equal(new string[] { "base" }, Array.ConvertAll(Search(), u => u.Id));
             SuSdk.Instance.ShutDownApplication();
         }
 

@@ -14,6 +14,11 @@ namespace Tvsu.Coreq
 	{
 		private static TvsuLogger tvsuLog = TvsuLogger.Instance;
 
+		/// <summary>
+		/// The updates whose children are being ordered, so that updates that are coreqs of each other are not ordered without end
+		/// </summary>
+		private ArrayList orderingUpdates = new ArrayList();
+
 		protected override Update[] ProcessUpdatesImplementation(Update[] ups) 
 		{
 			Tvsu.Gur.GUR2.CandidateUpdates = ups;
@@ -93,8 +98,12 @@ namespace Tvsu.Coreq
 						resultedUpdates.Add(up);
 
 				// If the update has coreqs, this must be solved first
-				if (up.Detector != null && up.Detector.ChildUpdates != null)
+				if (up.Detector != null && up.Detector.ChildUpdates != null && orderingUpdates.IndexOf(up) < 0)
+				{
+					orderingUpdates.Add(up);
 					FilterUpdates(resultedUpdates,OrderUpdatesByCoreq(up.Detector.ChildUpdates,updates));
+					orderingUpdates.Remove(up);
+				}
 			}
 			
 			return (Update[])resultedUpdates.ToArray(typeof(Update));
