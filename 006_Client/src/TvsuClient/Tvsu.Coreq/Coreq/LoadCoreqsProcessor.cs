@@ -15,9 +15,9 @@ namespace Tvsu.Coreq
 		private static TvsuLogger tvsuLog = TvsuLogger.Instance;
 
 		/// <summary>
-		/// The updates whose children are being ordered, so that updates that are coreqs of each other are not ordered without end
+		/// The updates whose coreqs are being walked, so that updates that are coreqs of each other are not walked without end
 		/// </summary>
-		private ArrayList orderingUpdates = new ArrayList();
+		private ArrayList walkingUpdates = new ArrayList();
 
 		protected override Update[] ProcessUpdatesImplementation(Update[] ups) 
 		{
@@ -47,7 +47,16 @@ namespace Tvsu.Coreq
 			ArrayList uncoreqEnabledUpdates = new ArrayList();
 			foreach (Update up in ups) 
 			{
-				if (up.Detector == null || up.Detector.CoreqUpdates == null) 
+				if (up.Detector != null && up.Detector.CoreqUpdates != null) 
+				{
+					if (walkingUpdates.IndexOf(up) < 0)
+					{
+						walkingUpdates.Add(up);
+						GetUncoreqUpdates(up.Detector.CoreqUpdates);
+						walkingUpdates.Remove(up);
+					}
+				}
+				else
 					uncoreqEnabledUpdates.Add(up);
 			}
 
@@ -98,11 +107,11 @@ namespace Tvsu.Coreq
 						resultedUpdates.Add(up);
 
 				// If the update has coreqs, this must be solved first
-				if (up.Detector != null && up.Detector.ChildUpdates != null && orderingUpdates.IndexOf(up) < 0)
+				if (up.Detector != null && up.Detector.ChildUpdates != null && walkingUpdates.IndexOf(up) < 0)
 				{
-					orderingUpdates.Add(up);
+					walkingUpdates.Add(up);
 					FilterUpdates(resultedUpdates,OrderUpdatesByCoreq(up.Detector.ChildUpdates,updates));
-					orderingUpdates.Remove(up);
+					walkingUpdates.Remove(up);
 				}
 			}
 			
