@@ -35,7 +35,7 @@ namespace Tvsu.FileDownloader
 					IDictionaryEnumerator entries = requestHeaders.GetEnumerator();
 					while (entries.MoveNext())
 					{
-						tmp = entries.Key + ": " + entries.Value + "\r\n";
+						tmp = entries.Key + ": " + entries.Value + "\n\r";
 						socksConnector.AddRequestHeaders(tmp);
 					}
 				}
@@ -103,7 +103,7 @@ namespace Tvsu.FileDownloader
 				}
 				if(this.userAgent != null && this.userAgent != string.Empty)
 				{
-					string strqtemp = "User-Agent: " + userAgent + "\r\n";
+					string strqtemp = "User-Agent: " + userAgent + "\n\r";
 					socksConnector.AddRequestHeaders(strqtemp);
 				}
 				socksConnector.SocksWebConnect();	//连接。。。
