@@ -17,7 +17,7 @@ namespace Tvsu.Tests
             Directory.CreateDirectory(installDir + "session/system");
             File.WriteAllText(installDir + "session/system/su.reg", "x");
 
-            Project1.DelDir.Main();
+            Session.DelDir.Main();
 
             Assert.False(Directory.Exists(installDir + "session"));
             Assert.True(Directory.Exists(installDir));
@@ -30,7 +30,7 @@ namespace Tvsu.Tests
             Directory.CreateDirectory(installDir + "session");
             Registry.LocalMachine.OpenSubKey(TestEnvironment.ProductKey, true).DeleteValue("InstallationDir");
 
-            Project1.DelDir.Main();
+            Session.DelDir.Main();
 
             Assert.True(Directory.Exists(installDir + "session"));
         }

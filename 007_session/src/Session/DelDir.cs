@@ -1,7 +1,7 @@
 using System.IO;
 using Microsoft.Win32;
 
-namespace Project1
+namespace Session
 {
     public class DelDir
     {
