@@ -7,16 +7,16 @@ namespace ConfigScheduledTask
 {
     class ConfigScheduledTask
     {
-        private static string TVSUInsallDir = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Evritra\System Update").GetValue("InstallationDir").ToString();
-        private static string XMLPath = TVSUInsallDir + @"TVSUUpdateTask.xml";
-        private static string XMLPathOnce = TVSUInsallDir + @"TVSUUpdateTaskOnce.xml";
+        private static string TVSUInstallDir = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Evritra\System Update").GetValue("InstallationDir").ToString();
+        private static string XMLPath = TVSUInstallDir + @"TVSUUpdateTask.xml";
+        private static string XMLPathOnce = TVSUInstallDir + @"TVSUUpdateTaskOnce.xml";
         private static string tempXMLPath = GetAppDataFolder() + @"TVSUUpdateTask.xml";
         private static string tempXMLPathOnce = GetAppDataFolder() + @"TVSUUpdateTaskOnce.xml";
-        private static string TVSUShimPath = TVSUInsallDir + @"tvsuShim.exe";
+        private static string TVSUShimPath = TVSUInstallDir + @"tvsuShim.exe";
         private static string strDate = string.Empty;
         private static string strTime = string.Empty;
         private static string strParameter = string.Empty;
-        private static string appDataFoler = string.Empty;
+        private static string appDataFolder = string.Empty;
         
         static void Main(string[] args)
         {
@@ -56,14 +56,14 @@ namespace ConfigScheduledTask
                 }
                 else if (args[0].ToUpper() == "CREATEONCE") 
                 {
-                    Version minVersion = Environment.OSVersion.Version;
-                    if (minVersion >= new Version(6, 2) && System.IO.Directory.Exists(@"C:\SWWORK"))
+                    Version osVersion = Environment.OSVersion.Version;
+                    if (osVersion >= new Version(6, 2) && System.IO.Directory.Exists(@"C:\SWWORK"))
                         CreateSchedulerOnce();
                 }
                 else if (args[0].ToUpper() == "DELETEONCE")
                 {
-                    Version minVersion = Environment.OSVersion.Version;
-                    if (minVersion >= new Version(6, 2))
+                    Version osVersion = Environment.OSVersion.Version;
+                    if (osVersion >= new Version(6, 2))
                     {
                         DeleteSchedulerOnce();
                     }
@@ -178,14 +178,14 @@ namespace ConfigScheduledTask
                 xmlDoc.XmlResolver = null;
                 xmlDoc.Load(tempXMLPath);
                 XmlElement xmlElem = xmlDoc.DocumentElement;
-                XmlNamespaceManager name = new XmlNamespaceManager(xmlDoc.NameTable);
-                name.AddNamespace("ns", "http://schemas.microsoft.com/windows/2004/02/mit/task");
+                XmlNamespaceManager namespaceManager = new XmlNamespaceManager(xmlDoc.NameTable);
+                namespaceManager.AddNamespace("ns", "http://schemas.microsoft.com/windows/2004/02/mit/task");
 
-                xmlElem.SelectSingleNode("//ns:Task//ns:RegistrationInfo//ns:Date", name).InnerText = time;
-                xmlElem.SelectSingleNode("//ns:Task//ns:Triggers//ns:CalendarTrigger//ns:StartBoundary", name).InnerText = time;
-                xmlElem.SelectSingleNode("//ns:Task//ns:Triggers//ns:CalendarTrigger//ns:ScheduleByMonth//ns:DaysOfMonth//ns:Day", name).InnerText = date;
-                xmlElem.SelectSingleNode("//ns:Task//ns:Actions//ns:Exec//ns:Command", name).InnerText = "\"" + TVSUShimPath + "\"";
-                xmlElem.SelectSingleNode("//ns:Task//ns:Actions//ns:Exec//ns:Arguments", name).InnerText = parameter;
+                xmlElem.SelectSingleNode("//ns:Task//ns:RegistrationInfo//ns:Date", namespaceManager).InnerText = time;
+                xmlElem.SelectSingleNode("//ns:Task//ns:Triggers//ns:CalendarTrigger//ns:StartBoundary", namespaceManager).InnerText = time;
+                xmlElem.SelectSingleNode("//ns:Task//ns:Triggers//ns:CalendarTrigger//ns:ScheduleByMonth//ns:DaysOfMonth//ns:Day", namespaceManager).InnerText = date;
+                xmlElem.SelectSingleNode("//ns:Task//ns:Actions//ns:Exec//ns:Command", namespaceManager).InnerText = "\"" + TVSUShimPath + "\"";
+                xmlElem.SelectSingleNode("//ns:Task//ns:Actions//ns:Exec//ns:Arguments", namespaceManager).InnerText = parameter;
 
                 xmlDoc.Save(tempXMLPath);
             }
@@ -200,10 +200,10 @@ namespace ConfigScheduledTask
                 xmlDoc.XmlResolver = null;
                 xmlDoc.Load(tempXMLPathOnce);
                 XmlElement xmlElem = xmlDoc.DocumentElement;
-                XmlNamespaceManager name = new XmlNamespaceManager(xmlDoc.NameTable);
-                name.AddNamespace("ns", "http://schemas.microsoft.com/windows/2004/02/mit/task");
+                XmlNamespaceManager namespaceManager = new XmlNamespaceManager(xmlDoc.NameTable);
+                namespaceManager.AddNamespace("ns", "http://schemas.microsoft.com/windows/2004/02/mit/task");
 
-                xmlElem.SelectSingleNode("//ns:Task//ns:Actions//ns:Exec//ns:Command", name).InnerText = "\"" + TVSUShimPath + "\"";
+                xmlElem.SelectSingleNode("//ns:Task//ns:Actions//ns:Exec//ns:Command", namespaceManager).InnerText = "\"" + TVSUShimPath + "\"";
 
                 xmlDoc.Save(tempXMLPathOnce);
             }
@@ -211,13 +211,13 @@ namespace ConfigScheduledTask
 
         private static string GetAppDataFolder()
         {
-            if (appDataFoler != null && appDataFoler != string.Empty)
-                return appDataFoler;
-            appDataFoler = System.IO.Path.Combine(Environment.GetEnvironmentVariable("ALLUSERSPROFILE"), @"Evritra\SystemUpdate\session\");
-            if (appDataFoler != string.Empty)
-                return appDataFoler;
-            appDataFoler = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Evritra\SystemUpdate\session\");
-            return appDataFoler;            
+            if (appDataFolder != null && appDataFolder != string.Empty)
+                return appDataFolder;
+            appDataFolder = System.IO.Path.Combine(Environment.GetEnvironmentVariable("ALLUSERSPROFILE"), @"Evritra\SystemUpdate\session\");
+            if (appDataFolder != string.Empty)
+                return appDataFolder;
+            appDataFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Evritra\SystemUpdate\session\");
+            return appDataFolder;            
         }
     }
 }
