@@ -20,7 +20,7 @@ namespace Tvsu.Service.Client
 
     private const string TVSU_SERVICE_FILE = "SUService.exe";
     private const string INSTALL_UTIL_FILE2_0 = "v2.0.50727\\installUtil.exe";
-    private const string INSTALL_UTIL_FILE3_0 = "v4.0.30319\\installUtil.exe";
+    private const string INSTALL_UTIL_FILE4_0 = "v4.0.30319\\installUtil.exe";
     private const string KEY_NAME = "InstallRoot";
 
     private const string INSTALL = "/i";
@@ -32,7 +32,7 @@ namespace Tvsu.Service.Client
     private const string STOP="stop" ;
     private const string DELETE="delete" ;
 
-    private const string ServiceController="sc.exe" ;
+    private const string SERVICE_CONTROLLER="sc.exe" ;
 
     private const string DIR = "/directory";
     private const string ARGUMENTS = "/arguments";
@@ -78,11 +78,11 @@ namespace Tvsu.Service.Client
             // this way, the risk of problems due to incorrect unregistration of the service are minimal
             try
             {						
-              int code=InstallService(ServiceController,STOP+" "+SERVICENAME);
+              int code=InstallService(SERVICE_CONTROLLER,STOP+" "+SERVICENAME);
               if(code!=int.MinValue)
               {
                 // unregister the service
-                return InstallService(ServiceController,DELETE+" "+SERVICENAME);
+                return InstallService(SERVICE_CONTROLLER,DELETE+" "+SERVICENAME);
               }
               else
               {
@@ -143,7 +143,7 @@ namespace Tvsu.Service.Client
       {
         return installUtil;
       }
-      installUtil=ReadRegKey(KEY_NAME)+INSTALL_UTIL_FILE3_0;
+      installUtil=ReadRegKey(KEY_NAME)+INSTALL_UTIL_FILE4_0;
       if(FileExists(installUtil))
       {
         return installUtil;
@@ -191,7 +191,7 @@ namespace Tvsu.Service.Client
           // if there was an error and we are stuck in the middle of an opperation, Dispose will break the connection
           if (clientPipe != null)
           {
-            ((IDisposable)clientPipe).Dispose();
+            clientPipe.Dispose();
           }
 
           serviceLogger.Severe("Error executing command(VistaAdmin-after a call to suservice): ",e);
@@ -233,7 +233,7 @@ namespace Tvsu.Service.Client
           // if there was an error and we are stuck in the middle of an opperation, Dispose will break the connection
           if (clientPipe != null)
           {
-            ((IDisposable)clientPipe).Dispose();
+            clientPipe.Dispose();
           }
 
           serviceLogger.Severe("Error executing command(Limited user-after a call to suservice): ",e);
