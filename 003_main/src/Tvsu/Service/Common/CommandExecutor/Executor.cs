@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Tvsu.Service.Common.Util;
 
 namespace Tvsu.Service.Common.CommandExecutor
@@ -77,7 +78,7 @@ namespace Tvsu.Service.Common.CommandExecutor
       logger.Info("Executing " + startInfo.FileName + " " + args + " in " + dir);
       using (Process process = Process.Start(startInfo))
       {
-        if (!process.WaitForExit(timeout.Success ? int.Parse(timeout.Groups["ms"].Value) : -1))
+        if (!process.WaitForExit(timeout.Success ? int.Parse(timeout.Groups["ms"].Value) : Timeout.Infinite))
         {
           logger.Severe("The command did not end in time: " + cmd);
           process.Kill();
