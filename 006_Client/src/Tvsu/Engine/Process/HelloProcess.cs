@@ -73,7 +73,7 @@ namespace Tvsu.Engine.Process
         
         private bool cancel = false;
 
-        private bool adminRigthsRequired = false;
+        private bool adminRightsRequired = false;
 
         private static EnvironmentManager em = EnvironmentManager.Instance;
 
@@ -191,7 +191,7 @@ namespace Tvsu.Engine.Process
                     milestones++;
                     IsProcessCancelled();
 				
-                    if (this.adminRigthsRequired)
+                    if (this.adminRightsRequired)
                     {
                         logger.Logger.Log(Level.Severe, "The downloaded UDF requires the user to have administrative rights, validating...");
                         if (!EnvironmentUtilities.IsAdministrator)
@@ -521,7 +521,7 @@ namespace Tvsu.Engine.Process
 				
                 if (iterator.Current.Value == YES)
                 {
-                    adminRigthsRequired = true;
+                    adminRightsRequired = true;
                 }
             }
 
