@@ -261,11 +261,11 @@ namespace Tvsu.Engine.Process
             this.milestones = 7;
             IsProcessCancelled();
                        
-            EgatherParser minimalEgatherParserInterace = null;
+            EgatherParser minimalEgatherParserInterface = null;
             try
             {
                 this.milestones++;
-                minimalEgatherParserInterace = EgatherManager.EgatherMinimal;
+                minimalEgatherParserInterface = EgatherManager.EgatherMinimal;
                 IsProcessCancelled();
             }
             catch (Exception exc)
@@ -285,7 +285,7 @@ namespace Tvsu.Engine.Process
             
             //Get Osupdates and Langupdates related values
             string nlsosPCDPackSpec = null;
-            string nlOSLangauge = null;
+            string nlOSLanguage = null;
             string nativeLanguage = null;
             
             //eGather minimal interface related values
@@ -315,8 +315,8 @@ namespace Tvsu.Engine.Process
                 {
                     //MappingInterface 50%
                     this.milestones++;
-                    currentOs.OSTvtia = minimalEgatherParserInterace.OS;
-                    mtm = minimalEgatherParserInterace.MTM;
+                    currentOs.OSTvtia = minimalEgatherParserInterface.OS;
+                    mtm = minimalEgatherParserInterface.MTM;
                     logger.Logger.Log(Level.Info, "MTM received from eGather: " + (mtm == null ? "NULL" : mtm));
                     if (mtm == null || mtm.Trim() == String.Empty || mtm.ToUpper(CultureInfo.InvariantCulture).Trim() == INVALID_MTM_TEXT) 
                     {
@@ -346,7 +346,7 @@ namespace Tvsu.Engine.Process
                     Language aLanguage = (Language) parser.Languages[HelloProcess.InternationalValue];
                     mappingLanguageQuest = aLanguage.Quest;
                     Language aLanguage2 = (Language) parser.Languages[HelloProcess.InternationalValue];
-                    nlOSLangauge = aLanguage2.LPS;
+                    nlOSLanguage = aLanguage2.LPS;
                 
                     nativeLanguage = HelloProcess.NativeValue;
                 }
@@ -387,7 +387,7 @@ namespace Tvsu.Engine.Process
                 em.MTM = mtm;
                 //NonLanguageSpecific related values
                 em.NLSOS = nlsosPCDPackSpec;
-                em.NLSOSLang = nlOSLangauge;
+                em.NLSOSLang = nlOSLanguage;
                 em.NLSOSNLang = nativeLanguage;
                 //Everything went well
                 IsProcessCancelled();
@@ -566,22 +566,22 @@ namespace Tvsu.Engine.Process
                 XPathNavigator tempNav = iterator.Current.Clone();
                 if (tempNav.MoveToFirstChild())
                 {
-                    FileToDownloadBean aFileToDonwload = new FileToDownloadBean();
+                    FileToDownloadBean aFileToDownload = new FileToDownloadBean();
                     
-                    aFileToDonwload.ServerPath = em.HTTPSHelloServerName + "SSClientCommon/" + tempNav.Value.Trim();
+                    aFileToDownload.ServerPath = em.HTTPSHelloServerName + "SSClientCommon/" + tempNav.Value.Trim();
                     tempNav.MoveToNext();
-                    aFileToDonwload.LocalPath = PathExpander.getExpandedPath(tempNav.Value);
+                    aFileToDownload.LocalPath = PathExpander.getExpandedPath(tempNav.Value);
 
                     //We must verify that the path is an absolute path and not a relative path
-                    if (absPathRegex.IsMatch(aFileToDonwload.LocalPath))
+                    if (absPathRegex.IsMatch(aFileToDownload.LocalPath))
                     {
-                        logger.Logger.Log(Level.Info, "(DownloadInfo) Server-> " + aFileToDonwload.ServerPath + "\nLocalPath-> " + aFileToDonwload.LocalPath);
+                        logger.Logger.Log(Level.Info, "(DownloadInfo) Server-> " + aFileToDownload.ServerPath + "\nLocalPath-> " + aFileToDownload.LocalPath);
 
-                        fileList.Add(aFileToDonwload);
+                        fileList.Add(aFileToDownload);
                     }
                     else
                     {
-                        logger.Logger.Log(Level.Severe, aFileToDonwload.LocalPath + " is not a valid absolute path, it won't be downloaded.");
+                        logger.Logger.Log(Level.Severe, aFileToDownload.LocalPath + " is not a valid absolute path, it won't be downloaded.");
                     }
                 }
             }
