@@ -339,13 +339,13 @@ namespace Tvsu.Engine.Process
                     //MappingInterface 100%
                     this.milestones++;
                 
-                    OS os = (OS) parser.OSs[currentOs];
+                    OS os = parser.OSs[currentOs];
                     mappingInterfaceQuest = os.OSQuest;
-                    OS os2 = (OS) parser.OSs[currentOs];
+                    OS os2 = parser.OSs[currentOs];
                     nlsosPCDPackSpec = os2.OSPCDPackSpec;
-                    Language aLanguage = (Language) parser.Languages[HelloProcess.InternationalValue];
+                    Language aLanguage = parser.Languages[HelloProcess.InternationalValue];
                     mappingLanguageQuest = aLanguage.Quest;
-                    Language aLanguage2 = (Language) parser.Languages[HelloProcess.InternationalValue];
+                    Language aLanguage2 = parser.Languages[HelloProcess.InternationalValue];
                     nlOSLanguage = aLanguage2.LPS;
                 
                     nativeLanguage = HelloProcess.NativeValue;
