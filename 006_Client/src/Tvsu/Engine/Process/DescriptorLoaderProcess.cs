@@ -50,7 +50,7 @@ namespace Tvsu.Engine.Process
                 evt.ProcessName = processName;
 
                 if (updatesList != null && updateLoad != 0)
-                    evt.Progress = (int)(updateLoad * 100 / updatesList.Count);
+                    evt.Progress = updateLoad * 100 / updatesList.Count;
                 else
                     evt.Progress = 0;
                 return evt;
@@ -267,7 +267,7 @@ namespace Tvsu.Engine.Process
 
 		private void RenameFiles(FileList list) {
 			if (list != null) {
-				foreach (FileElement f in (ElementList)list) 
+				foreach (FileElement f in list) 
 				{					
 					if (string.Compare(f.Name, f.Name.ToLower(), false) != 0)
 					{

@@ -115,7 +115,7 @@ namespace Tvsu.Engine.Process
 
                 if (InstallUpdates != null && InstallUpdates.Count > 0)
                 {
-                    int progress4Single = (int)(progress4Package / InstallUpdates.Count);
+                    int progress4Single = progress4Package / InstallUpdates.Count;
                     int progress4Done = totalInstall == 0 ? 0 : (int)((totalInstall - 1) * 80d / InstallUpdates.Count);
                     evt.Progress = progress4Done + progress4Single + progressBeforeInstalling;
                 }

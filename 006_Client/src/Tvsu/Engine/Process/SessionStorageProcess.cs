@@ -40,7 +40,7 @@ namespace Tvsu.Engine.Process
                 Sdk.Event.CommonProcessEvent commonEvent = new Tvsu.Sdk.Event.CommonProcessEvent();
                 commonEvent.ProcessName = processName;
                 commonEvent.GroupProcessName = GROUPPROCESSNAME;
-                return commonEvent as Tvsu.Sdk.Event.IEvent;
+                return commonEvent;
             }
         }
 
