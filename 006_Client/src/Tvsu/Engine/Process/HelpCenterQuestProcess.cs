@@ -61,9 +61,9 @@ namespace Tvsu.Engine.Process
 
 
         // url of catalog descritor file
-        private string urlOfCatalogDescritorFile;
+        private string urlOfCatalogDescriptorFile;
         // local path of catalog descritor file
-        private string localCatalogDescritorFile;
+        private string localCatalogDescriptorFile;
         // url of catalog file
         private string urlOfCatalogFile;
         // local path of catalog file
@@ -331,8 +331,8 @@ namespace Tvsu.Engine.Process
             // which catalog descriptor file are we interested in ??
             string catalogDescriptorFile = GetCatalogDescriptorFileName();
             Uri uri = new Uri(environment.SelectionServer + "/" + catalogDescriptorFile);
-            urlOfCatalogDescritorFile = uri.ToString();
-            localCatalogDescritorFile = System.IO.Path.Combine(EnvironmentManager.GetAppDataFolder(), "session\\" + catalogDescriptorFile);
+            urlOfCatalogDescriptorFile = uri.ToString();
+            localCatalogDescriptorFile = System.IO.Path.Combine(EnvironmentManager.GetAppDataFolder(), "session\\" + catalogDescriptorFile);
 
             //downloader
             DownloadStatus downloadStatus;
@@ -348,12 +348,12 @@ namespace Tvsu.Engine.Process
                 catch { }
             }
 
-            if (IfModifiedSince(urlOfCatalogDescritorFile, dtSince, ref dtActual) || !File.Exists(localCatalogDescritorFile))
+            if (IfModifiedSince(urlOfCatalogDescriptorFile, dtSince, ref dtActual) || !File.Exists(localCatalogDescriptorFile))
             {
                 //we pull down the fresh catalog file..
                 FileToDownloadBean fileBean = new FileToDownloadBean();
-                fileBean.ServerPath = urlOfCatalogDescritorFile;
-                fileBean.LocalPath = localCatalogDescritorFile;
+                fileBean.ServerPath = urlOfCatalogDescriptorFile;
+                fileBean.LocalPath = localCatalogDescriptorFile;
 
                 GeneralDownloader downloader = new GeneralDownloader();
                 if (!downloader.Download(fileBean) || fileBean.Status == DownloadStatus.Failed)
@@ -399,7 +399,7 @@ namespace Tvsu.Engine.Process
 
         private bool DownloadCatalogFile()
         {
-            if (!GetCatalogFileLocation(localCatalogDescritorFile))
+            if (!GetCatalogFileLocation(localCatalogDescriptorFile))
             {
                 exFlag = true;
                 rendavanLogger.Logger.Log(Level.Severe, "Debug Log: failed to GetCatalogFileLocation");
@@ -481,14 +481,14 @@ namespace Tvsu.Engine.Process
             return string.Format("{0}_{1}_DESC.xml", mtm.Trim().Substring(0, 4), platformStr);
         }
 
-        private bool GetCatalogFileLocation(string catalogDescritorFile)
+        private bool GetCatalogFileLocation(string catalogDescriptorFile)
         {
             try
             {
                 string catalogFileLocation = null;
                 string crc = null;
 
-                using (XmlTextReader reader = new XmlTextReader(catalogDescritorFile))
+                using (XmlTextReader reader = new XmlTextReader(catalogDescriptorFile))
                 {
                     reader.XmlResolver = null;
                     // readfirst child..
