@@ -57,7 +57,7 @@ namespace Tvsu.Engine.Process
         // process to launch the HelpCenter process
         private Thread launchHCP;
         //thread to contact egather server
-        private Thread egathr;
+        private Thread egatherThread;
 
 
         // url of catalog descritor file
@@ -162,8 +162,8 @@ namespace Tvsu.Engine.Process
 
         public override void Start()
         {
-            egathr = new Thread(new ThreadStart(LaunchEgather));
-            egathr.Start();
+            egatherThread = new Thread(new ThreadStart(LaunchEgather));
+            egatherThread.Start();
 
 
 
@@ -184,9 +184,9 @@ namespace Tvsu.Engine.Process
             {
                 launchHCP.Abort();
             }
-            if(egathr != null)
+            if(egatherThread != null)
             {
-                egathr.Abort();
+                egatherThread.Abort();
             }
 
             rendavanLogger.Info("Threads aborted, because of a cancel command at HelpCenterQuestProcess");
