@@ -729,8 +729,8 @@ namespace Tvsu.Engine.Process
                             packRepLocation = packRepLocation.Replace(@"\\", @"\");
                             up.LocalPath = packRepLocation;
 
-                            string crap = new Uri(new Uri(repository + "/"), aDescriptor.Url.Substring("file://".Length).TrimStart('/')).ToString();
-                            up.ServerURL = crap.Substring(0, crap.LastIndexOf("/") + 1);
+                            string descriptorUrl = new Uri(new Uri(repository + "/"), aDescriptor.Url.Substring("file://".Length).TrimStart('/')).ToString();
+                            up.ServerURL = descriptorUrl.Substring(0, descriptorUrl.LastIndexOf("/") + 1);
 
 
                         }
