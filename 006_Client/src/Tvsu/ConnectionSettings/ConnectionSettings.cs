@@ -20,7 +20,7 @@ namespace Tvsu.ConnectionSettings
         private static Hashtable connectionList = new Hashtable();
         private static int maxAttempts = 3;
         private static string user = EnvironmentManager.Instance.User.Trim();
-        private static string pssword = EnvironmentManager.Instance.Password.Trim();
+        private static string password = EnvironmentManager.Instance.Password.Trim();
 
         public ConnectionSettings()
         {
@@ -58,11 +58,11 @@ namespace Tvsu.ConnectionSettings
                         DialogCancel = DIALOG_CANCEL,
                         MaxFail = maxAttempts,
                         User = user,
-                        Password = pssword,
+                        Password = password,
                         UserAgent = EnvironmentManager.Instance.HTTPCustomHeader
                     }.GetConnectionForURL(url);
                     user = connection.User;
-                    pssword = connection.Password;
+                    password = connection.Password;
                     if (connection.StoreCredentials)
                     {
                         EnvironmentManager.Instance.User = connection.User;
