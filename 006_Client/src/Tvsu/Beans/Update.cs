@@ -318,22 +318,22 @@ namespace Tvsu.Beans {
 
         public ManualInstallCommands GetManualInstallCommands {
             get {
-                ManualInstallCommands manulInstall = null;
+                ManualInstallCommands manualInstall = null;
 
                 if (this.Package.ManualInstall != null) {
 
-                    manulInstall = new ManualInstallCommands();
+                    manualInstall = new ManualInstallCommands();
 
                     if (this.Package.ExtractCommand != null && this.RepositoryType != RepositoryTypes.PRELOAD) {
-                        manulInstall.ExtractCommand = PathExpander.getExpandedPath(this.Package.ExtractCommand.Command, true);
+                        manualInstall.ExtractCommand = PathExpander.getExpandedPath(this.Package.ExtractCommand.Command, true);
                     }
-                    manulInstall.Type = Package.ManualInstall.Type;
+                    manualInstall.Type = Package.ManualInstall.Type;
                     CmdlineElement cmdCommand = this.ManualCmdlineElement;
-                    manulInstall.ManualInstallCommand = PathExpander.getExpandedPath(cmdCommand.Commad, true);
-                    manulInstall.UserContext = cmdCommand.UserContext;
+                    manualInstall.ManualInstallCommand = PathExpander.getExpandedPath(cmdCommand.Commad, true);
+                    manualInstall.UserContext = cmdCommand.UserContext;
                 }
 
-                return manulInstall;
+                return manualInstall;
             }
         }
 
