@@ -717,11 +717,11 @@ namespace Tvsu.Beans {
 
                     if (fragments[i].IndexOf('%') > -1) {
                         String var = fragments[i].ToUpper();
-                        String xyz = "";
+                        String replacement = "";
                         switch (var) {
                             case "%DESKTOP%":
                                 try {
-                                    xyz = System.Environment.GetFolderPath(
+                                    replacement = System.Environment.GetFolderPath(
                                         Environment.SpecialFolder.Desktop);
                                 } catch (Exception e) {
                                     Console.WriteLine(e.StackTrace);
@@ -729,7 +729,7 @@ namespace Tvsu.Beans {
                                 break;
                             case "%MYDOCUMENTS%":
                                 try {
-                                    xyz = System.Environment.GetFolderPath(
+                                    replacement = System.Environment.GetFolderPath(
                                         Environment.SpecialFolder.Personal);
                                 } catch (Exception e) {
                                     Console.WriteLine(e.StackTrace);
@@ -737,7 +737,7 @@ namespace Tvsu.Beans {
                                 break;
                             case "%PROGRAMS%":
                                 try {
-                                    xyz = System.Environment.GetFolderPath(
+                                    replacement = System.Environment.GetFolderPath(
                                         Environment.SpecialFolder.Programs);
                                 } catch (Exception e) {
                                     Console.WriteLine(e.StackTrace);
@@ -745,7 +745,7 @@ namespace Tvsu.Beans {
                                 break;
                             case "%STARTUP%":
                                 try {
-                                    xyz = System.Environment.GetFolderPath(
+                                    replacement = System.Environment.GetFolderPath(
                                         Environment.SpecialFolder.Startup);
                                 } catch (Exception e) {
                                     Console.WriteLine(e.StackTrace);
@@ -753,21 +753,21 @@ namespace Tvsu.Beans {
                                 break;
                             case "%TEMP%":
                                 try {
-                                    xyz = Path.GetTempPath();
+                                    replacement = Path.GetTempPath();
                                 } catch (Exception e) {
                                     Console.WriteLine(e.StackTrace);
                                 }
                                 break;
                             case "%WINDOWS%":
                                 try {
-                                    xyz = System.Environment.GetEnvironmentVariable("windir");
+                                    replacement = System.Environment.GetEnvironmentVariable("windir");
                                 } catch (Exception e) {
                                     Console.WriteLine(e.StackTrace);
                                 }
                                 break;
                             case "%SYSTEM%":
                                 try {
-                                    xyz = System.Environment.GetFolderPath(
+                                    replacement = System.Environment.GetFolderPath(
                                         Environment.SpecialFolder.System);
                                 } catch (Exception e) {
                                     Console.WriteLine(e.StackTrace);
@@ -776,30 +776,30 @@ namespace Tvsu.Beans {
                             case "%ALLUSERS%":
                                 Environment.SpecialFolder allUsers = Environment.SpecialFolder.CommonApplicationData;
                                 try {
-                                    xyz = System.Environment.GetFolderPath(allUsers);
+                                    replacement = System.Environment.GetFolderPath(allUsers);
                                 } catch (Exception e) {
                                     Console.WriteLine(e.StackTrace);
                                 }
                                 break;
                             case "%IBMTOOLS%":
                                 // Dangerous hard coded
-                                xyz = "C:\\IBMTOOLS";
+                                replacement = "C:\\IBMTOOLS";
                                 break;
                             case "%PACKAGEPATH%":
                                 // More dangerous
-                                xyz = Environment.CurrentDirectory;
+                                replacement = Environment.CurrentDirectory;
                                 break;
                             case "%SWDISTAPP%":
-                                xyz = EnvironmentManager.InstallDirectory;
+                                replacement = EnvironmentManager.InstallDirectory;
                                 break;
                             case "%MTM%":
-                                xyz = EnvironmentManager.Instance.MTM;
+                                replacement = EnvironmentManager.Instance.MTM;
                                 break;
                             default:
-                                xyz = fragments[i];
+                                replacement = fragments[i];
                                 break;
                         }
-                        fragments[i] = xyz.ToUpper();
+                        fragments[i] = replacement.ToUpper();
                     }
                     sb.Append(fragments[i]);
                     sb.Append("\\");
