@@ -57,17 +57,17 @@ namespace Tvsu.Coreq
         /* En primer lugar, updatelists es el ArrayList que al final del método contendrá los updates
          * en el orden correcto en función de los corequisites.
          */ 
-        private void AddUpdateList(Update update, ArrayList updatelists, ArrayList updatelists2)
+        private void AddUpdateList(Update update, ArrayList updatelists, ArrayList visitedUpdates)
         { 
-            if( -1 == updatelists2.IndexOf(update) && !update.Detector.DetectInstalled && update.Detector.DetectDependence )
+            if( -1 == visitedUpdates.IndexOf(update) && !update.Detector.DetectInstalled && update.Detector.DetectDependence )
             { 
-                updatelists2.Add(update);
+                visitedUpdates.Add(update);
                 UpdateDatabaseStatus(update);
 
                 //Se procesan los updates que son coreqs del que nos han pasado como parámetro
                 if( update.Detector.CoreqUpdates != null )
                     for( int i=0; i < update.Detector.CoreqUpdates.Length;i++)
-                        AddUpdateList(update.Detector.CoreqUpdates[i], updatelists, updatelists2);
+                        AddUpdateList(update.Detector.CoreqUpdates[i], updatelists, visitedUpdates);
 
                 updatelists.Add(update);
                 
@@ -75,7 +75,7 @@ namespace Tvsu.Coreq
                 Update [] children = update.Detector.ChildUpdates;
                 if ( children != null )
                     for( int i=0; i < children.Length;i++)
-                        AddUpdateList(children[i], updatelists, updatelists2);
+                        AddUpdateList(children[i], updatelists, visitedUpdates);
             }
         }
 
@@ -108,22 +108,22 @@ namespace Tvsu.Coreq
 
 
                 ArrayList updatelists = new ArrayList();
-                ArrayList updatelists2 = new ArrayList();
+                ArrayList visitedUpdates = new ArrayList();
                 for (int i = 0; i < updates.Length; i++)
-                    AddUpdateList(updates[i], updatelists, updatelists2);
+                    AddUpdateList(updates[i], updatelists, visitedUpdates);
                
                 currentStep = 3;
                 
-                Update [] updatelist1 = updatelists.ToArray(typeof(Update)) as Update [];
+                Update [] orderedUpdates = updatelists.ToArray(typeof(Update)) as Update [];
                                 
                 if (cancel) return null;
-                new SeverityCascadeProcessor().ProcessUpdates(updatelist1);
+                new SeverityCascadeProcessor().ProcessUpdates(orderedUpdates);
 
                 currentStep = 5;
 
-                tvsuLog.Logger.Log( Level.Info, "Ending Coreq process: Return" + updatelist1.Length + "Updates");
+                tvsuLog.Logger.Log( Level.Info, "Ending Coreq process: Return" + orderedUpdates.Length + "Updates");
 
-                updateResults = updatelist1;
+                updateResults = orderedUpdates;
             }
             catch(Exception exc) 
             {
