@@ -17,10 +17,7 @@ namespace Tvsu.Coreq
         protected override Update [] ProcessUpdatesImplementation(Update [] updates) 
         {
 
-            Update [] updateResults;
-            updateResults = base.ProcessUpdatesImplementation(updates);
-            
-            return updateResults;
+            return base.ProcessUpdatesImplementation(updates);
         }
  #endregion
     }
