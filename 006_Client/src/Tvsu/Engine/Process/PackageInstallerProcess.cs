@@ -84,7 +84,7 @@ namespace Tvsu.Engine.Process
         /// <summary>
         /// Stores the requested updates in their original order
         /// </summary>
-        private Update[] tempUpds;
+        private Update[] requestedUpdates;
 
         private TvsuLogger logger = TvsuLogger.Instance;
 
@@ -159,7 +159,7 @@ namespace Tvsu.Engine.Process
             if (session.UpdateRequest != null)
             {
                 InstallUpdates = new ArrayList(session.UpdateRequest);
-                tempUpds = InstallUpdates.ToArray(typeof(Update)) as Update[];
+                requestedUpdates = InstallUpdates.ToArray(typeof(Update)) as Update[];
                 OrderOfInstallProcessor orderOfInstall = new OrderOfInstallProcessor();
                 Update[] sortedUp = orderOfInstall.ProcessUpdates(InstallUpdates.ToArray(typeof(Update)) as Update[]);
                 InstallUpdates = new ArrayList(sortedUp);
@@ -192,11 +192,11 @@ namespace Tvsu.Engine.Process
         public override void PostProcess()
         {
             ArrayList updateResponse = new ArrayList();
-            if (tempUpds != null)
+            if (requestedUpdates != null)
             {
-                if (tempUpds.Length > 0)
+                if (requestedUpdates.Length > 0)
                 {
-                    foreach (Update upd in tempUpds)
+                    foreach (Update upd in requestedUpdates)
                     {
                         if (upd.Status == UpdateStatus.PICK_LIST)
                         {
@@ -205,7 +205,7 @@ namespace Tvsu.Engine.Process
                     }
                 }
 
-                updateResponse.AddRange(tempUpds);
+                updateResponse.AddRange(requestedUpdates);
             }
             if (DeferredUpdates != null)
             {
