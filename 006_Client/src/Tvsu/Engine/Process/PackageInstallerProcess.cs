@@ -510,12 +510,12 @@ namespace Tvsu.Engine.Process
                         ArrayList arrList = new ArrayList();
                         FillArrayList(arrList, upd2);
                         // update the critical updates list when package severity type is critical type
-                        bool confirm = (upd2.Package.Severity.Type == SeverityType.Critical ? true : false);
+                        bool isCritical = upd2.Package.Severity.Type == SeverityType.Critical;
                         String title = upd2.Title;
 
                         if (installer.InstallUpdate())
                         {
-                            if (confirm)
+                            if (isCritical)
                             {
                                 UpdateXML(title);
                             }
