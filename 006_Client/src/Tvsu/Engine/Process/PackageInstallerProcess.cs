@@ -42,7 +42,7 @@ namespace Tvsu.Engine.Process
         /// </summary>
         private int progressBeforeInstalling;
 
-        private bool CANCELED = false;
+        private bool canceled = false;
 
         /// <summary>
         /// Stores the updates to install
@@ -266,7 +266,7 @@ namespace Tvsu.Engine.Process
         /// </summary>
         public override void Cancel()
         {
-            CANCELED = true;
+            canceled = true;
 
         }
 
@@ -422,7 +422,7 @@ namespace Tvsu.Engine.Process
 
                 if (update == null || !(update.Status == UpdateStatus.DOWNLOAD_FAILED || update.Status == UpdateStatus.INSTALL_FAILED))
                 {
-                    if (CANCELED)
+                    if (canceled)
                     {
                         logger.Logger.Log(Telrevex.Util.Log.Level.Finest, "Canceling the intallation process ...");
                         for (; i < InstallUpdates.Count; i++)
