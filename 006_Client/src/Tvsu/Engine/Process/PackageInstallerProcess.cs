@@ -709,11 +709,11 @@ namespace Tvsu.Engine.Process
             }
             // Removes directories
             string[] dirs = Directory.GetDirectories(dir);
-            foreach (string dirr in dirs)
+            foreach (string subDir in dirs)
             {
                 try
                 {
-                    Directory.Delete(dirr, true);
+                    Directory.Delete(subDir, true);
 
                 }
                 catch { }
