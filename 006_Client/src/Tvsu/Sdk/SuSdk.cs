@@ -66,7 +66,7 @@ namespace Tvsu.Sdk
         /// Disable values: YES / NOT_SET / ""	
         /// </summary>
         /// <returns>true the key state is = NOT_SET or "" | false the key state = YES</returns>
-        public bool IsAplicationEnabled()
+        public bool IsApplicationEnabled()
         {
             string s = null;
             try
@@ -114,7 +114,7 @@ namespace Tvsu.Sdk
             Unc_Connect();
 
             // Check application's Status
-            if (!IsAplicationEnabled())
+            if (!IsApplicationEnabled())
             {
                 ShutDownApplication();
                 tvsuLogger.Warning("The application is disabled, then we must finish right here.");
