@@ -605,14 +605,14 @@ namespace Tvsu.Sdk
         public static void RestartApplication()
         {
             RegistryKey HKL = Registry.LocalMachine;
-            string tempdir = HKL.OpenSubKey(PRODUCT_KEY).GetValue(VALUE_DIRECTORY).ToString();
+            string installDir = HKL.OpenSubKey(PRODUCT_KEY).GetValue(VALUE_DIRECTORY).ToString();
             string launchProcess = GetProcessName();
 
             try
             {
                 System.Environment.CurrentDirectory = EnvironmentManager.InstallDirectory;
 
-                ProcessStartInfo start = new ProcessStartInfo(tempdir + launchProcess);
+                ProcessStartInfo start = new ProcessStartInfo(installDir + launchProcess);
                 start.Arguments = HKL.OpenSubKey(PRODUCT_KEY).GetValue(LAUNCHED).ToString();
                 start.CreateNoWindow = true;
                 start.ErrorDialog = false;
