@@ -283,7 +283,7 @@ namespace Tvsukernel.Logic {
                     progressscreen.SetPercentaje(initial + (int)Math.Ceiling(myprogress * factor),
                                                  ResourceManager.GetByteSize(te.Event.DownloadEvent.BytesDownloaded),
                                                  ResourceManager.GetByteSize(te.Event.DownloadEvent.TotalBytesToDownload),
-                                                 ResourceManager.GetByteSize(te.Event.DownloadEvent.BytesRemainig));
+                                                 ResourceManager.GetByteSize(te.Event.DownloadEvent.BytesRemaining));
 
                 }
                 else{
@@ -521,7 +521,7 @@ namespace Tvsukernel.Logic {
 					progressscreen.SetPercentaje(val,
 						ResourceManager.GetByteSize(te.Event.DownloadEvent.BytesDownloaded),
 						ResourceManager.GetByteSize(te.Event.DownloadEvent.TotalBytesToDownload),
-						ResourceManager.GetByteSize(te.Event.DownloadEvent.BytesRemainig));
+						ResourceManager.GetByteSize(te.Event.DownloadEvent.BytesRemaining));
 				}
 			}
 		}

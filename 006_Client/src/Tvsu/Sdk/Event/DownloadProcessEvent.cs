@@ -13,7 +13,7 @@ namespace Tvsu.Sdk.Event
         public long BytesDownloaded { get; set; }
         public long TotalBytesToDownload { get; set; }
 
-        public long BytesRemainig
+        public long BytesRemaining
         {
             get { return TotalBytesToDownload - BytesDownloaded; }
         }
