@@ -369,10 +369,10 @@ namespace Tvsu.Engine
 		{
 			try
 			{
-				IList list1 = GetUpdateWithStatus(UpdateStatus.EXPIRED);
-				IList list2 = GetUpdateWithStatus(UpdateStatus.NOT_SUPPORTED);
-				ArrayList allList = new ArrayList(list1);
-				allList.AddRange(list2);
+				IList expiredUpdates = GetUpdateWithStatus(UpdateStatus.EXPIRED);
+				IList notSupportedUpdates = GetUpdateWithStatus(UpdateStatus.NOT_SUPPORTED);
+				ArrayList allList = new ArrayList(expiredUpdates);
+				allList.AddRange(notSupportedUpdates);
 
 				foreach(Update update in allList)
 				{
@@ -576,10 +576,10 @@ namespace Tvsu.Engine
         {
             try
             {
-                IList list1 = GetUpdateWithStatus(UpdateStatus.INSTALL_PAUSE_CANCEL);
-                IList list2 = GetUpdateWithStatus(UpdateStatus.INSTALL_PAUSE_CANCEL_DEFERRED);
-                ArrayList allList = new ArrayList(list1);
-                allList.AddRange(list2);
+                IList pausedUpdates = GetUpdateWithStatus(UpdateStatus.INSTALL_PAUSE_CANCEL);
+                IList pausedDeferredUpdates = GetUpdateWithStatus(UpdateStatus.INSTALL_PAUSE_CANCEL_DEFERRED);
+                ArrayList allList = new ArrayList(pausedUpdates);
+                allList.AddRange(pausedDeferredUpdates);
 
                 foreach (Update update in allList)
                 {
