@@ -207,9 +207,9 @@ namespace Tvsu.Engine.Process
 					anUpdate.ServerURL = sharePath + descriptor.Url.Substring(0,descriptor.Url.LastIndexOf("\\") + 1);
 					anUpdate.FileName = descriptor.FileName;
 					anUpdate.RepositoryLocation = this.strRepLocation;
-					string [] locales = descriptor.Url.Split('\\');
-					int j = locales.Length;
-					anUpdate.LocalPath = TEMP_FOLDER + locales[j-2] + @"\";
+					string [] urlParts = descriptor.Url.Split('\\');
+					int j = urlParts.Length;
+					anUpdate.LocalPath = TEMP_FOLDER + urlParts[j-2] + @"\";
 					logger.Logger.Log(Telrevex.Util.Log.Level.Fine,"Update info-> Url:" + anUpdate.ServerURL + ", File name: " + anUpdate.FileName + " ,Local path: " + anUpdate.LocalPath);
 					if(Telrevex.Util.StringUtilities.Compare("NotDisplay", descriptor.DisplayLicense, true))
 					{
