@@ -147,9 +147,9 @@ namespace Tvsu.Environment
                 string installDir = EnvironmentManager.InstallDirectory;
 
                 Process objProcess = new Process();
-                ProcessStartInfo objProi = new ProcessStartInfo();
+                ProcessStartInfo startInfo = new ProcessStartInfo();
 
-                objProi.FileName = EnvironmentManager.InstallDirectory + "TvsuCommandLauncher.exe";
+                startInfo.FileName = EnvironmentManager.InstallDirectory + "TvsuCommandLauncher.exe";
 
                 string s = EnvironmentManager.InstallDirectory;
 
@@ -160,9 +160,9 @@ namespace Tvsu.Environment
 
                 string args = arg1 + " /arguments " + "/s " + "\"\"\"" + arg2 + "\"\"\"" + arg3 + arg4;
 
-                objProi.Arguments = args;
-                objProi.CreateNoWindow = true;
-                objProcess.StartInfo = objProi;
+                startInfo.Arguments = args;
+                startInfo.CreateNoWindow = true;
+                objProcess.StartInfo = startInfo;
 
                 objProcess.Start();
 
@@ -193,14 +193,14 @@ namespace Tvsu.Environment
 
                 Process objProcess = new Process();
 
-                ProcessStartInfo objProi = new ProcessStartInfo();
-                objProi.FileName = Path.Combine(System.Environment.GetEnvironmentVariable("windir"), "regedit.exe");
+                ProcessStartInfo startInfo = new ProcessStartInfo();
+                startInfo.FileName = Path.Combine(System.Environment.GetEnvironmentVariable("windir"), "regedit.exe");
 
-                objProi.CreateNoWindow = true;
+                startInfo.CreateNoWindow = true;
 
-                objProi.Arguments = "/e " + '"' + UserSettingsRegFile + '"' + " " + '"' + "HKEY_LOCAL_MACHINE\\SOFTWARE\\EVRITRA\\System update\\preferences\\UserSettings\\" + '"';
+                startInfo.Arguments = "/e " + '"' + UserSettingsRegFile + '"' + " " + '"' + "HKEY_LOCAL_MACHINE\\SOFTWARE\\EVRITRA\\System update\\preferences\\UserSettings\\" + '"';
 
-                objProcess.StartInfo = objProi;
+                objProcess.StartInfo = startInfo;
 				objProcess.Start();
 
                 while (!objProcess.HasExited)
