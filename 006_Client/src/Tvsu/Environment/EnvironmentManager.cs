@@ -8,7 +8,7 @@ using Tvsu.Util.Log;
 namespace Tvsu.Environment
 {
     /// <summary>
-    /// The settings of the application. Each EnviromentSettingName is a property of the same name, read
+    /// The settings of the application. Each EnvironmentSettingName is a property of the same name, read
     /// through Settings from the first level of RegistryLevelTable that holds it (the policies before
     /// the preferences) and written to the preferences of the computer (HKLM).
     /// </summary>
@@ -172,45 +172,45 @@ namespace Tvsu.Environment
         /// <summary>
         /// The key of a setting below the Preferences key of each level
         /// </summary>
-        private static string KeyOf(EnviromentSettingName name)
+        private static string KeyOf(EnvironmentSettingName name)
         {
             switch (name)
             {
-                case EnviromentSettingName.LoggerFileName:
-                case EnviromentSettingName.LoggerLevel:
+                case EnvironmentSettingName.LoggerFileName:
+                case EnvironmentSettingName.LoggerLevel:
                     return @"UCSettings\Log";
-                case EnviromentSettingName.InvokeStyle:
-                case EnviromentSettingName.MTM:
-                case EnviromentSettingName.NLSOS:
-                case EnviromentSettingName.QOS:
-                case EnviromentSettingName.NLSOSLang:
-                case EnviromentSettingName.NLSOSNLang:
-                case EnviromentSettingName.QOSLang:
-                case EnviromentSettingName.ActiveLanguage:
-                case EnviromentSettingName.RecoveryFlag:
-                case EnviromentSettingName.NumberOfCriticalPending:
-                case EnviromentSettingName.LastNumberOfUpdatesInstalled:
+                case EnvironmentSettingName.InvokeStyle:
+                case EnvironmentSettingName.MTM:
+                case EnvironmentSettingName.NLSOS:
+                case EnvironmentSettingName.QOS:
+                case EnvironmentSettingName.NLSOSLang:
+                case EnvironmentSettingName.NLSOSNLang:
+                case EnvironmentSettingName.QOSLang:
+                case EnvironmentSettingName.ActiveLanguage:
+                case EnvironmentSettingName.RecoveryFlag:
+                case EnvironmentSettingName.NumberOfCriticalPending:
+                case EnvironmentSettingName.LastNumberOfUpdatesInstalled:
                     return @"UCSettings\RunTime";
-                case EnviromentSettingName.SchedulerAbility:
-                case EnviromentSettingName.SchedulerLock:
-                case EnviromentSettingName.SchedulerSearchMode:
-                case EnviromentSettingName.SchedulerNotifyOptions:
-                case EnviromentSettingName.SchedulerFrecuency:
-                case EnviromentSettingName.SchedulerRunOn:
-                case EnviromentSettingName.SchedulerRunAt:
+                case EnvironmentSettingName.SchedulerAbility:
+                case EnvironmentSettingName.SchedulerLock:
+                case EnvironmentSettingName.SchedulerSearchMode:
+                case EnvironmentSettingName.SchedulerNotifyOptions:
+                case EnvironmentSettingName.SchedulerFrecuency:
+                case EnvironmentSettingName.SchedulerRunOn:
+                case EnvironmentSettingName.SchedulerRunAt:
                     return USER_SETTINGS + @"\Scheduler";
-                case EnviromentSettingName.LanguageOverride:
-                case EnviromentSettingName.DefaultLanguage:
-                case EnviromentSettingName.Skin:
-                case EnviromentSettingName.ContentMode:
-                case EnviromentSettingName.AskBeforeClosing:
-                case EnviromentSettingName.DisplayInformationScreen:
-                case EnviromentSettingName.DisplayLicenseNotice:
-                case EnviromentSettingName.DisplayLicenseNoticeSU:
-                case EnviromentSettingName.NotifyInterval:
-                case EnviromentSettingName.Extras:
-                case EnviromentSettingName.IgnoreLocalLicense:
-                case EnviromentSettingName.AryStrLocalRepositories:
+                case EnvironmentSettingName.LanguageOverride:
+                case EnvironmentSettingName.DefaultLanguage:
+                case EnvironmentSettingName.Skin:
+                case EnvironmentSettingName.ContentMode:
+                case EnvironmentSettingName.AskBeforeClosing:
+                case EnvironmentSettingName.DisplayInformationScreen:
+                case EnvironmentSettingName.DisplayLicenseNotice:
+                case EnvironmentSettingName.DisplayLicenseNoticeSU:
+                case EnvironmentSettingName.NotifyInterval:
+                case EnvironmentSettingName.Extras:
+                case EnvironmentSettingName.IgnoreLocalLicense:
+                case EnvironmentSettingName.AryStrLocalRepositories:
                     return USER_SETTINGS + @"\General";
                 default:
                     return @"UCSettings\Connection";
@@ -220,17 +220,17 @@ namespace Tvsu.Environment
         /// <summary>
         /// The name of the registry value of a setting
         /// </summary>
-        private static string ValueOf(EnviromentSettingName name)
+        private static string ValueOf(EnvironmentSettingName name)
         {
             switch (name)
             {
-                case EnviromentSettingName.LoggerFileName: return "FileName";
-                case EnviromentSettingName.LoggerLevel: return "Level";
-                case EnviromentSettingName.SchedulerSearchMode: return "SearchMode";
-                case EnviromentSettingName.SchedulerNotifyOptions: return "NotifyOptions";
-                case EnviromentSettingName.SchedulerFrecuency: return "Frequency";
-                case EnviromentSettingName.SchedulerRunOn: return "RunOn";
-                case EnviromentSettingName.SchedulerRunAt: return "RunAt";
+                case EnvironmentSettingName.LoggerFileName: return "FileName";
+                case EnvironmentSettingName.LoggerLevel: return "Level";
+                case EnvironmentSettingName.SchedulerSearchMode: return "SearchMode";
+                case EnvironmentSettingName.SchedulerNotifyOptions: return "NotifyOptions";
+                case EnvironmentSettingName.SchedulerFrecuency: return "Frequency";
+                case EnvironmentSettingName.SchedulerRunOn: return "RunOn";
+                case EnvironmentSettingName.SchedulerRunAt: return "RunAt";
                 default: return name.ToString();
             }
         }
@@ -238,19 +238,19 @@ namespace Tvsu.Environment
         /// <summary>
         /// The value of a setting that no level holds: "" (an empty array) but for those the application can not run without
         /// </summary>
-        private static object DefaultOf(EnviromentSettingName name, KeyType type)
+        private static object DefaultOf(EnvironmentSettingName name, KeyType type)
         {
             switch (name)
             {
-                case EnviromentSettingName.DefaultLanguage: return "EN";
-                case EnviromentSettingName.Skin: return "EVRITRA";
-                case EnviromentSettingName.AryStrLocalRepositories: return new string[] { "SUPPORTCENTER" };
-                case EnviromentSettingName.Valid_TimeSpan: return "30";
-                case EnviromentSettingName.HTTPSPackageRetryLimit:
-                case EnviromentSettingName.HTTPSHelloRetryLimit: return "3";
-                case EnviromentSettingName.HTTPSPackageRetryWaitTime:
-                case EnviromentSettingName.HTTPSHelloRetryWaitTime: return "5";
-                case EnviromentSettingName.HTTPSHelloBlockSize: return "4096";
+                case EnvironmentSettingName.DefaultLanguage: return "EN";
+                case EnvironmentSettingName.Skin: return "EVRITRA";
+                case EnvironmentSettingName.AryStrLocalRepositories: return new string[] { "SUPPORTCENTER" };
+                case EnvironmentSettingName.Valid_TimeSpan: return "30";
+                case EnvironmentSettingName.HTTPSPackageRetryLimit:
+                case EnvironmentSettingName.HTTPSHelloRetryLimit: return "3";
+                case EnvironmentSettingName.HTTPSPackageRetryWaitTime:
+                case EnvironmentSettingName.HTTPSHelloRetryWaitTime: return "5";
+                case EnvironmentSettingName.HTTPSHelloBlockSize: return "4096";
                 default: return type == KeyType.strArray ? (object)new string[0] : "";
             }
         }
@@ -258,7 +258,7 @@ namespace Tvsu.Environment
         /// <summary>
         /// Reads a setting from the first level that holds it: "" (or an empty array) when none does
         /// </summary>
-        private object Read(EnviromentSettingName name, KeyType type)
+        private object Read(EnvironmentSettingName name, KeyType type)
         {
             if (values.ContainsKey(name))
             {
@@ -298,10 +298,10 @@ namespace Tvsu.Environment
         /// <summary>
         /// Writes a setting to the preferences of the computer, unless a policy holds it
         /// </summary>
-        private void Write(EnviromentSettingName name, object value)
+        private void Write(EnvironmentSettingName name, object value)
         {
             values[name] = value is string[] ? value : "" + value;
-            if (name == EnviromentSettingName.AryStrLocalRepositories && repositorySwitch)
+            if (name == EnvironmentSettingName.AryStrLocalRepositories && repositorySwitch)
             {
                 // a repository given for this run only
                 return;
@@ -317,18 +317,18 @@ namespace Tvsu.Environment
             }
         }
 
-        private string Get(EnviromentSettingName name)
+        private string Get(EnvironmentSettingName name)
         {
             return (string)Read(name, KeyType.str);
         }
 
-        private string[] GetArray(EnviromentSettingName name)
+        private string[] GetArray(EnvironmentSettingName name)
         {
             // an array set to null was kept as "", and reads as the default
             return Read(name, KeyType.strArray) as string[] ?? (string[])DefaultOf(name, KeyType.strArray);
         }
 
-        private int GetInt(EnviromentSettingName name)
+        private int GetInt(EnvironmentSettingName name)
         {
             int value = 0;
             Int32.TryParse(Get(name), out value);
@@ -348,69 +348,69 @@ namespace Tvsu.Environment
 
         #region settings
 
-        public string LanguageOverride { get { return Get(EnviromentSettingName.LanguageOverride); } set { Write(EnviromentSettingName.LanguageOverride, value); } }
-        public string LiveFeed { get { return Get(EnviromentSettingName.LiveFeed); } set { Write(EnviromentSettingName.LiveFeed, value); } }
-        public string LocalRepositoryBlockSize { get { return Get(EnviromentSettingName.LocalRepositoryBlockSize); } set { Write(EnviromentSettingName.LocalRepositoryBlockSize, value); } }
-        public string RecoveryFlag { get { return Get(EnviromentSettingName.RecoveryFlag); } set { Write(EnviromentSettingName.RecoveryFlag, value); } }
-        public string ClientLevel { get { return Get(EnviromentSettingName.ClientLevel); } set { Write(EnviromentSettingName.ClientLevel, value); } }
-        public string ContactQuest { get { return Get(EnviromentSettingName.ContactQuest); } set { Write(EnviromentSettingName.ContactQuest, value); } }
-        public string Disable { get { return Get(EnviromentSettingName.Disable); } set { Write(EnviromentSettingName.Disable, value); } }
-        public string HelloClientLevel { get { return Get(EnviromentSettingName.HelloClientLevel); } set { Write(EnviromentSettingName.HelloClientLevel, value); } }
-        public string[] Domains { get { return GetArray(EnviromentSettingName.Domains); } set { Write(EnviromentSettingName.Domains, value); } }
-        public string SelectionServer { get { return Get(EnviromentSettingName.SelectionServer); } set { Write(EnviromentSettingName.SelectionServer, value); } }
-        public string LoggerFileName { get { return Get(EnviromentSettingName.LoggerFileName); } set { Write(EnviromentSettingName.LoggerFileName, value); } }
-        public string LoggerLevel { get { return Get(EnviromentSettingName.LoggerLevel); } set { Write(EnviromentSettingName.LoggerLevel, value); } }
-        public string HTTPSPackageBlockSize { get { return Get(EnviromentSettingName.HTTPSPackageBlockSize); } set { Write(EnviromentSettingName.HTTPSPackageBlockSize, value); } }
-        public string HTTPSPackageRetryLimit { get { return Get(EnviromentSettingName.HTTPSPackageRetryLimit); } set { Write(EnviromentSettingName.HTTPSPackageRetryLimit, value); } }
-        public string HTTPSPackageRetryWaitTime { get { return Get(EnviromentSettingName.HTTPSPackageRetryWaitTime); } set { Write(EnviromentSettingName.HTTPSPackageRetryWaitTime, value); } }
-        public string HTTPSPackageServerName { get { return Get(EnviromentSettingName.HTTPSPackageServerName); } set { Write(EnviromentSettingName.HTTPSPackageServerName, value); } }
-        public string[] HTTPSPackageDomains { get { return GetArray(EnviromentSettingName.HTTPSPackageDomains); } set { Write(EnviromentSettingName.HTTPSPackageDomains, value); } }
-        public string HTTPSHelloBlockSize { get { return Get(EnviromentSettingName.HTTPSHelloBlockSize); } set { Write(EnviromentSettingName.HTTPSHelloBlockSize, value); } }
-        public string HTTPSHelloRetryLimit { get { return Get(EnviromentSettingName.HTTPSHelloRetryLimit); } set { Write(EnviromentSettingName.HTTPSHelloRetryLimit, value); } }
-        public string HTTPSHelloRetryWaitTime { get { return Get(EnviromentSettingName.HTTPSHelloRetryWaitTime); } set { Write(EnviromentSettingName.HTTPSHelloRetryWaitTime, value); } }
-        public string HTTPSHelloServerName { get { return Get(EnviromentSettingName.HTTPSHelloServerName); } set { Write(EnviromentSettingName.HTTPSHelloServerName, value); } }
-        public string[] HTTPSHelloDomains { get { return GetArray(EnviromentSettingName.HTTPSHelloDomains); } set { Write(EnviromentSettingName.HTTPSHelloDomains, value); } }
-        public string InvokeStyle { get { return Get(EnviromentSettingName.InvokeStyle); } set { Write(EnviromentSettingName.InvokeStyle, value); } }
-        public string HelpFileName { get { return Get(EnviromentSettingName.HelpFileName); } set { Write(EnviromentSettingName.HelpFileName, value); } }
-        public string MTM { get { return Get(EnviromentSettingName.MTM); } set { Write(EnviromentSettingName.MTM, value); } }
-        public string NLSOS { get { return Get(EnviromentSettingName.NLSOS); } set { Write(EnviromentSettingName.NLSOS, value); } }
-        public string QOS { get { return Get(EnviromentSettingName.QOS); } set { Write(EnviromentSettingName.QOS, value); } }
-        public string NLSOSLang { get { return Get(EnviromentSettingName.NLSOSLang); } set { Write(EnviromentSettingName.NLSOSLang, value); } }
-        public string NLSOSNLang { get { return Get(EnviromentSettingName.NLSOSNLang); } set { Write(EnviromentSettingName.NLSOSNLang, value); } }
-        public string QOSLang { get { return Get(EnviromentSettingName.QOSLang); } set { Write(EnviromentSettingName.QOSLang, value); } }
-        public string ActiveLanguage { get { return Get(EnviromentSettingName.ActiveLanguage); } set { Write(EnviromentSettingName.ActiveLanguage, value); } }
-        public string Valid_TimeSpan { get { return Get(EnviromentSettingName.Valid_TimeSpan); } set { Write(EnviromentSettingName.Valid_TimeSpan, value); } }
-        public string[] AryStrLocalRepositories { get { return GetArray(EnviromentSettingName.AryStrLocalRepositories); } set { Write(EnviromentSettingName.AryStrLocalRepositories, value); } }
-        public string IgnoreRMLicCRCSize { get { return Get(EnviromentSettingName.IgnoreRMLicCRCSize); } set { Write(EnviromentSettingName.IgnoreRMLicCRCSize, value); } }
-        public string IsNetworkShared { get { return Get(EnviromentSettingName.IsNetworkShared); } set { Write(EnviromentSettingName.IsNetworkShared, value); } }
-        public string NetworkShareFolder { get { return Get(EnviromentSettingName.NetworkShareFolder); } set { Write(EnviromentSettingName.NetworkShareFolder, value); } }
-        public string AskBeforeClosing { get { return Get(EnviromentSettingName.AskBeforeClosing); } set { Write(EnviromentSettingName.AskBeforeClosing, value); } }
-        public string DisplayInformationScreen { get { return Get(EnviromentSettingName.DisplayInformationScreen); } set { Write(EnviromentSettingName.DisplayInformationScreen, value); } }
-        public string DisplayLicenseNotice { get { return Get(EnviromentSettingName.DisplayLicenseNotice); } set { Write(EnviromentSettingName.DisplayLicenseNotice, value); } }
-        public string DisplayLicenseNoticeSU { get { return Get(EnviromentSettingName.DisplayLicenseNoticeSU); } set { Write(EnviromentSettingName.DisplayLicenseNoticeSU, value); } }
-        public string UNCMaxAttempts { get { return Get(EnviromentSettingName.UNCMaxAttempts); } set { Write(EnviromentSettingName.UNCMaxAttempts, value); } }
-        public string DebugEnable { get { return Get(EnviromentSettingName.DebugEnable); } set { Write(EnviromentSettingName.DebugEnable, value); } }
-        public string NotifyInterval { get { return Get(EnviromentSettingName.NotifyInterval); } set { Write(EnviromentSettingName.NotifyInterval, value); } }
-        public string User { get { return Get(EnviromentSettingName.User); } set { Write(EnviromentSettingName.User, value); } }
-        public string Password { get { return Get(EnviromentSettingName.Password); } set { Write(EnviromentSettingName.Password, value); } }
-        public string CSMaxAttempts { get { return Get(EnviromentSettingName.CSMaxAttempts); } set { Write(EnviromentSettingName.CSMaxAttempts, value); } }
-        public string SchedulerAbility { get { return Get(EnviromentSettingName.SchedulerAbility); } set { Write(EnviromentSettingName.SchedulerAbility, value); } }
-        public string SchedulerLock { get { return Get(EnviromentSettingName.SchedulerLock); } set { Write(EnviromentSettingName.SchedulerLock, value); } }
-        public string SchedulerSearchMode { get { return Get(EnviromentSettingName.SchedulerSearchMode); } set { Write(EnviromentSettingName.SchedulerSearchMode, value); } }
-        public string SchedulerNotifyOptions { get { return Get(EnviromentSettingName.SchedulerNotifyOptions); } set { Write(EnviromentSettingName.SchedulerNotifyOptions, value); } }
-        public string SchedulerFrecuency { get { return Get(EnviromentSettingName.SchedulerFrecuency); } set { Write(EnviromentSettingName.SchedulerFrecuency, value); } }
-        public string SchedulerRunOn { get { return Get(EnviromentSettingName.SchedulerRunOn); } set { Write(EnviromentSettingName.SchedulerRunOn, value); } }
-        public string SchedulerRunAt { get { return Get(EnviromentSettingName.SchedulerRunAt); } set { Write(EnviromentSettingName.SchedulerRunAt, value); } }
-        public string Extras { get { return Get(EnviromentSettingName.Extras); } set { Write(EnviromentSettingName.Extras, value); } }
-        public string IgnoreLocalLicense { get { return Get(EnviromentSettingName.IgnoreLocalLicense); } set { Write(EnviromentSettingName.IgnoreLocalLicense, value); } }
-        public int NumberOfCriticalPending { get { return GetInt(EnviromentSettingName.NumberOfCriticalPending); } set { Write(EnviromentSettingName.NumberOfCriticalPending, value); } }
-        public int LastNumberOfUpdatesInstalled { get { return GetInt(EnviromentSettingName.LastNumberOfUpdatesInstalled); } set { Write(EnviromentSettingName.LastNumberOfUpdatesInstalled, value); } }
-        public string ContentMode { get { return Get(EnviromentSettingName.ContentMode); } set { Write(EnviromentSettingName.ContentMode, value); } }
-        public string KeepInstallerFile { get { return Get(EnviromentSettingName.KeepInstallerFile); } set { Write(EnviromentSettingName.KeepInstallerFile, value); } }
-        public string Vendor { get { return Get(EnviromentSettingName.Vendor); } set { Write(EnviromentSettingName.Vendor, value); } }
-        public string HTTPCustomHeader { get { return Get(EnviromentSettingName.HTTPCustomHeader); } set { Write(EnviromentSettingName.HTTPCustomHeader, value); } }
-        public string DefaultLanguage { get { return Get(EnviromentSettingName.DefaultLanguage); } set { Write(EnviromentSettingName.DefaultLanguage, value); } }
-        public string Skin { get { return Get(EnviromentSettingName.Skin); } set { Write(EnviromentSettingName.Skin, value); } }
+        public string LanguageOverride { get { return Get(EnvironmentSettingName.LanguageOverride); } set { Write(EnvironmentSettingName.LanguageOverride, value); } }
+        public string LiveFeed { get { return Get(EnvironmentSettingName.LiveFeed); } set { Write(EnvironmentSettingName.LiveFeed, value); } }
+        public string LocalRepositoryBlockSize { get { return Get(EnvironmentSettingName.LocalRepositoryBlockSize); } set { Write(EnvironmentSettingName.LocalRepositoryBlockSize, value); } }
+        public string RecoveryFlag { get { return Get(EnvironmentSettingName.RecoveryFlag); } set { Write(EnvironmentSettingName.RecoveryFlag, value); } }
+        public string ClientLevel { get { return Get(EnvironmentSettingName.ClientLevel); } set { Write(EnvironmentSettingName.ClientLevel, value); } }
+        public string ContactQuest { get { return Get(EnvironmentSettingName.ContactQuest); } set { Write(EnvironmentSettingName.ContactQuest, value); } }
+        public string Disable { get { return Get(EnvironmentSettingName.Disable); } set { Write(EnvironmentSettingName.Disable, value); } }
+        public string HelloClientLevel { get { return Get(EnvironmentSettingName.HelloClientLevel); } set { Write(EnvironmentSettingName.HelloClientLevel, value); } }
+        public string[] Domains { get { return GetArray(EnvironmentSettingName.Domains); } set { Write(EnvironmentSettingName.Domains, value); } }
+        public string SelectionServer { get { return Get(EnvironmentSettingName.SelectionServer); } set { Write(EnvironmentSettingName.SelectionServer, value); } }
+        public string LoggerFileName { get { return Get(EnvironmentSettingName.LoggerFileName); } set { Write(EnvironmentSettingName.LoggerFileName, value); } }
+        public string LoggerLevel { get { return Get(EnvironmentSettingName.LoggerLevel); } set { Write(EnvironmentSettingName.LoggerLevel, value); } }
+        public string HTTPSPackageBlockSize { get { return Get(EnvironmentSettingName.HTTPSPackageBlockSize); } set { Write(EnvironmentSettingName.HTTPSPackageBlockSize, value); } }
+        public string HTTPSPackageRetryLimit { get { return Get(EnvironmentSettingName.HTTPSPackageRetryLimit); } set { Write(EnvironmentSettingName.HTTPSPackageRetryLimit, value); } }
+        public string HTTPSPackageRetryWaitTime { get { return Get(EnvironmentSettingName.HTTPSPackageRetryWaitTime); } set { Write(EnvironmentSettingName.HTTPSPackageRetryWaitTime, value); } }
+        public string HTTPSPackageServerName { get { return Get(EnvironmentSettingName.HTTPSPackageServerName); } set { Write(EnvironmentSettingName.HTTPSPackageServerName, value); } }
+        public string[] HTTPSPackageDomains { get { return GetArray(EnvironmentSettingName.HTTPSPackageDomains); } set { Write(EnvironmentSettingName.HTTPSPackageDomains, value); } }
+        public string HTTPSHelloBlockSize { get { return Get(EnvironmentSettingName.HTTPSHelloBlockSize); } set { Write(EnvironmentSettingName.HTTPSHelloBlockSize, value); } }
+        public string HTTPSHelloRetryLimit { get { return Get(EnvironmentSettingName.HTTPSHelloRetryLimit); } set { Write(EnvironmentSettingName.HTTPSHelloRetryLimit, value); } }
+        public string HTTPSHelloRetryWaitTime { get { return Get(EnvironmentSettingName.HTTPSHelloRetryWaitTime); } set { Write(EnvironmentSettingName.HTTPSHelloRetryWaitTime, value); } }
+        public string HTTPSHelloServerName { get { return Get(EnvironmentSettingName.HTTPSHelloServerName); } set { Write(EnvironmentSettingName.HTTPSHelloServerName, value); } }
+        public string[] HTTPSHelloDomains { get { return GetArray(EnvironmentSettingName.HTTPSHelloDomains); } set { Write(EnvironmentSettingName.HTTPSHelloDomains, value); } }
+        public string InvokeStyle { get { return Get(EnvironmentSettingName.InvokeStyle); } set { Write(EnvironmentSettingName.InvokeStyle, value); } }
+        public string HelpFileName { get { return Get(EnvironmentSettingName.HelpFileName); } set { Write(EnvironmentSettingName.HelpFileName, value); } }
+        public string MTM { get { return Get(EnvironmentSettingName.MTM); } set { Write(EnvironmentSettingName.MTM, value); } }
+        public string NLSOS { get { return Get(EnvironmentSettingName.NLSOS); } set { Write(EnvironmentSettingName.NLSOS, value); } }
+        public string QOS { get { return Get(EnvironmentSettingName.QOS); } set { Write(EnvironmentSettingName.QOS, value); } }
+        public string NLSOSLang { get { return Get(EnvironmentSettingName.NLSOSLang); } set { Write(EnvironmentSettingName.NLSOSLang, value); } }
+        public string NLSOSNLang { get { return Get(EnvironmentSettingName.NLSOSNLang); } set { Write(EnvironmentSettingName.NLSOSNLang, value); } }
+        public string QOSLang { get { return Get(EnvironmentSettingName.QOSLang); } set { Write(EnvironmentSettingName.QOSLang, value); } }
+        public string ActiveLanguage { get { return Get(EnvironmentSettingName.ActiveLanguage); } set { Write(EnvironmentSettingName.ActiveLanguage, value); } }
+        public string Valid_TimeSpan { get { return Get(EnvironmentSettingName.Valid_TimeSpan); } set { Write(EnvironmentSettingName.Valid_TimeSpan, value); } }
+        public string[] AryStrLocalRepositories { get { return GetArray(EnvironmentSettingName.AryStrLocalRepositories); } set { Write(EnvironmentSettingName.AryStrLocalRepositories, value); } }
+        public string IgnoreRMLicCRCSize { get { return Get(EnvironmentSettingName.IgnoreRMLicCRCSize); } set { Write(EnvironmentSettingName.IgnoreRMLicCRCSize, value); } }
+        public string IsNetworkShared { get { return Get(EnvironmentSettingName.IsNetworkShared); } set { Write(EnvironmentSettingName.IsNetworkShared, value); } }
+        public string NetworkShareFolder { get { return Get(EnvironmentSettingName.NetworkShareFolder); } set { Write(EnvironmentSettingName.NetworkShareFolder, value); } }
+        public string AskBeforeClosing { get { return Get(EnvironmentSettingName.AskBeforeClosing); } set { Write(EnvironmentSettingName.AskBeforeClosing, value); } }
+        public string DisplayInformationScreen { get { return Get(EnvironmentSettingName.DisplayInformationScreen); } set { Write(EnvironmentSettingName.DisplayInformationScreen, value); } }
+        public string DisplayLicenseNotice { get { return Get(EnvironmentSettingName.DisplayLicenseNotice); } set { Write(EnvironmentSettingName.DisplayLicenseNotice, value); } }
+        public string DisplayLicenseNoticeSU { get { return Get(EnvironmentSettingName.DisplayLicenseNoticeSU); } set { Write(EnvironmentSettingName.DisplayLicenseNoticeSU, value); } }
+        public string UNCMaxAttempts { get { return Get(EnvironmentSettingName.UNCMaxAttempts); } set { Write(EnvironmentSettingName.UNCMaxAttempts, value); } }
+        public string DebugEnable { get { return Get(EnvironmentSettingName.DebugEnable); } set { Write(EnvironmentSettingName.DebugEnable, value); } }
+        public string NotifyInterval { get { return Get(EnvironmentSettingName.NotifyInterval); } set { Write(EnvironmentSettingName.NotifyInterval, value); } }
+        public string User { get { return Get(EnvironmentSettingName.User); } set { Write(EnvironmentSettingName.User, value); } }
+        public string Password { get { return Get(EnvironmentSettingName.Password); } set { Write(EnvironmentSettingName.Password, value); } }
+        public string CSMaxAttempts { get { return Get(EnvironmentSettingName.CSMaxAttempts); } set { Write(EnvironmentSettingName.CSMaxAttempts, value); } }
+        public string SchedulerAbility { get { return Get(EnvironmentSettingName.SchedulerAbility); } set { Write(EnvironmentSettingName.SchedulerAbility, value); } }
+        public string SchedulerLock { get { return Get(EnvironmentSettingName.SchedulerLock); } set { Write(EnvironmentSettingName.SchedulerLock, value); } }
+        public string SchedulerSearchMode { get { return Get(EnvironmentSettingName.SchedulerSearchMode); } set { Write(EnvironmentSettingName.SchedulerSearchMode, value); } }
+        public string SchedulerNotifyOptions { get { return Get(EnvironmentSettingName.SchedulerNotifyOptions); } set { Write(EnvironmentSettingName.SchedulerNotifyOptions, value); } }
+        public string SchedulerFrecuency { get { return Get(EnvironmentSettingName.SchedulerFrecuency); } set { Write(EnvironmentSettingName.SchedulerFrecuency, value); } }
+        public string SchedulerRunOn { get { return Get(EnvironmentSettingName.SchedulerRunOn); } set { Write(EnvironmentSettingName.SchedulerRunOn, value); } }
+        public string SchedulerRunAt { get { return Get(EnvironmentSettingName.SchedulerRunAt); } set { Write(EnvironmentSettingName.SchedulerRunAt, value); } }
+        public string Extras { get { return Get(EnvironmentSettingName.Extras); } set { Write(EnvironmentSettingName.Extras, value); } }
+        public string IgnoreLocalLicense { get { return Get(EnvironmentSettingName.IgnoreLocalLicense); } set { Write(EnvironmentSettingName.IgnoreLocalLicense, value); } }
+        public int NumberOfCriticalPending { get { return GetInt(EnvironmentSettingName.NumberOfCriticalPending); } set { Write(EnvironmentSettingName.NumberOfCriticalPending, value); } }
+        public int LastNumberOfUpdatesInstalled { get { return GetInt(EnvironmentSettingName.LastNumberOfUpdatesInstalled); } set { Write(EnvironmentSettingName.LastNumberOfUpdatesInstalled, value); } }
+        public string ContentMode { get { return Get(EnvironmentSettingName.ContentMode); } set { Write(EnvironmentSettingName.ContentMode, value); } }
+        public string KeepInstallerFile { get { return Get(EnvironmentSettingName.KeepInstallerFile); } set { Write(EnvironmentSettingName.KeepInstallerFile, value); } }
+        public string Vendor { get { return Get(EnvironmentSettingName.Vendor); } set { Write(EnvironmentSettingName.Vendor, value); } }
+        public string HTTPCustomHeader { get { return Get(EnvironmentSettingName.HTTPCustomHeader); } set { Write(EnvironmentSettingName.HTTPCustomHeader, value); } }
+        public string DefaultLanguage { get { return Get(EnvironmentSettingName.DefaultLanguage); } set { Write(EnvironmentSettingName.DefaultLanguage, value); } }
+        public string Skin { get { return Get(EnvironmentSettingName.Skin); } set { Write(EnvironmentSettingName.Skin, value); } }
 
         #endregion
     }

@@ -2,7 +2,7 @@ using System;
 
 namespace Tvsu.Environment
 {
-    public enum EnviromentSettingName
+    public enum EnvironmentSettingName
     {
         LanguageOverride,
         LiveFeed,
