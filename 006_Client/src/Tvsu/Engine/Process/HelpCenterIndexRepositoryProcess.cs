@@ -208,8 +208,7 @@ namespace Tvsu.Engine.Process
 					anUpdate.FileName = descriptor.FileName;
 					anUpdate.RepositoryLocation = this.strRepLocation;
 					string [] urlParts = descriptor.Url.Split('\\');
-					int j = urlParts.Length;
-					anUpdate.LocalPath = TEMP_FOLDER + urlParts[j-2] + @"\";
+					anUpdate.LocalPath = TEMP_FOLDER + urlParts[urlParts.Length-2] + @"\";
 					logger.Logger.Log(Telrevex.Util.Log.Level.Fine,"Update info-> Url:" + anUpdate.ServerURL + ", File name: " + anUpdate.FileName + " ,Local path: " + anUpdate.LocalPath);
 					if(Telrevex.Util.StringUtilities.Compare("NotDisplay", descriptor.DisplayLicense, true))
 					{
@@ -241,8 +240,7 @@ namespace Tvsu.Engine.Process
 				{
 					IsFinished();
 					unc.Connect(this.shareName);
-					ThreadStart ts = new ThreadStart(this.LaunchEgather);
-					Thread t = new Thread(ts);
+					Thread t = new Thread(new ThreadStart(this.LaunchEgather));
 					IsFinished();
 					t.Name = "Tvsu.Engine.Process.HelpCenterIndexRepositoryProcess._Start()";
 					t.Start();
