@@ -422,8 +422,7 @@ namespace Tvsu.Engine.Process
             if (!downloader.Download(downloadBean) || downloadBean.Status == DownloadStatus.Failed)
             {
                 exFlag = true;
-                string bStatusStr = downloadBean.Status.ToString();
-                rendavanLogger.Logger.Log(Level.Severe, "Debug Log: failed to download catalog file, fileBean.Status:" + bStatusStr);
+                rendavanLogger.Logger.Log(Level.Severe, "Debug Log: failed to download catalog file, fileBean.Status:" + downloadBean.Status.ToString());
                 gex = new CatalogNotFoundException();
                 throw new Exception("Failed to download catalog file.");
             }
