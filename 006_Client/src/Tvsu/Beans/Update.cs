@@ -804,8 +804,7 @@ namespace Tvsu.Beans {
                     sb.Append(fragments[i]);
                     sb.Append("\\");
                 }
-                int toDelete = sb.Length - 1;
-                sb.Remove(toDelete, 1);
+                sb.Remove(sb.Length - 1, 1);
 
                 // REDIRECT \SYSWOW64 to \System32
                 if (sb.ToString().IndexOf("\\SYSWOW64") > -1) {

@@ -117,8 +117,7 @@ namespace Tvsu.Beans
                 if (gur.EvaluateSeverityOverride())
                 {
                     severityOverride = true;
-                    SeverityOverrideElement currentSeverity = update.Package.SeverityOverride;
-                    newSeverity = currentSeverity.Type;
+                    newSeverity = update.Package.SeverityOverride.Type;
 
                 }
             }
