@@ -21,7 +21,7 @@ namespace Tvsu.Environment
         
         protected string path;//path for the reg file
         private static String val = "";
-        private static String[] val1;
+        private static String[] valArray;
         static Tvsu.Util.Log.TvsuLogger logger = Tvsu.Util.Log.TvsuLogger.Instance;
 		public static string RegFile = (EnvironmentManager.InstallDirectory + @"session\su.reg");
         private static string UserSettingsRegFile = (EnvironmentManager.InstallDirectory +"usersettings.reg");
@@ -328,7 +328,7 @@ namespace Tvsu.Environment
 					Tvsu.Gur.Wow64.EnableRedirection();
                     
 					val = Encoding.Default.GetString(bytes);
-                    val1 = (val.TrimEnd(new char[] { '\0' })).Split(new char[] { '\0' });
+                    valArray = (val.TrimEnd(new char[] { '\0' })).Split(new char[] { '\0' });
 				}
 				else
 				{
@@ -339,7 +339,7 @@ namespace Tvsu.Environment
 					{
 						byte[] bytes = Tvsu.Gur.Wow64RegistryKey.QueryRegValue(root, key, field, Tvsu.Gur.RegType.STRINGARRAY);
 						val = Encoding.Default.GetString(bytes);
-                        val1 = (val.TrimEnd(new char[] { '\0' })).Split(new char[] { '\0' });
+                        valArray = (val.TrimEnd(new char[] { '\0' })).Split(new char[] { '\0' });
 					}
 				}
 
@@ -354,14 +354,14 @@ namespace Tvsu.Environment
 				throw e;
 			}
             
-			return val1;
+			return valArray;
 		}
 
 		//set the string [] value
 
         public static void setRegistryValueSZM(String root, string key, string field, string[] val)
         {
-            String[] s1 = new String[] { "" };
+            String[] emptyValue = new String[] { "" };
 
             if (MatchingTable.WriteOrNot(root, key, field))
             {
@@ -442,7 +442,7 @@ namespace Tvsu.Environment
                         {
                             if (val == null || val.Length < 1)
                             {
-                                val = s1;
+                                val = emptyValue;
                             }
 
                             tmp.OpenSubKey(key, true).SetValue(field, val);
@@ -453,7 +453,7 @@ namespace Tvsu.Environment
 
                             if (val.Length < 1)
                             {
-                                val = s1;
+                                val = emptyValue;
                             }
 
                             tmp.OpenSubKey(key, true).SetValue(field, val);
