@@ -66,7 +66,7 @@ namespace Tvsu.Sdk
         /// Disable values: YES / NOT_SET / ""	
         /// </summary>
         /// <returns>true the key state is = NOT_SET or "" | false the key state = YES</returns>
-        public bool IsAplicationEnabled()
+        public bool IsApplicationEnabled()
         {
             string s = null;
             try
@@ -114,7 +114,7 @@ namespace Tvsu.Sdk
             Unc_Connect();
 
             // Check application's Status
-            if (!IsAplicationEnabled())
+            if (!IsApplicationEnabled())
             {
                 ShutDownApplication();
                 tvsuLogger.Warning("The application is disabled, then we must finish right here.");
@@ -605,14 +605,14 @@ namespace Tvsu.Sdk
         public static void RestartApplication()
         {
             RegistryKey HKL = Registry.LocalMachine;
-            string tempdir = HKL.OpenSubKey(PRODUCT_KEY).GetValue(VALUE_DIRECTORY).ToString();
+            string installDir = HKL.OpenSubKey(PRODUCT_KEY).GetValue(VALUE_DIRECTORY).ToString();
             string launchProcess = GetProcessName();
 
             try
             {
                 System.Environment.CurrentDirectory = EnvironmentManager.InstallDirectory;
 
-                ProcessStartInfo start = new ProcessStartInfo(tempdir + launchProcess);
+                ProcessStartInfo start = new ProcessStartInfo(installDir + launchProcess);
                 start.Arguments = HKL.OpenSubKey(PRODUCT_KEY).GetValue(LAUNCHED).ToString();
                 start.CreateNoWindow = true;
                 start.ErrorDialog = false;

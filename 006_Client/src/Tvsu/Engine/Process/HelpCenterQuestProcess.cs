@@ -57,13 +57,13 @@ namespace Tvsu.Engine.Process
         // process to launch the HelpCenter process
         private Thread launchHCP;
         //thread to contact egather server
-        private Thread egathr;
+        private Thread egatherThread;
 
 
         // url of catalog descritor file
-        private string urlOfCatalogDescritorFile;
+        private string urlOfCatalogDescriptorFile;
         // local path of catalog descritor file
-        private string localCatalogDescritorFile;
+        private string localCatalogDescriptorFile;
         // url of catalog file
         private string urlOfCatalogFile;
         // local path of catalog file
@@ -162,8 +162,8 @@ namespace Tvsu.Engine.Process
 
         public override void Start()
         {
-            egathr = new Thread(new ThreadStart(LaunchEgather));
-            egathr.Start();
+            egatherThread = new Thread(new ThreadStart(LaunchEgather));
+            egatherThread.Start();
 
 
 
@@ -184,9 +184,9 @@ namespace Tvsu.Engine.Process
             {
                 launchHCP.Abort();
             }
-            if(egathr != null)
+            if(egatherThread != null)
             {
-                egathr.Abort();
+                egatherThread.Abort();
             }
 
             rendavanLogger.Info("Threads aborted, because of a cancel command at HelpCenterQuestProcess");
@@ -331,8 +331,8 @@ namespace Tvsu.Engine.Process
             // which catalog descriptor file are we interested in ??
             string catalogDescriptorFile = GetCatalogDescriptorFileName();
             Uri uri = new Uri(environment.SelectionServer + "/" + catalogDescriptorFile);
-            urlOfCatalogDescritorFile = uri.ToString();
-            localCatalogDescritorFile = System.IO.Path.Combine(EnvironmentManager.GetAppDataFolder(), "session\\" + catalogDescriptorFile);
+            urlOfCatalogDescriptorFile = uri.ToString();
+            localCatalogDescriptorFile = System.IO.Path.Combine(EnvironmentManager.GetAppDataFolder(), "session\\" + catalogDescriptorFile);
 
             //downloader
             DownloadStatus downloadStatus;
@@ -348,12 +348,12 @@ namespace Tvsu.Engine.Process
                 catch { }
             }
 
-            if (IfModifiedSince(urlOfCatalogDescritorFile, dtSince, ref dtActual) || !File.Exists(localCatalogDescritorFile))
+            if (IfModifiedSince(urlOfCatalogDescriptorFile, dtSince, ref dtActual) || !File.Exists(localCatalogDescriptorFile))
             {
                 //we pull down the fresh catalog file..
                 FileToDownloadBean fileBean = new FileToDownloadBean();
-                fileBean.ServerPath = urlOfCatalogDescritorFile;
-                fileBean.LocalPath = localCatalogDescritorFile;
+                fileBean.ServerPath = urlOfCatalogDescriptorFile;
+                fileBean.LocalPath = localCatalogDescriptorFile;
 
                 GeneralDownloader downloader = new GeneralDownloader();
                 if (!downloader.Download(fileBean) || fileBean.Status == DownloadStatus.Failed)
@@ -399,7 +399,7 @@ namespace Tvsu.Engine.Process
 
         private bool DownloadCatalogFile()
         {
-            if (!GetCatalogFileLocation(localCatalogDescritorFile))
+            if (!GetCatalogFileLocation(localCatalogDescriptorFile))
             {
                 exFlag = true;
                 rendavanLogger.Logger.Log(Level.Severe, "Debug Log: failed to GetCatalogFileLocation");
@@ -422,8 +422,7 @@ namespace Tvsu.Engine.Process
             if (!downloader.Download(downloadBean) || downloadBean.Status == DownloadStatus.Failed)
             {
                 exFlag = true;
-                string bStatusStr = downloadBean.Status.ToString();
-                rendavanLogger.Logger.Log(Level.Severe, "Debug Log: failed to download catalog file, fileBean.Status:" + bStatusStr);
+                rendavanLogger.Logger.Log(Level.Severe, "Debug Log: failed to download catalog file, fileBean.Status:" + downloadBean.Status.ToString());
                 gex = new CatalogNotFoundException();
                 throw new Exception("Failed to download catalog file.");
             }
@@ -481,14 +480,14 @@ namespace Tvsu.Engine.Process
             return string.Format("{0}_{1}_DESC.xml", mtm.Trim().Substring(0, 4), platformStr);
         }
 
-        private bool GetCatalogFileLocation(string catalogDescritorFile)
+        private bool GetCatalogFileLocation(string catalogDescriptorFile)
         {
             try
             {
                 string catalogFileLocation = null;
                 string crc = null;
 
-                using (XmlTextReader reader = new XmlTextReader(catalogDescritorFile))
+                using (XmlTextReader reader = new XmlTextReader(catalogDescriptorFile))
                 {
                     reader.XmlResolver = null;
                     // readfirst child..
@@ -729,8 +728,8 @@ namespace Tvsu.Engine.Process
                             packRepLocation = packRepLocation.Replace(@"\\", @"\");
                             up.LocalPath = packRepLocation;
 
-                            string crap = new Uri(new Uri(repository + "/"), aDescriptor.Url.Substring("file://".Length).TrimStart('/')).ToString();
-                            up.ServerURL = crap.Substring(0, crap.LastIndexOf("/") + 1);
+                            string descriptorUrl = new Uri(new Uri(repository + "/"), aDescriptor.Url.Substring("file://".Length).TrimStart('/')).ToString();
+                            up.ServerURL = descriptorUrl.Substring(0, descriptorUrl.LastIndexOf("/") + 1);
 
 
                         }

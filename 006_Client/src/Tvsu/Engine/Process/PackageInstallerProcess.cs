@@ -42,7 +42,7 @@ namespace Tvsu.Engine.Process
         /// </summary>
         private int progressBeforeInstalling;
 
-        private bool CANCELED = false;
+        private bool canceled = false;
 
         /// <summary>
         /// Stores the updates to install
@@ -84,7 +84,7 @@ namespace Tvsu.Engine.Process
         /// <summary>
         /// Stores the requested updates in their original order
         /// </summary>
-        private Update[] tempUpds;
+        private Update[] requestedUpdates;
 
         private TvsuLogger logger = TvsuLogger.Instance;
 
@@ -115,7 +115,7 @@ namespace Tvsu.Engine.Process
 
                 if (InstallUpdates != null && InstallUpdates.Count > 0)
                 {
-                    int progress4Single = (int)(progress4Package / InstallUpdates.Count);
+                    int progress4Single = progress4Package / InstallUpdates.Count;
                     int progress4Done = totalInstall == 0 ? 0 : (int)((totalInstall - 1) * 80d / InstallUpdates.Count);
                     evt.Progress = progress4Done + progress4Single + progressBeforeInstalling;
                 }
@@ -159,7 +159,7 @@ namespace Tvsu.Engine.Process
             if (session.UpdateRequest != null)
             {
                 InstallUpdates = new ArrayList(session.UpdateRequest);
-                tempUpds = InstallUpdates.ToArray(typeof(Update)) as Update[];
+                requestedUpdates = InstallUpdates.ToArray(typeof(Update)) as Update[];
                 OrderOfInstallProcessor orderOfInstall = new OrderOfInstallProcessor();
                 Update[] sortedUp = orderOfInstall.ProcessUpdates(InstallUpdates.ToArray(typeof(Update)) as Update[]);
                 InstallUpdates = new ArrayList(sortedUp);
@@ -192,11 +192,11 @@ namespace Tvsu.Engine.Process
         public override void PostProcess()
         {
             ArrayList updateResponse = new ArrayList();
-            if (tempUpds != null)
+            if (requestedUpdates != null)
             {
-                if (tempUpds.Length > 0)
+                if (requestedUpdates.Length > 0)
                 {
-                    foreach (Update upd in tempUpds)
+                    foreach (Update upd in requestedUpdates)
                     {
                         if (upd.Status == UpdateStatus.PICK_LIST)
                         {
@@ -205,7 +205,7 @@ namespace Tvsu.Engine.Process
                     }
                 }
 
-                updateResponse.AddRange(tempUpds);
+                updateResponse.AddRange(requestedUpdates);
             }
             if (DeferredUpdates != null)
             {
@@ -266,7 +266,7 @@ namespace Tvsu.Engine.Process
         /// </summary>
         public override void Cancel()
         {
-            CANCELED = true;
+            canceled = true;
 
         }
 
@@ -422,7 +422,7 @@ namespace Tvsu.Engine.Process
 
                 if (update == null || !(update.Status == UpdateStatus.DOWNLOAD_FAILED || update.Status == UpdateStatus.INSTALL_FAILED))
                 {
-                    if (CANCELED)
+                    if (canceled)
                     {
                         logger.Logger.Log(Telrevex.Util.Log.Level.Finest, "Canceling the intallation process ...");
                         for (; i < InstallUpdates.Count; i++)
@@ -510,12 +510,12 @@ namespace Tvsu.Engine.Process
                         ArrayList arrList = new ArrayList();
                         FillArrayList(arrList, upd2);
                         // update the critical updates list when package severity type is critical type
-                        bool confirm = (upd2.Package.Severity.Type == SeverityType.Critical ? true : false);
+                        bool isCritical = upd2.Package.Severity.Type == SeverityType.Critical;
                         String title = upd2.Title;
 
                         if (installer.InstallUpdate())
                         {
-                            if (confirm)
+                            if (isCritical)
                             {
                                 UpdateXML(title);
                             }
@@ -709,11 +709,11 @@ namespace Tvsu.Engine.Process
             }
             // Removes directories
             string[] dirs = Directory.GetDirectories(dir);
-            foreach (string dirr in dirs)
+            foreach (string subDir in dirs)
             {
                 try
                 {
-                    Directory.Delete(dirr, true);
+                    Directory.Delete(subDir, true);
 
                 }
                 catch { }
