@@ -403,9 +403,9 @@ namespace Telrevex.FileDownloader
 
             ArrayList statesArrayList = new ArrayList(FileToDownloadBeanList);
 
-            IComparer reverserClass = (IComparer)(new myReverserClass());
+            IComparer comparer = (IComparer)(new ServerPathReverseComparer());
 
-            statesArrayList.Sort(reverserClass);
+            statesArrayList.Sort(comparer);
 
             FileToDownloadBeanList = statesArrayList;
 

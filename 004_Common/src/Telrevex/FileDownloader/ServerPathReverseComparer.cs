@@ -7,7 +7,7 @@ namespace Telrevex.FileDownloader
     /// Sorts FileToDownloadBeans by their server path in reverse order, ignoring case,
     /// so that the files of one repository folder are copied one after the other.
     /// </summary>
-    public class myReverserClass : IComparer
+    public class ServerPathReverseComparer : IComparer
     {
         int IComparer.Compare(Object x, Object y)
         {
