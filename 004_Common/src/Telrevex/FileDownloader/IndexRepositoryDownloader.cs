@@ -403,7 +403,7 @@ namespace Telrevex.FileDownloader
 
             ArrayList statesArrayList = new ArrayList(FileToDownloadBeanList);
 
-            IComparer comparer = (IComparer)(new ServerPathReverseComparer());
+            IComparer comparer = new ServerPathReverseComparer();
 
             statesArrayList.Sort(comparer);
 
