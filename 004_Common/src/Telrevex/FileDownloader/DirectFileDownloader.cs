@@ -74,7 +74,7 @@ namespace Telrevex.FileDownloader
 				}
 
 				//Setup everything 
-				if(Logger.IsLoggeable(Level.Info))
+				if(Logger.IsLoggable(Level.Info))
 					Logger.Log(Level.Info, "Uri to download-> " + fileBean.ServerPath);
 				TotalBytes = fileBean.Size;
 				SetCertificates();
@@ -169,7 +169,7 @@ namespace Telrevex.FileDownloader
 					}
 				}
 
-				if(Logger.IsLoggeable(Level.Info))
+				if(Logger.IsLoggable(Level.Info))
 					Logger.Log(Level.Fine, "The current download will start in " + downloadedBytes + " bytes.");
 
 				//Used for interrupted/resuming downloads, while the part downloaded is there
@@ -202,19 +202,19 @@ namespace Telrevex.FileDownloader
 					Logger.Log(Level.Info, "Local path set to: " + localPath);
 					FileInfo fi = new FileInfo(localPath);
 					
-					if(Logger.IsLoggeable(Level.Info))
+					if(Logger.IsLoggable(Level.Info))
 						Logger.Log(Level.Info, "The folder structure for the current download is: " + fi.Directory);
 					
 					if(!fi.Directory.Exists)
 					{
-						if(Logger.IsLoggeable(Level.Info))
+						if(Logger.IsLoggable(Level.Info))
 							Logger.Log(Level.Fine, "The directory structure: " + fi.DirectoryName + ", does not exist, it will be created");
 						if(cancel)
 						{
 							return;
 						}
 						System.IO.Directory.CreateDirectory(fi.DirectoryName);
-						if(Logger.IsLoggeable(Level.Info))
+						if(Logger.IsLoggable(Level.Info))
 							Logger.Log(Level.Fine, "The directory structure: " + fi.DirectoryName + " created successfully");
 					}
 					if(downloadedBytes == 0 || !File.Exists(localPath) || webResponse.StatusCode != HttpStatusCode.PartialContent)
@@ -239,7 +239,7 @@ namespace Telrevex.FileDownloader
 					return;
 				}
 				responseStatus = ((int)webResponse.StatusCode);
-				if(Logger.IsLoggeable(Level.Info))
+				if(Logger.IsLoggable(Level.Info))
 					Logger.Log(Level.Info, "Download for: " + fileBean.ServerPath + " finished with status code: " + responseStatus);
 				if(outStream != null)
 				{
@@ -255,7 +255,7 @@ namespace Telrevex.FileDownloader
 			}
 			catch(WebException wex)
 			{
-				if(Logger.IsLoggeable(Level.Info))
+				if(Logger.IsLoggable(Level.Info))
 					Logger.Log(Level.Info, "Error for-> " + fileBean.ServerPath + "\n" + wex.Message, wex);
 				if(wex.Status == WebExceptionStatus.TrustFailure)
 				{

@@ -217,7 +217,7 @@ namespace Telrevex.FileDownloader
 									exit = true;
 									fileBean.Status = DownloadStatus.Downloaded;
 
-									if (Logger.IsLoggeable(Level.Info))
+									if (Logger.IsLoggable(Level.Info))
 									{
 										Logger.Log(Level.Info, "Download finished succesfully with code: " + (HttpStatusCode) fileDownloader.ResponseStatus);
 									}
@@ -464,7 +464,7 @@ namespace Telrevex.FileDownloader
 			}
 			catch (Exception e)
 			{
-				if (logger.IsLoggeable(Level.Fine))
+				if (logger.IsLoggable(Level.Fine))
 				{
 					logger.Log(Level.Fine, "Invalid url: " + url + ", exception: " + e.Message);
 				}
@@ -494,7 +494,7 @@ namespace Telrevex.FileDownloader
                     logger.Log(Level.Info, fileBean.LocalPath + " is already in the local file system with CRC->" + crc + ", we will proceed to check the CRC against the current specified CRC for this download-> " + fileBean.CRC);
                     if (StringUtilities.Compare(crc, fileBean.CRC, true))
                     {
-                        if (logger.IsLoggeable(Level.Fine))
+                        if (logger.IsLoggable(Level.Fine))
                         {
                             logger.Log(Level.Fine, fileBean.LocalPath + " CRC matched with the local file CRC, this file won't be downloaded");
                         }

@@ -179,7 +179,7 @@ namespace Telrevex.Helpcenter.LocalRepository
 
 					if(fileName.ToLower(CultureInfo.InvariantCulture).StartsWith(parentFolder.ToLower(CultureInfo.InvariantCulture)))
 					{
-						if(logger.IsLoggeable(Level.Fine))
+						if(logger.IsLoggable(Level.Fine))
 							logger.Log(Level.Fine,"Adding to candidate list->"+fullname);
 						d=new Descriptor();
 						fullname = fullname.ToLower(CultureInfo.InvariantCulture);

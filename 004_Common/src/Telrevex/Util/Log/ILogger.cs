@@ -20,7 +20,7 @@ namespace Telrevex.Util.Log
 		/// <summary>
 		/// Whether a message of this level would be written.
 		/// </summary>
-		bool IsLoggeable(Level level);
+		bool IsLoggable(Level level);
 
 		/// <summary>
 		/// Writes a heading line, whatever the current level.

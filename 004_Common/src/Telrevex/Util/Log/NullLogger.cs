@@ -19,7 +19,7 @@ namespace Telrevex.Util.Log
 		{
 		}
 
-		public bool IsLoggeable(Level level)
+		public bool IsLoggable(Level level)
 		{
 			return false;
 		}

@@ -34,7 +34,7 @@ namespace Telrevex.Util.Log
 			set { currentLevel = value; }
 		}
 
-		public bool IsLoggeable(Level level)
+		public bool IsLoggable(Level level)
 		{
 			return level >= currentLevel;
 		}
@@ -86,7 +86,7 @@ namespace Telrevex.Util.Log
 
 		private void Write(Level level, string message, Exception e, int skipFrames)
 		{
-			if (!IsLoggeable(level))
+			if (!IsLoggable(level))
 			{
 				return;
 			}
