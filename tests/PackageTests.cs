@@ -37,7 +37,7 @@ namespace Tvsu.Tests
             Assert.Equal(SeverityType.Critical, package.Severity.Type);
             Assert.Equal(RebootType.RebootRequired, package.Reboot.Type);
             Assert.Equal(new DateTime(2026, 11, 30), package.ReleaseDate.Date);
-            Assert.Equal("setup.exe /s", package.Install.Cmdline[0].Commad);
+            Assert.Equal("setup.exe /s", package.Install.Cmdline[0].Command);
             Assert.Equal("0,3010", package.Install.RC);
             Assert.Equal(FileListType.FILTERED, package.Files.Readmes.Type);
             Assert.Equal(9, package.Files.Installers[0].Size);

@@ -235,7 +235,7 @@ namespace Telrevex.XmlPackageProcessor
 		private bool userContext;
 
 		public Language Id { get { return id; } set { id = value; } }
-		public string Commad { get { return command; } set { command = value; } }
+		public string Command { get { return command; } set { command = value; } }
 		/// <summary>
 		/// Whether the command runs as the user instead of as the administrator.
 		/// </summary>

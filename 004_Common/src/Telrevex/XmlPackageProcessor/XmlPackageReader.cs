@@ -240,7 +240,7 @@ namespace Telrevex.XmlPackageProcessor
 				{
 					CmdlineElement cmdline = new CmdlineElement();
 					cmdline.Id = Enumeration<Language>(child, "id");
-					cmdline.Commad = child.InnerText;
+					cmdline.Command = child.InnerText;
 					cmdline.UserContext = Attribute(child, "userContext") == "true";
 					cmdlines.Add(cmdline);
 				}

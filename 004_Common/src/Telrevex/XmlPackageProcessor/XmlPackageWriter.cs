@@ -191,7 +191,7 @@ namespace Telrevex.XmlPackageProcessor
 		{
 			foreach (CmdlineElement cmdline in cmdlines)
 			{
-				XmlElement element = Add(parent, "Cmdline", cmdline.Commad);
+				XmlElement element = Add(parent, "Cmdline", cmdline.Command);
 				SetAttribute(element, "id", cmdline.Id.ToString());
 				SetAttribute(element, "userContext", cmdline.UserContext ? "true" : "false");
 			}

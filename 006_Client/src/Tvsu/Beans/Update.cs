@@ -329,7 +329,7 @@ namespace Tvsu.Beans {
                     }
                     manulInstall.Type = Package.ManualInstall.Type;
                     CmdlineElement cmdCommand = this.ManualCmdlineElement;
-                    manulInstall.ManualInstallCommand = PathExpander.getExpandedPath(cmdCommand.Commad, true);
+                    manulInstall.ManualInstallCommand = PathExpander.getExpandedPath(cmdCommand.Command, true);
                     manulInstall.UserContext = cmdCommand.UserContext;
                 }
 
@@ -381,7 +381,7 @@ namespace Tvsu.Beans {
                         installCommands.DeviceDescriptors = infCommand.DeviceDesc;
                     } else {
                         CmdlineElement cmdCommand = this.CmdlineElement;
-                        installCommands.InstallCommand = PathExpander.getExpandedPath(cmdCommand.Commad, true);
+                        installCommands.InstallCommand = PathExpander.getExpandedPath(cmdCommand.Command, true);
                         installCommands.UserContext = cmdCommand.UserContext;
                     }
                 }
@@ -822,7 +822,7 @@ namespace Tvsu.Beans {
         public static void Main() {
             Update coreQ = new Update(@"C:\coreq.xml");
             Update.Language = "ES";
-            Console.WriteLine(coreQ.CmdlineElement.Commad.ToString());
+            Console.WriteLine(coreQ.CmdlineElement.Command.ToString());
             Console.WriteLine(coreQ.FileName);
             Console.WriteLine(coreQ.Id.ToString());
             Console.WriteLine(coreQ.InfLineElement);
