@@ -53,8 +53,8 @@ namespace Telrevex.Mapping
 				{
 					os = new OS();
 					XPathNavigator nav = node.CreateNavigator();
-					string tvttia = getChildValue(nav, "OSTVIA");
-					OSeGatherer key = new OSeGatherer(tvttia);
+					string osTvtia = getChildValue(nav, "OSTVIA");
+					OSeGatherer key = new OSeGatherer(osTvtia);
 					os.OSeGatherer = key;
 					os.OSPCDPackSpec = getChildValue(nav, "OSPCDPackSpec");
 					os.OSQuest = getChildValue(nav, "OSQuest");
@@ -78,7 +78,7 @@ namespace Telrevex.Mapping
 					lang = new Language();
 					XPathNavigator nav = node.CreateNavigator();
 					lang.TLA = getChildValue(nav, "TLA");
-					lang.StrippedTLa = getChildValue(nav, "StrippedTLA");
+					lang.StrippedTLA = getChildValue(nav, "StrippedTLA");
 					lang.ModTLA = getChildValue(nav, "ModTLA");
 					lang.Quest = getChildValue(nav, "QuestLang");
 					lang.NLS = getChildValue(nav, "NLS");
@@ -221,7 +221,7 @@ namespace Telrevex.Mapping
 			get{return tla;}
 			set{tla = value;}
 		}
-		public string StrippedTLa
+		public string StrippedTLA
 		{
 			get{return stla;}
 			set{stla = value;}
