@@ -15,7 +15,7 @@ namespace Telrevex.FileDownloader
 	/// </summary>
 	public class HttpsFileDownloader 
 	{
-		private const int MINUTE = 1000;
+		private const int SECOND = 1000;
 		private const string GET_METHOD = "GET";
 		private const string USER_AGENT = "User-Agent";
 
@@ -239,7 +239,7 @@ namespace Telrevex.FileDownloader
 									if (retry <= retryLimit)
 									{
 										logger.Log(Level.Warning, "Failed request in attempt #" + (retry - 1) + ", wait for " + retryWaitTime + " seconds.");
-										Thread.Sleep(retryWaitTime * MINUTE);
+										Thread.Sleep(retryWaitTime * SECOND);
 									}
 									else
 									{
