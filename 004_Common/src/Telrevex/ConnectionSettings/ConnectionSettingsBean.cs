@@ -82,16 +82,16 @@ namespace Telrevex.ConnectionSettings{
 		public NetworkCredential NetworkCredential(string userName, string password){
 
             string domain;
-			int barrainvertida = userName.IndexOf("\\");
-			int barra = userName.IndexOf("@");
-			if(barrainvertida > 0){
-				domain = userName.Substring(0, barrainvertida);
-				userName = userName.Substring(barrainvertida + 1);
+			int backslashIndex = userName.IndexOf("\\");
+			int atIndex = userName.IndexOf("@");
+			if(backslashIndex > 0){
+				domain = userName.Substring(0, backslashIndex);
+				userName = userName.Substring(backslashIndex + 1);
 				return new NetworkCredential(userName,password,domain);
 			}
-			else if(barra > 0){
-				domain = userName.Substring(barra + 1);
-				userName = userName.Substring(0, barra);
+			else if(atIndex > 0){
+				domain = userName.Substring(atIndex + 1);
+				userName = userName.Substring(0, atIndex);
 				return new NetworkCredential(userName,password,domain);
 			}
 			else{
