@@ -69,7 +69,7 @@ namespace Telrevex.UNC_Authenticator
 		private string dialogOk;
 		private string dialogCancel;
 
-		private LoginInfo loginDialog;
+		private LoginInfo loginInfo;
 		#endregion
 
 		/// <param name="appName">application key name that the authentication gonna be performed</param>
@@ -429,9 +429,9 @@ namespace Telrevex.UNC_Authenticator
 							thread.Start();
 							thread.Join();
 
-							if (!loginDialog.UserCanceled ) 
+							if (!loginInfo.UserCanceled ) 
 							{
-								StoreCredentials(loginDialog.UserName, loginDialog.Password);
+								StoreCredentials(loginInfo.UserName, loginInfo.Password);
 							}
 						} 
 						else 
@@ -449,7 +449,7 @@ namespace Telrevex.UNC_Authenticator
 				}
 
 				//save password user select
-				if( loginDialog != null && !loginDialog.SavePassword )
+				if( loginInfo != null && !loginInfo.SavePassword )
 					savePassword = false;
 
 				if (TryFlag > maxAttempts && ConnectedFlag != 0) 
@@ -685,7 +685,7 @@ namespace Telrevex.UNC_Authenticator
 
 		private void LoadDialog()
 		{
-			loginDialog = Telrevex.UNC_Authenticator.LoginDialog.GetLoginInfo(dialogTitle,dialogHeading,dialogUser,dialogPassword,dialogSavePassword,dialogOk,dialogCancel);
+			loginInfo = Telrevex.UNC_Authenticator.LoginDialog.GetLoginInfo(dialogTitle,dialogHeading,dialogUser,dialogPassword,dialogSavePassword,dialogOk,dialogCancel);
 		}
         public bool ShowDialog
 		{
