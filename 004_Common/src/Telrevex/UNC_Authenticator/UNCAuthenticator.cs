@@ -273,12 +273,12 @@ namespace Telrevex.UNC_Authenticator
 		private bool ConnectWithUNCServer()
 		{
 
-			UNCRemoting.Connector UNConnector = UNCConnector;
+			UNCRemoting.Connector connector = UNCConnector;
 			
 			try
 			{
-				UNConnector.DoEvent(UNCRemoting.UNCAction.Connect, shareName);
-				UNCRemoting.GeneralStatus connectStatus = (UNCRemoting.GeneralStatus)UNConnector.Current;
+				connector.DoEvent(UNCRemoting.UNCAction.Connect, shareName);
+				UNCRemoting.GeneralStatus connectStatus = (UNCRemoting.GeneralStatus)connector.Current;
 				
 				if(connectStatus.IsSuccess)
 				{
@@ -544,7 +544,7 @@ namespace Telrevex.UNC_Authenticator
 				return 0;
 			return ExecuteCommand(MAPDRV,DISCONNECT_ARG + appName);
 		}
-		public int StoreCredentials(String username, String pssword)
+		public int StoreCredentials(String username, String password)
 		{
 			int index =0;
 			string tmpStr="";
@@ -558,7 +558,7 @@ namespace Telrevex.UNC_Authenticator
 				tmpStr = shareName;
 			
 			string tmpShareName = "\"" + tmpStr + "\"";
-			return ExecuteCommand(MAPDRV, STORE_ARG + appName + UNC_ARG + tmpShareName + USER_ARG + QuoteArgument(username) + PASSWORD_ARG + QuoteArgument(pssword) + TIMEOUT + timeOut + SILENT_MODE_ARG );
+			return ExecuteCommand(MAPDRV, STORE_ARG + appName + UNC_ARG + tmpShareName + USER_ARG + QuoteArgument(username) + PASSWORD_ARG + QuoteArgument(password) + TIMEOUT + timeOut + SILENT_MODE_ARG );
 		}
 
 		private static string QuoteArgument(string value)
