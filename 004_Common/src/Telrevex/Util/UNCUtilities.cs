@@ -101,7 +101,7 @@ namespace Telrevex.Util
             response = WNetGetConnection(volumeLetter,
                 sBuf, ref bufLen);
 
-            if (response == 0) // NO_ERROR
+            if (response == NOERROR) // NO_ERROR
             {
                 return sBuf.ToString();
             }
@@ -110,9 +110,9 @@ namespace Telrevex.Util
                 sBuf.Capacity = bufLen;
                 response = WNetGetConnection(volumeLetter,
                         sBuf, ref bufLen);
-                return response == 0 ? sBuf.ToString() : "";
+                return response == NOERROR ? sBuf.ToString() : "";
             }
-            else if (response != 0) // other error
+            else if (response != NOERROR) // other error
             {
                 return "";
             }
@@ -142,7 +142,7 @@ namespace Telrevex.Util
                         sBuf, ref bufLen);
             }
 
-            if (response != 0) // other error
+            if (response != NOERROR) // other error
             {
                 Console.WriteLine("Some error happened!!");
             }
