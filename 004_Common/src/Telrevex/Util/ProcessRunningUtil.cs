@@ -86,7 +86,7 @@ namespace Telrevex.Util
             internal UInt32 th32ParentProcessID;
             internal Int32 pcPriClassBase;
             internal UInt32 dwFlags;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_PATH)]
             internal string szExeFile;
         }
 
