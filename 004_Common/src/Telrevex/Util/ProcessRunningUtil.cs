@@ -141,18 +141,18 @@ namespace Telrevex.Util
         private static bool IsProcessRunningByWMI(String processName)
         {
             bool result = false;
-            object myProcess = null;
-            string strMyProcess = "SELECT * FROM Win32_Process";
+            object executablePath = null;
+            string query = "SELECT * FROM Win32_Process";
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(strMyProcess);
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
 
                 foreach (ManagementObject item in searcher.Get())
                 {
 
                     PropertyDataCollection Property = item.Properties;
-                    myProcess = Property["ExecutablePath"].Value;
-                    if (myProcess != null && Path.GetFileNameWithoutExtension(myProcess.ToString()).ToUpper() == processName.ToUpper())
+                    executablePath = Property["ExecutablePath"].Value;
+                    if (executablePath != null && Path.GetFileNameWithoutExtension(executablePath.ToString()).ToUpper() == processName.ToUpper())
                     {
                         logger.Log(Level.Info, "find process: " + processName + " by WMI");
                         result = true;
