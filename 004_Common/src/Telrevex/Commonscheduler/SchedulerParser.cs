@@ -65,7 +65,7 @@ namespace Telrevex.Commonscheduler
             }
 
             // Make sure the number is zero or divides 1024
-            if( ((int)val == 0) || ((int)1024 % (int)val == 0) )
+            if( (val == 0) || (1024 % val == 0) )
             {
                 return true;
             }
@@ -93,7 +93,7 @@ namespace Telrevex.Commonscheduler
                 intVal = Int32.Parse(val);
 
                 // Make sure its within range
-                if( ( (int) intVal < (int)min) || ((int) intVal > (int)max) )
+                if( ( intVal < min) || (intVal > max) )
                 {
                     return false;
                 }
