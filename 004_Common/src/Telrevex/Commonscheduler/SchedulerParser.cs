@@ -237,11 +237,11 @@ namespace Telrevex.Commonscheduler
                     try
                     {
                         FileStream IDFile=new FileStream(RegFile,FileMode.OpenOrCreate,FileAccess.ReadWrite);
-                        StreamReader IDFileReadr=new StreamReader(IDFile,Encoding.Unicode);
-                        string fstLine=IDFileReadr.ReadLine();
+                        StreamReader IDFileReader=new StreamReader(IDFile,Encoding.Unicode);
+                        string fstLine=IDFileReader.ReadLine();
                         if(fstLine==null)//this is an empty file
                         {
-                            IDFileReadr.Close();
+                            IDFileReader.Close();
                             IDFile.Close();
                             StreamWriter IDFileWriter0=new StreamWriter(RegFile,true,Encoding.Unicode);
                             IDFileWriter0.WriteLine("Windows Registry Editor Version 5.00");
@@ -251,14 +251,14 @@ namespace Telrevex.Commonscheduler
                         {
                             if("Windows Registry Editor Version 5.00"!=fstLine.Trim())//no the standard heading for  a reg file
                             {
-                                IDFileReadr.Close();
+                                IDFileReader.Close();
                                 StreamWriter IDFileWriter1=new StreamWriter(RegFile,true,Encoding.Unicode);
                                 IDFileWriter1.WriteLine("Windows Registry Editor Version 5.00");
                                 IDFileWriter1.Close();
                             }
                             else
                             {
-                                IDFileReadr.Close();//yes the standard heading for  a reg file
+                                IDFileReader.Close();//yes the standard heading for  a reg file
                             }
 
                         }
