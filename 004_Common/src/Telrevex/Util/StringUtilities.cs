@@ -31,7 +31,7 @@ namespace Telrevex.Util
         /// <param name="oldValue">String to be replaced.</param>
         /// <param name="newValue">String to replace all occurrences of oldValue.</param>
         /// <returns>Returns a new string.</returns>
-        public static String IncaseSensitiveReplace(String src, String oldValue, String newValue)
+        public static String CaseInsensitiveReplace(String src, String oldValue, String newValue)
         {
             Regex reg = new Regex(Regex.Escape(oldValue), RegexOptions.IgnoreCase);
             return reg.Replace(src, newValue.Replace("$", "$$"));
