@@ -12,7 +12,7 @@ namespace Telrevex
         /// <summary>
         /// Inner mutex. Counter.
         /// </summary>
-        static private Mutex m;
+        static private Mutex mutex;
 
         /// <summary>
         /// Check whether this instance is the first one in the system environment.
@@ -23,7 +23,7 @@ namespace Telrevex
         {
             bool isCreatedNew;
             // Create a mutex object with the specific name
-            m = new Mutex(false, processName, out isCreatedNew);
+            mutex = new Mutex(false, processName, out isCreatedNew);
 
             // The mutex already exists and some body get it, return false
             if (!isCreatedNew)
@@ -41,7 +41,7 @@ namespace Telrevex
         {
             try
             {
-                GC.KeepAlive(m);
+                GC.KeepAlive(mutex);
             }
             catch (Exception)
             {
@@ -53,12 +53,12 @@ namespace Telrevex
         /// </summary>
         public static void ReleaseMutex()
         {
-            if (m != null)
+            if (mutex != null)
             {
-                m.WaitOne();
-                m.ReleaseMutex();
-                m.Close();
-                m = null;
+                mutex.WaitOne();
+                mutex.ReleaseMutex();
+                mutex.Close();
+                mutex = null;
             }
         }
 
