@@ -61,25 +61,25 @@ namespace Telrevex.Helpcenter.LocalRepository
 
 		public static Descriptor[] GetPackagesFromFolder(string shareName)
 		{
-			string[] Childdirs=GetDirectoryFromShareFolder(shareName);
+			string[] childDirs=GetDirectoryFromShareFolder(shareName);
 
 			FileList = new ArrayList();
 
-			if(Childdirs.Length == 0)
+			if(childDirs.Length == 0)
 			{
 				logger.Log(Level.Severe,"The local repository folder is empty, an exception is going to be thrown");
 				return null;
 			}
 
-			for(int i=0;i<Childdirs.Length;i++)
+			for(int i=0;i<childDirs.Length;i++)
 			{
 				try
 				{
-					FindFile(Childdirs[i],shareName);
+					FindFile(childDirs[i],shareName);
 				}
 				catch(Exception e)
 				{
-					logger.Log(Level.Severe,"An error ocurred while accesing a directory under "+shareName+" for the directory "+Childdirs[i]);
+					logger.Log(Level.Severe,"An error ocurred while accesing a directory under "+shareName+" for the directory "+childDirs[i]);
 					Console.WriteLine("An error ocurred while accesing the repository contents. Message->"+e.Message);
 				}
 			}
@@ -197,9 +197,9 @@ namespace Telrevex.Helpcenter.LocalRepository
 
 			if(!anyValidPackage)
 			{
-				string[] subfolders2=ChildFoldersInFolder(folder);
+				string[] childFolders=ChildFoldersInFolder(folder);
 
-				foreach(string sub in subfolders2)
+				foreach(string sub in childFolders)
 					FindFile(sub,shareName);
 			}
 		}
