@@ -13,9 +13,9 @@ namespace Telrevex.Util
 		private const string program = "program files (x86)";
 		private const string registry = "wow6432node";
 		
-		private const string trimedDriver = "system32";
-		private const string trimedProgram = "program files";
-		private const string trimedRegistry = "";
+		private const string trimmedDriver = "system32";
+		private const string trimmedProgram = "program files";
+		private const string trimmedRegistry = "";
 
 		private const char splitter = '\\';
  
@@ -68,7 +68,7 @@ namespace Telrevex.Util
 			// or keep the original case.
 			if(isUnique(path, driver))
 			{
-				rt = replace(path, driver, trimedDriver);
+				rt = replace(path, driver, trimmedDriver);
 			}
 			else
 			{
@@ -94,7 +94,7 @@ namespace Telrevex.Util
 			// or keep the original case.
 			if(isUnique(path, registry))
 			{
-				rt = replace(path, registry, trimedRegistry);
+				rt = replace(path, registry, trimmedRegistry);
 			}
 			else
 			{
@@ -120,7 +120,7 @@ namespace Telrevex.Util
 			// or keep the original case.
 			if(isUnique(path, program))
 			{
-				rt = replace(path, program, trimedProgram);
+				rt = replace(path, program, trimmedProgram);
 			}
 			else
 			{
