@@ -208,10 +208,9 @@ namespace Telrevex.FileDownloader
             if (connector != null)
             {
                 connector.DoEvent(UNCRemoting.UNCAction.IsFileExist, filePath);
-                object received = connector.Current;
-                UNCRemoting.GeneralStatus aux = (UNCRemoting.GeneralStatus)received;
+                UNCRemoting.GeneralStatus status = (UNCRemoting.GeneralStatus)connector.Current;
 
-                exist = aux.IsSuccess;
+                exist = status.IsSuccess;
                 logger.Log(Level.Info, "check file: " + filePath + "from connector is: " + exist.ToString());
             }
 
@@ -226,10 +225,9 @@ namespace Telrevex.FileDownloader
             if (connector != null)
             {
                 connector.DoEvent(UNCRemoting.UNCAction.IsFolderExist, filePath);
-                object received = connector.Current;
-                UNCRemoting.GeneralStatus aux = (UNCRemoting.GeneralStatus)received;
+                UNCRemoting.GeneralStatus status = (UNCRemoting.GeneralStatus)connector.Current;
 
-                exist = aux.IsSuccess;
+                exist = status.IsSuccess;
                 logger.Log(Level.Info, "check folder: " + filePath + "from connector is: " + exist.ToString()); 
              
             }    
