@@ -14,9 +14,9 @@ namespace Telrevex.FileDownloader
         private int blockSize = 8 * 1024;
         private bool needCheckCRC = true;
 
-        private IList filetodownloadbeanlist;
-        private long downloadedbytes;
-        private long totalbytes;
+        private IList fileToDownloadBeanList;
+        private long downloadedBytes;
+        private long totalBytes;
         private bool finished;
 
         private IUncAuthenticator unc;
@@ -44,15 +44,15 @@ namespace Telrevex.FileDownloader
 
         public IList FileToDownloadBeanList
         {
-            get { return filetodownloadbeanlist; }
-            set { filetodownloadbeanlist = value; }
+            get { return fileToDownloadBeanList; }
+            set { fileToDownloadBeanList = value; }
         }
 
         public int Progress
         {
             get 
             {
-                if (totalbytes != 0)
+                if (totalBytes != 0)
                 {
                     return (int)((DownloadedBytes * 100) / TotalBytes);
                 }
@@ -65,19 +65,19 @@ namespace Telrevex.FileDownloader
 
         public long TotalBytes
         {
-            get { return totalbytes; }
-            set { totalbytes = value; }
+            get { return totalBytes; }
+            set { totalBytes = value; }
         }
 
         public long DownloadedBytes
         {
-            get { return downloadedbytes; }
-            set { downloadedbytes = value; }
+            get { return downloadedBytes; }
+            set { downloadedBytes = value; }
         }
 
         public long RemainingBytes
         {
-            get { return TotalBytes - downloadedbytes; }
+            get { return TotalBytes - downloadedBytes; }
         }
 
         public int BlockSize
@@ -96,11 +96,11 @@ namespace Telrevex.FileDownloader
         {
             FileToDownloadBean auxBean = null;
 
-            for (int i = 0; i < filetodownloadbeanlist.Count; i++)
+            for (int i = 0; i < fileToDownloadBeanList.Count; i++)
             {
                 if (!Finished)
                 {
-                    auxBean = (FileToDownloadBean) filetodownloadbeanlist[i];
+                    auxBean = (FileToDownloadBean) fileToDownloadBeanList[i];
                     TotalBytes += auxBean.Size;
                 }
                 else
@@ -445,13 +445,13 @@ namespace Telrevex.FileDownloader
                 return;
             }
 
-            for (int i = 0; i < filetodownloadbeanlist.Count; i++)
+            for (int i = 0; i < fileToDownloadBeanList.Count; i++)
             {
 
 
                         try
                         {
-                            auxBean = (FileToDownloadBean)filetodownloadbeanlist[i];
+                            auxBean = (FileToDownloadBean)fileToDownloadBeanList[i];
 
                             CacheFiles(auxBean);
 
