@@ -122,8 +122,7 @@ namespace Telrevex.FileDownloader
 					try
 					{
 						char[] chars = Request.ToCharArray();
-						int len = chars.Length;
-						int bytes = System.Text.Encoding.UTF8.GetByteCount(chars, 0, len);
+						int bytes = System.Text.Encoding.UTF8.GetByteCount(chars, 0, chars.Length);
 						// the bytes length fo the request (it's a Post) content.
 						webRequest.ContentLength = bytes;
 											
