@@ -502,15 +502,15 @@ namespace Telrevex.UNC_Authenticator
 			//  OK, so we can start and locate the UNC location.
 			logger.Log(Level.Info, "Extracting UNC if available for -> " + driveToResolve);
 
-			string UNCFromIni = UNCUtilities.GetVolumeUNC(driveToResolve);
+			string volumeUNC = UNCUtilities.GetVolumeUNC(driveToResolve);
 
 			//  Right we have a UNC entry for the drive.
-			if(UNCFromIni.Length != 0) 
+			if(volumeUNC.Length != 0) 
 			{
-				logger.Log(Level.Info,"Volume letter solved to -> " + UNCFromIni);
+				logger.Log(Level.Info,"Volume letter solved to -> " + volumeUNC);
 
 				//  If we have anything else like a subfolder after the drive we add it to the UNC
-				shareName = UNCFromIni + shareName.Substring(2);
+				shareName = volumeUNC + shareName.Substring(2);
 
 				logger.Log(Level.Info,"Connecting to local repository at -> " + shareName);
 				isRemoteFolder = true;
