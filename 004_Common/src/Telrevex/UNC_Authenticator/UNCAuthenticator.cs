@@ -373,12 +373,12 @@ namespace Telrevex.UNC_Authenticator
 			{
 				if(!runFromImport && ConnectWithUNCServer())
 					return;
-				int intStatus0 = 0;
+				int exitCode = 0;
 				if (userName == null || password == null  || userName.Equals("") || password.Equals("") ) 
 				{
-					intStatus0 = _Connect();
+					exitCode = _Connect();
 
-					if (intStatus0 != 0) 
+					if (exitCode != 0) 
 					{
 						string tempPath = Path.GetDirectoryName(shareName.ToUpper(CultureInfo.InvariantCulture) + @"\");
 						if(!EnvironmentUtilities.FailedRepository.ContainsKey(tempPath))
@@ -389,9 +389,9 @@ namespace Telrevex.UNC_Authenticator
 				else 
 				{
 					StoreCredentials(userName,password);
-					intStatus0 = _Connect();
+					exitCode = _Connect();
 
-					if (intStatus0 != 0) 
+					if (exitCode != 0) 
 					{
 						string tempPath = Path.GetDirectoryName(shareName.ToUpper(CultureInfo.InvariantCulture) + @"\");
 						if(!EnvironmentUtilities.FailedRepository.ContainsKey(tempPath))
