@@ -230,7 +230,7 @@ namespace Telrevex.UNC_Authenticator
 			leftStr = leftStr.Trim();
 			
 			string caption= null;
-			int driverType = -1;
+			int driveType = -1;
 			try
 			{
 				ConnectionOptions coOptions = new ConnectionOptions();
@@ -244,11 +244,11 @@ namespace Telrevex.UNC_Authenticator
 				foreach(ManagementObject mo in moc)
 				{
 					caption = mo["Caption"].ToString();
-					driverType = int.Parse(mo["DriveType"].ToString());
+					driveType = int.Parse(mo["DriveType"].ToString());
 
-					logger.Log(Level.Info, "Drive Name: " + caption + ", drive type: " + driverType);
+					logger.Log(Level.Info, "Drive Name: " + caption + ", drive type: " + driveType);
 
-					if(driverType == 4 && caption.ToUpper() == tempMapDriveStr.ToUpper() )
+					if(driveType == 4 && caption.ToUpper() == tempMapDriveStr.ToUpper() )
 					{
 						// map drive to technical network drive, dirvername.domainname
 						shareName = UNCUtilities.GetVolumeUNC(tempMapDriveStr);
