@@ -15,7 +15,7 @@ namespace Telrevex.FileDownloader
 	/// </summary>
 	public class HttpsFileDownloader 
 	{
-		private const int MINUTE = 1000;
+		private const int SECOND = 1000;
 		private const string GET_METHOD = "GET";
 		private const string USER_AGENT = "User-Agent";
 
@@ -217,7 +217,7 @@ namespace Telrevex.FileDownloader
 									exit = true;
 									fileBean.Status = DownloadStatus.Downloaded;
 
-									if (Logger.IsLoggeable(Level.Info))
+									if (Logger.IsLoggable(Level.Info))
 									{
 										Logger.Log(Level.Info, "Download finished succesfully with code: " + (HttpStatusCode) fileDownloader.ResponseStatus);
 									}
@@ -239,7 +239,7 @@ namespace Telrevex.FileDownloader
 									if (retry <= retryLimit)
 									{
 										logger.Log(Level.Warning, "Failed request in attempt #" + (retry - 1) + ", wait for " + retryWaitTime + " seconds.");
-										Thread.Sleep(retryWaitTime * MINUTE);
+										Thread.Sleep(retryWaitTime * SECOND);
 									}
 									else
 									{
@@ -287,7 +287,7 @@ namespace Telrevex.FileDownloader
 						}
 						else if (e is DownloadException)
 						{
-							throw e as DownloadException;
+							throw e;
 						}
 						else if (e is ProxyAuthenticationException || e is ProxyAuthenticationCanceledException)
 						{
@@ -436,11 +436,11 @@ namespace Telrevex.FileDownloader
 				}
 				else if (e is ConnectException)
 				{
-					throw e as ConnectException;
+					throw e;
 				}
 				else if (e is DownloadException)
 				{
-					throw e as DownloadException;
+					throw e;
 				}
 				else if (e is ProxyAuthenticationException || e is ProxyAuthenticationCanceledException || e is CertificateValidationException)
 				{
@@ -464,7 +464,7 @@ namespace Telrevex.FileDownloader
 			}
 			catch (Exception e)
 			{
-				if (logger.IsLoggeable(Level.Fine))
+				if (logger.IsLoggable(Level.Fine))
 				{
 					logger.Log(Level.Fine, "Invalid url: " + url + ", exception: " + e.Message);
 				}
@@ -494,7 +494,7 @@ namespace Telrevex.FileDownloader
                     logger.Log(Level.Info, fileBean.LocalPath + " is already in the local file system with CRC->" + crc + ", we will proceed to check the CRC against the current specified CRC for this download-> " + fileBean.CRC);
                     if (StringUtilities.Compare(crc, fileBean.CRC, true))
                     {
-                        if (logger.IsLoggeable(Level.Fine))
+                        if (logger.IsLoggable(Level.Fine))
                         {
                             logger.Log(Level.Fine, fileBean.LocalPath + " CRC matched with the local file CRC, this file won't be downloaded");
                         }

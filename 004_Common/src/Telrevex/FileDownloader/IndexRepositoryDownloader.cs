@@ -14,9 +14,9 @@ namespace Telrevex.FileDownloader
         private int blockSize = 8 * 1024;
         private bool needCheckCRC = true;
 
-        private IList filetodownloadbeanlist;
-        private long downloadedbytes;
-        private long totalbytes;
+        private IList fileToDownloadBeanList;
+        private long downloadedBytes;
+        private long totalBytes;
         private bool finished;
 
         private IUncAuthenticator unc;
@@ -44,15 +44,15 @@ namespace Telrevex.FileDownloader
 
         public IList FileToDownloadBeanList
         {
-            get { return filetodownloadbeanlist; }
-            set { filetodownloadbeanlist = value; }
+            get { return fileToDownloadBeanList; }
+            set { fileToDownloadBeanList = value; }
         }
 
         public int Progress
         {
             get 
             {
-                if (totalbytes != 0)
+                if (totalBytes != 0)
                 {
                     return (int)((DownloadedBytes * 100) / TotalBytes);
                 }
@@ -65,19 +65,19 @@ namespace Telrevex.FileDownloader
 
         public long TotalBytes
         {
-            get { return totalbytes; }
-            set { totalbytes = value; }
+            get { return totalBytes; }
+            set { totalBytes = value; }
         }
 
         public long DownloadedBytes
         {
-            get { return downloadedbytes; }
-            set { downloadedbytes = value; }
+            get { return downloadedBytes; }
+            set { downloadedBytes = value; }
         }
 
         public long RemainingBytes
         {
-            get { return TotalBytes - downloadedbytes; }
+            get { return TotalBytes - downloadedBytes; }
         }
 
         public int BlockSize
@@ -96,11 +96,11 @@ namespace Telrevex.FileDownloader
         {
             FileToDownloadBean auxBean = null;
 
-            for (int i = 0; i < filetodownloadbeanlist.Count; i++)
+            for (int i = 0; i < fileToDownloadBeanList.Count; i++)
             {
                 if (!Finished)
                 {
-                    auxBean = (FileToDownloadBean) filetodownloadbeanlist[i];
+                    auxBean = (FileToDownloadBean) fileToDownloadBeanList[i];
                     TotalBytes += auxBean.Size;
                 }
                 else
@@ -208,10 +208,9 @@ namespace Telrevex.FileDownloader
             if (connector != null)
             {
                 connector.DoEvent(UNCRemoting.UNCAction.IsFileExist, filePath);
-                object received = connector.Current;
-                UNCRemoting.GeneralStatus aux = (UNCRemoting.GeneralStatus)received;
+                UNCRemoting.GeneralStatus status = (UNCRemoting.GeneralStatus)connector.Current;
 
-                exist = aux.IsSuccess;
+                exist = status.IsSuccess;
                 logger.Log(Level.Info, "check file: " + filePath + "from connector is: " + exist.ToString());
             }
 
@@ -226,10 +225,9 @@ namespace Telrevex.FileDownloader
             if (connector != null)
             {
                 connector.DoEvent(UNCRemoting.UNCAction.IsFolderExist, filePath);
-                object received = connector.Current;
-                UNCRemoting.GeneralStatus aux = (UNCRemoting.GeneralStatus)received;
+                UNCRemoting.GeneralStatus status = (UNCRemoting.GeneralStatus)connector.Current;
 
-                exist = aux.IsSuccess;
+                exist = status.IsSuccess;
                 logger.Log(Level.Info, "check folder: " + filePath + "from connector is: " + exist.ToString()); 
              
             }    
@@ -403,9 +401,9 @@ namespace Telrevex.FileDownloader
 
             ArrayList statesArrayList = new ArrayList(FileToDownloadBeanList);
 
-            IComparer reverserClass = (IComparer)(new myReverserClass());
+            IComparer comparer = new ServerPathReverseComparer();
 
-            statesArrayList.Sort(reverserClass);
+            statesArrayList.Sort(comparer);
 
             FileToDownloadBeanList = statesArrayList;
 
@@ -447,13 +445,13 @@ namespace Telrevex.FileDownloader
                 return;
             }
 
-            for (int i = 0; i < filetodownloadbeanlist.Count; i++)
+            for (int i = 0; i < fileToDownloadBeanList.Count; i++)
             {
 
 
                         try
                         {
-                            auxBean = (FileToDownloadBean)filetodownloadbeanlist[i];
+                            auxBean = (FileToDownloadBean)fileToDownloadBeanList[i];
 
                             CacheFiles(auxBean);
 

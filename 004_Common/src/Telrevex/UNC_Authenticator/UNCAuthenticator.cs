@@ -69,7 +69,7 @@ namespace Telrevex.UNC_Authenticator
 		private string dialogOk;
 		private string dialogCancel;
 
-		private LoginInfo loginDialog;
+		private LoginInfo loginInfo;
 		#endregion
 
 		/// <param name="appName">application key name that the authentication gonna be performed</param>
@@ -230,7 +230,7 @@ namespace Telrevex.UNC_Authenticator
 			leftStr = leftStr.Trim();
 			
 			string caption= null;
-			int driverType = -1;
+			int driveType = -1;
 			try
 			{
 				ConnectionOptions coOptions = new ConnectionOptions();
@@ -244,11 +244,11 @@ namespace Telrevex.UNC_Authenticator
 				foreach(ManagementObject mo in moc)
 				{
 					caption = mo["Caption"].ToString();
-					driverType = int.Parse(mo["DriveType"].ToString());
+					driveType = int.Parse(mo["DriveType"].ToString());
 
-					logger.Log(Level.Info, "Drive Name: " + caption + ", drive type: " + driverType);
+					logger.Log(Level.Info, "Drive Name: " + caption + ", drive type: " + driveType);
 
-					if(driverType == 4 && caption.ToUpper() == tempMapDriveStr.ToUpper() )
+					if(driveType == 4 && caption.ToUpper() == tempMapDriveStr.ToUpper() )
 					{
 						// map drive to technical network drive, dirvername.domainname
 						shareName = UNCUtilities.GetVolumeUNC(tempMapDriveStr);
@@ -273,12 +273,12 @@ namespace Telrevex.UNC_Authenticator
 		private bool ConnectWithUNCServer()
 		{
 
-			UNCRemoting.Connector UNConnector = UNCConnector;
+			UNCRemoting.Connector connector = UNCConnector;
 			
 			try
 			{
-				UNConnector.DoEvent(UNCRemoting.UNCAction.Connect, shareName);
-				UNCRemoting.GeneralStatus connectStatus = (UNCRemoting.GeneralStatus)UNConnector.Current;
+				connector.DoEvent(UNCRemoting.UNCAction.Connect, shareName);
+				UNCRemoting.GeneralStatus connectStatus = (UNCRemoting.GeneralStatus)connector.Current;
 				
 				if(connectStatus.IsSuccess)
 				{
@@ -373,12 +373,12 @@ namespace Telrevex.UNC_Authenticator
 			{
 				if(!runFromImport && ConnectWithUNCServer())
 					return;
-				int intStatus0 = 0;
+				int exitCode = 0;
 				if (userName == null || password == null  || userName.Equals("") || password.Equals("") ) 
 				{
-					intStatus0 = _Connect();
+					exitCode = _Connect();
 
-					if (intStatus0 != 0) 
+					if (exitCode != 0) 
 					{
 						string tempPath = Path.GetDirectoryName(shareName.ToUpper(CultureInfo.InvariantCulture) + @"\");
 						if(!EnvironmentUtilities.FailedRepository.ContainsKey(tempPath))
@@ -389,9 +389,9 @@ namespace Telrevex.UNC_Authenticator
 				else 
 				{
 					StoreCredentials(userName,password);
-					intStatus0 = _Connect();
+					exitCode = _Connect();
 
-					if (intStatus0 != 0) 
+					if (exitCode != 0) 
 					{
 						string tempPath = Path.GetDirectoryName(shareName.ToUpper(CultureInfo.InvariantCulture) + @"\");
 						if(!EnvironmentUtilities.FailedRepository.ContainsKey(tempPath))
@@ -429,9 +429,9 @@ namespace Telrevex.UNC_Authenticator
 							thread.Start();
 							thread.Join();
 
-							if (!loginDialog.UserCanceled ) 
+							if (!loginInfo.UserCanceled ) 
 							{
-								StoreCredentials(loginDialog.UserName, loginDialog.Password);
+								StoreCredentials(loginInfo.UserName, loginInfo.Password);
 							}
 						} 
 						else 
@@ -449,7 +449,7 @@ namespace Telrevex.UNC_Authenticator
 				}
 
 				//save password user select
-				if( loginDialog != null && !loginDialog.SavePassword )
+				if( loginInfo != null && !loginInfo.SavePassword )
 					savePassword = false;
 
 				if (TryFlag > maxAttempts && ConnectedFlag != 0) 
@@ -502,15 +502,15 @@ namespace Telrevex.UNC_Authenticator
 			//  OK, so we can start and locate the UNC location.
 			logger.Log(Level.Info, "Extracting UNC if available for -> " + driveToResolve);
 
-			string UNCFromIni = UNCUtilities.GetVolumeUNC(driveToResolve);
+			string volumeUNC = UNCUtilities.GetVolumeUNC(driveToResolve);
 
 			//  Right we have a UNC entry for the drive.
-			if(UNCFromIni.Length != 0) 
+			if(volumeUNC.Length != 0) 
 			{
-				logger.Log(Level.Info,"Volume letter solved to -> " + UNCFromIni);
+				logger.Log(Level.Info,"Volume letter solved to -> " + volumeUNC);
 
 				//  If we have anything else like a subfolder after the drive we add it to the UNC
-				shareName = UNCFromIni + shareName.Substring(2);
+				shareName = volumeUNC + shareName.Substring(2);
 
 				logger.Log(Level.Info,"Connecting to local repository at -> " + shareName);
 				isRemoteFolder = true;
@@ -544,7 +544,7 @@ namespace Telrevex.UNC_Authenticator
 				return 0;
 			return ExecuteCommand(MAPDRV,DISCONNECT_ARG + appName);
 		}
-		public int StoreCredentials(String username, String pssword)
+		public int StoreCredentials(String username, String password)
 		{
 			int index =0;
 			string tmpStr="";
@@ -558,7 +558,7 @@ namespace Telrevex.UNC_Authenticator
 				tmpStr = shareName;
 			
 			string tmpShareName = "\"" + tmpStr + "\"";
-			return ExecuteCommand(MAPDRV, STORE_ARG + appName + UNC_ARG + tmpShareName + USER_ARG + QuoteArgument(username) + PASSWORD_ARG + QuoteArgument(pssword) + TIMEOUT + timeOut + SILENT_MODE_ARG );
+			return ExecuteCommand(MAPDRV, STORE_ARG + appName + UNC_ARG + tmpShareName + USER_ARG + QuoteArgument(username) + PASSWORD_ARG + QuoteArgument(password) + TIMEOUT + timeOut + SILENT_MODE_ARG );
 		}
 
 		private static string QuoteArgument(string value)
@@ -685,7 +685,7 @@ namespace Telrevex.UNC_Authenticator
 
 		private void LoadDialog()
 		{
-			loginDialog = Telrevex.UNC_Authenticator.LoginDialog.GetLoginInfo(dialogTitle,dialogHeading,dialogUser,dialogPassword,dialogSavePassword,dialogOk,dialogCancel);
+			loginInfo = Telrevex.UNC_Authenticator.LoginDialog.GetLoginInfo(dialogTitle,dialogHeading,dialogUser,dialogPassword,dialogSavePassword,dialogOk,dialogCancel);
 		}
         public bool ShowDialog
 		{
