@@ -91,7 +91,7 @@ namespace Tvsu.Tests
             CommandLineParameters cm = new CommandLineParameters();
             cm.SetFilterMethods(delegate(Update u) { offered.Add(u.Id); return true; });
 
-            cm.StartCommanLineParameters(args);
+            cm.StartCommandLineParameters(args);
 
             offered.Sort();
             return offered;
@@ -135,7 +135,7 @@ namespace Tvsu.Tests
 
         static void Download()
         {
-            new CommandLineParameters().StartCommanLineParameters(Args("-search", "R", "-action", "DOWNLOAD"));
+            new CommandLineParameters().StartCommandLineParameters(Args("-search", "R", "-action", "DOWNLOAD"));
         }
 
         static void ReadDownloaded()
@@ -155,7 +155,7 @@ namespace Tvsu.Tests
 
         static void Install()
         {
-            new CommandLineParameters().StartCommanLineParameters(Args("-search", "C", "-action", "INSTALL", "-noicon", "-includerebootpackages", "3"));
+            new CommandLineParameters().StartCommandLineParameters(Args("-search", "C", "-action", "INSTALL", "-noicon", "-includerebootpackages", "3"));
         }
 
         static void ReadInstalled()

@@ -799,7 +799,7 @@ namespace Tvsukernel
         /// <summary>
         /// This method start command line parameter process
         /// </summary>
-        public void StartCommanLineParameters(string[] arguments)
+        public void StartCommandLineParameters(string[] arguments)
         {
             try
             {
@@ -1104,7 +1104,7 @@ namespace Tvsukernel
                 updates[1] = new Tvsu.Beans.Update(@"D:\NetworkRepository\NetWorkRepository\pas\pas.xml");
                 
                 new Tvsu.Coreq.OrderOfInstallProcessor().ProcessUpdates(updates);
-                obj.StartCommanLineParameters(args);
+                obj.StartCommandLineParameters(args);
                 obj.ValidateArguments(args);
                 obj.LaunchBallon();
             }

@@ -548,7 +548,7 @@ namespace Tvsukernel
             }
 
             cmdLine = new CommandLineParameters();
-            cmdLine.StartCommanLineParameters(arguments);
+            cmdLine.StartCommandLineParameters(arguments);
 
         }
 
