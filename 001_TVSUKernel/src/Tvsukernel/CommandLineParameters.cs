@@ -541,9 +541,9 @@ namespace Tvsukernel
         }
         #endregion
 
-        #region Launch Ballon
+        #region Launch Balloon
 
-        private void LaunchBallon()
+        private void LaunchBalloon()
         {
             string balloonText = "";
             string title = ResourceManager.ProductName;
@@ -872,7 +872,7 @@ namespace Tvsukernel
                                         tvsuLogger.Info("Write Registry Run value TVSUAfterExternalReboot failed.");
                                     }
                                 }
-                                LaunchBallon();
+                                LaunchBalloon();
                                 if (writeRun)
                                 {
                                     DeleteRegRun();
@@ -918,7 +918,7 @@ namespace Tvsukernel
                         {
                             if (rebootReqAfter && !noreboot && !rebootForced)
                             {
-                                LaunchBallon();
+                                LaunchBalloon();
                             }
                             if (rebootNow)
                             {
@@ -944,7 +944,7 @@ namespace Tvsukernel
                             return;
                         }
                     }
-                    LaunchBallon();
+                    LaunchBalloon();
                     tvsuLogger.Info("Packages found, and balloon been displayed");
                 }
                 else
@@ -1106,7 +1106,7 @@ namespace Tvsukernel
                 new Tvsu.Coreq.OrderOfInstallProcessor().ProcessUpdates(updates);
                 obj.StartCommandLineParameters(args);
                 obj.ValidateArguments(args);
-                obj.LaunchBallon();
+                obj.LaunchBalloon();
             }
             #endregion
             return 0;
