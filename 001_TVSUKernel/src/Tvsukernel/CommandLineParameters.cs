@@ -356,7 +356,7 @@ namespace Tvsukernel
 
         private void BalloonInstall(object source, ElapsedEventArgs e)
         {
-            string balloonText = (string)NlsResources.Instance.TranslatedStrings["CMD_LINE_LIST"];
+            string balloonText = NlsResources.Instance.TranslatedStrings["CMD_LINE_LIST"];
             string title = ResourceManager.ProductName;
             notifyIcon.ShowBalloon(title, balloonText, NotificationIcon.NotifyInfoFlags.Info, 10000);
         }
@@ -552,15 +552,15 @@ namespace Tvsukernel
             {
 
                 case LIST:
-                    balloonText = (string)NlsResources.Instance.TranslatedStrings["CMD_LINE_LIST"];
+                    balloonText = NlsResources.Instance.TranslatedStrings["CMD_LINE_LIST"];
                     break;
                 case DOWNLOAD:
-                    balloonText = (string)NlsResources.Instance.TranslatedStrings["CMD_LINE_DOWNLOAD"];
+                    balloonText = NlsResources.Instance.TranslatedStrings["CMD_LINE_DOWNLOAD"];
                     break;
                 case INSTALL:
                     if (rebootForced)
                     {
-                        balloonText = (string)NlsResources.Instance.TranslatedStrings["CMD_LINE_LIST"];
+                        balloonText = NlsResources.Instance.TranslatedStrings["CMD_LINE_LIST"];
                         wait_time = 300000;
                         try
                         {
@@ -579,11 +579,11 @@ namespace Tvsukernel
                     }
                     else if (rebootReqAfter && !noreboot)
                     {
-                        balloonText = (string)NlsResources.Instance.TranslatedStrings["CMD_LINE_REBOOT"];
+                        balloonText = NlsResources.Instance.TranslatedStrings["CMD_LINE_REBOOT"];
                     }
                     else
                     {
-                        balloonText = (string)NlsResources.Instance.TranslatedStrings["CMD_LINE_INSTALL"];
+                        balloonText = NlsResources.Instance.TranslatedStrings["CMD_LINE_INSTALL"];
                     }
                     break;
             }
@@ -616,12 +616,12 @@ namespace Tvsukernel
 
             // Initialize menuItemExit
             menuItemExit.Index = 1;
-            menuItemExit.Text = (string)NlsResources.Instance.TranslatedStrings["EXIT_TEXT"];
+            menuItemExit.Text = NlsResources.Instance.TranslatedStrings["EXIT_TEXT"];
             menuItemExit.Click += new System.EventHandler(this.menuItemExit_Click);
 
             // Initialize menuItemLaunch
             menuItemLaunch.Index = 0;
-            menuItemLaunch.Text = (string)NlsResources.Instance.TranslatedStrings["TRAY_ICON_LAUNCH"];
+            menuItemLaunch.Text = NlsResources.Instance.TranslatedStrings["TRAY_ICON_LAUNCH"];
             menuItemLaunch.Click += new System.EventHandler(this.menuItemLaunch_Click);
 
 
@@ -647,7 +647,7 @@ namespace Tvsukernel
 
             // Initialize menuItemExit
             menuItemExit.Index = 0;
-            menuItemExit.Text = (string)NlsResources.Instance.TranslatedStrings["EXIT_TEXT"];
+            menuItemExit.Text = NlsResources.Instance.TranslatedStrings["EXIT_TEXT"];
             menuItemExit.Click += new System.EventHandler(this.menuItemExit_Click);
 
             notifyIcon = new NotificationIcon();
@@ -670,10 +670,10 @@ namespace Tvsukernel
         {
             if (rebootForced)
             {
-                string message = (string)NlsResources.Instance.TranslatedStrings["REBOOT_BEFORE_INSTALL_MESSAGE"];
+                string message = NlsResources.Instance.TranslatedStrings["REBOOT_BEFORE_INSTALL_MESSAGE"];
                 string strTItle = ResourceManager.ProductName;
                 string strDetails =
-                    (string)NlsResources.Instance.TranslatedStrings["REBOOT_NOTIFICATION_TEXT"];
+                    NlsResources.Instance.TranslatedStrings["REBOOT_NOTIFICATION_TEXT"];
                 if (Dialogs.Messages.ShowStaticMessage(message, strTItle,
                                                      Dialogs.Messages.MessageType.QUESTION,
                                                      false) == DialogResult.None)
@@ -687,10 +687,10 @@ namespace Tvsukernel
             }
             if (rebootReqAfter && !noreboot)
             {
-                string message = (string)NlsResources.Instance.TranslatedStrings["REBOOT_AFTER_INSTALL_MESSAGE"];
+                string message = NlsResources.Instance.TranslatedStrings["REBOOT_AFTER_INSTALL_MESSAGE"];
                 string strTitle = ResourceManager.ProductName;
                 string strDetails =
-                    (string)NlsResources.Instance.TranslatedStrings["REBOOT_NOTIFICATION_TEXT"];
+                    NlsResources.Instance.TranslatedStrings["REBOOT_NOTIFICATION_TEXT"];
                 if (Dialogs.Messages.ShowStaticMessage(message, strTitle,
                                                      Dialogs.Messages.MessageType.QUESTION,
                                                      false) == DialogResult.None)
