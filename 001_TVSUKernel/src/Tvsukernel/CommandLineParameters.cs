@@ -671,10 +671,10 @@ namespace Tvsukernel
             if (rebootForced)
             {
                 string message = NlsResources.Instance.TranslatedStrings["REBOOT_BEFORE_INSTALL_MESSAGE"];
-                string strTItle = ResourceManager.ProductName;
+                string strTitle = ResourceManager.ProductName;
                 string strDetails =
                     NlsResources.Instance.TranslatedStrings["REBOOT_NOTIFICATION_TEXT"];
-                if (Dialogs.Messages.ShowStaticMessage(message, strTItle,
+                if (Dialogs.Messages.ShowStaticMessage(message, strTitle,
                                                      Dialogs.Messages.MessageType.QUESTION,
                                                      false) == DialogResult.None)
                 {
