@@ -266,17 +266,17 @@ namespace Tvsukernel
             try
             {
 
-                bool miss;
+                bool passed;
                 foreach (Update u in updates)
                 {
-                    miss = true;
+                    passed = true;
                     for (int i = 0; i < FilterUpdateFuncs.Count; i++)
                     {
-                        miss &= ((FilterUpdate)FilterUpdateFuncs[i])(u);
-                        if (miss == false)
+                        passed &= ((FilterUpdate)FilterUpdateFuncs[i])(u);
+                        if (passed == false)
                             break;
                     }
-                    if (miss)
+                    if (passed)
                     {
                         ulist.Add(u);
                     }
