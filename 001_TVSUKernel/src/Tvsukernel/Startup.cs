@@ -35,7 +35,7 @@ namespace Tvsukernel
         private const string SHOWHISTORY = "ShowHistory";
         private const string PACKAGE = "PACKAGE";
         private const String FIREWALL_REGISTRY_STANDARD = @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\StandardProfile\AuthorizedApplications\List";
-        private const String FIREWALL_REGISTRY_DOMANIN = @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\DomainProfile\AuthorizedApplications\List";
+        private const String FIREWALL_REGISTRY_DOMAIN = @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\DomainProfile\AuthorizedApplications\List";
 
         private static readonly string INSTALL_DIRECTORY = GetInstallDirectory;
         private static readonly string UTS_FILE_DIRECTORY = INSTALL_DIRECTORY + @"\newclient";
@@ -410,7 +410,7 @@ namespace Tvsukernel
                 Reg_Std.SetValue(keyValName, keyVal);
                 Reg_Std.Close();
 
-                RegistryKey Reg_Dom = Registry.LocalMachine.OpenSubKey(FIREWALL_REGISTRY_DOMANIN, true);
+                RegistryKey Reg_Dom = Registry.LocalMachine.OpenSubKey(FIREWALL_REGISTRY_DOMAIN, true);
                 Reg_Dom.SetValue(keyValName, keyVal);
                 Reg_Dom.Close();
             }
