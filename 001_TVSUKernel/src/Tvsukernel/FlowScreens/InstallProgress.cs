@@ -29,7 +29,7 @@ namespace Tvsukernel.FlowScreens
             }
         }
 
-        public int Percentaje
+        public int Percentage
         {
             set
             {
@@ -138,7 +138,7 @@ namespace Tvsukernel.FlowScreens
             }));
         }
 
-        public void SetPercentaje(int val, string downloaded, string total, string remaining)
+        public void SetPercentage(int val, string downloaded, string total, string remaining)
         {
             this.Dispatcher.Invoke(new Action(() =>
             {

@@ -30,7 +30,7 @@ namespace Tvsukernel.FlowScreens
             }
         }
 
-        public int Percentaje {
+        public int Percentage {
 
             set {
                 Dispatcher.Invoke(new Action(() => {
@@ -115,7 +115,7 @@ namespace Tvsukernel.FlowScreens
         public void SetInstallNumber(int current, int total, int progress) {
         }
 
-        public void SetPercentaje(int val, string downloaded,
+        public void SetPercentage(int val, string downloaded,
             string total, string remaining) {
             Dispatcher.Invoke(new Action(() => {
                 if (val > 0) {

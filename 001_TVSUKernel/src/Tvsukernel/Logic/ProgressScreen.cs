@@ -33,7 +33,7 @@ namespace Tvsukernel.Logic
         /// <summary>
         /// Value of current update progress bar
         /// </summary>
-        int Percentaje { set; }
+        int Percentage { set; }
 
         /// <summary>
         /// Marks wether the the specified update in the list is being installed or not
@@ -58,14 +58,14 @@ namespace Tvsukernel.Logic
         void SetInstallNumber(int current, int total, int progress);
 
         /// <summary>
-        /// Sets the number of the current percentaje and a message that shows how much is remaining for completion. This 
+        /// Sets the number of the current percentage and a message that shows how much is remaining for completion. This 
         /// might be a time value in 1 UI and a MB value in another
         /// </summary>
-        /// <param name="val">Current percentaje</param>
+        /// <param name="val">Current percentage</param>
         /// <param name="downloaded">How much has been downloaded</param>
         /// <param name="total">Total amount to download</param>
         /// <param name="remaining">Remaining amount to download</param>
-        void SetPercentaje(int val, String downloaded, String total, String remaining);
+        void SetPercentage(int val, String downloaded, String total, String remaining);
 
         /// <summary>
         /// Some part of the progress code is ran in its own thread, but most of the other code needs to be ran in the 

@@ -280,7 +280,7 @@ namespace Tvsukernel.Logic {
 
                 if (te != null && te.Event.DownloadEvent != null)
                 {
-                    progressscreen.SetPercentaje(initial + (int)Math.Ceiling(myprogress * factor),
+                    progressscreen.SetPercentage(initial + (int)Math.Ceiling(myprogress * factor),
                                                  ResourceManager.GetByteSize(te.Event.DownloadEvent.BytesDownloaded),
                                                  ResourceManager.GetByteSize(te.Event.DownloadEvent.TotalBytesToDownload),
                                                  ResourceManager.GetByteSize(te.Event.DownloadEvent.BytesRemainig));
@@ -331,7 +331,7 @@ namespace Tvsukernel.Logic {
             progressscreen.SetBoldStep(currentstep, true);
             progressscreen.SetStepImage(currentstep, Step.StepImage.PROCESSING);
             for (int val=0; val<100; val+=2){
-                progressscreen.Percentaje = val;
+                progressscreen.Percentage = val;
                 progressscreen.OverallProgress=val/10;
             }                
             ThreadStart tStart = new ThreadStart(this.ReportInstallProgress);
@@ -413,7 +413,7 @@ namespace Tvsukernel.Logic {
 					te = controller.Sdk.getCurrentTaskProgress();
 					if (!actualGroup.Equals(te.Event.GroupProcessName))
 					{
-					    progressscreen.Percentaje = 0;
+					    progressscreen.Percentage = 0;
 						actualGroup = te.Event.GroupProcessName;
 						progressscreen.SetBoldStep(currentstep,false);
 						progressscreen.SetStepImage(currentstep,Step.StepImage.DONE);
@@ -502,7 +502,7 @@ namespace Tvsukernel.Logic {
 				}
 				else
 				{
-					progressscreen.Percentaje =myprogress;
+					progressscreen.Percentage =myprogress;
 				}
 				if(!pausing)
 					this.progressscreen.OverallProgress = overallValue;
@@ -518,7 +518,7 @@ namespace Tvsukernel.Logic {
 				InstallProgress prg = progressscreen as InstallProgress;
 				if (prg != null && te.Event.DownloadEvent!=null && !this.pausing)
 				{
-					progressscreen.SetPercentaje(val,
+					progressscreen.SetPercentage(val,
 						ResourceManager.GetByteSize(te.Event.DownloadEvent.BytesDownloaded),
 						ResourceManager.GetByteSize(te.Event.DownloadEvent.TotalBytesToDownload),
 						ResourceManager.GetByteSize(te.Event.DownloadEvent.BytesRemainig));
@@ -655,7 +655,7 @@ namespace Tvsukernel.Logic {
                 }
                 else
                 {
-                    progressscreen.Percentaje = myprogress;
+                    progressscreen.Percentage = myprogress;
                 }
 
                  this.progressscreen.OverallProgress = myprogress;
