@@ -136,9 +136,9 @@ namespace Tvsukernel.Logic
 
                 // check that this update has pre-req retrieval (update becomes null if any sub-UNC's were not able to be downloaded
                 if (details[i].Detector != null)
-                    templist.Add(new Coreq(details[i], GetCorreqList(details[i].Detector.CoreqUpdates)));
+                    templist.Add(new Coreq(details[i], GetCoreqList(details[i].Detector.CoreqUpdates)));
                 else
-                    templist.Add(new Coreq(details[i], GetCorreqList(null)));
+                    templist.Add(new Coreq(details[i], GetCoreqList(null)));
 
                 if (makeindex)
                 {
@@ -153,7 +153,7 @@ namespace Tvsukernel.Logic
         /// <summary>
         /// Converts Update list (a list of Updates) to a list of Coreqs
         /// </summary>
-        private Coreq[] GetCorreqList(Update[] list)
+        private Coreq[] GetCoreqList(Update[] list)
         {
             if (list != null)           // valid list
             {
