@@ -233,7 +233,7 @@ namespace Tvsukernel.Dialogs
         {
             if (string.IsNullOrEmpty(filename) || !File.Exists(filename))
                 return;
-            Encoding encoding = GetType(filename);
+            Encoding encoding = GetEncoding(filename);
 
             using (Stream strmFile = new StreamReader(filename, encoding).BaseStream)
             {
@@ -265,10 +265,10 @@ namespace Tvsukernel.Dialogs
         /// </summary>
         /// <param name="name">file name</param>
         /// <returns>Used character set</returns>
-        private static Encoding GetType(string name)
+        private static Encoding GetEncoding(string name)
         {
             FileStream fs = new FileStream(name, FileMode.Open, FileAccess.Read);
-            Encoding result = GetType(fs);
+            Encoding result = GetEncoding(fs);
             fs.Close();
             return result;
         }
@@ -278,7 +278,7 @@ namespace Tvsukernel.Dialogs
         /// </summary>
         /// <param name="fs">injest file stream</param>
         /// <returns>encoding used</returns>
-        private static Encoding GetType(FileStream fs)
+        private static Encoding GetEncoding(FileStream fs)
         {
             BinaryReader r = new BinaryReader(fs, System.Text.Encoding.Default);
             byte[] ss = r.ReadBytes(3);
