@@ -617,18 +617,18 @@ namespace Tvsukernel.FlowScreens
                             continue; // We should not display already installed updates: installed based on performed installations or repository info
                         }
 
-                        switch ((int)tmp_ud.Update.Package.Severity.Type)
+                        switch (tmp_ud.Update.Package.Severity.Type)
                         {
-                            case 1:
+                            case SeverityType.Critical:
                                 tab_Critical.AddUpdate(tmp_ud);
                                 break;
-                            case 2:
+                            case SeverityType.Recommended:
                                 tab_Recommended.AddUpdate(tmp_ud);
                                 break;
-                            case 3:
+                            case SeverityType.Optional:
                                 tab_Optional.AddUpdate(tmp_ud);
                                 break;
-                            case 9:
+                            case SeverityType.Extra:
                                 tab_Optional.AddUpdate(tmp_ud);
                                 break;
                         }
@@ -654,18 +654,18 @@ namespace Tvsukernel.FlowScreens
                             continue; // We should not display already installed updates: installed based on performed installations or repository info
                         }
 
-                        switch ((int)up.Package.Severity.Type)
+                        switch (up.Package.Severity.Type)
                         {
-                            case 1:
+                            case SeverityType.Critical:
                                 tab_Critical.AddUpdate(up);
                                 break;
-                            case 2:
+                            case SeverityType.Recommended:
                                 tab_Recommended.AddUpdate(up);
                                 break;
-                            case 3:
+                            case SeverityType.Optional:
                                 tab_Optional.AddUpdate(up);
                                 break;
-                            case 9:
+                            case SeverityType.Extra:
                                 tab_Optional.AddUpdate(up);
                                 break;
                         }
@@ -754,13 +754,13 @@ namespace Tvsukernel.FlowScreens
                 {
                     UpdatePanel upp = FindUpdatePanel(childUpdates[i]);
                     if (upp != null)
-                        switch ((int)childUpdates[i].Package.Severity.Type)
+                        switch (childUpdates[i].Package.Severity.Type)
                         {
-                            case 1:
+                            case SeverityType.Critical:
                                 tab_Critical.HideUpdate(upp); break;
-                            case 2:
+                            case SeverityType.Recommended:
                                 tab_Recommended.HideUpdate(upp); break;
-                            case 3:
+                            case SeverityType.Optional:
                                 tab_Optional.HideUpdate(upp); break;
                         }
 
