@@ -321,7 +321,7 @@ namespace Tvsukernel.FlowScreens
                                     DeferStatus parentStatus = DeferStatus.UNCHECKED;
                                     for (int i = 0; i < childPanelArray.Length; i++)
                                     {
-                                        UpdatePanel ccPanel = (UpdatePanel)childPanelArray[i];
+                                        UpdatePanel ccPanel = childPanelArray[i];
                                         if ((ccPanel.Checked == true || !ccPanel.Checked.HasValue) &&
                                             (ccPanel.UpdateDeferStatus == DeferStatus.UNCHECKED ||
                                             ccPanel.UpdateDeferStatus == DeferStatus.CANNOTDEFFER))
@@ -340,7 +340,7 @@ namespace Tvsukernel.FlowScreens
                                 {
                                     for (int i = 0; i < childPanelArray.Length; i++)
                                     {
-                                        UpdatePanel ccPanel = (UpdatePanel)childPanelArray[i];
+                                        UpdatePanel ccPanel = childPanelArray[i];
                                         if (ccPanel.Checked == false && ccPanel.UpdateDeferStatus == DeferStatus.CHECKED)
                                         {
                                             isCheckedDefer = true;
@@ -547,7 +547,7 @@ namespace Tvsukernel.FlowScreens
                         {
                             for (int i = 0; i < childPanelArray.Length; i++)
                             {
-                                UpdatePanel ccPanel = (UpdatePanel)childPanelArray[i];
+                                UpdatePanel ccPanel = childPanelArray[i];
                                 if (!bFindChecked &&
                                     ccPanel != null && (ccPanel.Checked == true || ccPanel.Checked == null))
                                 {
