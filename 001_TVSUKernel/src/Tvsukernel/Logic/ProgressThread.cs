@@ -489,7 +489,7 @@ namespace Tvsukernel.Logic {
 				}
 				if (myprogress > max) myprogress = max - 1;
 				
-				overallValue = (int)(initial+((currentstep-2)*stepprog)+(int)(current/2 * factor));
+				overallValue = initial+((currentstep-2)*stepprog)+(int)(current/2 * factor);
 
 				if (te != null && te.Event.DownloadEvent!=null)
 				{
