@@ -163,7 +163,7 @@ namespace Tvsukernel.Logic {
                 progressscreen.SetBoldStep(i, false);
                 progressscreen.SetStepImage(i, Step.StepImage.DONE);
             }
-            this.progressscreen.OverallProgress = 99;    
+            this.progressscreen.OverallProgress = taskmax;    
         
         }
 
