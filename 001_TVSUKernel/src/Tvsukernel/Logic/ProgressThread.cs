@@ -110,7 +110,7 @@ namespace Tvsukernel.Logic {
                 }               
             }
             if (GoNext) {
-                bool ErrorOccured = false;
+                bool ErrorOccurred = false;
                 tStart = new ThreadStart(this.ReportSearchProgress);
                 listprogressthread = new Thread(tStart);
                 listprogressthread.Name = "GUISearchThread";
@@ -130,9 +130,9 @@ namespace Tvsukernel.Logic {
                         if(!threadstatus.Equals(ThreadStatus.CancelSuccessful))
                             controller.ShowErrorMessage(ex);
                         if (!(ex is NoResultsFoundException))
-                            ErrorOccured = true;
+                            ErrorOccurred = true;
                     }
-                    if (!ErrorOccured && !threadstatus.Equals(ThreadStatus.CancelSuccessful)) {
+                    if (!ErrorOccurred && !threadstatus.Equals(ThreadStatus.CancelSuccessful)) {
                         Action action=null;
                         if (updatedetails == null || updatedetails.Length == 0 || !controller.IsAllDeferOrHiddenUpdates(updatedetails)) {
                             Tvsu.Util.Tools.RecordCriticalUpdateForMetro(null);
