@@ -452,13 +452,13 @@ namespace Tvsukernel.FlowScreens
                 {
                     if (up.Update.Detector != null && up.Update.Detector.CoreqUpdates != null && up.Update.Detector.CoreqUpdates.Length > 0)
                     {
-                        UpdatePanel[] corconeqs = FindParentPanel(up.Update);
-                        for (int i = 0; i < corconeqs.Length; i++)
+                        UpdatePanel[] parents = FindParentPanel(up.Update);
+                        for (int i = 0; i < parents.Length; i++)
                         {
-                            corconeqs[i].UpdateCheckState = CheckState.Indeterminate;
+                            parents[i].UpdateCheckState = CheckState.Indeterminate;
                             if (up.UpdateDeferStatus != DeferStatus.CHECKED)
                             {
-                                corconeqs[i].UpdateDeferStatus = DeferStatus.CANNOTDEFFER;
+                                parents[i].UpdateDeferStatus = DeferStatus.CANNOTDEFFER;
                             }
                         }
                     }
