@@ -780,10 +780,10 @@ namespace Tvsukernel.FlowScreens
             System.Threading.Thread.Sleep(500);
             try
             {
-                System.ServiceProcess.ServiceController us1 = new System.ServiceProcess.ServiceController("SUService", ".");
+                System.ServiceProcess.ServiceController service = new System.ServiceProcess.ServiceController("SUService", ".");
 
-                if ((us1.Status != System.ServiceProcess.ServiceControllerStatus.Running) &&
-                    (us1.Status != System.ServiceProcess.ServiceControllerStatus.StartPending))
+                if ((service.Status != System.ServiceProcess.ServiceControllerStatus.Running) &&
+                    (service.Status != System.ServiceProcess.ServiceControllerStatus.StartPending))
                 {
                     Tvsu.Util.Tools.StartService();
                 }
