@@ -97,10 +97,10 @@ namespace Tvsukernel.FlowScreens
             mode = m;
             InitializeComponent();
             AdjustComponent();
-            ArrayList tmp_rh = new ArrayList(eh);
-            tmp_rh.Add(new RoutedEventHandler(RemoveCoreqs));
+            ArrayList handlers = new ArrayList(eh);
+            handlers.Add(new RoutedEventHandler(RemoveCoreqs));
             showurl = eh[4];
-            SetUpdateActions((RoutedEventHandler[])tmp_rh.ToArray(typeof(RoutedEventHandler)));
+            SetUpdateActions((RoutedEventHandler[])handlers.ToArray(typeof(RoutedEventHandler)));
             if (updatearray != null)
             {
                 foreach (Update update in updatearray)
@@ -122,9 +122,9 @@ namespace Tvsukernel.FlowScreens
             this.mode = m;
             InitializeComponent();
             AdjustComponent();
-            ArrayList tmp_rh = new ArrayList(eh);
-            tmp_rh.Add(new RoutedEventHandler(RemoveCoreqs));
-            SetUpdateActions((RoutedEventHandler[])tmp_rh.ToArray(typeof(RoutedEventHandler)));
+            ArrayList handlers = new ArrayList(eh);
+            handlers.Add(new RoutedEventHandler(RemoveCoreqs));
+            SetUpdateActions((RoutedEventHandler[])handlers.ToArray(typeof(RoutedEventHandler)));
             IsReviewUpdates = true;
             SetUpdates(true);
             IsReviewUpdates = false;
@@ -603,33 +603,33 @@ namespace Tvsukernel.FlowScreens
             {
                 if (updatedetails != null)
                 {
-                    foreach (UpdateDetails tmp_ud in updatedetails)
+                    foreach (UpdateDetails ud in updatedetails)
                     {
-                        if (tmp_ud.Update.Package.Hide)
+                        if (ud.Update.Package.Hide)
                         {
                             continue; // Do not display updates from the mrw file with hide = true
                         }
                         if (mode == PickListMode.NORMAL &&
-                        (tmp_ud.Update.Status == UpdateStatus.INSTALL_SUCCESSFUL ||
-                        tmp_ud.Update.Status == UpdateStatus.INSTALL_AFTER_REBOOT) &&
-                        !tmp_ud.Update.IsSpecified)
+                        (ud.Update.Status == UpdateStatus.INSTALL_SUCCESSFUL ||
+                        ud.Update.Status == UpdateStatus.INSTALL_AFTER_REBOOT) &&
+                        !ud.Update.IsSpecified)
                         {
                             continue; // We should not display already installed updates: installed based on performed installations or repository info
                         }
 
-                        switch (tmp_ud.Update.Package.Severity.Type)
+                        switch (ud.Update.Package.Severity.Type)
                         {
                             case SeverityType.Critical:
-                                tab_Critical.AddUpdate(tmp_ud);
+                                tab_Critical.AddUpdate(ud);
                                 break;
                             case SeverityType.Recommended:
-                                tab_Recommended.AddUpdate(tmp_ud);
+                                tab_Recommended.AddUpdate(ud);
                                 break;
                             case SeverityType.Optional:
-                                tab_Optional.AddUpdate(tmp_ud);
+                                tab_Optional.AddUpdate(ud);
                                 break;
                             case SeverityType.Extra:
-                                tab_Optional.AddUpdate(tmp_ud);
+                                tab_Optional.AddUpdate(ud);
                                 break;
                         }
                     }
