@@ -771,8 +771,7 @@ namespace Tvsukernel.FlowScreens
 
         private void CheckServiceStatus()
         {
-            System.Threading.WaitCallback w = new System.Threading.WaitCallback(CheckServiceThread);
-            System.Threading.ThreadPool.QueueUserWorkItem(w);
+            System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(CheckServiceThread));
         }
 
         private void CheckServiceThread(object state)

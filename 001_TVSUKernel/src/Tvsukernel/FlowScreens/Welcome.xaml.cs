@@ -108,8 +108,7 @@ namespace Tvsukernel.FlowScreens
 
         private void CheckServiceStatus()
         {
-            WaitCallback train = new WaitCallback(CheckServiceThread);
-            ThreadPool.QueueUserWorkItem(train);
+            ThreadPool.QueueUserWorkItem(new WaitCallback(CheckServiceThread));
         }
 
         private void CheckServiceThread(object state)
