@@ -130,9 +130,7 @@ namespace Tvsukernel.CustomControls
 		{
 			get
 			{
-				string temp = tabname;
-
-				return ResourceManager.GetString(temp, new string[] {ValidUpdatesCount + string.Empty});
+				return ResourceManager.GetString(tabname, new string[] {ValidUpdatesCount + string.Empty});
 			}
 
 			set
