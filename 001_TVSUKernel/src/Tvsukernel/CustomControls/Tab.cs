@@ -187,20 +187,20 @@ namespace Tvsukernel.CustomControls
 		{
 			get
 			{
-				long diskheight = 0;
+				long diskspace = 0;
 
-				foreach (UpdatePanel cmnp in updatelist)
+				foreach (UpdatePanel up in updatelist)
 				{
-					if (!(cmnp.Checked == true && cmnp.Checked.HasValue))
+					if (!(up.Checked == true && up.Checked.HasValue))
 					{
-						if (cmnp.Checked.HasValue)
+						if (up.Checked.HasValue)
 							continue;
 					}
 
-					diskheight += cmnp.Update.DiskSpaceNeeded;
+					diskspace += up.Update.DiskSpaceNeeded;
 				}
 
-				return diskheight;
+				return diskspace;
 			}
 		}
 
@@ -212,15 +212,15 @@ namespace Tvsukernel.CustomControls
 			{
 				long downsize = 0;
 
-				foreach (UpdatePanel cmnp in updatelist)
+				foreach (UpdatePanel up in updatelist)
 				{
-					if (!(cmnp.Checked == true && cmnp.Checked.HasValue))
+					if (!(up.Checked == true && up.Checked.HasValue))
 					{
-						if (cmnp.Checked.HasValue)
+						if (up.Checked.HasValue)
 							continue;
 					}
 
-					downsize += cmnp.Update.DownloadSize;
+					downsize += up.Update.DownloadSize;
 				}
 
 				return downsize;
