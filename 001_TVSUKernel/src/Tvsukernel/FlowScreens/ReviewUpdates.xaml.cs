@@ -178,11 +178,11 @@ namespace Tvsukernel.FlowScreens
 
     private void RemoveUpdateHandle(object sender, System.EventArgs args)
     {
-      CustomControls.ReviewUpdate obj = (CustomControls.ReviewUpdate)sender;
+      CustomControls.ReviewUpdate rup = (CustomControls.ReviewUpdate)sender;
 
-      UpdateCoreqAfterRemoveUpdate(obj);
+      UpdateCoreqAfterRemoveUpdate(rup);
 
-      allReviewUpdatePanels.Remove(obj);
+      allReviewUpdatePanels.Remove(rup);
       DiskCheck(sender, args);
     }
 
