@@ -12,6 +12,8 @@ using Tvsukernel.Logic;
 
 using Telrevex.XmlPackageProcessor;
 
+using DialogResult = System.Windows.Forms.DialogResult;
+
 namespace Tvsukernel
 {
     public class ContinueAfterReboot
@@ -88,7 +90,7 @@ namespace Tvsukernel
                             string message = NlsResources.Instance.TranslatedStrings["REBOOT_AFTER_INSTALL_MESSAGE"];
                             string caption = ResourceManager.ProductName;
                             string okText = NlsResources.Instance.TranslatedStrings["RESULTS_TEXT"];
-                            if(Messages.ShowStaticMessage(message, caption, Messages.MessageType.QUESTION, false) == 0){
+                            if(Messages.ShowStaticMessage(message, caption, Messages.MessageType.QUESTION, false) == DialogResult.None){
                                 userAcceptPrompt = true;
                                 ExitWindows.RestartSystem();
                             }
