@@ -201,9 +201,7 @@ namespace Tvsukernel
         private static void ExecuteCommand(string path, string arg)
         {
 
-            FileInfo temp = new FileInfo(path);
-
-            if (temp.Exists)
+            if (new FileInfo(path).Exists)
             {
                 Process myProcess = new Process();
                 ProcessStartInfo info = new ProcessStartInfo(path, arg);
