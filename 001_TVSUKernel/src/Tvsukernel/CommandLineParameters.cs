@@ -266,17 +266,17 @@ namespace Tvsukernel
             try
             {
 
-                bool miss;
+                bool passed;
                 foreach (Update u in updates)
                 {
-                    miss = true;
+                    passed = true;
                     for (int i = 0; i < FilterUpdateFuncs.Count; i++)
                     {
-                        miss &= ((FilterUpdate)FilterUpdateFuncs[i])(u);
-                        if (miss == false)
+                        passed &= ((FilterUpdate)FilterUpdateFuncs[i])(u);
+                        if (passed == false)
                             break;
                     }
-                    if (miss)
+                    if (passed)
                     {
                         ulist.Add(u);
                     }
@@ -356,7 +356,7 @@ namespace Tvsukernel
 
         private void BalloonInstall(object source, ElapsedEventArgs e)
         {
-            string balloonText = (string)NlsResources.Instance.TranslatedStrings["CMD_LINE_LIST"];
+            string balloonText = NlsResources.Instance.TranslatedStrings["CMD_LINE_LIST"];
             string title = ResourceManager.ProductName;
             notifyIcon.ShowBalloon(title, balloonText, NotificationIcon.NotifyInfoFlags.Info, 10000);
         }
@@ -541,9 +541,9 @@ namespace Tvsukernel
         }
         #endregion
 
-        #region Launch Ballon
+        #region Launch Balloon
 
-        private void LaunchBallon()
+        private void LaunchBalloon()
         {
             string balloonText = "";
             string title = ResourceManager.ProductName;
@@ -552,15 +552,15 @@ namespace Tvsukernel
             {
 
                 case LIST:
-                    balloonText = (string)NlsResources.Instance.TranslatedStrings["CMD_LINE_LIST"];
+                    balloonText = NlsResources.Instance.TranslatedStrings["CMD_LINE_LIST"];
                     break;
                 case DOWNLOAD:
-                    balloonText = (string)NlsResources.Instance.TranslatedStrings["CMD_LINE_DOWNLOAD"];
+                    balloonText = NlsResources.Instance.TranslatedStrings["CMD_LINE_DOWNLOAD"];
                     break;
                 case INSTALL:
                     if (rebootForced)
                     {
-                        balloonText = (string)NlsResources.Instance.TranslatedStrings["CMD_LINE_LIST"];
+                        balloonText = NlsResources.Instance.TranslatedStrings["CMD_LINE_LIST"];
                         wait_time = 300000;
                         try
                         {
@@ -579,11 +579,11 @@ namespace Tvsukernel
                     }
                     else if (rebootReqAfter && !noreboot)
                     {
-                        balloonText = (string)NlsResources.Instance.TranslatedStrings["CMD_LINE_REBOOT"];
+                        balloonText = NlsResources.Instance.TranslatedStrings["CMD_LINE_REBOOT"];
                     }
                     else
                     {
-                        balloonText = (string)NlsResources.Instance.TranslatedStrings["CMD_LINE_INSTALL"];
+                        balloonText = NlsResources.Instance.TranslatedStrings["CMD_LINE_INSTALL"];
                     }
                     break;
             }
@@ -616,12 +616,12 @@ namespace Tvsukernel
 
             // Initialize menuItemExit
             menuItemExit.Index = 1;
-            menuItemExit.Text = (string)NlsResources.Instance.TranslatedStrings["EXIT_TEXT"];
+            menuItemExit.Text = NlsResources.Instance.TranslatedStrings["EXIT_TEXT"];
             menuItemExit.Click += new System.EventHandler(this.menuItemExit_Click);
 
             // Initialize menuItemLaunch
             menuItemLaunch.Index = 0;
-            menuItemLaunch.Text = (string)NlsResources.Instance.TranslatedStrings["TRAY_ICON_LAUNCH"];
+            menuItemLaunch.Text = NlsResources.Instance.TranslatedStrings["TRAY_ICON_LAUNCH"];
             menuItemLaunch.Click += new System.EventHandler(this.menuItemLaunch_Click);
 
 
@@ -647,7 +647,7 @@ namespace Tvsukernel
 
             // Initialize menuItemExit
             menuItemExit.Index = 0;
-            menuItemExit.Text = (string)NlsResources.Instance.TranslatedStrings["EXIT_TEXT"];
+            menuItemExit.Text = NlsResources.Instance.TranslatedStrings["EXIT_TEXT"];
             menuItemExit.Click += new System.EventHandler(this.menuItemExit_Click);
 
             notifyIcon = new NotificationIcon();
@@ -670,11 +670,11 @@ namespace Tvsukernel
         {
             if (rebootForced)
             {
-                string message = (string)NlsResources.Instance.TranslatedStrings["REBOOT_BEFORE_INSTALL_MESSAGE"];
-                string strTItle = ResourceManager.ProductName;
+                string message = NlsResources.Instance.TranslatedStrings["REBOOT_BEFORE_INSTALL_MESSAGE"];
+                string strTitle = ResourceManager.ProductName;
                 string strDetails =
-                    (string)NlsResources.Instance.TranslatedStrings["REBOOT_NOTIFICATION_TEXT"];
-                if (Dialogs.Messages.ShowStaticMessage(message, strTItle,
+                    NlsResources.Instance.TranslatedStrings["REBOOT_NOTIFICATION_TEXT"];
+                if (Dialogs.Messages.ShowStaticMessage(message, strTitle,
                                                      Dialogs.Messages.MessageType.QUESTION,
                                                      false) == DialogResult.None)
                 {
@@ -687,10 +687,10 @@ namespace Tvsukernel
             }
             if (rebootReqAfter && !noreboot)
             {
-                string message = (string)NlsResources.Instance.TranslatedStrings["REBOOT_AFTER_INSTALL_MESSAGE"];
+                string message = NlsResources.Instance.TranslatedStrings["REBOOT_AFTER_INSTALL_MESSAGE"];
                 string strTitle = ResourceManager.ProductName;
                 string strDetails =
-                    (string)NlsResources.Instance.TranslatedStrings["REBOOT_NOTIFICATION_TEXT"];
+                    NlsResources.Instance.TranslatedStrings["REBOOT_NOTIFICATION_TEXT"];
                 if (Dialogs.Messages.ShowStaticMessage(message, strTitle,
                                                      Dialogs.Messages.MessageType.QUESTION,
                                                      false) == DialogResult.None)
@@ -799,7 +799,7 @@ namespace Tvsukernel
         /// <summary>
         /// This method start command line parameter process
         /// </summary>
-        public void StartCommanLineParameters(string[] arguments)
+        public void StartCommandLineParameters(string[] arguments)
         {
             try
             {
@@ -872,7 +872,7 @@ namespace Tvsukernel
                                         tvsuLogger.Info("Write Registry Run value TVSUAfterExternalReboot failed.");
                                     }
                                 }
-                                LaunchBallon();
+                                LaunchBalloon();
                                 if (writeRun)
                                 {
                                     DeleteRegRun();
@@ -918,7 +918,7 @@ namespace Tvsukernel
                         {
                             if (rebootReqAfter && !noreboot && !rebootForced)
                             {
-                                LaunchBallon();
+                                LaunchBalloon();
                             }
                             if (rebootNow)
                             {
@@ -944,7 +944,7 @@ namespace Tvsukernel
                             return;
                         }
                     }
-                    LaunchBallon();
+                    LaunchBalloon();
                     tvsuLogger.Info("Packages found, and balloon been displayed");
                 }
                 else
@@ -1104,9 +1104,9 @@ namespace Tvsukernel
                 updates[1] = new Tvsu.Beans.Update(@"D:\NetworkRepository\NetWorkRepository\pas\pas.xml");
                 
                 new Tvsu.Coreq.OrderOfInstallProcessor().ProcessUpdates(updates);
-                obj.StartCommanLineParameters(args);
+                obj.StartCommandLineParameters(args);
                 obj.ValidateArguments(args);
-                obj.LaunchBallon();
+                obj.LaunchBalloon();
             }
             #endregion
             return 0;

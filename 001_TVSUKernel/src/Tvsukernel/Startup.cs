@@ -35,7 +35,7 @@ namespace Tvsukernel
         private const string SHOWHISTORY = "ShowHistory";
         private const string PACKAGE = "PACKAGE";
         private const String FIREWALL_REGISTRY_STANDARD = @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\StandardProfile\AuthorizedApplications\List";
-        private const String FIREWALL_REGISTRY_DOMANIN = @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\DomainProfile\AuthorizedApplications\List";
+        private const String FIREWALL_REGISTRY_DOMAIN = @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\DomainProfile\AuthorizedApplications\List";
 
         private static readonly string INSTALL_DIRECTORY = GetInstallDirectory;
         private static readonly string UTS_FILE_DIRECTORY = INSTALL_DIRECTORY + @"\newclient";
@@ -201,9 +201,7 @@ namespace Tvsukernel
         private static void ExecuteCommand(string path, string arg)
         {
 
-            FileInfo temp = new FileInfo(path);
-
-            if (temp.Exists)
+            if (new FileInfo(path).Exists)
             {
                 Process myProcess = new Process();
                 ProcessStartInfo info = new ProcessStartInfo(path, arg);
@@ -410,7 +408,7 @@ namespace Tvsukernel
                 Reg_Std.SetValue(keyValName, keyVal);
                 Reg_Std.Close();
 
-                RegistryKey Reg_Dom = Registry.LocalMachine.OpenSubKey(FIREWALL_REGISTRY_DOMANIN, true);
+                RegistryKey Reg_Dom = Registry.LocalMachine.OpenSubKey(FIREWALL_REGISTRY_DOMAIN, true);
                 Reg_Dom.SetValue(keyValName, keyVal);
                 Reg_Dom.Close();
             }
@@ -548,7 +546,7 @@ namespace Tvsukernel
             }
 
             cmdLine = new CommandLineParameters();
-            cmdLine.StartCommanLineParameters(arguments);
+            cmdLine.StartCommandLineParameters(arguments);
 
         }
 

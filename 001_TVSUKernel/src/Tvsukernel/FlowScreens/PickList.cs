@@ -97,10 +97,10 @@ namespace Tvsukernel.FlowScreens
             mode = m;
             InitializeComponent();
             AdjustComponent();
-            ArrayList tmp_rh = new ArrayList(eh);
-            tmp_rh.Add(new RoutedEventHandler(RemoveCoreqs));
+            ArrayList handlers = new ArrayList(eh);
+            handlers.Add(new RoutedEventHandler(RemoveCoreqs));
             showurl = eh[4];
-            SetUpdateActions((RoutedEventHandler[])tmp_rh.ToArray(typeof(RoutedEventHandler)));
+            SetUpdateActions((RoutedEventHandler[])handlers.ToArray(typeof(RoutedEventHandler)));
             if (updatearray != null)
             {
                 foreach (Update update in updatearray)
@@ -122,9 +122,9 @@ namespace Tvsukernel.FlowScreens
             this.mode = m;
             InitializeComponent();
             AdjustComponent();
-            ArrayList tmp_rh = new ArrayList(eh);
-            tmp_rh.Add(new RoutedEventHandler(RemoveCoreqs));
-            SetUpdateActions((RoutedEventHandler[])tmp_rh.ToArray(typeof(RoutedEventHandler)));
+            ArrayList handlers = new ArrayList(eh);
+            handlers.Add(new RoutedEventHandler(RemoveCoreqs));
+            SetUpdateActions((RoutedEventHandler[])handlers.ToArray(typeof(RoutedEventHandler)));
             IsReviewUpdates = true;
             SetUpdates(true);
             IsReviewUpdates = false;
@@ -321,7 +321,7 @@ namespace Tvsukernel.FlowScreens
                                     DeferStatus parentStatus = DeferStatus.UNCHECKED;
                                     for (int i = 0; i < childPanelArray.Length; i++)
                                     {
-                                        UpdatePanel ccPanel = (UpdatePanel)childPanelArray[i];
+                                        UpdatePanel ccPanel = childPanelArray[i];
                                         if ((ccPanel.Checked == true || !ccPanel.Checked.HasValue) &&
                                             (ccPanel.UpdateDeferStatus == DeferStatus.UNCHECKED ||
                                             ccPanel.UpdateDeferStatus == DeferStatus.CANNOTDEFFER))
@@ -340,7 +340,7 @@ namespace Tvsukernel.FlowScreens
                                 {
                                     for (int i = 0; i < childPanelArray.Length; i++)
                                     {
-                                        UpdatePanel ccPanel = (UpdatePanel)childPanelArray[i];
+                                        UpdatePanel ccPanel = childPanelArray[i];
                                         if (ccPanel.Checked == false && ccPanel.UpdateDeferStatus == DeferStatus.CHECKED)
                                         {
                                             isCheckedDefer = true;
@@ -452,13 +452,13 @@ namespace Tvsukernel.FlowScreens
                 {
                     if (up.Update.Detector != null && up.Update.Detector.CoreqUpdates != null && up.Update.Detector.CoreqUpdates.Length > 0)
                     {
-                        UpdatePanel[] corconeqs = FindParentPanel(up.Update);
-                        for (int i = 0; i < corconeqs.Length; i++)
+                        UpdatePanel[] parents = FindParentPanel(up.Update);
+                        for (int i = 0; i < parents.Length; i++)
                         {
-                            corconeqs[i].UpdateCheckState = CheckState.Indeterminate;
+                            parents[i].UpdateCheckState = CheckState.Indeterminate;
                             if (up.UpdateDeferStatus != DeferStatus.CHECKED)
                             {
-                                corconeqs[i].UpdateDeferStatus = DeferStatus.CANNOTDEFFER;
+                                parents[i].UpdateDeferStatus = DeferStatus.CANNOTDEFFER;
                             }
                         }
                     }
@@ -547,7 +547,7 @@ namespace Tvsukernel.FlowScreens
                         {
                             for (int i = 0; i < childPanelArray.Length; i++)
                             {
-                                UpdatePanel ccPanel = (UpdatePanel)childPanelArray[i];
+                                UpdatePanel ccPanel = childPanelArray[i];
                                 if (!bFindChecked &&
                                     ccPanel != null && (ccPanel.Checked == true || ccPanel.Checked == null))
                                 {
@@ -603,33 +603,33 @@ namespace Tvsukernel.FlowScreens
             {
                 if (updatedetails != null)
                 {
-                    foreach (UpdateDetails tmp_ud in updatedetails)
+                    foreach (UpdateDetails ud in updatedetails)
                     {
-                        if (tmp_ud.Update.Package.Hide)
+                        if (ud.Update.Package.Hide)
                         {
                             continue; // Do not display updates from the mrw file with hide = true
                         }
                         if (mode == PickListMode.NORMAL &&
-                        (tmp_ud.Update.Status == UpdateStatus.INSTALL_SUCCESSFUL ||
-                        tmp_ud.Update.Status == UpdateStatus.INSTALL_AFTER_REBOOT) &&
-                        !tmp_ud.Update.IsSpecified)
+                        (ud.Update.Status == UpdateStatus.INSTALL_SUCCESSFUL ||
+                        ud.Update.Status == UpdateStatus.INSTALL_AFTER_REBOOT) &&
+                        !ud.Update.IsSpecified)
                         {
                             continue; // We should not display already installed updates: installed based on performed installations or repository info
                         }
 
-                        switch ((int)tmp_ud.Update.Package.Severity.Type)
+                        switch (ud.Update.Package.Severity.Type)
                         {
-                            case 1:
-                                tab_Critical.AddUpdate(tmp_ud);
+                            case SeverityType.Critical:
+                                tab_Critical.AddUpdate(ud);
                                 break;
-                            case 2:
-                                tab_Recommended.AddUpdate(tmp_ud);
+                            case SeverityType.Recommended:
+                                tab_Recommended.AddUpdate(ud);
                                 break;
-                            case 3:
-                                tab_Optional.AddUpdate(tmp_ud);
+                            case SeverityType.Optional:
+                                tab_Optional.AddUpdate(ud);
                                 break;
-                            case 9:
-                                tab_Optional.AddUpdate(tmp_ud);
+                            case SeverityType.Extra:
+                                tab_Optional.AddUpdate(ud);
                                 break;
                         }
                     }
@@ -654,18 +654,18 @@ namespace Tvsukernel.FlowScreens
                             continue; // We should not display already installed updates: installed based on performed installations or repository info
                         }
 
-                        switch ((int)up.Package.Severity.Type)
+                        switch (up.Package.Severity.Type)
                         {
-                            case 1:
+                            case SeverityType.Critical:
                                 tab_Critical.AddUpdate(up);
                                 break;
-                            case 2:
+                            case SeverityType.Recommended:
                                 tab_Recommended.AddUpdate(up);
                                 break;
-                            case 3:
+                            case SeverityType.Optional:
                                 tab_Optional.AddUpdate(up);
                                 break;
-                            case 9:
+                            case SeverityType.Extra:
                                 tab_Optional.AddUpdate(up);
                                 break;
                         }
@@ -754,13 +754,13 @@ namespace Tvsukernel.FlowScreens
                 {
                     UpdatePanel upp = FindUpdatePanel(childUpdates[i]);
                     if (upp != null)
-                        switch ((int)childUpdates[i].Package.Severity.Type)
+                        switch (childUpdates[i].Package.Severity.Type)
                         {
-                            case 1:
+                            case SeverityType.Critical:
                                 tab_Critical.HideUpdate(upp); break;
-                            case 2:
+                            case SeverityType.Recommended:
                                 tab_Recommended.HideUpdate(upp); break;
-                            case 3:
+                            case SeverityType.Optional:
                                 tab_Optional.HideUpdate(upp); break;
                         }
 
@@ -771,8 +771,7 @@ namespace Tvsukernel.FlowScreens
 
         private void CheckServiceStatus()
         {
-            System.Threading.WaitCallback w = new System.Threading.WaitCallback(CheckServiceThread);
-            System.Threading.ThreadPool.QueueUserWorkItem(w);
+            System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(CheckServiceThread));
         }
 
         private void CheckServiceThread(object state)
@@ -780,10 +779,10 @@ namespace Tvsukernel.FlowScreens
             System.Threading.Thread.Sleep(500);
             try
             {
-                System.ServiceProcess.ServiceController us1 = new System.ServiceProcess.ServiceController("SUService", ".");
+                System.ServiceProcess.ServiceController service = new System.ServiceProcess.ServiceController("SUService", ".");
 
-                if ((us1.Status != System.ServiceProcess.ServiceControllerStatus.Running) &&
-                    (us1.Status != System.ServiceProcess.ServiceControllerStatus.StartPending))
+                if ((service.Status != System.ServiceProcess.ServiceControllerStatus.Running) &&
+                    (service.Status != System.ServiceProcess.ServiceControllerStatus.StartPending))
                 {
                     Tvsu.Util.Tools.StartService();
                 }
