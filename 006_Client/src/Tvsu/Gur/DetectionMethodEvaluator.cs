@@ -158,7 +158,7 @@ namespace Tvsu.Gur
             {
                 foreach (string value in values)
                 {
-                    if (value != null && (asLevel ? LevelVersionParser.parseLevel(pattern, value) : LevelVersionParser.parseSypportedSystems(pattern, value)))
+                    if (value != null && (asLevel ? LevelVersionParser.parseLevel(pattern, value) : LevelVersionParser.parseSupportedSystems(pattern, value)))
                     {
                         return true;
                     }

@@ -109,7 +109,7 @@ namespace Tvsu.Gur
 			return retVal;
 		}
 
-        public static bool parseSypportedSystems(string pattern, string val)
+        public static bool parseSupportedSystems(string pattern, string val)
         {
             pattern = pattern.ToLower();
             val = val.ToLower();
@@ -204,10 +204,10 @@ namespace Tvsu.Gur
             val3 = "123A567";
             val4 = "1234";
 
-            Console.WriteLine("No *:\n" + parseSypportedSystems(pattern, val) + ", " + parseSypportedSystems(pattern, val1) + ", " + parseSypportedSystems(pattern, val2) +
-                ", " + parseSypportedSystems(pattern, val3) + ", " + parseSypportedSystems(pattern, val4) + "\n" + parseSypportedSystems(val, pattern) + ", " + 
-                parseSypportedSystems(val1, pattern) + ", " + parseSypportedSystems(val2, pattern) + ", " + parseSypportedSystems(val3, pattern) +
-                ", " + parseSypportedSystems(val4, pattern));
+            Console.WriteLine("No *:\n" + parseSupportedSystems(pattern, val) + ", " + parseSupportedSystems(pattern, val1) + ", " + parseSupportedSystems(pattern, val2) +
+                ", " + parseSupportedSystems(pattern, val3) + ", " + parseSupportedSystems(pattern, val4) + "\n" + parseSupportedSystems(val, pattern) + ", " + 
+                parseSupportedSystems(val1, pattern) + ", " + parseSupportedSystems(val2, pattern) + ", " + parseSupportedSystems(val3, pattern) +
+                ", " + parseSupportedSystems(val4, pattern));
 
             pattern = "1234*";
             string pattern1 = "12345*";
@@ -217,11 +217,11 @@ namespace Tvsu.Gur
             val2 = "123456";
             val3 = "1234567";
             val4 = "1234A643";
-            Console.WriteLine("EndsWith *:\n" + parseSypportedSystems(pattern, val) + ", " + parseSypportedSystems(pattern, val1) + ", " + parseSypportedSystems(pattern, val2) +
-                ", " + parseSypportedSystems(pattern, val3) + ", " + parseSypportedSystems(pattern, val4) + "\n" + parseSypportedSystems(pattern1, val) + ", " +
-                parseSypportedSystems(pattern1, val1) + ", " + parseSypportedSystems(pattern1, val2) + ", " + parseSypportedSystems(pattern1, val3) + ", " + 
-                parseSypportedSystems(pattern1, val4) + "\n" + parseSypportedSystems(pattern2, val) + ", " + parseSypportedSystems(pattern2, val1) + ", " + 
-                parseSypportedSystems(pattern2, val2) + ", " + parseSypportedSystems(pattern2, val3) + ", " + parseSypportedSystems(pattern2, val4));
+            Console.WriteLine("EndsWith *:\n" + parseSupportedSystems(pattern, val) + ", " + parseSupportedSystems(pattern, val1) + ", " + parseSupportedSystems(pattern, val2) +
+                ", " + parseSupportedSystems(pattern, val3) + ", " + parseSupportedSystems(pattern, val4) + "\n" + parseSupportedSystems(pattern1, val) + ", " +
+                parseSupportedSystems(pattern1, val1) + ", " + parseSupportedSystems(pattern1, val2) + ", " + parseSupportedSystems(pattern1, val3) + ", " + 
+                parseSupportedSystems(pattern1, val4) + "\n" + parseSupportedSystems(pattern2, val) + ", " + parseSupportedSystems(pattern2, val1) + ", " + 
+                parseSupportedSystems(pattern2, val2) + ", " + parseSupportedSystems(pattern2, val3) + ", " + parseSupportedSystems(pattern2, val4));
 
             pattern = "1234*67";
             pattern1 = "12345*7";
@@ -231,10 +231,10 @@ namespace Tvsu.Gur
             val3 = "1234567";
             val4 = "1234AB7";
             val5 = "1234A643";
-            Console.WriteLine("Contain *:\n" + parseSypportedSystems(pattern, val) + ", " + parseSypportedSystems(pattern, val1) + ", " + parseSypportedSystems(pattern, val2) +
-                ", " + parseSypportedSystems(pattern, val3) + ", " + parseSypportedSystems(pattern, val4) + ", " + parseSypportedSystems(pattern, val5) +
-                "\n" + parseSypportedSystems(pattern1, val) + ", " + parseSypportedSystems(pattern1, val1) + ", " + parseSypportedSystems(pattern1, val2) + ", " + 
-                parseSypportedSystems(pattern1, val3) + ", " + parseSypportedSystems(pattern1, val4) + ", " + parseSypportedSystems(pattern1, val5));
+            Console.WriteLine("Contain *:\n" + parseSupportedSystems(pattern, val) + ", " + parseSupportedSystems(pattern, val1) + ", " + parseSupportedSystems(pattern, val2) +
+                ", " + parseSupportedSystems(pattern, val3) + ", " + parseSupportedSystems(pattern, val4) + ", " + parseSupportedSystems(pattern, val5) +
+                "\n" + parseSupportedSystems(pattern1, val) + ", " + parseSupportedSystems(pattern1, val1) + ", " + parseSupportedSystems(pattern1, val2) + ", " + 
+                parseSupportedSystems(pattern1, val3) + ", " + parseSupportedSystems(pattern1, val4) + ", " + parseSupportedSystems(pattern1, val5));
 
             parseVersion("2.01.2 ^ 2.643", "2.1.5b0");
             Console.ReadLine();
