@@ -154,7 +154,7 @@ namespace Tvsu.Egather
 			}
 		}
 
-        public string EmbededControllerVersion 
+        public string EmbeddedControllerVersion 
 		{
 			get 
 			{

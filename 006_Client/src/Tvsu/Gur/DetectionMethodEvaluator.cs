@@ -71,7 +71,7 @@ namespace Tvsu.Gur
                 case "_Bios":
                     return LevelVersionParser.parseLevel(values["Level"], parser.Bios);
                 case "_EmbeddedController":
-                    return LevelVersionParser.parseLevel(values["Level"], parser.EmbededControllerVersion);
+                    return LevelVersionParser.parseLevel(values["Level"], parser.EmbeddedControllerVersion);
                 case "_Software":
                     return AnyMatches(values.GetValues("ProductCode"), parser.AddRemoveProgramsProductCodes, true);
                 case "_CPUAddressWidth":
