@@ -495,9 +495,9 @@ namespace Tvsu.Egather
                 throw new NullReferenceException("Arguments cannot be null");
             }
 
-            bool validType = !(type.Equals(ASC) || type.Equals(HEX) || type.Equals(DEC) || type.Equals(STR));
+            bool invalidType = !(type.Equals(ASC) || type.Equals(HEX) || type.Equals(DEC) || type.Equals(STR));
 
-            if (validType)
+            if (invalidType)
             {
                 throw new ArgumentException("Invalid type: " + type);
             }
