@@ -18,7 +18,7 @@ namespace Tvsu.Egather
 		const string HEX = "HEX";
 		const string DEC = "DEC";
 		const string STR = "STR";
-        private XPathDocument query;
+        private XPathDocument document;
 
         public EgatherParser(string egatherFileOutput)
 		{
@@ -27,7 +27,7 @@ namespace Tvsu.Egather
 			settings.XmlResolver = null;
 			using (XmlReader reader = XmlReader.Create(egatherFileOutput, settings))
 			{
-				query = new XPathDocument(reader);
+				document = new XPathDocument(reader);
 			}
 		}
 
@@ -416,7 +416,7 @@ namespace Tvsu.Egather
                 validateArguments(section, table, row, id, type);
 
                 string query_string = "//SECTION[@ID='" + section + "']/TABLE[@ID='" + table + "']/ROW[@ID='" + row + "']/" + type + "[@ID='" + id + "']/.";
-                XPathNavigator nav = query.CreateNavigator();
+                XPathNavigator nav = document.CreateNavigator();
                 XPathExpression expr;
                 XPathNodeIterator iterator;
                 
@@ -443,7 +443,7 @@ namespace Tvsu.Egather
             validateArguments(section, table, id, type);
 
             string query_string = "//SECTION[@ID='" + section + "']/TABLE[@ID='" + table + "']/ROW/" + type + "[@ID='" + id + "']/.";
-            XPathNavigator nav = query.CreateNavigator();
+            XPathNavigator nav = document.CreateNavigator();
             XPathExpression expr = nav.Compile(query_string);
             XPathNodeIterator iterator = nav.Select(expr);
 
@@ -474,7 +474,7 @@ namespace Tvsu.Egather
             validateArguments(section, table, id, type);
 
             string query_string = "//SECTION[@ID='" + section + "']/TABLE[@ID='" + table + "']/ROW";
-            XPathNavigator nav = query.CreateNavigator();
+            XPathNavigator nav = document.CreateNavigator();
             XPathNodeIterator iterator = nav.Select(query_string);
 
             string[] ret = new string[iterator.Count];
