@@ -6,7 +6,7 @@ namespace Tvsu.Egather
     public class EgatherManager
     {
         const String EGATHER_COMPLETE = "COMPLETE";
-        const String EGATHER_MEDIEM = "MEDIUM";
+        const String EGATHER_MEDIUM = "MEDIUM";
         const String EGATHER_MINIMAL = "MINIMAL";
 
         static EgatherExecutor eExecutor = null;
@@ -38,7 +38,7 @@ namespace Tvsu.Egather
         {
             get
             {
-                return GetEgatherParser(EGATHER_MEDIEM);
+                return GetEgatherParser(EGATHER_MEDIUM);
             }
         }
         public static EgatherParser EgatherMinimal
@@ -88,7 +88,7 @@ namespace Tvsu.Egather
                                 tempEgather = eParser;
                             }
                             break;
-                        case EGATHER_MEDIEM:
+                        case EGATHER_MEDIUM:
                             if (eParser == null)
                             {
                                 logger.Logger.Log(Telrevex.Util.Log.Level.Info, "Running egather medium.....");
