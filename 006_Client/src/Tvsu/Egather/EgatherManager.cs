@@ -54,7 +54,7 @@ namespace Tvsu.Egather
         /// </summary>
         private static EgatherParser GetEgatherParser(string type)
         {
-            EgatherParser tempEgather = null;
+            EgatherParser parser = null;
             lock (completeLock)
             {
                 if (eExecutor == null)
@@ -69,34 +69,34 @@ namespace Tvsu.Egather
                             if (eParserMinimal == null)
                             {
                                 logger.Logger.Log(Telrevex.Util.Log.Level.Info, "Running egather minimal.....");
-                                tempEgather = eParserMinimal = eExecutor.ExecuteEgatherMinimal();                            
+                                parser = eParserMinimal = eExecutor.ExecuteEgatherMinimal();                            
                             }
                             else
                             {
-                                tempEgather = eParserMinimal;
+                                parser = eParserMinimal;
                             }
                             break;
                         case EGATHER_COMPLETE:
                             if (eParser == null || !bFullExecuted)
                             {
                                 logger.Logger.Log(Telrevex.Util.Log.Level.Info, "Running egather complete.....");
-                                tempEgather = eParser = eExecutor.ExecuteEgatherComplete();
+                                parser = eParser = eExecutor.ExecuteEgatherComplete();
                                 bFullExecuted = true;
                             }
                             else
                             {
-                                tempEgather = eParser;
+                                parser = eParser;
                             }
                             break;
                         case EGATHER_MEDIUM:
                             if (eParser == null)
                             {
                                 logger.Logger.Log(Telrevex.Util.Log.Level.Info, "Running egather medium.....");
-                                tempEgather = eParser = eExecutor.ExecuteEgatherMedium();
+                                parser = eParser = eExecutor.ExecuteEgatherMedium();
                             }
                             else
                             {
-                                tempEgather = eParser;
+                                parser = eParser;
                             }
                             break;
                     }
@@ -107,7 +107,7 @@ namespace Tvsu.Egather
                     throw e;
                 }
             }
-            return tempEgather;
+            return parser;
         }
 
         /// <summary>
