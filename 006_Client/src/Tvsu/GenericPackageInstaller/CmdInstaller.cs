@@ -29,7 +29,7 @@ namespace Tvsu.GenericPackageInstaller
                 // First get the install commands...
                 installComs = update.GetInstallCommands;                                          	
 
-                if (installComs.UserContext && !isAdiminstrator)
+                if (installComs.UserContext && !isAdministrator)
                 {
                     logger.Severe("The installation will be set to failed: you can't install under the 'User Context' if the user belongs to a non-administrator group");
 

@@ -17,7 +17,7 @@ namespace Tvsu.GenericPackageInstaller
 		protected TvsuLogger logger = TvsuLogger.Instance;
 		protected string cmd ="";
 		protected string args ="";
-		protected bool isAdiminstrator;
+		protected bool isAdministrator;
 		
         protected bool FILE_NOT_FOUND = false;
         
@@ -32,7 +32,7 @@ namespace Tvsu.GenericPackageInstaller
 			
 			this.update = update;
 			logger.Logger.Log(Level.Info, string.Format("Update Local Directory: {0}", update.LocalPath));
-            isAdiminstrator = EnvironmentUtilities.IsAdministrator;
+            isAdministrator = EnvironmentUtilities.IsAdministrator;
 		}		
 	
 		public int Progress

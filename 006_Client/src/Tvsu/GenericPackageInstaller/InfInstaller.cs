@@ -39,7 +39,7 @@ namespace Tvsu.GenericPackageInstaller
                 //PLHB2 and Delay Update is not stored in the repository so we not need to extract the data
                 commands = update.GetInstallCommands;
 
-                if (commands.UserContext && !isAdiminstrator)
+                if (commands.UserContext && !isAdministrator)
                 {
                     //PLHB2 status will be set to failed because we can´t install this kind of updates
                     logger.Severe("The installation will be set to failed: you can't install under the \'User Context\' if the user belongs to a non-administrator group");

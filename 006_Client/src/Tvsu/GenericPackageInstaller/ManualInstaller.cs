@@ -29,7 +29,7 @@ namespace Tvsu.GenericPackageInstaller
 			{
 				ManualInstallCommands manualCommand = update.GetManualInstallCommands;
 
-				if(manualCommand.UserContext && ! this.isAdiminstrator){
+				if(manualCommand.UserContext && ! this.isAdministrator){
 						logger.Severe("The installation will be set to failed: you can't install under the 'User Context' if the user belongs to a non-administrator group");
 						return false;
 				}
