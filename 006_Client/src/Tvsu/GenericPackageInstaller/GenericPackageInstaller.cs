@@ -124,13 +124,13 @@ namespace Tvsu.GenericPackageInstaller
 			args = cmdLine.Substring(cmdName.Length);
 		}
 		
-		private static System.Collections.ICollection collection = System.Environment.GetEnvironmentVariables().Values;
+		private static System.Collections.ICollection environmentValues = System.Environment.GetEnvironmentVariables().Values;
 		
 		private static bool ExistsInEnvironment(string command)
 		{
 			bool exists = false; 
 			
-			foreach (string envPaths in collection)
+			foreach (string envPaths in environmentValues)
 			{
 				string[] paths = System.Environment.ExpandEnvironmentVariables(envPaths).Split(';');
 					
