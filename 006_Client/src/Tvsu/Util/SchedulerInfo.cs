@@ -107,7 +107,7 @@ namespace Tvsu.Util
       get
       {
         notificationkey = Enum.Parse(typeof(NotifyOptionsEnum), notification + "", true).ToString();
-		if(IncludReboot == true)
+		if(IncludeReboot == true)
 		{
 		  notificationkey = notificationkey + " -INCLUDEREBOOT";
 		} 
@@ -119,7 +119,7 @@ namespace Tvsu.Util
       }
     }
 	
-	public bool IncludReboot
+	public bool IncludeReboot
 	{
 	  get { return includeRebootPack; }
 	  set { includeRebootPack = value; }
@@ -275,7 +275,7 @@ namespace Tvsu.Util
 		string notifyTemp = null;
 		if(notificationkey.EndsWith("-INCLUDEREBOOT"))
 		{
-		  IncludReboot = true;
+		  IncludeReboot = true;
           notifyTemp = notificationkey.Substring(0, notificationkey.IndexOf(" "));
 		}
 		else

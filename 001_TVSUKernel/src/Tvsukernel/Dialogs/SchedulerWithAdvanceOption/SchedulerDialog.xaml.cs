@@ -49,7 +49,7 @@ namespace Tvsukernel.Dialogs.SchedulerWithAdvanceOption
                 minutes = time[1];
             cmb_search.SelectedIndex = current.TypeOfUpdates == CRITICAL ? 0 : 1;
             cmb_notify.SelectedIndex = current.NotifyOptions == DOWNLOADANDINSTALL ? 1 : 0;
-            cb_includereboot.IsChecked = current.IncludReboot;
+            cb_includereboot.IsChecked = current.IncludeReboot;
             OnChanged(this, null);
         }
 
@@ -123,7 +123,7 @@ namespace Tvsukernel.Dialogs.SchedulerWithAdvanceOption
             info.RunAt = cmb_runat.SelectedIndex + ":" + minutes;
             info.TypeOfUpdates = cmb_search.SelectedIndex;
             info.NotifyOptions = cmb_notify.SelectedIndex == 1 ? DOWNLOADANDINSTALL : NOTIFY;
-            info.IncludReboot = cb_includereboot.IsChecked == true;
+            info.IncludeReboot = cb_includereboot.IsChecked == true;
             logger.Info(info.ToString());
             this.DialogResult = true;
         }
