@@ -238,20 +238,20 @@ namespace Tvsu.Util
 
       try
       {
-        int hrTemp = 0;
-        int minTemp = 0;
+        int hour = 0;
+        int minute = 0;
 
         if (runatkey.IndexOf(":") != -1)//input "7:00"
         {
-            hrTemp = Int32.Parse(runatkey.Substring(0, runatkey.IndexOf(":")));
-            minTemp = Int32.Parse(runatkey.Substring(runatkey.IndexOf(":") + 1));
+            hour = Int32.Parse(runatkey.Substring(0, runatkey.IndexOf(":")));
+            minute = Int32.Parse(runatkey.Substring(runatkey.IndexOf(":") + 1));
         }
         else//input "7",just for the conpatible
         {
-            hrTemp = Int32.Parse(runatkey);
+            hour = Int32.Parse(runatkey);
         }
 
-        if (hrTemp < 0 || hrTemp > 23 || minTemp < 0 || minTemp > 59)
+        if (hour < 0 || hour > 23 || minute < 0 || minute > 59)
         {
           logger.Fine("Error in range of <RunAt>, will use default (12:00 PM).");
           runat = "0:00";
@@ -272,19 +272,19 @@ namespace Tvsu.Util
 
       try
       {
-		string notifyTemp = null;
+		string notifyOption = null;
 		if(notificationkey.EndsWith("-INCLUDEREBOOT"))
 		{
 		  IncludeReboot = true;
-          notifyTemp = notificationkey.Substring(0, notificationkey.IndexOf(" "));
+          notifyOption = notificationkey.Substring(0, notificationkey.IndexOf(" "));
 		}
 		else
 		{
-		  notifyTemp = notificationkey;
+		  notifyOption = notificationkey;
 		}
 
 		NotifyOptionsEnum notifytemp
-          = (NotifyOptionsEnum)Enum.Parse(typeof(NotifyOptionsEnum), notifyTemp, true);
+          = (NotifyOptionsEnum)Enum.Parse(typeof(NotifyOptionsEnum), notifyOption, true);
         notification = (int)notifytemp;
       }
       catch (Exception)
