@@ -283,9 +283,8 @@ namespace Tvsu.Util
 		  notifyOption = notificationkey;
 		}
 
-		NotifyOptionsEnum notifytemp
-          = (NotifyOptionsEnum)Enum.Parse(typeof(NotifyOptionsEnum), notifyOption, true);
-        notification = (int)notifytemp;
+		notification
+          = (int)(NotifyOptionsEnum)Enum.Parse(typeof(NotifyOptionsEnum), notifyOption, true);
       }
       catch (Exception)
       {
