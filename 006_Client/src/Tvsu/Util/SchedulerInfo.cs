@@ -73,7 +73,7 @@ namespace Tvsu.Util
     {
       get
       {
-        if(frequency == 0) // weekly
+        if(frequency == (int)FrequencyEnum.WEEKLY) // weekly
         {
           runonkey = Enum.Parse(typeof(DaysOfWeek), runon + "", true).ToString();
         }
@@ -205,7 +205,7 @@ namespace Tvsu.Util
         logger.Fine("Error parsing " + frequencykey + " as <FrequencyEnum>, will use default (Weekly).");
       }
 
-      if(frequency == 0) // weekly
+      if(frequency == (int)FrequencyEnum.WEEKLY) // weekly
       {
         try
         {
@@ -289,7 +289,7 @@ namespace Tvsu.Util
       catch (Exception)
       {
         logger.Fine("Error parsing " + notificationkey + " as <int>, will use default (Notify).");
-        notification = 1;
+        notification = (int)NotifyOptionsEnum.NOTIFY;
       }
     }
 
