@@ -191,7 +191,7 @@ namespace Tvsu.FileDownloader
 
         }			
 
-        private bool varifyInfo(string str)
+        private bool verifyInfo(string str)
         {
             string [] strArray=  str.Split(';');
             bool isVerified = false;
@@ -287,7 +287,7 @@ namespace Tvsu.FileDownloader
                 else if (this.bCheckCrc && File.Exists(this.TempFilePath) && File.Exists(this.InfoFilePath))
                 {
                     string logInfo = this.readLogFile();
-                    if (!this.varifyInfo(logInfo))
+                    if (!this.verifyInfo(logInfo))
                     {
                         this.createLogAndTempFiles();
                     }
