@@ -457,9 +457,9 @@ namespace Tvsu.Util
 
                 doc = new System.Xml.XmlDocument();
 
-                XmlDeclaration xmlDecalaration = doc.CreateXmlDeclaration("1.0", "utf-8", null);
+                XmlDeclaration xmlDeclaration = doc.CreateXmlDeclaration("1.0", "utf-8", null);
                 XmlElement root = doc.DocumentElement;
-                doc.InsertBefore(xmlDecalaration, root);
+                doc.InsertBefore(xmlDeclaration, root);
 
                 XmlElement rootElement = doc.CreateElement(string.Empty, "criticalupdates", string.Empty);
 
@@ -526,9 +526,9 @@ namespace Tvsu.Util
 
             XmlDocument doc = new XmlDocument();
 
-            XmlDeclaration xmlDecalaration = doc.CreateXmlDeclaration("1.0", "utf-8", null);
+            XmlDeclaration xmlDeclaration = doc.CreateXmlDeclaration("1.0", "utf-8", null);
             XmlElement root = doc.DocumentElement;
-            doc.InsertBefore(xmlDecalaration, root);
+            doc.InsertBefore(xmlDeclaration, root);
 
             // create critical install updates
             XmlElement rootElement = doc.CreateElement(string.Empty, "criticalupdates", string.Empty);
