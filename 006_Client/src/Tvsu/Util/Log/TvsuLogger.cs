@@ -65,12 +65,12 @@ namespace Tvsu.Util.Log
 
 			logger = new Telrevex.Util.Log.TelrevexLogger(logDir + LogName);
 			
-			string bulidDate=this.GetRegValue(KEY_INSTALL_PATH, BUILDDATE);
-			string bulidVersion=this.GetRegValue(KEY_INSTALL_PATH, BUILDVERSION);
+			string buildDate=this.GetRegValue(KEY_INSTALL_PATH, BUILDDATE);
+			string buildVersion=this.GetRegValue(KEY_INSTALL_PATH, BUILDVERSION);
 
 		    try
 			{
-                logger.LogHead(TVSU_BUILD+bulidDate+" "+bulidVersion);
+                logger.LogHead(TVSU_BUILD+buildDate+" "+buildVersion);
 			    ((TelrevexLogger)logger).CurrentLevel = (Level) Enum.Parse(typeof(Level), LogLevel, false);
 			}
 			catch(InvalidCastException)
