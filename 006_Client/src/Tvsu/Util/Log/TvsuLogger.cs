@@ -224,8 +224,8 @@ namespace Tvsu.Util.Log
 			string keyValue=null;
 			try
 			{
-				RegistryKey MYKEY = Registry.LocalMachine.OpenSubKey(keyPath);
-				keyValue = MYKEY.GetValue(keyName).ToString();
+				RegistryKey key = Registry.LocalMachine.OpenSubKey(keyPath);
+				keyValue = key.GetValue(keyName).ToString();
 			}
 			catch(NullReferenceException)
 			{
