@@ -23,9 +23,7 @@ namespace Tvsu.Util
         {
             get
             {
-                Font defaultFont = System.Windows.Forms.SystemInformation.MenuFont;
-
-                return defaultFont;
+                return System.Windows.Forms.SystemInformation.MenuFont;
             }
         }
 
