@@ -94,12 +94,12 @@ namespace Tvsu.Gur
 		private bool EvaluateDetectionMethod(Telrevex.XmlPackageProcessor.IRule rule)
 		{
 			bool result = false;
-			if (Telrevex.Util.StringUtilities.Compare( ((Telrevex.XmlPackageProcessor.IElement)rule).ElementName, COREQ, true ))
+			if (Telrevex.Util.StringUtilities.Compare( rule.ElementName, COREQ, true ))
 			{
 				if (this.useCoreqs)
 				{
 					result = detectionMethodEvaluator.EvalDetectionMethod(rule);
-					if ((result) &&(((Telrevex.XmlPackageProcessor.IElement)rule).ElementName == COREQ))
+					if ((result) &&(rule.ElementName == COREQ))
 					{
 						string coreqName = ((Telrevex.XmlPackageProcessor._CoreqElement)rule).Name;
 						Tvsu.Beans.Update update = GetCoreqUpdateByName(coreqName);
@@ -127,7 +127,7 @@ namespace Tvsu.Gur
 				result = detectionMethodEvaluator.EvalDetectionMethod(rule);
 			}
 			logger.Logger.Log(Telrevex.Util.Log.Level.Fine,
-							 "Detection method evaluated: " + ((Telrevex.XmlPackageProcessor.IElement)rule).ElementName 
+							 "Detection method evaluated: " + rule.ElementName 
 							 + " Result-> " +  result);			
 			return result;
 		}
@@ -149,9 +149,9 @@ namespace Tvsu.Gur
 			int currBoolId = this.NextBooleanId();
 			bool result = false;
 			logger.Logger.Log(Telrevex.Util.Log.Level.Fine,
-							 "Begin " + ((Telrevex.XmlPackageProcessor.IElement)booleanElement).ElementName + " ID: " + currBoolId);
+							 "Begin " + booleanElement.ElementName + " ID: " + currBoolId);
 
-			switch (((Telrevex.XmlPackageProcessor.IElement)booleanElement).ElementName )	
+			switch (booleanElement.ElementName )	
 			{				
 				case AND:	
 					result = true;
