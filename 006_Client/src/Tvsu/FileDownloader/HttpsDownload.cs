@@ -428,7 +428,7 @@ namespace Tvsu.FileDownloader
 					//如果是dns无法解析错误
 					if (webException.Status == WebExceptionStatus.NameResolutionFailure)
 					{
-						responseStatus = (int)-1;
+						responseStatus = -1;
 					}
 					//处理其余的错误。
 					if (webException.Response != null) 
