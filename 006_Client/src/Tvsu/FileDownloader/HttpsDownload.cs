@@ -383,10 +383,10 @@ namespace Tvsu.FileDownloader
 						Logger.Severe("Debug Log: doDownloadByHttps InterExcpetion content string:"+webException.InnerException.ToString()+" uri:"+fileInfo.Bean.ServerPath);
 						if (webException.InnerException is WebException)
 						{
-							WebException webException2 = webException.InnerException as WebException;
-							if (webException2.Response != null) 
+							WebException innerWebException = webException.InnerException as WebException;
+							if (innerWebException.Response != null) 
 							{
-								int StatusCode = (int)((HttpWebResponse)webException2.Response).StatusCode;
+								int StatusCode = (int)((HttpWebResponse)innerWebException.Response).StatusCode;
 								Logger.Severe("Debug Log: doDownloadByHttps InterExcpetion is WebExcpetion, StatusCode is:"+StatusCode.ToString());
 							} else 
 							{
