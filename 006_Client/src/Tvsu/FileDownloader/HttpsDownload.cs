@@ -17,10 +17,10 @@ namespace Tvsu.FileDownloader
 		
 		private DOWNLOADING_STATES downloadingstates;
 
-        public HttpsDownload(ConnectionSettingsBean hConectBean)
+        public HttpsDownload(ConnectionSettingsBean hConnectBean)
 		{
 			downloadingstates = DOWNLOADING_STATES.IDLE;
-            connectionBean = hConectBean;
+            connectionBean = hConnectBean;
 		}
 		
 		private void setRequestHeaders()

@@ -18,11 +18,11 @@ namespace Tvsu.FileDownloader
 		
 		private SocksConnector socksConnector;
 		
-        public SocksDownload(ConnectionSettingsBean hConectBean)
+        public SocksDownload(ConnectionSettingsBean hConnectBean)
 		{
 			downloadingstates = DOWNLOADING_STATES.IDLE;
 			socksConnector = new SocksConnector();
-			connectionBean = hConectBean;
+			connectionBean = hConnectBean;
 		}
 		
 		private void setRequestHeaders()
