@@ -28,7 +28,7 @@ namespace Tvsu.FileDownloader
 		protected TvsuLogger logger = TvsuLogger.Instance;
 		protected ConnectionSettingsBean connectionBean;
 		protected IDictionary requestHeaders = new Hashtable();
-		protected Hashtable k;
+		protected Hashtable responseHeaders;
 		protected string[] certificates;
 		protected bool cancel = false;
 		protected string userAgent = em.HTTPCustomHeader;

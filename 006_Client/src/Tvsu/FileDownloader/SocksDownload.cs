@@ -315,12 +315,12 @@ namespace Tvsu.FileDownloader
 		{
 			try
 			{
-				if (k == null)
+				if (responseHeaders == null)
 				{
-					k = new Hashtable();
+					responseHeaders = new Hashtable();
 				}
 				string strFromSocks = socksConnector.responseHeaders;
-				k.Add(CONTENT_LENGTH,socksConnector.ContentLength);
+				responseHeaders.Add(CONTENT_LENGTH,socksConnector.ContentLength);
 
 				char[] chSplit ={'\n'};
 				string[] strArray = strFromSocks.Split(chSplit);
@@ -330,7 +330,7 @@ namespace Tvsu.FileDownloader
 					index = fragment.IndexOf(":");
 					if (index>0)
 					{
-						k.Add(fragment.Substring(0,index).Trim(),fragment.Substring(index+1).Trim());
+						responseHeaders.Add(fragment.Substring(0,index).Trim(),fragment.Substring(index+1).Trim());
 					}			
 				}
 			}
