@@ -27,7 +27,7 @@ namespace Tvsu.FileDownloader
 		
 		private void setRequestHeaders()
 		{
-			string tmp= "";
+			string header= "";
 			try
 			{
 				if(requestHeaders != null)
@@ -35,8 +35,8 @@ namespace Tvsu.FileDownloader
 					IDictionaryEnumerator entries = requestHeaders.GetEnumerator();
 					while (entries.MoveNext())
 					{
-						tmp = entries.Key + ": " + entries.Value + "\n\r";
-						socksConnector.AddRequestHeaders(tmp);
+						header = entries.Key + ": " + entries.Value + "\n\r";
+						socksConnector.AddRequestHeaders(header);
 					}
 				}
 			}
