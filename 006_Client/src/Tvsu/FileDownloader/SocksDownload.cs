@@ -103,8 +103,7 @@ namespace Tvsu.FileDownloader
 				}
 				if(this.userAgent != null && this.userAgent != string.Empty)
 				{
-					string strqtemp = "User-Agent: " + userAgent + "\n\r";
-					socksConnector.AddRequestHeaders(strqtemp);
+					socksConnector.AddRequestHeaders("User-Agent: " + userAgent + "\n\r");
 				}
 				socksConnector.SocksWebConnect();	//连接。。。
 				
