@@ -77,19 +77,19 @@ namespace Tvsu.Gur
             uint vType = 0u;
             int length = buf.Length;
 
-            UIntPtr user = TransferKeyName(keyName);
+            UIntPtr rootKey = TransferKeyName(keyName);
             IntPtr hKey = IntPtr.Zero;
 
             int wow64Mode = KEY_QUERY_VALUE;
 
-            RegistryLevel ratingTemp = GetRegistryValueLevel(keyName, subKeyName);
+            RegistryLevel level = GetRegistryValueLevel(keyName, subKeyName);
 
             if (Wow64.Is64bitOS && !Wow64.IsWow64RedirectionEnabled) // this is where we are dealing with 32bit app on x64, when wow64 mode is disabled
             {
                 wow64Mode = KEY_ALL_WOW64;
             }
 
-            if (RegOpenKeyExA(user, subKeyName, 0, wow64Mode, out hKey) == 0)
+            if (RegOpenKeyExA(rootKey, subKeyName, 0, wow64Mode, out hKey) == 0)
             {
                 try
                 {
@@ -113,7 +113,7 @@ namespace Tvsu.Gur
                 }
             }
 
-            if (ratingTemp == RegistryLevel.ComputerPreferences)
+            if (level == RegistryLevel.ComputerPreferences)
             {
                 return RegType.UNKNOWN;
             }
@@ -146,7 +146,7 @@ namespace Tvsu.Gur
         public static bool OpenRegKey(string keyName, string subKeyName)
         {
 
-            UIntPtr user = TransferKeyName(keyName);
+            UIntPtr rootKey = TransferKeyName(keyName);
             IntPtr hKey = IntPtr.Zero;
 
             int wow64Mode = KEY_QUERY_VALUE;
@@ -156,7 +156,7 @@ namespace Tvsu.Gur
                 wow64Mode = KEY_ALL_WOW64;
             }
 
-            if (RegOpenKeyExA(user, subKeyName, 0, wow64Mode, out hKey) == 0)
+            if (RegOpenKeyExA(rootKey, subKeyName, 0, wow64Mode, out hKey) == 0)
             {
                 RegCloseKey(hKey);
                 return true;
@@ -172,13 +172,13 @@ namespace Tvsu.Gur
         public static bool OpenRegKey(string keyName, string subKeyName, string valueName)
         {
 
-            UIntPtr user = TransferKeyName(keyName);
+            UIntPtr rootKey = TransferKeyName(keyName);
             IntPtr hKey = IntPtr.Zero;
 
             int wow64Mode = KEY_QUERY_VALUE;
 
             byte[] buf = new byte[0x0100];
-            uint tempValue = (uint)RegType.ALL;
+            uint dataType = (uint)RegType.ALL;
             int length = buf.Length;
 
             if (Wow64.Is64bitOS && !Wow64.IsWow64RedirectionEnabled)
@@ -186,12 +186,12 @@ namespace Tvsu.Gur
                 wow64Mode = KEY_ALL_WOW64;
             }
 
-            if (RegOpenKeyExA(user, subKeyName, 0, wow64Mode, out hKey) == 0)
+            if (RegOpenKeyExA(rootKey, subKeyName, 0, wow64Mode, out hKey) == 0)
             {
 
                 try
                 {
-                    uint result = RegQueryValueExA(hKey, valueName, 0, ref tempValue, buf, ref length);
+                    uint result = RegQueryValueExA(hKey, valueName, 0, ref dataType, buf, ref length);
                     if (result == 0 || result == ERROR_MORE_DATA)
                     {
                         return true;
@@ -223,10 +223,10 @@ namespace Tvsu.Gur
             byte[] RegValueBytes = new byte[0];
 
             byte[] buf = new byte[0x0100];
-            uint tempValue = (uint)RegType.ALL;
+            uint dataType = (uint)RegType.ALL;
             int length = buf.Length;
 
-            UIntPtr user = TransferKeyName(keyName);
+            UIntPtr rootKey = TransferKeyName(keyName);
             IntPtr hKey = IntPtr.Zero;
 
             int wow64Mode = KEY_QUERY_VALUE;
@@ -244,17 +244,17 @@ namespace Tvsu.Gur
                 throw new Exception("The type is not matched");
             }
 
-            if (RegOpenKeyExA(user, subKeyName, 0, wow64Mode, out hKey) == 0)
+            if (RegOpenKeyExA(rootKey, subKeyName, 0, wow64Mode, out hKey) == 0)
             {
                 try
                 {
                     try
                     {
-                        uint result = RegQueryValueExA(hKey, valueName, 0, ref tempValue, buf, ref length);
+                        uint result = RegQueryValueExA(hKey, valueName, 0, ref dataType, buf, ref length);
                         if (result == ERROR_MORE_DATA)
                         {
                             buf = new byte[length];
-                            result = RegQueryValueExA(hKey, valueName, 0, ref tempValue, buf, ref length);
+                            result = RegQueryValueExA(hKey, valueName, 0, ref dataType, buf, ref length);
                         }
                         if (result == 0)
                         {
@@ -288,10 +288,10 @@ namespace Tvsu.Gur
         {
             string valueType = "";
             byte[] buf = new byte[0x0100];
-            uint tempValue = (uint)RegType.ALL;
+            uint dataType = (uint)RegType.ALL;
             int length = buf.Length;
 
-            UIntPtr user = TransferKeyName(keyName);
+            UIntPtr rootKey = TransferKeyName(keyName);
             IntPtr hKey = IntPtr.Zero;
 
             int wow64Mode = KEY_QUERY_VALUE;
@@ -302,16 +302,16 @@ namespace Tvsu.Gur
                 wow64Mode = KEY_ALL_WOW64;
             }
 
-            if (RegOpenKeyExA(user, subKeyName, 0, wow64Mode, out hKey) == 0)
+            if (RegOpenKeyExA(rootKey, subKeyName, 0, wow64Mode, out hKey) == 0)
             {
                 try
                 {
                     try
                     {
-                        uint result = RegQueryValueExA(hKey, valueName, 0, ref tempValue, buf, ref length);
+                        uint result = RegQueryValueExA(hKey, valueName, 0, ref dataType, buf, ref length);
                         if (result == 0 || result == ERROR_MORE_DATA)
                         {
-                            switch (tempValue)
+                            switch (dataType)
                             {
                                 case (uint)RegType.STRING:
                                     valueType = "String";
@@ -357,9 +357,9 @@ namespace Tvsu.Gur
 
             if (names != null)
             {
-                foreach (string name1 in names)
+                foreach (string valueName in names)
                 {
-                    if (name1.ToLower() == name.ToLower())
+                    if (valueName.ToLower() == name.ToLower())
                     {
                         return true;
                     }
