@@ -61,8 +61,7 @@ namespace Tvsu.Gur
             for (int i = 1; i <= table.Count; i++)
             {
                 string item = table[i] as string;
-                string path1 = path.ToString();
-                if (path1.StartsWith(item))
+                if (path.ToString().StartsWith(item))
                 {
                     return (RegistryLevel)Enum.ToObject(typeof(RegistryLevel), i);
                 }
