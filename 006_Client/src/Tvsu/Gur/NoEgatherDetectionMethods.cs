@@ -585,15 +585,15 @@ namespace Tvsu.Gur
             bool gotFreespace = false;
             try
             {
-                foreach (ManagementObject partition in new ManagementObjectSearcher("select * from Win32_DiskDrive").Get())
+                foreach (ManagementObject drive in new ManagementObjectSearcher("select * from Win32_DiskDrive").Get())
                 {
-                    foreach (ManagementObject partitiondisk in new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskDrive.DeviceID='" + partition["DeviceID"] + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition").Get())
+                    foreach (ManagementObject partition in new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskDrive.DeviceID='" + drive["DeviceID"] + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition").Get())
                     {
-                        foreach (ManagementObject disk in new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + partitiondisk["DeviceID"] + "'} WHERE AssocClass = Win32_LogicalDiskToPartition").Get())
+                        foreach (ManagementObject logicalDisk in new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + partition["DeviceID"] + "'} WHERE AssocClass = Win32_LogicalDiskToPartition").Get())
                         {
-                            if (true.Equals(partitiondisk["PrimaryPartition"]))
+                            if (true.Equals(partition["PrimaryPartition"]))
                             {
-                                UInt64 b = UInt64.Parse(disk["FreeSpace"].ToString()) / 1024 / 1024; //free space
+                                UInt64 b = UInt64.Parse(logicalDisk["FreeSpace"].ToString()) / 1024 / 1024; //free space
                                 fsval = b.ToString();
                                 gotFreespace = true;
                                 break;
