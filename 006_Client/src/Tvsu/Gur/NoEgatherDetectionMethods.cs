@@ -204,8 +204,8 @@ namespace Tvsu.Gur
 
             try
             {
-                FileInfo viewFileInfo = new FileInfo(PathExpander.getExpandedPath(filePath));
-                if (!viewFileInfo.Exists)
+                FileInfo fileInfo = new FileInfo(PathExpander.getExpandedPath(filePath));
+                if (!fileInfo.Exists)
                 {
                     return false;
                 }
@@ -227,7 +227,7 @@ namespace Tvsu.Gur
                         DateTime compare = new DateTime(year, month, day);
                         TimeSpan tz = new TimeSpan(timeZone[0], 0, 0);
 
-                        DateTime dt2 = viewFileInfo.LastWriteTimeUtc.Add(tz);
+                        DateTime dt2 = fileInfo.LastWriteTimeUtc.Add(tz);
 
                         switch (operatorDT.ToUpper())
                         {
@@ -251,9 +251,9 @@ namespace Tvsu.Gur
                                 break;
                         }
                         logger.Logger.Log(Level.Fine,
-                                    "\nFile Date:     " + viewFileInfo.LastWriteTime.Year +
-                                    "-" + viewFileInfo.LastWriteTime.Month +
-                                    "-" + viewFileInfo.LastWriteTime.Day +
+                                    "\nFile Date:     " + fileInfo.LastWriteTime.Year +
+                                    "-" + fileInfo.LastWriteTime.Month +
+                                    "-" + fileInfo.LastWriteTime.Day +
                                     "\nCompare Date:  " + compare.Year +
                                     "-" + compare.Month +
                                     "-" + compare.Day +
@@ -288,8 +288,8 @@ namespace Tvsu.Gur
                         TimeSpan tz1 = new TimeSpan(timeZone[0], 0, 0);
                         TimeSpan tz2 = new TimeSpan(timeZone[1], 0, 0);
 
-                        DateTime dt1 = viewFileInfo.LastWriteTimeUtc.Add(tz1);
-                        DateTime dt2 = viewFileInfo.LastWriteTimeUtc.Add(tz2);
+                        DateTime dt1 = fileInfo.LastWriteTimeUtc.Add(tz1);
+                        DateTime dt2 = fileInfo.LastWriteTimeUtc.Add(tz2);
 
                         if (DateTime.Compare(dt1, cFrom) > 0 && (DateTime.Compare(dt2, cTo) < 0))
                         {
@@ -297,9 +297,9 @@ namespace Tvsu.Gur
                         }
 
                         logger.Logger.Log(Level.Fine,
-                             "\nFile Date:     " + viewFileInfo.LastWriteTime.Year +
-                             "-" + viewFileInfo.LastWriteTime.Month +
-                             "-" + viewFileInfo.LastWriteTime.Day +
+                             "\nFile Date:     " + fileInfo.LastWriteTime.Year +
+                             "-" + fileInfo.LastWriteTime.Month +
+                             "-" + fileInfo.LastWriteTime.Day +
                              "\nOperator: " + operatorDT +
                              "\nFrom:  " + cFrom.Year +
                              "-" + cFrom.Month +
@@ -338,17 +338,17 @@ namespace Tvsu.Gur
                 return false;
             }
             file = PathExpander.getExpandedPath(file);
-            FileInfo viewFileInfo = new FileInfo(file);
+            FileInfo fileInfo = new FileInfo(file);
             bool ret = true;
-            if (viewFileInfo.Exists)
+            if (fileInfo.Exists)
             {
                 try
                 {
-                    FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(file);
-                    string fileVersion = myFileVersionInfo.FileMajorPart.ToString() + "."
-                       + myFileVersionInfo.FileMinorPart.ToString() + "."
-                       + myFileVersionInfo.FileBuildPart.ToString() + "."
-                       + myFileVersionInfo.FilePrivatePart.ToString();
+                    FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(file);
+                    string fileVersion = fileVersionInfo.FileMajorPart.ToString() + "."
+                       + fileVersionInfo.FileMinorPart.ToString() + "."
+                       + fileVersionInfo.FileBuildPart.ToString() + "."
+                       + fileVersionInfo.FilePrivatePart.ToString();
                     logger.Info("FileVersion: " + fileVersion);
                     ret = LevelVersionParser.parseVersion(version, fileVersion);
                     logger.Logger.Log(Level.Fine,
@@ -386,17 +386,17 @@ namespace Tvsu.Gur
                 return false;
             }
             file = PathExpander.getExpandedPath(file);
-            FileInfo viewFileInfo = new FileInfo(file);
+            FileInfo fileInfo = new FileInfo(file);
             bool ret = true;
-            if (viewFileInfo.Exists)
+            if (fileInfo.Exists)
             {
                 try
                 {
-                    FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(file);
-                    string fileVersion = myFileVersionInfo.FileMajorPart.ToString() + "."
-                       + myFileVersionInfo.FileMinorPart.ToString() + "."
-                       + myFileVersionInfo.FileBuildPart.ToString() + "."
-                       + myFileVersionInfo.FilePrivatePart.ToString();
+                    FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(file);
+                    string fileVersion = fileVersionInfo.FileMajorPart.ToString() + "."
+                       + fileVersionInfo.FileMinorPart.ToString() + "."
+                       + fileVersionInfo.FileBuildPart.ToString() + "."
+                       + fileVersionInfo.FilePrivatePart.ToString();
                     logger.Info("FileVersion: " + fileVersion);
                     ret = LevelVersionParser.parseLevel(version, fileVersion);
                     logger.Logger.Log(Level.Fine,
@@ -443,8 +443,8 @@ namespace Tvsu.Gur
             {                
                 if (files[i] != "")
                 {
-                    FileInfo viewFileInfo = new FileInfo(files[i]);
-                    if (viewFileInfo.Exists)
+                    FileInfo fileInfo = new FileInfo(files[i]);
+                    if (fileInfo.Exists)
                     {
                         numFound++;
                         ret = true;
