@@ -58,9 +58,9 @@ namespace Tvsu.Gur
                 {
                     runResult = Tvsu.Engine.WindowsServiceInstaller.ExecuteHideCommand(System.Environment.CurrentDirectory, cmd, args);
 
-                    long[] array = new long[0];
-                    array = StringUtilities.ExtractDataFromRCString(expectedReturnCode);
-                    foreach (long code in array)
+                    long[] returnCodes = new long[0];
+                    returnCodes = StringUtilities.ExtractDataFromRCString(expectedReturnCode);
+                    foreach (long code in returnCodes)
                     {
                         if (code == runResult)
                         {
