@@ -460,7 +460,7 @@ namespace Tvsu.Gur
             return ret;
         }
 
-        private static string arrayTostring(object[] array)
+        private static string arrayToString(object[] array)
         {
             if (array == null) return ("null");
             StringBuilder sb = new StringBuilder();
