@@ -129,17 +129,17 @@ namespace Tvsu.Gur
                 _logger.Logger.Log(Level.Info, "Registry Key Value to Evaluate: " + key + "\\" + keyName + " is null or inexistent.");
                 return false;
             }
-            int itemValues = 0;
+            int itemIndex = 0;
             if (regValue != null && regValue.Length == keyValue.Length)
             {
                 foreach (String regItem in regValue)
                 {
-                    if (!regItem.ToLower().Equals(keyValue[itemValues].ToLower()))
+                    if (!regItem.ToLower().Equals(keyValue[itemIndex].ToLower()))
                     {
                         valid = false;
                         break;
                     }
-                    itemValues++;
+                    itemIndex++;
                 }
             }
             else
@@ -218,19 +218,19 @@ namespace Tvsu.Gur
                 _logger.Logger.Log(Level.Info, "Registry Key Value to Evaluate: " + key + "\\" + keyName + " is null or inexistent.");
                 return false;
             }
-            int itemValues = 0;
+            int itemIndex = 0;
             string result = "\n\tReg\t\tXML\n\t";
             if (regValue != null && regValue.Length == keyValue.Length)
             {
                 foreach (Byte regItem in regValue)
                 {
-                    if (!regItem.Equals(keyValue[itemValues]))
+                    if (!regItem.Equals(keyValue[itemIndex]))
                     {
                         valid = false;
                         break;
                     }
-                    result += regItem.ToString() + "\t->\t" + keyValue[itemValues].ToString() + "\n\t";
-                    itemValues++;
+                    result += regItem.ToString() + "\t->\t" + keyValue[itemIndex].ToString() + "\n\t";
+                    itemIndex++;
                 }
             }
             else
