@@ -95,14 +95,14 @@ namespace Tvsu.Util
 
         private static int Execute(string[] args)
         {
-            string key = "";
-            string val = "";
-            string type = "";
-            string opp = "";
+            string subkey = "";
+            string valueName = "";
+            string data = "";
+            string operation = "";
             string regType = "";
             string hkey = "";
 
-            opp = args[0];
+            operation = args[0];
             int index = 0;
             int valIndex = 0;
             int typeIndex = 0;
@@ -123,12 +123,12 @@ namespace Tvsu.Util
                 }
                 else
                 {
-                    key = key + args[index] + " ";
+                    subkey = subkey + args[index] + " ";
                 }
             }
 
             //remove root key
-            key = key.Remove(0, hkey.Length + 1);
+            subkey = subkey.Remove(0, hkey.Length + 1);
 
             for (valIndex = index + 1; valIndex < args.Length; valIndex++)
             {
@@ -138,7 +138,7 @@ namespace Tvsu.Util
                 }
                 else
                 {
-                    val = val + args[valIndex] + " ";
+                    valueName = valueName + args[valIndex] + " ";
                 }
             }
             for (typeIndex = valIndex + 1; typeIndex < args.Length; typeIndex++)
@@ -149,26 +149,26 @@ namespace Tvsu.Util
                 }
                 else
                 {
-                    type = type + args[typeIndex] + " ";
+                    data = data + args[typeIndex] + " ";
                 }
             }
             try
             {
                 regType = args[typeIndex + 1];
 
-                if (opp.CompareTo("/add") == 0)
+                if (operation.CompareTo("/add") == 0)
                 {
-                    type = type.Trim();
-                    key = key.Trim();
-                    val = val.Trim();
-                    WriteInRegistry(hkey, key, val, type, regType);
+                    data = data.Trim();
+                    subkey = subkey.Trim();
+                    valueName = valueName.Trim();
+                    WriteInRegistry(hkey, subkey, valueName, data, regType);
                 }
-                else if (opp.CompareTo("/delete") == 0)
+                else if (operation.CompareTo("/delete") == 0)
                 {
-                    type = type.Trim();
-                    key = key.Trim();
-                    val = val.Trim();
-                    CleanRegistry(hkey, key, val);
+                    data = data.Trim();
+                    subkey = subkey.Trim();
+                    valueName = valueName.Trim();
+                    CleanRegistry(hkey, subkey, valueName);
                 }
                 else
                 {
