@@ -13,14 +13,14 @@ namespace Tvsu.ETW
         public int Init()
         {
             ulong reg_hndl = 0L;
-            int errormsg = 0;
+            int errorCode = 0;
             if (enableCallback == null)
             {
                 enableCallback = new EtwNativeMethods.EventEnableCallback(ETWLib.OnEnableCallback);
             }
-            errormsg = EtwNativeMethods.EventRegister(ref this.ProviderGuid, enableCallback, IntPtr.Zero, out reg_hndl);
+            errorCode = EtwNativeMethods.EventRegister(ref this.ProviderGuid, enableCallback, IntPtr.Zero, out reg_hndl);
             this.evtRegHandle = new EventRegSafeHandle(reg_hndl);
-            return errormsg;
+            return errorCode;
         }
 
         /// <summary>
