@@ -12,14 +12,14 @@ namespace Tvsu.ETW
 
         public int Init()
         {
-            ulong reg_hndl = 0L;
+            ulong regHandle = 0L;
             int errorCode = 0;
             if (enableCallback == null)
             {
                 enableCallback = new EtwNativeMethods.EventEnableCallback(ETWLib.OnEnableCallback);
             }
-            errorCode = EtwNativeMethods.EventRegister(ref this.ProviderGuid, enableCallback, IntPtr.Zero, out reg_hndl);
-            this.evtRegHandle = new EventRegSafeHandle(reg_hndl);
+            errorCode = EtwNativeMethods.EventRegister(ref this.ProviderGuid, enableCallback, IntPtr.Zero, out regHandle);
+            this.evtRegHandle = new EventRegSafeHandle(regHandle);
             return errorCode;
         }
 
