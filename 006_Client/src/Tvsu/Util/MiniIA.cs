@@ -409,10 +409,9 @@ namespace Tvsu.Util
             laList.AddRange(langs);
             StreamWriter sw = new StreamWriter("MappingInterface.xml");
             sw.WriteLine("<Languages>");
-            CultureInfo[] array = cultures;
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < cultures.Length; i++)
             {
-                CultureInfo ci = array[i];
+                CultureInfo ci = cultures[i];
                 string tlaStr = ci.ThreeLetterWindowsLanguageName.ToUpper();
                 string oldTla = tlaStr.Substring(0, 2).ToUpper();
                 string modTla = tlaStr.Substring(0, 2).ToUpper();
