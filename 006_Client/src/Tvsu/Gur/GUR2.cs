@@ -34,7 +34,7 @@ namespace Tvsu.Gur
         /// <summary>
         /// The GurDebugger that wil start a popup with a package viewer showing the package XML and will generate the debug files. 
         /// </summary>
-        private GurDebugger gD;
+        private GurDebugger gurDebugger;
         /// <summary>
         /// Environment Manager
         /// </summary>
@@ -49,7 +49,7 @@ namespace Tvsu.Gur
             //For debugging purposes
             if( em.DebugEnable.Equals("YES") ) 
             {
-                gD = new GurDebugger(EGatherParser);
+                gurDebugger = new GurDebugger(EGatherParser);
             }
         }
 
@@ -67,7 +67,7 @@ namespace Tvsu.Gur
             //For debugging purposes
             if( em.DebugEnable.Equals("YES") )
             {
-                gD.Start( ud.FileName );
+                gurDebugger.Start( ud.FileName );
             }
         }
         
@@ -125,7 +125,7 @@ namespace Tvsu.Gur
 
                 if( gur.em.DebugEnable.Equals("YES") )
                 {
-                    gur.gD.Start(Path.Combine( update.LocalPath,update.FileName ));
+                    gur.gurDebugger.Start(Path.Combine( update.LocalPath,update.FileName ));
                 }
             }
             catch( Exception e )
@@ -155,7 +155,7 @@ namespace Tvsu.Gur
 
                 if( gur.em.DebugEnable.Equals("YES") )
                 {
-                    gur.gD.Start(Path.Combine( update.LocalPath,update.FileName ));
+                    gur.gurDebugger.Start(Path.Combine( update.LocalPath,update.FileName ));
                 }
             }
             catch( Exception e )
