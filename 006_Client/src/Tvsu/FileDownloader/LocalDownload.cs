@@ -272,10 +272,8 @@ namespace Tvsu.FileDownloader
 				if (IsCancel(fileInfo))
 					return; 
 					
-				FileToDownloadBean fileToDown= new FileToDownloadBean();
-				fileToDown = fileInfo.Bean;
 				UNCRemoting.Connector connector=UNCAuthenticator.UNCConnector;
-				connector.DoEvent( UNCAction.DownloadBean, fileToDown);
+				connector.DoEvent( UNCAction.DownloadBean, fileInfo.Bean);
 				UNCRemoting.DownloadStatus dStatus=(UNCRemoting.DownloadStatus)connector.Current;
 				File.Delete(fileInfo.InfoFilePath);
 				File.Delete(fileInfo.TempFilePath);
