@@ -12,15 +12,15 @@ namespace Tvsu.ETW
 
         public int Init()
         {
-            ulong reg_hndl = 0L;
-            int errormsg = 0;
+            ulong regHandle = 0L;
+            int errorCode = 0;
             if (enableCallback == null)
             {
                 enableCallback = new EtwNativeMethods.EventEnableCallback(ETWLib.OnEnableCallback);
             }
-            errormsg = EtwNativeMethods.EventRegister(ref this.ProviderGuid, enableCallback, IntPtr.Zero, out reg_hndl);
-            this.evtRegHandle = new EventRegSafeHandle(reg_hndl);
-            return errormsg;
+            errorCode = EtwNativeMethods.EventRegister(ref this.ProviderGuid, enableCallback, IntPtr.Zero, out regHandle);
+            this.evtRegHandle = new EventRegSafeHandle(regHandle);
+            return errorCode;
         }
 
         /// <summary>

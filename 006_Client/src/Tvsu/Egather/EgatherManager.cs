@@ -6,7 +6,7 @@ namespace Tvsu.Egather
     public class EgatherManager
     {
         const String EGATHER_COMPLETE = "COMPLETE";
-        const String EGATHER_MEDIEM = "MEDIUM";
+        const String EGATHER_MEDIUM = "MEDIUM";
         const String EGATHER_MINIMAL = "MINIMAL";
 
         static EgatherExecutor eExecutor = null;
@@ -38,7 +38,7 @@ namespace Tvsu.Egather
         {
             get
             {
-                return GetEgatherParser(EGATHER_MEDIEM);
+                return GetEgatherParser(EGATHER_MEDIUM);
             }
         }
         public static EgatherParser EgatherMinimal
@@ -54,7 +54,7 @@ namespace Tvsu.Egather
         /// </summary>
         private static EgatherParser GetEgatherParser(string type)
         {
-            EgatherParser tempEgather = null;
+            EgatherParser parser = null;
             lock (completeLock)
             {
                 if (eExecutor == null)
@@ -69,34 +69,34 @@ namespace Tvsu.Egather
                             if (eParserMinimal == null)
                             {
                                 logger.Logger.Log(Telrevex.Util.Log.Level.Info, "Running egather minimal.....");
-                                tempEgather = eParserMinimal = eExecutor.ExecuteEgatherMinimal();                            
+                                parser = eParserMinimal = eExecutor.ExecuteEgatherMinimal();                            
                             }
                             else
                             {
-                                tempEgather = eParserMinimal;
+                                parser = eParserMinimal;
                             }
                             break;
                         case EGATHER_COMPLETE:
                             if (eParser == null || !bFullExecuted)
                             {
                                 logger.Logger.Log(Telrevex.Util.Log.Level.Info, "Running egather complete.....");
-                                tempEgather = eParser = eExecutor.ExecuteEgatherComplete();
+                                parser = eParser = eExecutor.ExecuteEgatherComplete();
                                 bFullExecuted = true;
                             }
                             else
                             {
-                                tempEgather = eParser;
+                                parser = eParser;
                             }
                             break;
-                        case EGATHER_MEDIEM:
+                        case EGATHER_MEDIUM:
                             if (eParser == null)
                             {
                                 logger.Logger.Log(Telrevex.Util.Log.Level.Info, "Running egather medium.....");
-                                tempEgather = eParser = eExecutor.ExecuteEgatherMedium();
+                                parser = eParser = eExecutor.ExecuteEgatherMedium();
                             }
                             else
                             {
-                                tempEgather = eParser;
+                                parser = eParser;
                             }
                             break;
                     }
@@ -107,7 +107,7 @@ namespace Tvsu.Egather
                     throw e;
                 }
             }
-            return tempEgather;
+            return parser;
         }
 
         /// <summary>

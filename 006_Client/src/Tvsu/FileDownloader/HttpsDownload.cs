@@ -17,10 +17,10 @@ namespace Tvsu.FileDownloader
 		
 		private DOWNLOADING_STATES downloadingstates;
 
-        public HttpsDownload(ConnectionSettingsBean hConectBean)
+        public HttpsDownload(ConnectionSettingsBean hConnectBean)
 		{
 			downloadingstates = DOWNLOADING_STATES.IDLE;
-            connectionBean = hConectBean;
+            connectionBean = hConnectBean;
 		}
 		
 		private void setRequestHeaders()
@@ -383,10 +383,10 @@ namespace Tvsu.FileDownloader
 						Logger.Severe("Debug Log: doDownloadByHttps InterExcpetion content string:"+webException.InnerException.ToString()+" uri:"+fileInfo.Bean.ServerPath);
 						if (webException.InnerException is WebException)
 						{
-							WebException webException2 = webException.InnerException as WebException;
-							if (webException2.Response != null) 
+							WebException innerWebException = webException.InnerException as WebException;
+							if (innerWebException.Response != null) 
 							{
-								int StatusCode = (int)((HttpWebResponse)webException2.Response).StatusCode;
+								int StatusCode = (int)((HttpWebResponse)innerWebException.Response).StatusCode;
 								Logger.Severe("Debug Log: doDownloadByHttps InterExcpetion is WebExcpetion, StatusCode is:"+StatusCode.ToString());
 							} else 
 							{
@@ -428,7 +428,7 @@ namespace Tvsu.FileDownloader
 					//如果是dns无法解析错误
 					if (webException.Status == WebExceptionStatus.NameResolutionFailure)
 					{
-						responseStatus = (int)-1;
+						responseStatus = -1;
 					}
 					//处理其余的错误。
 					if (webException.Response != null) 

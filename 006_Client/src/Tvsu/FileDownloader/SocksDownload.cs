@@ -18,16 +18,16 @@ namespace Tvsu.FileDownloader
 		
 		private SocksConnector socksConnector;
 		
-        public SocksDownload(ConnectionSettingsBean hConectBean)
+        public SocksDownload(ConnectionSettingsBean hConnectBean)
 		{
 			downloadingstates = DOWNLOADING_STATES.IDLE;
 			socksConnector = new SocksConnector();
-			connectionBean = hConectBean;
+			connectionBean = hConnectBean;
 		}
 		
 		private void setRequestHeaders()
 		{
-			string tmp= "";
+			string header= "";
 			try
 			{
 				if(requestHeaders != null)
@@ -35,8 +35,8 @@ namespace Tvsu.FileDownloader
 					IDictionaryEnumerator entries = requestHeaders.GetEnumerator();
 					while (entries.MoveNext())
 					{
-						tmp = entries.Key + ": " + entries.Value + "\n\r";
-						socksConnector.AddRequestHeaders(tmp);
+						header = entries.Key + ": " + entries.Value + "\n\r";
+						socksConnector.AddRequestHeaders(header);
 					}
 				}
 			}
@@ -103,8 +103,7 @@ namespace Tvsu.FileDownloader
 				}
 				if(this.userAgent != null && this.userAgent != string.Empty)
 				{
-					string strqtemp = "User-Agent: " + userAgent + "\n\r";
-					socksConnector.AddRequestHeaders(strqtemp);
+					socksConnector.AddRequestHeaders("User-Agent: " + userAgent + "\n\r");
 				}
 				socksConnector.SocksWebConnect();	//连接。。。
 				
@@ -315,12 +314,12 @@ namespace Tvsu.FileDownloader
 		{
 			try
 			{
-				if (k == null)
+				if (responseHeaders == null)
 				{
-					k = new Hashtable();
+					responseHeaders = new Hashtable();
 				}
 				string strFromSocks = socksConnector.responseHeaders;
-				k.Add(CONTENT_LENGTH,socksConnector.ContentLength);
+				responseHeaders.Add(CONTENT_LENGTH,socksConnector.ContentLength);
 
 				char[] chSplit ={'\n'};
 				string[] strArray = strFromSocks.Split(chSplit);
@@ -330,7 +329,7 @@ namespace Tvsu.FileDownloader
 					index = fragment.IndexOf(":");
 					if (index>0)
 					{
-						k.Add(fragment.Substring(0,index).Trim(),fragment.Substring(index+1).Trim());
+						responseHeaders.Add(fragment.Substring(0,index).Trim(),fragment.Substring(index+1).Trim());
 					}			
 				}
 			}

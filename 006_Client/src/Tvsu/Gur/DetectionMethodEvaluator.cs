@@ -71,7 +71,7 @@ namespace Tvsu.Gur
                 case "_Bios":
                     return LevelVersionParser.parseLevel(values["Level"], parser.Bios);
                 case "_EmbeddedController":
-                    return LevelVersionParser.parseLevel(values["Level"], parser.EmbededControllerVersion);
+                    return LevelVersionParser.parseLevel(values["Level"], parser.EmbeddedControllerVersion);
                 case "_Software":
                     return AnyMatches(values.GetValues("ProductCode"), parser.AddRemoveProgramsProductCodes, true);
                 case "_CPUAddressWidth":
@@ -158,7 +158,7 @@ namespace Tvsu.Gur
             {
                 foreach (string value in values)
                 {
-                    if (value != null && (asLevel ? LevelVersionParser.parseLevel(pattern, value) : LevelVersionParser.parseSypportedSystems(pattern, value)))
+                    if (value != null && (asLevel ? LevelVersionParser.parseLevel(pattern, value) : LevelVersionParser.parseSupportedSystems(pattern, value)))
                     {
                         return true;
                     }

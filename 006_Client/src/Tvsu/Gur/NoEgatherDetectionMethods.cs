@@ -58,9 +58,9 @@ namespace Tvsu.Gur
                 {
                     runResult = Tvsu.Engine.WindowsServiceInstaller.ExecuteHideCommand(System.Environment.CurrentDirectory, cmd, args);
 
-                    long[] array = new long[0];
-                    array = StringUtilities.ExtractDataFromRCString(expectedReturnCode);
-                    foreach (long code in array)
+                    long[] returnCodes = new long[0];
+                    returnCodes = StringUtilities.ExtractDataFromRCString(expectedReturnCode);
+                    foreach (long code in returnCodes)
                     {
                         if (code == runResult)
                         {
@@ -204,8 +204,8 @@ namespace Tvsu.Gur
 
             try
             {
-                FileInfo viewFileInfo = new FileInfo(PathExpander.getExpandedPath(filePath));
-                if (!viewFileInfo.Exists)
+                FileInfo fileInfo = new FileInfo(PathExpander.getExpandedPath(filePath));
+                if (!fileInfo.Exists)
                 {
                     return false;
                 }
@@ -227,7 +227,7 @@ namespace Tvsu.Gur
                         DateTime compare = new DateTime(year, month, day);
                         TimeSpan tz = new TimeSpan(timeZone[0], 0, 0);
 
-                        DateTime dt2 = viewFileInfo.LastWriteTimeUtc.Add(tz);
+                        DateTime dt2 = fileInfo.LastWriteTimeUtc.Add(tz);
 
                         switch (operatorDT.ToUpper())
                         {
@@ -251,9 +251,9 @@ namespace Tvsu.Gur
                                 break;
                         }
                         logger.Logger.Log(Level.Fine,
-                                    "\nFile Date:     " + viewFileInfo.LastWriteTime.Year +
-                                    "-" + viewFileInfo.LastWriteTime.Month +
-                                    "-" + viewFileInfo.LastWriteTime.Day +
+                                    "\nFile Date:     " + fileInfo.LastWriteTime.Year +
+                                    "-" + fileInfo.LastWriteTime.Month +
+                                    "-" + fileInfo.LastWriteTime.Day +
                                     "\nCompare Date:  " + compare.Year +
                                     "-" + compare.Month +
                                     "-" + compare.Day +
@@ -288,8 +288,8 @@ namespace Tvsu.Gur
                         TimeSpan tz1 = new TimeSpan(timeZone[0], 0, 0);
                         TimeSpan tz2 = new TimeSpan(timeZone[1], 0, 0);
 
-                        DateTime dt1 = viewFileInfo.LastWriteTimeUtc.Add(tz1);
-                        DateTime dt2 = viewFileInfo.LastWriteTimeUtc.Add(tz2);
+                        DateTime dt1 = fileInfo.LastWriteTimeUtc.Add(tz1);
+                        DateTime dt2 = fileInfo.LastWriteTimeUtc.Add(tz2);
 
                         if (DateTime.Compare(dt1, cFrom) > 0 && (DateTime.Compare(dt2, cTo) < 0))
                         {
@@ -297,9 +297,9 @@ namespace Tvsu.Gur
                         }
 
                         logger.Logger.Log(Level.Fine,
-                             "\nFile Date:     " + viewFileInfo.LastWriteTime.Year +
-                             "-" + viewFileInfo.LastWriteTime.Month +
-                             "-" + viewFileInfo.LastWriteTime.Day +
+                             "\nFile Date:     " + fileInfo.LastWriteTime.Year +
+                             "-" + fileInfo.LastWriteTime.Month +
+                             "-" + fileInfo.LastWriteTime.Day +
                              "\nOperator: " + operatorDT +
                              "\nFrom:  " + cFrom.Year +
                              "-" + cFrom.Month +
@@ -338,17 +338,17 @@ namespace Tvsu.Gur
                 return false;
             }
             file = PathExpander.getExpandedPath(file);
-            FileInfo viewFileInfo = new FileInfo(file);
+            FileInfo fileInfo = new FileInfo(file);
             bool ret = true;
-            if (viewFileInfo.Exists)
+            if (fileInfo.Exists)
             {
                 try
                 {
-                    FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(file);
-                    string fileVersion = myFileVersionInfo.FileMajorPart.ToString() + "."
-                       + myFileVersionInfo.FileMinorPart.ToString() + "."
-                       + myFileVersionInfo.FileBuildPart.ToString() + "."
-                       + myFileVersionInfo.FilePrivatePart.ToString();
+                    FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(file);
+                    string fileVersion = fileVersionInfo.FileMajorPart.ToString() + "."
+                       + fileVersionInfo.FileMinorPart.ToString() + "."
+                       + fileVersionInfo.FileBuildPart.ToString() + "."
+                       + fileVersionInfo.FilePrivatePart.ToString();
                     logger.Info("FileVersion: " + fileVersion);
                     ret = LevelVersionParser.parseVersion(version, fileVersion);
                     logger.Logger.Log(Level.Fine,
@@ -386,17 +386,17 @@ namespace Tvsu.Gur
                 return false;
             }
             file = PathExpander.getExpandedPath(file);
-            FileInfo viewFileInfo = new FileInfo(file);
+            FileInfo fileInfo = new FileInfo(file);
             bool ret = true;
-            if (viewFileInfo.Exists)
+            if (fileInfo.Exists)
             {
                 try
                 {
-                    FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(file);
-                    string fileVersion = myFileVersionInfo.FileMajorPart.ToString() + "."
-                       + myFileVersionInfo.FileMinorPart.ToString() + "."
-                       + myFileVersionInfo.FileBuildPart.ToString() + "."
-                       + myFileVersionInfo.FilePrivatePart.ToString();
+                    FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(file);
+                    string fileVersion = fileVersionInfo.FileMajorPart.ToString() + "."
+                       + fileVersionInfo.FileMinorPart.ToString() + "."
+                       + fileVersionInfo.FileBuildPart.ToString() + "."
+                       + fileVersionInfo.FilePrivatePart.ToString();
                     logger.Info("FileVersion: " + fileVersion);
                     ret = LevelVersionParser.parseLevel(version, fileVersion);
                     logger.Logger.Log(Level.Fine,
@@ -443,8 +443,8 @@ namespace Tvsu.Gur
             {                
                 if (files[i] != "")
                 {
-                    FileInfo viewFileInfo = new FileInfo(files[i]);
-                    if (viewFileInfo.Exists)
+                    FileInfo fileInfo = new FileInfo(files[i]);
+                    if (fileInfo.Exists)
                     {
                         numFound++;
                         ret = true;
@@ -460,7 +460,7 @@ namespace Tvsu.Gur
             return ret;
         }
 
-        private static string arrayTostring(object[] array)
+        private static string arrayToString(object[] array)
         {
             if (array == null) return ("null");
             StringBuilder sb = new StringBuilder();
@@ -585,15 +585,15 @@ namespace Tvsu.Gur
             bool gotFreespace = false;
             try
             {
-                foreach (ManagementObject partition in new ManagementObjectSearcher("select * from Win32_DiskDrive").Get())
+                foreach (ManagementObject drive in new ManagementObjectSearcher("select * from Win32_DiskDrive").Get())
                 {
-                    foreach (ManagementObject partitiondisk in new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskDrive.DeviceID='" + partition["DeviceID"] + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition").Get())
+                    foreach (ManagementObject partition in new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskDrive.DeviceID='" + drive["DeviceID"] + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition").Get())
                     {
-                        foreach (ManagementObject disk in new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + partitiondisk["DeviceID"] + "'} WHERE AssocClass = Win32_LogicalDiskToPartition").Get())
+                        foreach (ManagementObject logicalDisk in new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + partition["DeviceID"] + "'} WHERE AssocClass = Win32_LogicalDiskToPartition").Get())
                         {
-                            if (true.Equals(partitiondisk["PrimaryPartition"]))
+                            if (true.Equals(partition["PrimaryPartition"]))
                             {
-                                UInt64 b = UInt64.Parse(disk["FreeSpace"].ToString()) / 1024 / 1024; //free space
+                                UInt64 b = UInt64.Parse(logicalDisk["FreeSpace"].ToString()) / 1024 / 1024; //free space
                                 fsval = b.ToString();
                                 gotFreespace = true;
                                 break;

@@ -73,7 +73,7 @@ namespace Tvsu.Util
     {
       get
       {
-        if(frequency == 0) // weekly
+        if(frequency == (int)FrequencyEnum.WEEKLY) // weekly
         {
           runonkey = Enum.Parse(typeof(DaysOfWeek), runon + "", true).ToString();
         }
@@ -107,7 +107,7 @@ namespace Tvsu.Util
       get
       {
         notificationkey = Enum.Parse(typeof(NotifyOptionsEnum), notification + "", true).ToString();
-		if(IncludReboot == true)
+		if(IncludeReboot == true)
 		{
 		  notificationkey = notificationkey + " -INCLUDEREBOOT";
 		} 
@@ -119,7 +119,7 @@ namespace Tvsu.Util
       }
     }
 	
-	public bool IncludReboot
+	public bool IncludeReboot
 	{
 	  get { return includeRebootPack; }
 	  set { includeRebootPack = value; }
@@ -205,7 +205,7 @@ namespace Tvsu.Util
         logger.Fine("Error parsing " + frequencykey + " as <FrequencyEnum>, will use default (Weekly).");
       }
 
-      if(frequency == 0) // weekly
+      if(frequency == (int)FrequencyEnum.WEEKLY) // weekly
       {
         try
         {
@@ -238,20 +238,20 @@ namespace Tvsu.Util
 
       try
       {
-        int hrTemp = 0;
-        int minTemp = 0;
+        int hour = 0;
+        int minute = 0;
 
         if (runatkey.IndexOf(":") != -1)//input "7:00"
         {
-            hrTemp = Int32.Parse(runatkey.Substring(0, runatkey.IndexOf(":")));
-            minTemp = Int32.Parse(runatkey.Substring(runatkey.IndexOf(":") + 1));
+            hour = Int32.Parse(runatkey.Substring(0, runatkey.IndexOf(":")));
+            minute = Int32.Parse(runatkey.Substring(runatkey.IndexOf(":") + 1));
         }
         else//input "7",just for the conpatible
         {
-            hrTemp = Int32.Parse(runatkey);
+            hour = Int32.Parse(runatkey);
         }
 
-        if (hrTemp < 0 || hrTemp > 23 || minTemp < 0 || minTemp > 59)
+        if (hour < 0 || hour > 23 || minute < 0 || minute > 59)
         {
           logger.Fine("Error in range of <RunAt>, will use default (12:00 PM).");
           runat = "0:00";
@@ -272,25 +272,24 @@ namespace Tvsu.Util
 
       try
       {
-		string notifyTemp = null;
+		string notifyOption = null;
 		if(notificationkey.EndsWith("-INCLUDEREBOOT"))
 		{
-		  IncludReboot = true;
-          notifyTemp = notificationkey.Substring(0, notificationkey.IndexOf(" "));
+		  IncludeReboot = true;
+          notifyOption = notificationkey.Substring(0, notificationkey.IndexOf(" "));
 		}
 		else
 		{
-		  notifyTemp = notificationkey;
+		  notifyOption = notificationkey;
 		}
 
-		NotifyOptionsEnum notifytemp
-          = (NotifyOptionsEnum)Enum.Parse(typeof(NotifyOptionsEnum), notifyTemp, true);
-        notification = (int)notifytemp;
+		notification
+          = (int)(NotifyOptionsEnum)Enum.Parse(typeof(NotifyOptionsEnum), notifyOption, true);
       }
       catch (Exception)
       {
         logger.Fine("Error parsing " + notificationkey + " as <int>, will use default (Notify).");
-        notification = 1;
+        notification = (int)NotifyOptionsEnum.NOTIFY;
       }
     }
 
