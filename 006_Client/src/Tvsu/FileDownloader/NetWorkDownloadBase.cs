@@ -21,7 +21,7 @@ namespace Tvsu.FileDownloader
 		/// <summary>
 		/// The milliseconds of a unit of retryWaitTime
 		/// </summary>
-		protected const int MINUTE = 1000;
+		protected const int SECOND = 1000;
 
 		protected static EnvironmentManager em = EnvironmentManager.Instance;
 

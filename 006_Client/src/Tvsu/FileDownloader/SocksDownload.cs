@@ -149,7 +149,7 @@ namespace Tvsu.FileDownloader
 						if (retry<=retryLimit)
 						{
 							Logger.Info("Failed request in attempt #"+(retry-1)+", wait for "+retryWaitTime+" seconds.");
-							Thread.Sleep(retryWaitTime*MINUTE);
+							Thread.Sleep(retryWaitTime*SECOND);
 						}
 						else
 						{
