@@ -18,7 +18,7 @@ namespace Tvsukernel
 {
     public class ContinueAfterReboot
     {
-        private static readonly string RUN_ONCE = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run\\";
+        private static readonly string RUN_KEY = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run\\";
         private static readonly string CONTINUE_AFTER_REBOOT = "ContinueAfterReboot";
         private static readonly string TVSU = "Tvsu.exe CONTINUEINSTALL";
         private static readonly string SHOWGUI = " SHOWGUI";
@@ -34,15 +34,15 @@ namespace Tvsukernel
             System.Environment.CurrentDirectory = EnvironmentManager.InstallDirectory;
             tvsuLogger.Info("Writing in the registry the key necessary for start ConinueAfterReboot module");
             if(showGUI)
-                RegistryUtil.ExecuteRegistryOperation("/add /path " + RUN_ONCE + " /key " + CONTINUE_AFTER_REBOOT + " /value " + EnvironmentManager.InstallDirectory + TVSU + SHOWGUI + " /type sz");
+                RegistryUtil.ExecuteRegistryOperation("/add /path " + RUN_KEY + " /key " + CONTINUE_AFTER_REBOOT + " /value " + EnvironmentManager.InstallDirectory + TVSU + SHOWGUI + " /type sz");
             else
-                RegistryUtil.ExecuteRegistryOperation("/add /path " + RUN_ONCE + " /key " + CONTINUE_AFTER_REBOOT + " /value " + EnvironmentManager.InstallDirectory + TVSU + " /type sz");
+                RegistryUtil.ExecuteRegistryOperation("/add /path " + RUN_KEY + " /key " + CONTINUE_AFTER_REBOOT + " /value " + EnvironmentManager.InstallDirectory + TVSU + " /type sz");
         }
 
         private void CleanRegistry() {
             System.Environment.CurrentDirectory = EnvironmentManager.InstallDirectory;
             tvsuLogger.Info("Cleaning the registry");
-            RegistryUtil.ExecuteRegistryOperation("/delete /path " + RUN_ONCE + " /key " + CONTINUE_AFTER_REBOOT + " /value " + EnvironmentManager.InstallDirectory + TVSU + " /type sz");
+            RegistryUtil.ExecuteRegistryOperation("/delete /path " + RUN_KEY + " /key " + CONTINUE_AFTER_REBOOT + " /value " + EnvironmentManager.InstallDirectory + TVSU + " /type sz");
         }
 
         public void StartAfterReboot(String[] arguments)

@@ -32,7 +32,7 @@ namespace Tvsu.Engine.Process
     public class PackageInstallerProcess : AbstractProcess
     {
         private const bool FILE_DO_NOT_EXIST = false;
-        static readonly String RUN_ONCE = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Run\";
+        static readonly String RUN_KEY = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Run\";
         static readonly String CONTINUE_AFTER_REBOOT = "ContinueAfterReboot";
         static readonly String TVSU = @"Tvsu.exe CONTINUEINSTALL";
         static readonly String SHOWGUI = " SHOWGUI";
@@ -289,9 +289,9 @@ namespace Tvsu.Engine.Process
             System.Environment.CurrentDirectory = Tvsu.Environment.EnvironmentManager.InstallDirectory;
             logger.Info("Writing in the registry the key necessary for start ConinueAfterReboot module");
             if (EnvironmentManager.PackageFromUser)
-                Tvsu.Util.RegistryUtil.ExecuteRegistryOperation("/add /path " + RUN_ONCE + " /key " + CONTINUE_AFTER_REBOOT + " /value " + Tvsu.Environment.EnvironmentManager.InstallDirectory + TVSU + SHOWGUI + " /type sz");
+                Tvsu.Util.RegistryUtil.ExecuteRegistryOperation("/add /path " + RUN_KEY + " /key " + CONTINUE_AFTER_REBOOT + " /value " + Tvsu.Environment.EnvironmentManager.InstallDirectory + TVSU + SHOWGUI + " /type sz");
             else
-                Tvsu.Util.RegistryUtil.ExecuteRegistryOperation("/add /path " + RUN_ONCE + " /key " + CONTINUE_AFTER_REBOOT + " /value " + Tvsu.Environment.EnvironmentManager.InstallDirectory + TVSU + " /type sz");
+                Tvsu.Util.RegistryUtil.ExecuteRegistryOperation("/add /path " + RUN_KEY + " /key " + CONTINUE_AFTER_REBOOT + " /value " + Tvsu.Environment.EnvironmentManager.InstallDirectory + TVSU + " /type sz");
 
         }
 
@@ -299,7 +299,7 @@ namespace Tvsu.Engine.Process
         {
             System.Environment.CurrentDirectory = Tvsu.Environment.EnvironmentManager.InstallDirectory;
             logger.Info("Cleaning the registry");
-            Tvsu.Util.RegistryUtil.ExecuteRegistryOperation("/delete /path " + RUN_ONCE + " /key " + CONTINUE_AFTER_REBOOT + " /value " + Tvsu.Environment.EnvironmentManager.InstallDirectory + TVSU + " /type sz");
+            Tvsu.Util.RegistryUtil.ExecuteRegistryOperation("/delete /path " + RUN_KEY + " /key " + CONTINUE_AFTER_REBOOT + " /value " + Tvsu.Environment.EnvironmentManager.InstallDirectory + TVSU + " /type sz");
 
         }
 
