@@ -2,11 +2,11 @@ using System;
 
 namespace Tvsu.GenericPackageInstaller
 {
-    public class ExtractCommandExecutionExeption
+    public class ExtractCommandExecutionException
         : ApplicationException
     {
         /// <summary> Default constructor </summary>
-        public ExtractCommandExecutionExeption() : base()
+        public ExtractCommandExecutionException() : base()
         {
         }
 
@@ -14,7 +14,7 @@ namespace Tvsu.GenericPackageInstaller
         /// <param name="str">
         /// The string explaining the exception
         /// </param>
-        public ExtractCommandExecutionExeption(System.String str)
+        public ExtractCommandExecutionException(System.String str)
             : base(str)
         {
         }
@@ -26,7 +26,7 @@ namespace Tvsu.GenericPackageInstaller
         /// <param name="exc">
         /// The exception that originated this exception
         /// </param>
-        public ExtractCommandExecutionExeption(System.String str, System.Exception exc)
+        public ExtractCommandExecutionException(System.String str, System.Exception exc)
             : base(str, exc)
         {
         }
